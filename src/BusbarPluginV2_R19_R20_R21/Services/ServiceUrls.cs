@@ -1,0 +1,17 @@
+using System;
+
+namespace BusbarPluginV2_R19_R20_R21.Services
+{
+    /// <summary>
+    /// Base URLs of the services the plug-in calls. Each one can be replaced by the environment variable
+    /// "BUSBAR_" + name (e.g. BUSBAR_API_URL=http://127.0.0.1:5080/api/Busbar/); otherwise the default is used.
+    /// </summary>
+    public static class ServiceUrls
+    {
+        public static string Get(string name, string defaultUrl)
+        {
+            var value = Environment.GetEnvironmentVariable("BUSBAR_" + name);
+            return string.IsNullOrWhiteSpace(value) ? defaultUrl : value.Trim();
+        }
+    }
+}

@@ -236,6 +236,12 @@ namespace BusbarPluginV2_R19_R20_R21
                     SavedProjectsInsertHandler.Event      = ExternalEvent.Create(SavedProjectsInsertHandler.Instance);
                     BusbarQuantityEventHandler.Event      = ExternalEvent.Create(BusbarQuantityEventHandler.Instance);
                     PlaceSupportsEventHandler.Event       = ExternalEvent.Create(PlaceSupportsEventHandler.Instance);
+                    TapOfBoxEventHandler.Event            = ExternalEvent.Create(TapOfBoxEventHandler.Instance);
+                    CreateBusbarSheetEventHandler.Event   = ExternalEvent.Create(CreateBusbarSheetEventHandler.Instance);
+                    DesignShaftEventHandler.Event         = ExternalEvent.Create(DesignShaftEventHandler.Instance);
+                    TransitionModuleEventHandler.Event    = ExternalEvent.Create(TransitionModuleEventHandler.Instance);
+                    ShowBusbarPropertiesEventHandler.Event = ExternalEvent.Create(ShowBusbarPropertiesEventHandler.Instance);
+                    InsertReducerEventHandler.Event       = ExternalEvent.Create(InsertReducerEventHandler.Instance);
 
                     // Wire exit-routing event so DuctUpdater (core) can fire it without
                     // depending on the UI assembly.
@@ -311,7 +317,7 @@ namespace BusbarPluginV2_R19_R20_R21
                 {
                     VELVERENDialog.ShowErrorWithReport(uiEx,
                         $"The ribbon UI could not be created.\n\nError detail:\n{uiEx.Message}",
-                        "UI Error", methodName: "RibbonManager.CreateUI",
+                        "UI Error", additionalInfo: "RibbonManager.CreateUI",
                         errorCode: "BBP-UI-002");
                 }
 
@@ -338,7 +344,7 @@ namespace BusbarPluginV2_R19_R20_R21
                     $"Please restart Revit. If the problem persists contact VELVEREN support.\n\n" +
                     $"Error detail:\n{ex.Message}",
                     "Critical Startup Error",
-                    methodName: "OnStartup outer catch",
+                    additionalInfo: "OnStartup outer catch",
                     errorCode: "BBP-GEN-000");
             }
             // This always returns Succeeded, so Revit keeps the add-in loaded even after the
@@ -550,7 +556,7 @@ namespace BusbarPluginV2_R19_R20_R21
             catch (Exception ex)
             {
                 VELVERENDialog.ShowErrorWithReport(ex, ex.Message,
-                    "OnViewActivated Error", methodName: "OnViewActivated", errorCode: "BBP-RVT-001");
+                    "OnViewActivated Error", additionalInfo: "OnViewActivated", errorCode: "BBP-RVT-001");
             }
         }
 
@@ -561,14 +567,14 @@ namespace BusbarPluginV2_R19_R20_R21
         {
             try { AppState.IsSynchronizing = true; }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentSynchronizing Error", methodName: "OnDocumentSynchronizing", errorCode: "BBP-RVT-001"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentSynchronizing Error", additionalInfo: "OnDocumentSynchronizing", errorCode: "BBP-RVT-001"); }
         }
 
         void OnDocumentSynchronized(object? sender, DocumentSynchronizedWithCentralEventArgs e)
         {
             try { AppState.IsSynchronizing = false; }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentSynchronized Error", methodName: "OnDocumentSynchronized", errorCode: "BBP-RVT-001"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentSynchronized Error", additionalInfo: "OnDocumentSynchronized", errorCode: "BBP-RVT-001"); }
         }
 
         // Document lifecycle guards ------
@@ -578,7 +584,7 @@ namespace BusbarPluginV2_R19_R20_R21
         {
             try { AppState.IsDocumentTransitioning = true; }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentOpening Error", methodName: "OnDocumentOpening", errorCode: "BBP-RVT-001"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentOpening Error", additionalInfo: "OnDocumentOpening", errorCode: "BBP-RVT-001"); }
         }
 
         void OnDocumentOpened(object? sender, DocumentOpenedEventArgs e)
@@ -586,14 +592,14 @@ namespace BusbarPluginV2_R19_R20_R21
             // A family document that opens keeps the flag true; only a project document clears it.
             try { AppState.IsDocumentTransitioning = !AppState.IsProjectDocument(e.Document); }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentOpened Error", methodName: "OnDocumentOpened", errorCode: "BBP-RVT-001"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentOpened Error", additionalInfo: "OnDocumentOpened", errorCode: "BBP-RVT-001"); }
         }
 
         void OnDocumentClosing(object? sender, DocumentClosingEventArgs e)
         {
             try { AppState.IsDocumentTransitioning = true; }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentClosing Error", methodName: "OnDocumentClosing", errorCode: "BBP-RVT-001"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentClosing Error", additionalInfo: "OnDocumentClosing", errorCode: "BBP-RVT-001"); }
         }
 
         void OnDocumentClosed(object? sender, DocumentClosedEventArgs e)
@@ -602,7 +608,7 @@ namespace BusbarPluginV2_R19_R20_R21
             // OnViewActivated will set it false once the next project view activates.
             try { AppState.IsDocumentTransitioning = false; }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentClosed Error", methodName: "OnDocumentClosed", errorCode: "BBP-RVT-001"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnDocumentClosed Error", additionalInfo: "OnDocumentClosed", errorCode: "BBP-RVT-001"); }
         }
 
         /// <summary>
@@ -630,7 +636,7 @@ namespace BusbarPluginV2_R19_R20_R21
             catch (Exception ex)
             {
                 VELVERENDialog.ShowErrorWithReport(ex, ex.Message,
-                    "OnUIElementActivated Error", methodName: "OnUIElementActivated",
+                    "OnUIElementActivated Error", additionalInfo: "OnUIElementActivated",
                     errorCode: "BBP-UI-002");
             }
         }
@@ -794,7 +800,7 @@ namespace BusbarPluginV2_R19_R20_R21
                 }
             }
             catch (Exception ex)
-            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnIdling Error", methodName: "OnIdling", errorCode: "BBP-GEN-000"); }
+            { VELVERENDialog.ShowErrorWithReport(ex, ex.Message, "OnIdling Error", additionalInfo: "OnIdling", errorCode: "BBP-GEN-000"); }
         }
     }
 }

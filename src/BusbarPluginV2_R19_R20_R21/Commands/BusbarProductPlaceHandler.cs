@@ -1540,8 +1540,8 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
             // Use target/entry parameters so we measure the connector that is actually
             // connected to target (not merely the closest one — they can differ after rotations)
-            XYZ parentWingDir = GetFaceDirectionByArea(LastPlacedElement, CurrentFaceArea, null, target);
-            XYZ neworkWingDir     = GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
+            XYZ parentWingDir = RevitHelper.GetFaceDirectionByArea(LastPlacedElement, CurrentFaceArea, null, target);
+            XYZ neworkWingDir     = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
 
             if (parentWingDir == XYZ.Zero || neworkWingDir == XYZ.Zero) return;
             // Rounding to 4 decimals treats directions that differ only by rotation noise as
@@ -1553,7 +1553,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             doc.Regenerate();
 
             // Re-measure: if mismatch persists flip ECD back
-            neworkWingDir = GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
+            neworkWingDir = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
             if (!RoundXYZ(parentWingDir).IsAlmostEqualTo(RoundXYZ(neworkWingDir)))
             {
                 // The second flip restores the original ECD value, so a flip that did not help
@@ -1656,7 +1656,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             foreach (Connector conn in conns)
             {
                 // Measured on the current-carrying face nearest to the connector.
-                XYZ faceDir = GetFaceDirectionByArea(instance, CurrentFaceArea, null, conn);
+                XYZ faceDir = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, conn);
                 if (faceDir == XYZ.Zero) continue;
 
                 // A lower dot means the current face points more against the connector's BasisZ.
@@ -1686,7 +1686,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
             foreach (Connector conn in openConnectors)
             {
-                XYZ faceDir = GetFaceDirectionByArea(instance, CurrentFaceArea, null, conn);
+                XYZ faceDir = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, conn);
                 if (faceDir == XYZ.Zero) continue;
 
                 double dot = conn.CoordinateSystem.BasisZ.Normalize()
@@ -1828,7 +1828,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             GeometryElement geomElem = element.get_Geometry(opt);
             if (geomElem == null) return result;
 
-            foreach (Solid solid in ExtractSolids(geomElem))
+            foreach (Solid solid in RevitHelper.ExtractSolids(geomElem))
                 foreach (Face face in solid.Faces)
                 {
                     double a = face.Area;
@@ -1842,77 +1842,13 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
                     result.Add(new FaceData
                     {
-                        Normal   = FaceNormal(face).Normalize(),
-                        Origin   = FaceCenter(face),
+                        Normal   = RevitHelper.FaceNormal(face).Normalize(),
+                        Origin   = RevitHelper.FaceCenter(face),
                         IsNeutral = isNeutral
                     });
                 }
 
             return result;
-        }
-
-        /// <summary>
-        /// Finds the face whose area matches targetArea or fallbackArea and whose center is
-        /// closest to nearConnector, and returns its outward normal.
-        /// </summary>
-        private static XYZ GetFaceDirectionByArea(
-            Element element, double targetArea, double? fallbackArea, Connector nearConnector)
-        {
-            if (element == null || nearConnector == null) return XYZ.Zero;
-
-            Options opt = new Options { ComputeReferences = false, IncludeNonVisibleObjects = true };
-            GeometryElement geomElem = element.get_Geometry(opt);
-            if (geomElem == null) return XYZ.Zero;
-
-            Face bestFace = null;
-            double bestDist = double.MaxValue;
-
-            foreach (Solid solid in ExtractSolids(geomElem))
-                foreach (Face face in solid.Faces)
-                {
-                    double a = face.Area;
-                    bool ok = Math.Abs(a - targetArea) < 1e-6 ||
-                              (fallbackArea.HasValue && Math.Abs(a - fallbackArea.Value) < 1e-6);
-                    if (!ok) continue;
-
-                    double dist = FaceCenter(face).DistanceTo(nearConnector.Origin);
-                    // Among faces with a matching area, the one whose centre is nearest the
-                    // connector wins. An element with several such faces is read at the connector
-                    // of interest.
-                    if (dist < bestDist) { bestDist = dist; bestFace = face; }
-                }
-
-            if (bestFace == null) return XYZ.Zero;
-            return FaceNormal(bestFace).Normalize();
-        }
-
-        private static IEnumerable<Solid> ExtractSolids(GeometryElement geomElem)
-        {
-            foreach (GeometryObject geomObj in geomElem)
-            {
-                // Solids with no faces are skipped. Nested instance geometry is read through
-                // GetInstanceGeometry, so its faces are in model coordinates like the connectors.
-                if (geomObj is Solid s && s.Faces.Size > 0) { yield return s; continue; }
-                if (geomObj is GeometryInstance gi)
-                    foreach (GeometryObject so in gi.GetInstanceGeometry())
-                        if (so is Solid s2 && s2.Faces.Size > 0) yield return s2;
-            }
-        }
-
-        private static XYZ FaceCenter(Face face)
-        {
-            BoundingBoxUV bb = face.GetBoundingBox();
-            // The centre is the midpoint of the face's UV bounds. For a rectangular planar face
-            // this is its geometric centre.
-            UV mid = new UV((bb.Min.U + bb.Max.U) * 0.5, (bb.Min.V + bb.Max.V) * 0.5);
-            return face.Evaluate(mid);
-        }
-
-        private static XYZ FaceNormal(Face face)
-        {
-            BoundingBoxUV bb = face.GetBoundingBox();
-            UV mid = new UV((bb.Min.U + bb.Max.U) * 0.5, (bb.Min.V + bb.Max.V) * 0.5);
-            return face.ComputeNormal(mid);
         }
 
         // ── Parameter application ─────────────────────────────────────────

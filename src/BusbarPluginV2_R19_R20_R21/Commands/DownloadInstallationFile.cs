@@ -1,5 +1,6 @@
 namespace BusbarPluginV2_R19_R20_R21.Commands
 {
+    using Autodesk.Revit.DB;
     using Autodesk.Revit.UI;
     using System.Linq;
     using BusbarPluginV2_R19_R20_R21.UI;

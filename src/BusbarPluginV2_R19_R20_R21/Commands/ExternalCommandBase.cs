@@ -42,7 +42,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                 string problem = Validate(commandData);
                 if (problem != null)
                 {
-                    ShowValidationWarning(problem);
+                    try { ShowValidationWarning(problem); } catch { }
                     return Result.Cancelled;
                 }
 
@@ -50,7 +50,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             }
             catch (Exception ex)
             {
-                ReportError(ex);
+                try { ReportError(ex); } catch { }
                 return Result.Failed;
             }
         }
@@ -62,20 +62,17 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
         protected abstract Result OnExecute(ExternalCommandData commandData, ref string message, ElementSet elements);
 
+        // The dialogs stay in methods of their own, and their callers catch, so a host without
+        // WPF still gets the command's result.
         private void ShowValidationWarning(string problem)
         {
-            try { VELVERENDialog.ShowWarning(problem, ActiveButton?.ButtonText ?? "VELVEREN Busbar Plugin"); }
-            catch { }
+            VELVERENDialog.ShowWarning(problem, ActiveButton?.ButtonText ?? "VELVEREN Busbar Plugin");
         }
 
         private void ReportError(Exception ex)
         {
-            try
-            {
-                VELVERENDialog.ShowErrorWithReport(ex, $"An error occurred while running {GetType().Name}.", "VELVEREN Busbar Plugin",
-                    $"User clicked the {GetType().Name} button", null, "BBP-RVT-003");
-            }
-            catch { }
+            VELVERENDialog.ShowErrorWithReport(ex, $"An error occurred while running {GetType().Name}.", "VELVEREN Busbar Plugin",
+                $"User clicked the {GetType().Name} button", null, "BBP-RVT-003");
         }
     }
 

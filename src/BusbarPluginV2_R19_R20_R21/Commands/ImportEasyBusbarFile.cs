@@ -126,7 +126,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                 refTransfrom = Transform.Identity;
                 familyLoader = new FamilyLoader(doc);
 
-                var connectorManager = new ConnectorManager(doc, usedConnectors);
+                var connectorManager = new Entegrations.EasyBusbarEntegration.Services.ConnectorManager(doc, usedConnectors);
                 var transformHelper = new TransformHelper(doc);
 
                 JToken root;
@@ -523,7 +523,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
         /// </summary>
         private void ProcessElement(ElementJsonDatas elementData, FamilyInstance parentInstance, Connector parentConnector, bool isRootElement, Dictionary<string, object> branchRootValues = null)
         {
-            var connectorManager = new ConnectorManager(doc, usedConnectors);
+            var connectorManager = new Entegrations.EasyBusbarEntegration.Services.ConnectorManager(doc, usedConnectors);
             var transformHelper = new TransformHelper(doc);
 
             try

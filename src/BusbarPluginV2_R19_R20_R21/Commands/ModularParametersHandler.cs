@@ -315,7 +315,8 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             foreach (ModularParameterRow row in editableRows)
             {
                 if (!draft.Values.TryGetValue(row.Key, out string requested)) continue;
-                bool bothNumeric = ModularParameterRules.TryNumber(row.Value, out double actual) && ModularParameterRules.TryNumber(requested, out double expected);
+                double expected = 0;
+                bool bothNumeric = ModularParameterRules.TryNumber(row.Value, out double actual) && ModularParameterRules.TryNumber(requested, out expected);
                 // The tolerance is relative: 1e-7 × max(1, |actual|). An actual of 1500 allows
                 // 0.00015 of drift, while values below 1 get an absolute 1e-7.
                 bool accepted = bothNumeric ? Math.Abs(actual - expected) <= 1e-7 * Math.Max(1, Math.Abs(actual)) : row.Value == requested;
@@ -350,5 +351,77 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
         /// An open bound is shown as "—", and the ranges are joined with "or".
         /// </summary>
         internal string Display => string.Join(" or ", Ranges.Select(r => "Min: " + (r.Item1?.ToString(CultureInfo.InvariantCulture) ?? "—") + " mm / Max: " + (r.Item2?.ToString(CultureInfo.InvariantCulture) ?? "—") + " mm"));
+    }
+
+    /// <summary>
+    /// Number, range and name rules shared by the customisation handlers.
+    /// </summary>
+    internal static class ModularParameterRules
+    {
+        /// <summary>
+        /// Same reading as the combination matcher: invariant culture, comma as dot, no NaN or
+        /// infinity.
+        /// </summary>
+        internal static bool TryNumber(string text, out double value) => Helpers.CombinationValueMatcher.TryNumber(text, out value);
+
+        /// <summary>
+        /// Inclusive range; a missing bound is open.
+        /// </summary>
+        internal static bool Within(double value, double? min, double? max) => (!min.HasValue || value >= min.Value) && (!max.HasValue || value <= max.Value);
+
+        /// <summary>
+        /// Lower case with every character that is not a letter or digit removed, so "Electric
+        /// current direction" and "Electric_Current-Direction" compare equal.
+        /// </summary>
+        internal static string Normalize(string name) => new string((name ?? "").Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+
+        /// <summary>
+        /// The REF a customised STD/X busbar must carry: a custom length ("Special edition A" = 1)
+        /// makes it an "X"; otherwise the module keeps its base REF.
+        /// </summary>
+        internal static string ResolveLengthRef(string baseRef, string liveRef, bool customized, bool specialEditionA)
+        {
+            if (!customized) return baseRef;
+            return specialEditionA ? "X" : baseRef;
+        }
+    }
+
+    /// <summary>
+    /// The pending customisation of a modular family: which document, product and type it was
+    /// read for, the requested values and the rows shown to the user.
+    /// </summary>
+    internal sealed class ModularParameterDraft
+    {
+        public Document Document { get; set; }
+        public int ProductId { get; set; }
+        /// <summary>UniqueId of the family symbol the rows were read from.</summary>
+        public string SymbolId { get; set; }
+        public List<ModularSapLimit> SapLimits { get; set; } = new List<ModularSapLimit>();
+        /// <summary>JSON snapshot of the combination (ModularParametersHandler.CombinationKey).</summary>
+        public string Combination { get; set; }
+        /// <summary>Requested values by row key ("I:id" instance, "T:id" type).</summary>
+        public Dictionary<string, string> Values { get; set; } = new Dictionary<string, string>();
+        public List<ModularParameterRow> Rows { get; set; } = new List<ModularParameterRow>();
+        public List<string> Constraints { get; set; } = new List<string>();
+    }
+
+    /// <summary>
+    /// One family parameter as read from the preview instance.
+    /// </summary>
+    internal sealed class ModularParameterRow
+    {
+        public string Key { get; set; }
+        public string Name { get; set; }
+        public bool IsType { get; set; }
+        public bool IsReadOnly { get; set; }
+        public string Description { get; set; }
+        public string Group { get; set; }
+        public string Value { get; set; }
+        public string Unit { get; set; }
+        public bool IsYesNo { get; set; }
+        public double? Min { get; set; }
+        public double? Max { get; set; }
+        /// <summary>Element id text and label, for ElementId parameters; null otherwise.</summary>
+        public List<KeyValuePair<string, string>> Choices { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 namespace BusbarPluginV2_R19_R20_R21.Commands
 {
     using Autodesk.Revit.Attributes;
+    using Autodesk.Revit.DB;
     using Autodesk.Revit.UI;
     using BusbarPluginV2_R19_R20_R21.Core;
     using System;

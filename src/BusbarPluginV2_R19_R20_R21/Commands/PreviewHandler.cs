@@ -288,4 +288,14 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
         private void CloseFamily(){if(family!=null){if(!family.Close(false))throw new InvalidOperationException("Could not close temporary family.");family=null;view=null;} if(work!=null&&Path.GetFullPath(work).StartsWith(Path.GetFullPath(Path.GetTempPath())+"VELVEREN-Preview-",StringComparison.OrdinalIgnoreCase)){try{Directory.Delete(work,true);}catch(IOException){}catch(UnauthorizedAccessException){}work=null;}}
         private void Finish(){CloseFamily();Running=false;string m=(Cancel?"Cancelled. ":"Completed. ")+success+" exported, "+skipped+" skipped, "+failed+" failed. Report: "+log;Write(m);Progress?.Invoke(m);Finished?.Invoke();}
     }
+
+    /// <summary>
+    /// One product of a preview run and the family file downloaded for it (null until then).
+    /// </summary>
+    internal class PreviewProduct
+    {
+        internal PreviewProduct(BusbarPluginProduct product) { Product = product; }
+        internal BusbarPluginProduct Product { get; }
+        internal string Path { get; set; }
+    }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using Autodesk.Revit.DB;
@@ -8,7 +9,69 @@ using BusbarPluginV2_R19_R20_R21.UI;
 
 namespace BusbarPluginV2_R19_R20_R21.Core
 {
-    
+    /// <summary>The exact Revit parameter name of a BusbarParameter field.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class ApiNameAttribute : Attribute
+    {
+        public ApiNameAttribute(string name) { Name = name; }
+        public string Name { get; }
+    }
+
+    /// <summary>Revit name and shared-parameter GUID of one BusbarParameter ("" when no GUID is known).</summary>
+    public sealed class BusbarParameterMeta
+    {
+        public string Name { get; set; }
+        public string Guid { get; set; }
+    }
+
+    /// <summary>
+    /// Schema of the busbar parameters: the name comes from the [ApiName] of the enum field, the
+    /// GUID from the lookup-parameter row of the same name (PluginDataStore.LookupParameters, the
+    /// server's JSON). Initialize builds the table once the lookup data is loaded; before that,
+    /// Meta answers with the name only, so callers fall back to the name lookup.
+    /// </summary>
+    public static class BusbarParameters
+    {
+        private static readonly Dictionary<BusbarParameter, string> _names = new Dictionary<BusbarParameter, string>();
+        private static Dictionary<BusbarParameter, BusbarParameterMeta> _meta = new Dictionary<BusbarParameter, BusbarParameterMeta>();
+
+        public static string Name(BusbarParameter p)
+        {
+            lock (_names)
+            {
+                if (!_names.TryGetValue(p, out string name))
+                {
+                    var field = typeof(BusbarParameter).GetField(p.ToString());
+                    var attr = field == null ? null : (ApiNameAttribute)Attribute.GetCustomAttribute(field, typeof(ApiNameAttribute));
+                    name = attr?.Name ?? p.ToString();
+                    _names[p] = name;
+                }
+                return name;
+            }
+        }
+
+        public static BusbarParameterMeta Meta(BusbarParameter p)
+        {
+            return _meta.TryGetValue(p, out var meta) ? meta : new BusbarParameterMeta { Name = Name(p), Guid = string.Empty };
+        }
+
+        /// <summary>Load busbar parameter names and GUIDs (lookup parameters from the server's JSON).</summary>
+        public static void Initialize()
+        {
+            var rows = Data.PluginDataStore.LookupParameters ?? new List<Models.BusbarPluginLookupParameter>();
+            var table = new Dictionary<BusbarParameter, BusbarParameterMeta>();
+            foreach (BusbarParameter p in Enum.GetValues(typeof(BusbarParameter)))
+            {
+                string name = Name(p);
+                var row = rows.FirstOrDefault(r => r != null
+                    && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase)
+                    && System.Guid.TryParse(r.Guid, out _));
+                table[p] = new BusbarParameterMeta { Name = name, Guid = row?.Guid.Trim() ?? string.Empty };
+            }
+            _meta = table;
+        }
+    }
+
     /// <summary>
     /// Extension methods that map a BusbarParameter schema entry onto an element's Revit
     /// parameters. Lookup order is schema GUID first, then the exact name, then the alias map of

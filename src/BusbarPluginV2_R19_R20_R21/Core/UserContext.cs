@@ -10,8 +10,9 @@ namespace BusbarPluginV2_R19_R20_R21.Core
 {
     public static class UserContext
     {
-        public static string WindowsUserName { get; } =
-            WindowsIdentity.GetCurrent().Name.Split('\\').Last();
+        // The Windows account name without its domain (what WindowsIdentity's "DOMAIN\\user" ends in);
+        // Environment.UserName gives it on every platform the add-in's code runs on.
+        public static string WindowsUserName { get; } = Environment.UserName;
 
         public static string Email { get; set; }
         public static string FullName { get; set; }

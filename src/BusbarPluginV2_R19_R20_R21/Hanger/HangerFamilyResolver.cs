@@ -10,7 +10,7 @@ namespace BusbarPluginV2_R19_R20_R21.Hanger
 {
     public static class HangerFamilyResolver
     {
-        private const string FamilyZipBaseUrl = "http://downloads.example/busbar/structures/families/supportEntegrationFamilies/";
+        private static readonly string FamilyZipBaseUrl = BusbarPluginV2_R19_R20_R21.Services.ServiceUrls.Get("HANGER_FAMILY_ZIP_URL", "http://downloads.example/busbar/structures/families/supportEntegrationFamilies/");
         private const string ApiKey = "YOUR_API_KEY";
         private static readonly HttpClient _downloadClient = new HttpClient
         {

@@ -333,7 +333,7 @@ namespace BusbarPluginV2_R19_R20_R21.Hanger
                 double itemTopMm = c.Y + c.Height;
                 double zOnProf = YtoZ(itemTopMm, refY, profileFt);
                 if (IsYAxisConsole(c))
-                    PlaceConsoleY(c, leftPos, halfDepthFt, zOnProf, isLeft: true);
+                    PlaceConsoleY(c, leftPos, halfDepthFt, zOnProf, front: true);
                 else
                     PlaceFamily(FamilyOf(c), new XYZ(leftPos.X - hHalfWidth, origin.Y, origin.Z + zOnProf),
                                 lengthFt: AdjustedWidthFt(c, true), rotate180: true, bottomZ: origin.Z + zOnProf,
@@ -345,7 +345,7 @@ namespace BusbarPluginV2_R19_R20_R21.Hanger
                 // Right consoles sit on the outer face of the right profile, unrotated.
                 double zOnProf = YtoZ(itemTopMm, refY, profileFt);
                 if (IsYAxisConsole(c))
-                    PlaceConsoleY(c, rightPos, halfDepthFt, zOnProf, isLeft: false);
+                    PlaceConsoleY(c, rightPos, halfDepthFt, zOnProf, front: false);
                 else
                     PlaceFamily(FamilyOf(c), new XYZ(rightPos.X + hHalfWidth, origin.Y, origin.Z + zOnProf),
                                 lengthFt: AdjustedWidthFt(c, true), rotate180: false, bottomZ: origin.Z + zOnProf,

@@ -57,7 +57,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         internal Dictionary<long, int> TerminalRoutingPorts { get; } = new Dictionary<long, int>();
         internal Dictionary<long, OffsetSplit> OffsetSplits { get; } = new Dictionary<long, OffsetSplit>();
         internal List<(long Reference, System.Collections.Generic.HashSet<long> Components, XYZ Delta)> BranchShifts { get; } = new List<(long, System.Collections.Generic.HashSet<long>, XYZ)>();
-        internal List<(long Element, int Terminal, int Port)> EndModuleRequests { get; } = new List<(long, int, int)>();
+        internal List<(long Slot, int PortId, int ProductId)> EndModuleRequests { get; } = new List<(long, int, int)>();
         internal List<(long Module, (long Owner, int Side) End, int Port)> EndModules { get; } = new List<(long, (long, int), int)>();
         public List<string> Warnings { get; } = new List<string>();
         internal IEnumerable<long> NewIds(long referenceId)

@@ -812,9 +812,9 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     var choice = VELVERENDialog.ShowChoice(
                         $"The selected element's current neutral direction value is '{currentNeutral}'.\n\nUse it as-is, or set it to the opposite before applying it to the rest of the line?",
                         "Neutral Direction",
-                        yesLabel: "Use As-Is",
-                        noLabel: "Set Opposite",
-                        cancelLabel: "",
+                        positiveLabel: "Use As-Is",
+                        negativeLabel: "Set Opposite",
+                        subtitle: "",
                         VELVERENDialog.DialogType.Question);
 
                     // Any result other than Yes, including closing the dialog, means "Set

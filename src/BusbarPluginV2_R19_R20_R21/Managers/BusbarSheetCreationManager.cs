@@ -21,7 +21,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
     {
         private const string SheetFamilyName = "VELVEREN_Sheet";
         private const string SheetFamilySymbolName = "Standard";
-        private const string SheetFamilyDownloadUrl = "https://files.example/busbar/structures/families/sheets/VELVEREN_Sheet.zip";
+        private static readonly string SheetFamilyDownloadUrl = ServiceUrls.Get("SHEET_ZIP_URL", "https://files.example/busbar/structures/families/sheets/VELVEREN_Sheet.zip");
 
         private static int _createCount = 1;
 

@@ -1451,7 +1451,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 using (Transaction tr = new Transaction(document, "VELVEREN - Apply Painted To Route"))
                 {
                     tr.Start();
-                    var connected = RevitHelper.GetAllConnectedElements(seed, includeEnd: true) ?? Enumerable.Empty<Element>();
+                    var connected = RevitHelper.GetAllConnectedElements(seed, includeNonBusbar: true) ?? Enumerable.Empty<Element>();
                     var route = connected.ToList();
                     if (route.All(e => e == null || e.Id != seed.Id))
                     {
@@ -1566,7 +1566,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             foreach (FamilyInstance fi in busbarLineInstances)
             {
                 if (fi == null) continue;
-                Commands.BusbarProductPlaceHandler.ApplyComboParams(fi, document, Data.CombinationSession.LastSelected, includeSymbolSwap: false, includeTypeName: false);
+                Commands.BusbarProductPlaceHandler.ApplyComboParams(fi, document, Data.CombinationSession.LastSelected);
             }
             tr.Commit();
         }

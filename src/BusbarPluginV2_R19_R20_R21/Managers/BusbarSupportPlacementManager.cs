@@ -56,7 +56,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             var result = new PlacementResult();
             if (routeSeed == null) return result;
 
-            var routeElements = RevitHelper.GetAllConnectedElements(routeSeed, includeHidden: false);
+            var routeElements = RevitHelper.GetAllConnectedElements(routeSeed, includeNonBusbar: false);
             if (routeElements.Count == 0) return result;
 
             // Takes the first non-blank product group on the route. The fallback is an empty

@@ -572,7 +572,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 if (DownloadAndExtract(product.FileUrl, rfaPath)) return true;
             }
 
-            var fallback = "https://families.example/busbar/structures/families/all_families/" + familyName + ".zip";
+            var fallback = Services.ServiceUrls.Get("FAMILY_ZIP_URL", "https://families.example/busbar/structures/families/all_families/") + familyName + ".zip";
             return DownloadAndExtract(fallback, rfaPath);
         }
 

@@ -41,7 +41,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 }
                 else
                 {
-                    all = RevitHelper.GetAllConnectedElements(seed, includeSelf: false);
+                    all = RevitHelper.GetAllConnectedElements(seed, includeNonBusbar: true);
                 }
 
                 foreach (var el in all)

@@ -10,7 +10,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         /// </summary>
         Split_Method = 0,
         Electrical_Direction = 1,
-        Neutral_Direction = 2
+        Neutral_Direction = 2,
+        Current_Direction = 3
     }
 
     /// <summary>

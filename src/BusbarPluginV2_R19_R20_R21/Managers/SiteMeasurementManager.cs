@@ -9,6 +9,25 @@ using BusbarPluginV2_R19_R20_R21.Helpers;
 namespace BusbarPluginV2_R19_R20_R21.Managers
 {
     /// <summary>
+    /// Settings for the site-measurement sheets: one sheet per measured element.
+    /// </summary>
+    public class SiteMeasurementOptions
+    {
+        public string LineName { get; set; }
+        public List<ElementId> MeasureElementIds { get; set; } = new List<ElementId>();
+        public int IsometricScale { get; set; }
+    }
+
+    /// <summary>
+    /// The sheets created and the warnings met; both lists start empty.
+    /// </summary>
+    public class SiteMeasurementResult
+    {
+        public List<ViewSheet> Sheets { get; } = new List<ViewSheet>();
+        public List<string> Warnings { get; } = new List<string>();
+    }
+
+    /// <summary>
     /// Produces the SITE-MEASUREMENT SHEET for a selection: one coloured 3D view of the
     /// measured busbar with everything it connects to around it, beside a blank
     /// table with item rows A1-A4.

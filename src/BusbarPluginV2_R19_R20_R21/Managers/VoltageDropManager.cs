@@ -72,10 +72,10 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             res.LineName = res.LineName ?? string.Empty;
 
             // Index line elements by id
-            var allIds      = new HashSet<long>(all.Where(e => e?.Id != null).Select(e => e.Id.IntegerValue));
+            var allIds      = new HashSet<long>(all.Where(e => e?.Id != null).Select(e => (long)e.Id.IntegerValue));
             // GroupBy keeps the first element per id, because ToDictionary would throw on a
             // duplicate id.
-            var elemById    = all.Where(e => e?.Id != null).GroupBy(e => e.Id.IntegerValue).ToDictionary(g => g.Key, g => g.First());
+            var elemById    = all.Where(e => e?.Id != null).GroupBy(e => (long)e.Id.IntegerValue).ToDictionary(g => g.Key, g => g.First());
 
             // BFS from source
             var bfsOrder   = new List<long>();
@@ -208,7 +208,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             if (all == null || all.Count == 0) return new List<Element>();
 
             var source   = FindSourceElement(all) ?? seedElement;
-            var allIds   = new HashSet<long>(all.Where(e => e?.Id != null).Select(e => e.Id.IntegerValue));
+            var allIds   = new HashSet<long>(all.Where(e => e?.Id != null).Select(e => (long)e.Id.IntegerValue));
             var visited  = new HashSet<long> { (long)source.Id.IntegerValue };
             var queue    = new Queue<Element>();
             var result   = new List<Element>();

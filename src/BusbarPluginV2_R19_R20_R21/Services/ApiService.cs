@@ -21,8 +21,8 @@ namespace BusbarPluginV2_R19_R20_R21.Services
     public class ApiService
     {
         private static readonly HttpClient _httpClient = CreateHttpClient();
-        private static readonly string mainRoot = "https://pluginapi.plugin-vendor.example/api/Busbar/";
-        private const string CertificateUrl = "https://plugin-vendor.example/busbar/structures/certificates/cer.pfx";
+        private static readonly string mainRoot = ServiceUrls.Get("API_URL", "https://pluginapi.plugin-vendor.example/api/Busbar/");
+        private static readonly string CertificateUrl = ServiceUrls.Get("CERT_URL", "https://plugin-vendor.example/busbar/structures/certificates/cer.pfx");
         private const string CertificatePassword = "<certificate-password>";
 
         static HttpClient CreateHttpClient()

@@ -36,13 +36,13 @@ namespace BusbarPluginV2_R19_R20_R21.Services
 
         // Static per-line identifier stamped on busbar segments.
         public const string LineKeyParamName = "VELVEREN_LineKey";
-        public static readonly Guid LineKeyParamGuid = new Guid("velveren10000-0000-4000-8000-000000000001");
+        public static readonly Guid LineKeyParamGuid = new Guid("7e17e7e1-0000-4000-8000-000000000001");
 
         // Per-member schedule identity used by the BOM schedules.
         public const string BomKeyParamName = "VELVEREN_BOM_Key";
-        public static readonly Guid BomKeyParamGuid = new Guid("velveren10000-0000-4000-8000-000000000002");
+        public static readonly Guid BomKeyParamGuid = new Guid("7e17e7e1-0000-4000-8000-000000000002");
         public const string BomGroupParamName = "VELVEREN_BOM_Group";
-        public static readonly Guid BomGroupParamGuid = new Guid("velveren10000-0000-4000-8000-000000000003");
+        public static readonly Guid BomGroupParamGuid = new Guid("7e17e7e1-0000-4000-8000-000000000003");
 
         /// <summary>BuiltInCategories that should receive the plugin's shared parameters.</summary>
         public static readonly BuiltInCategory[] BusbarCategories = new[]

@@ -169,7 +169,7 @@ namespace BusbarPluginV2_R19_R20_R21.Services
 
     public static class UpdateFeed
     {
-        public const string DefaultBase = "https://updates.example/busbar/setup/content";
+        public static readonly string DefaultBase = ServiceUrls.Get("UPDATE_FEED_URL", "https://updates.example/busbar/setup/content");
         public const string ManifestFileName = "update-manifest.json";
         public const string FilesPath = "files/VELVEREN Busbar V2";
         public const string StateFolderName = ".update";

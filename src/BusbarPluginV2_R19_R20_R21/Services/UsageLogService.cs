@@ -39,7 +39,7 @@ namespace BusbarPluginV2_R19_R20_R21.Services
             }
             catch { }
         }
-        public static void LogDrawTime(TimeSpan drawTime, string productGroupName, int? mainProductGroupId)
+        public static void LogDrawTime(TimeSpan drawTime, string productGroupName, int? mainProductGroupId = null)
         {
             try
             {

@@ -19,6 +19,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Controls;
+    using ComboBox = System.Windows.Controls.ComboBox;
     using System.Windows.Input;
     using System.Windows.Markup;
     using System.Windows.Media;
@@ -167,7 +168,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
             try
             {
-                SapDataManagerAPI.Product product = await ModularSapLimits.LoadAsync(ModularSapLimits.Request(_selectedModulCode, CombinationSession.LastSelected), cancel.Token);
+                Entegrations.SapDataManagerAPI.Product product = await ModularSapLimits.LoadAsync(ModularSapLimits.Request(_selectedModulCode, CombinationSession.LastSelected), cancel.Token);
                 // After the await the user may have selected another module or the request may
                 // have been cancelled. Either way the result is dropped.
                 if (generation != _parameterGeneration || cancel.IsCancellationRequested) return;

@@ -433,7 +433,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             if (!Regex.IsMatch(nickname, @"^[A-Za-z]+\d+(-[A-Za-z]+\d+)*$"))
                 nickname = code;
             // Escaped so the name forms a single path segment.
-            return "https://images.example/busbar/images/module/" + Uri.EscapeDataString(nickname);
+            return Services.ServiceUrls.Get("MODULE_IMAGES_URL", "https://images.example/busbar/images/module/") + Uri.EscapeDataString(nickname);
         }
 
         /// <summary>

@@ -291,7 +291,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             // Every named subcategory starts collapsed. Modules without a subcategory fall under
             // the null key, which is not added, so the "Modules" group starts expanded.
             _collapsedSubCats = _currentModulCodes.Where(m => m.SubCategoryNameId.HasValue)
-                .Select(m => m.SubCategoryNameId.Value).Distinct().ToHashSet<int?>();
+                .Select(m => m.SubCategoryNameId).Distinct().ToHashSet<int?>();
 
             if (FindName("moduleSearchBox") is TextBox searchBox) searchBox.Text = string.Empty;
             if (FindName("moduleSearchPlaceholder") is TextBlock searchPlaceholder)

@@ -34,7 +34,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             return dto;
         }
 
-        private const string SupportUrl = "https://supportdesign.example/";
+        private static readonly string SupportUrl = Services.ServiceUrls.Get("SUPPORT_DESIGN_URL", "https://supportdesign.example/");
 
         private WebView2 _webView;
         private readonly Document _doc;

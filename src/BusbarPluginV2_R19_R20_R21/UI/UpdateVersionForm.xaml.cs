@@ -151,7 +151,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
             switch (result.Outcome)
             {
-                case UpdateInstallOutcome.Accepted:
+                case UpdateInstallOutcome.Installed:
                 case UpdateInstallOutcome.UpToDate:
                     await RefreshStatusAsync(null);
                     break;

@@ -16,6 +16,29 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 {
     public partial class UserProjectsForm : Window
     {
+        /// <summary>Tabular row shown in the Control Panel grid (display properties only).</summary>
+        private class ProjectRow
+        {
+            /// <summary>
+            /// Id is not for display. It is the key used to find the matching PluginProject when a
+            /// row is selected. CreatedAt holds a date-only string, and is empty when the project
+            /// has none.
+            /// </summary>
+            public int    Id                 { get; set; }
+            public string ProjectName        { get; set; }
+            public int    ProjectNumber      { get; set; }
+            public string ProjectCoordinator { get; set; }
+            public string SectorName         { get; set; }
+            public string CountryName        { get; set; }
+            public string CityName           { get; set; }
+            public string ProjectDescription { get; set; }
+            public string CreatedAt          { get; set; }
+        }
+        /// <summary>
+        /// View keeps the fields read-only. Edit and AddNew unlock them, and AddNew also hides the
+        /// Add New and Select buttons.
+        /// </summary>
+        private enum FormMode { View, Edit, AddNew }
         private FormMode _mode;
         private int _editingProjectId = -1;
 

@@ -10,7 +10,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapExport
 {
     public static class AppConfiguration
     {
-        public static readonly string DmzApiUrl = "https://sap-api.example";
+        public static readonly string DmzApiUrl = Services.ServiceUrls.Get("SAP_URL", "https://sap-api.example");
         /// <summary>
         /// All three addresses share DmzApiUrl, so changing it moves validation, pre-validation and
         /// the SAP client together.

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport.Models;
-using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -227,7 +226,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapExport
                         // Convert to quotation items
                         var itemResult = await dataExtractorLocal.ExtractQuotationItemsAsync(
                             orderedElements,
-                            autoScaleDivisor: 0.0);
+                            unitFactor: 0.0);
 
                         if (itemResult.ProcessedElements != null)
                         {

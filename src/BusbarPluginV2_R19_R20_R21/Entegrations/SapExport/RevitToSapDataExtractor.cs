@@ -1,9 +1,6 @@
 using Autodesk.Revit.DB;
-using BusbarPluginV2_R19_R20_R21.Core.Logging;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport.Models;
-using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport.Services;
-using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport.Services.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
         public void Regenerate() { }
         public bool AutoJoinElements() => true;
 
-        public Units GetUnits() => _units ?? (_units = new Units(UnitSystem.Imperial));
+        public Units GetUnits() => _units ?? (_units = new Units(UnitSystem.Metric));
         public void SetUnits(Units units) { _units = units; }
         Units _units;
 
@@ -97,7 +97,8 @@ namespace Autodesk.Revit.DB
         public void SaveAs(string path, SaveAsOptions options)
         {
             PathName = path; Title = System.IO.Path.GetFileNameWithoutExtension(path); IsModified = false;
-            if (IsFamilyDocument) FamilyFile.Save(this, path);
+            // As in Revit, a family saved under another file name takes that name.
+            if (IsFamilyDocument) { FamilyManager.FamilyName = Title; FamilyFile.Save(this, path); }
         }
 
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
@@ -163,7 +164,8 @@ namespace Autodesk.Revit.DB
                 if (x == e) continue;
                 if (x.TypeIdValue == e.Id || x.OwnerViewId == e.Id
                     || (x is FamilySymbol s && s.Family == e)
-                    || (x is FamilyInstance fi && (fi.Host == e || fi.SuperComponent == e)))
+                    || (x is FamilyInstance fi && (fi.Host == e || fi.SuperComponent == e))
+                    || (x is Viewport vp && vp.ViewId == e.Id) || (x is ScheduleSheetInstance si && si.ScheduleId == e.Id))
                     list.Add(x.Id);
             }
             return list;
@@ -181,6 +183,27 @@ namespace Autodesk.Revit.DB
     }
 
     public enum ElementTypeGroup { DuctType, PipeType, CableTrayType, ConduitType, TextNoteType, ViewType3D, ViewTypeFloorPlan, ViewTypeSection, TitleBlock, ModelTextType, DimensionType, LevelType, FlexDuctType, FlexPipeType }
+
+    public class ModelPath
+    {
+        internal ModelPath(string path) { Path = path; }
+        internal string Path;
+        public bool Empty => string.IsNullOrEmpty(Path);
+        public bool ServerPath => false;
+    }
+    public class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
+
+    public static class ModelPathUtils
+    {
+        public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
+    }
+
+    public class OpenOptions
+    {
+        public bool Audit { get; set; }
+        public bool AllowOpeningLocalByWrongUser { get; set; }
+    }
 
     public class SaveOptions { public bool Compact { get; set; } }
     public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } public int MaximumBackups { get; set; } }

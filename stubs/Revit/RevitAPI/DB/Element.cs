@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Element : IDisposable
+    public partial class Element : IDisposable
     {
         internal readonly List<Parameter> ParameterList = new List<Parameter>();
         string _name = "";
@@ -109,6 +109,10 @@ namespace Autodesk.Revit.DB
 
         public bool CanBeHidden(View view) => true;
         public virtual bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
+
+        // stand-in hooks for subclasses
+        internal virtual void OnDeleted() { }
+        internal virtual void OnParameterChanged(Parameter p) { }
 
         public void Dispose() { }
         public override string ToString() => GetType().FullName;

@@ -10,3 +10,11 @@ namespace Autodesk.Revit.DB
         internal readonly HashSet<ElementId> HiddenElementIds = new HashSet<ElementId>();
     }
 }
+namespace Autodesk.Revit.DB
+{
+    public partial class View
+    {
+        // stand-in only: categories hidden in this view (Category.get_Visible reads it).
+        internal readonly HashSet<ElementId> HiddenCategoryIds = new HashSet<ElementId>();
+    }
+}

@@ -52,9 +52,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                     ErrorLogger.LogElementError(
                         ErrorCode.FamilyLoadFailed,
                         "Could not download family file",
-                        comb: null,
-                        element: null,
-                        additionalInfo: $"Family: {familyName}, CombName: {combName}");
+                        rootElementData: null,
+                        elementData: null,
+                        additionalDetails: $"Family: {familyName}, CombName: {combName}");
                     return null;
                 }
 
@@ -81,9 +81,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                         ErrorLogger.LogElementError(
                             ErrorCode.FamilyLoadFailed,
                             "Family file not found after download attempt",
-                            comb: null,
-                            element: null,
-                            additionalInfo: $"Family: {familyName}, Path: {familyPath}");
+                            rootElementData: null,
+                            elementData: null,
+                            additionalDetails: $"Family: {familyName}, Path: {familyPath}");
                         return null;
                     }
                 }
@@ -96,9 +96,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                     ErrorLogger.LogElementError(
                         ErrorCode.FamilyLoadFailed,
                         "Failed to load family symbol",
-                        comb: null,
-                        element: null,
-                        additionalInfo: $"Family: {familyName}, Symbol: {symbolName}, Path: {familyPath}");
+                        rootElementData: null,
+                        elementData: null,
+                        additionalDetails: $"Family: {familyName}, Symbol: {symbolName}, Path: {familyPath}");
                     return null;
                 }
 
@@ -109,10 +109,10 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 ErrorLogger.LogElementError(
                     ErrorCode.FamilyLoadFailed,
                     $"Exception when loading family",
-                    comb: null,
-                    element: null,
+                    rootElementData: null,
+                    elementData: null,
                     exception: ex,
-                    additionalInfo: $"CombName: {combName}, Family: {familyName}, Symbol: {symbolName}");
+                    additionalDetails: $"CombName: {combName}, Family: {familyName}, Symbol: {symbolName}");
                 return null;
             }
         }
@@ -148,7 +148,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         /// </summary>
         public bool DownladFile(string filename, string productGroupName)
         {
-            string url = "https://families.example/busbar/structures/families/all_families/" + filename + ".zip";
+            string url = BusbarPluginV2_R19_R20_R21.Services.ServiceUrls.Get("FAMILY_ZIP_URL", "https://families.example/busbar/structures/families/all_families/") + filename + ".zip";
             // The path ends with a separator because file names are appended to it by string
             // concatenation below.
             string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "Revit", "Addins", App.revitversion, "VELVEREN Busbar V2", productGroupName, "Families") + Path.DirectorySeparatorChar;
@@ -203,10 +203,10 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                         ErrorLogger.LogElementError(
                             ErrorCode.DownloadFailed,
                             $"Web exception when downloading family",
-                            comb: null,
-                            element: null,
+                            rootElementData: null,
+                            elementData: null,
                             exception: lastWebException,
-                            additionalInfo: $"URL: {url}, Status: {lastWebException?.Status}, Filename: {filename}, ProductGroup: {productGroupName}, Attempts: 3");
+                            additionalDetails: $"URL: {url}, Status: {lastWebException?.Status}, Filename: {filename}, ProductGroup: {productGroupName}, Attempts: 3");
                         return false;
                     }
                 }
@@ -216,10 +216,10 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 ErrorLogger.LogElementError(
                     ErrorCode.DownloadFailed,
                     $"Exception when downloading family",
-                    comb: null,
-                    element: null,
+                    rootElementData: null,
+                    elementData: null,
                     exception: exc,
-                    additionalInfo: $"URL: {url}, Filename: {filename}, ProductGroup: {productGroupName}");
+                    additionalDetails: $"URL: {url}, Filename: {filename}, ProductGroup: {productGroupName}");
                 return false;
             }
 

@@ -94,9 +94,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 ErrorLogger.LogElementError(
                     ErrorCode.GeometryProcessingFailed,
                     "Invalid data provided to CalculateDistanceFirstStep",
-                    comb: null,
-                    element: null,
-                    additionalInfo: $"DataList count: {dataList?.Count ?? 0}, ConnectorOrigin: {connectorOrigin}");
+                    rootElementData: null,
+                    elementData: null,
+                    additionalDetails: $"DataList count: {dataList?.Count ?? 0}, ConnectorOrigin: {connectorOrigin}");
                 return (XYZ.Zero, XYZ.Zero);
             }
 
@@ -129,10 +129,10 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 ErrorLogger.LogElementError(
                     ErrorCode.GeometryProcessingFailed,
                     "Exception in CalculateDistanceFirstStep",
-                    comb: null,
-                    element: null,
+                    rootElementData: null,
+                    elementData: null,
                     exception: ex,
-                    additionalInfo: $"DataList count: {dataList.Count}");
+                    additionalDetails: $"DataList count: {dataList.Count}");
             }
 
             return (NeutralLineVector, DirectionVector);

@@ -56,7 +56,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         static ModuleCodeConfigHelper()
         {
             httpClient = new HttpClient();
-            apiBaseUrl = "https://products.example/api/product";
+            apiBaseUrl = BusbarPluginV2_R19_R20_R21.Services.ServiceUrls.Get("PRODUCTS_API_URL", "https://products.example/api/product");
             // The cache lasts for the life of the process and is never cleared. Only non-null
             // results are stored, so a failed lookup is tried again on the next call.
             cachedConfigurations = new Dictionary<string, RModuleDto>();

@@ -17,7 +17,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapDataManagerAPI.Service
 
         public async Task<Product> SearchProductAsync(ProductSearchRequest request, CancellationToken cancellationToken = default)
         {
-            string url = "https://productdata.example/api/Data/search";
+            string url = BusbarPluginV2_R19_R20_R21.Services.ServiceUrls.Get("PRODUCT_DATA_URL", "https://productdata.example/api/Data/search");
             string jsonContent = JsonConvert.SerializeObject(request);
 
             using var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");

@@ -1,0 +1,168 @@
+// Stand-in for Autodesk Revit's RevitAPI.dll (Connector, ConnectorSet, ConnectorManager, MEPModel, ConnectorElement):
+// own code written from the add-in's callers. A connector keeps its place in its owner's coordinates and is
+// placed by the owner's transform (family instances) or at a curve end (ducts, pipes).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 128, NodeReference = 256, Logical = 512, MasterSurface = 1024, BlankEnd = 2048, Family = 4096, Composite = 8192, AnyEnd = 2049, NonEnd = 10 }
+    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
+    public enum Domain { Undefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
+    public enum FlowDirectionType { Bidirectional = 0, In = 1, Out = 2 }
+
+    public class Connector
+    {
+        readonly Func<Transform> _frame;      // world frame: Origin, BasisZ = direction
+        readonly Action<XYZ> _moveTo;
+        internal readonly List<Connector> Refs = new List<Connector>();
+
+        internal Connector(Element owner, int id, Func<Transform> frame, Action<XYZ> moveTo, ConnectorProfileType shape, Domain domain)
+        {
+            Owner = owner; Id = id; _frame = frame; _moveTo = moveTo; Shape = shape; Domain = domain;
+        }
+
+        public Element Owner { get; }
+        public int Id { get; }
+        public ConnectorType ConnectorType { get; internal set; } = ConnectorType.End;
+        public ConnectorProfileType Shape { get; internal set; }
+        public Domain Domain { get; }
+        internal double WidthValue, HeightValue, RadiusValue;
+        internal Func<double> WidthGetter, HeightGetter, RadiusGetter;
+        public double Width { get => WidthGetter?.Invoke() ?? WidthValue; set => WidthValue = value; }
+        public double Height { get => HeightGetter?.Invoke() ?? HeightValue; set => HeightValue = value; }
+        public double Radius { get => RadiusGetter?.Invoke() ?? RadiusValue; set => RadiusValue = value; }
+        public FlowDirectionType Direction { get; internal set; } = FlowDirectionType.Bidirectional;
+        public string Description { get; internal set; } = "";
+        public double Angle => 0;
+        public bool IsMovable => Owner is MEPCurve;
+        public ConnectorManager ConnectorManager => (Owner as MEPCurve)?.ConnectorManager ?? (Owner as FamilyInstance)?.MEPModel?.ConnectorManager;
+        public MEPSystem MEPSystem => null;
+
+        public Transform CoordinateSystem => _frame();
+        public XYZ Origin
+        {
+            get => _frame().Origin;
+            set
+            {
+                if (_moveTo == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connector cannot be moved.");
+                _moveTo(value);
+            }
+        }
+
+        public bool IsConnected => Refs.Any(r => r.Owner.IsValidObject);
+        public ConnectorSet AllRefs { get { var s = new ConnectorSet(); foreach (var r in Refs.Where(r => r.Owner.IsValidObject)) s.Insert(r); return s; } }
+        public bool IsConnectedTo(Connector other) => other != null && Refs.Contains(other);
+
+        public void ConnectTo(Connector other)
+        {
+            if (other == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("connector");
+            if (other == this || other.Owner == Owner) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Cannot connect a connector to itself.");
+            if (Refs.Contains(other)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are already connected.");
+            if (other.Domain != Domain) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are of different domains.");
+            Refs.Add(other); other.Refs.Add(this);
+            var doc = Owner.Document;
+            doc?.Touch(Owner, () => { Refs.Remove(other); other.Refs.Remove(this); });
+            doc?.Touch(other.Owner, null);
+        }
+
+        public void DisconnectFrom(Connector other)
+        {
+            if (other == null || !Refs.Contains(other)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are not connected.");
+            Refs.Remove(other); other.Refs.Remove(this);
+            var doc = Owner.Document;
+            doc?.Touch(Owner, () => { Refs.Add(other); other.Refs.Add(this); });
+            doc?.Touch(other.Owner, null);
+        }
+
+        internal void DisconnectAll()
+        {
+            foreach (var r in Refs.ToList())
+            {
+                Refs.Remove(r); r.Refs.Remove(this);
+                Owner.Document?.RecordUndo(() => { Refs.Add(r); r.Refs.Add(this); });
+            }
+        }
+    }
+
+    public class ConnectorSet : IEnumerable
+    {
+        readonly List<Connector> _items = new List<Connector>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Connector c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
+        public bool Contains(Connector c) => _items.Contains(c);
+        public int Erase(Connector c) => _items.Remove(c) ? 1 : 0;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public ConnectorSetIterator ForwardIterator() => new ConnectorSetIterator(_items);
+    }
+
+    public class ConnectorSetIterator : IEnumerator
+    {
+        readonly List<Connector> _items; int _i = -1;
+        internal ConnectorSetIterator(List<Connector> items) { _items = items; }
+        public object Current => _items[_i];
+        public bool MoveNext() => ++_i < _items.Count;
+        public void Reset() { _i = -1; }
+    }
+
+    public class ConnectorManager
+    {
+        internal readonly List<Connector> List = new List<Connector>();
+        internal ConnectorManager(Element owner) { Owner = owner; }
+        public Element Owner { get; }
+        public ConnectorSet Connectors { get { var s = new ConnectorSet(); foreach (var c in List) s.Insert(c); return s; } }
+        public ConnectorSet UnusedConnectors { get { var s = new ConnectorSet(); foreach (var c in List.Where(c => !c.IsConnected)) s.Insert(c); return s; } }
+        public Connector Lookup(int index) => List.FirstOrDefault(c => c.Id == index);
+    }
+
+    public class MEPModel
+    {
+        internal MEPModel(FamilyInstance owner) { ConnectorManager = new ConnectorManager(owner); }
+        public ConnectorManager ConnectorManager { get; }
+        public ElementSet ElectricalSystems => new ElementSet();
+    }
+
+    public class MechanicalFitting : MEPModel { internal MechanicalFitting(FamilyInstance owner) : base(owner) { } }
+    public class MechanicalEquipment : MEPModel { internal MechanicalEquipment(FamilyInstance owner) : base(owner) { } }
+
+    public class MEPSystem : Element { internal MEPSystem() { } }
+
+    public class ElementSet : IEnumerable
+    {
+        readonly List<Element> _items = new List<Element>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
+        public bool Contains(Element e) => _items.Contains(e);
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    // A connector placed in a family document.
+    public class ConnectorElement : Element
+    {
+        internal ConnectorElement() { }
+        internal ConnectorData Data;
+        public XYZ Origin => Data.Origin;
+        public ConnectorProfileType Shape => Data.Shape;
+        public Domain Domain => Data.Domain;
+        public Transform CoordinateSystem => ConnectorFrames.Frame(XYZ.Zero, Data, Transform.Identity);
+    }
+
+    internal static class ConnectorFrames
+    {
+        // World frame of a family connector: origin and direction through the owner's transform; BasisZ = direction.
+        internal static Transform Frame(XYZ unused, ConnectorData d, Transform owner)
+        {
+            var z = owner.OfVector(d.Direction).Normalize();
+            var x = Plane.AnyPerpendicular(z);
+            // keep BasisX in the owner's frame where possible
+            var ox = owner.BasisX.Normalize();
+            if (Math.Abs(ox.DotProduct(z)) < 0.999) x = (ox - z * ox.DotProduct(z)).Normalize();
+            var y = z.CrossProduct(x).Normalize();
+            return new Transform(owner.OfPoint(d.Origin), x, y, z);
+        }
+    }
+}

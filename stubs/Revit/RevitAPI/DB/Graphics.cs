@@ -1,0 +1,193 @@
+// Stand-in for Autodesk Revit's RevitAPI.dll (Color, OverrideGraphicSettings, FillPattern(Element),
+// ParameterFilterElement, Material, GenericForm, RevitLinkInstance/Type, LabelUtils): own code written from
+// the add-in's callers. The settings objects store what is set and give it back.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class Color : IDisposable
+    {
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; IsValid = true; }
+        Color() { }
+        public byte Red { get; set; }
+        public byte Green { get; set; }
+        public byte Blue { get; set; }
+        public bool IsValid { get; private set; }
+        public static Color InvalidColorValue => new Color();
+        public override bool Equals(object obj) => obj is Color c && c.IsValid == IsValid && c.Red == Red && c.Green == Green && c.Blue == Blue;
+        public override int GetHashCode() => (Red << 16) | (Green << 8) | Blue;
+        public void Dispose() { }
+    }
+
+    // What a view draws differently for an element; unset values stay invalid/-1 as in Revit.
+    public class OverrideGraphicSettings : IDisposable
+    {
+        public OverrideGraphicSettings() { }
+        public OverrideGraphicSettings(OverrideGraphicSettings other) { if (other != null) CopyFrom(other); }
+        void CopyFrom(OverrideGraphicSettings o)
+        {
+            ProjectionLineColor = o.ProjectionLineColor; ProjectionLineWeight = o.ProjectionLineWeight; ProjectionLinePatternId = o.ProjectionLinePatternId;
+            SurfaceForegroundPatternColor = o.SurfaceForegroundPatternColor; SurfaceForegroundPatternId = o.SurfaceForegroundPatternId;
+            IsSurfaceForegroundPatternVisible = o.IsSurfaceForegroundPatternVisible; SurfaceBackgroundPatternColor = o.SurfaceBackgroundPatternColor;
+            SurfaceBackgroundPatternId = o.SurfaceBackgroundPatternId; CutLineColor = o.CutLineColor; CutLineWeight = o.CutLineWeight;
+            CutForegroundPatternColor = o.CutForegroundPatternColor; CutForegroundPatternId = o.CutForegroundPatternId;
+            Transparency = o.Transparency; Halftone = o.Halftone; DetailLevel = o.DetailLevel;
+        }
+        internal OverrideGraphicSettings Copy() => new OverrideGraphicSettings(this);
+
+        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
+        public int ProjectionLineWeight { get; private set; } = -1;
+        public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
+        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
+        public Color SurfaceBackgroundPatternColor { get; private set; } = Color.InvalidColorValue;
+        public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
+        public int CutLineWeight { get; private set; } = -1;
+        public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
+        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        public int Transparency { get; private set; }
+        public bool Halftone { get; private set; }
+        public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
+
+        static int Weight(int w) => w == -1 || (w >= 1 && w <= 16) ? w : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("lineWeight", "Line weight must be 1..16 or -1.");
+
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color ?? Color.InvalidColorValue; return this; }
+        public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight) { ProjectionLineWeight = Weight(lineWeight); return this; }
+        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color ?? Color.InvalidColorValue; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color ?? Color.InvalidColorValue; return this; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId fillPatternId) { SurfaceBackgroundPatternId = fillPatternId; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color ?? Color.InvalidColorValue; return this; }
+        public OverrideGraphicSettings SetCutLineWeight(int lineWeight) { CutLineWeight = Weight(lineWeight); return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color ?? Color.InvalidColorValue; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { CutForegroundPatternId = fillPatternId; return this; }
+        public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
+        {
+            if (transparency < 0 || transparency > 100) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("transparency", "Transparency must be 0..100.");
+            Transparency = transparency; return this;
+        }
+        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
+        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel detailLevel) { DetailLevel = detailLevel; return this; }
+        public void Dispose() { }
+    }
+
+    public enum FillPatternTarget { Drafting = 0, Model = 1 }
+    public enum FillPatternHostOrientation { ToView = 0, ToHost = 1 }
+
+    public class FillPattern : IDisposable
+    {
+        public FillPattern() { }
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation hostOrientation) { Name = name; Target = target; HostOrientation = hostOrientation; }
+        public string Name { get; set; } = "";
+        public FillPatternTarget Target { get; set; }
+        public FillPatternHostOrientation HostOrientation { get; set; }
+        public bool IsSolidFill { get; internal set; }
+        public void Dispose() { }
+    }
+
+    public class FillPatternElement : Element
+    {
+        readonly FillPattern _pattern;
+        internal FillPatternElement() : this(new FillPattern()) { }
+        internal FillPatternElement(FillPattern pattern) { _pattern = pattern; }
+        public FillPattern GetFillPattern() => _pattern;
+        public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget target, string name) =>
+            doc.OfType<FillPatternElement>().FirstOrDefault(f => f._pattern.Target == target && f.Name == name);
+    }
+
+    public class FilterElement : Element { internal FilterElement() { } }
+
+    // A named filter of categories plus an element filter, placed on views with View.AddFilter.
+    public class ParameterFilterElement : FilterElement
+    {
+        ElementFilter _filter;
+        List<ElementId> _categories = new List<ElementId>();
+        internal ParameterFilterElement() { }
+
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
+        {
+            if (document == null || string.IsNullOrWhiteSpace(name) || categories == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("name");
+            if (document.OfType<ParameterFilterElement>().Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A filter named \"" + name + "\" already exists.");
+            var f = document.Register(new ParameterFilterElement { _categories = categories.ToList(), _filter = elementFilter });
+            f.Name = name;
+            return f;
+        }
+        public ICollection<ElementId> GetCategories() => _categories.ToList();
+        // The categories joined with the element filter, as Revit evaluates the filter.
+        public ElementFilter GetElementFilter() =>
+            new ElementLogicalFilterStandIn(e => e?.Category != null && _categories.Contains(e.Category.Id) && (_filter == null || _filter.PassesFilter(e)));
+        public bool SetElementFilter(ElementFilter elementFilter) { var old = _filter; _filter = elementFilter; Document?.Touch(this, () => _filter = old); return true; }
+    }
+
+    // stand-in only: an element filter from a predicate (what GetElementFilter hands back).
+    internal sealed class ElementLogicalFilterStandIn : ElementFilter
+    {
+        readonly Func<Element, bool> _test;
+        internal ElementLogicalFilterStandIn(Func<Element, bool> test) { _test = test; }
+        internal override bool Test(Element e) => _test(e);
+    }
+
+    public class Material : Element
+    {
+        internal Material() { CategoryValue = BuiltInCategory.OST_Materials; }
+        public Color Color { get; set; } = new Color(128, 128, 128);
+    }
+
+    // Family-document solids (extrusions and the like).
+    public class GenericForm : Element
+    {
+        internal GenericForm() { }
+        public bool IsSolid { get; internal set; } = true;
+    }
+
+    public class RevitLinkType : ElementType { internal RevitLinkType() { } }
+
+    public class RevitLinkInstance : Instance
+    {
+        internal Document LinkDocument;
+        internal RevitLinkInstance() { }
+        public Document GetLinkDocument() => LinkDocument;
+    }
+
+    // Labels as Revit shows them in English.
+    public static class LabelUtils
+    {
+        static readonly Dictionary<BuiltInParameter, string> ParamLabels = new Dictionary<BuiltInParameter, string>
+        {
+            { BuiltInParameter.ALL_MODEL_MARK, "Mark" }, { BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "Comments" },
+            { BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, "Type Comments" }, { BuiltInParameter.ALL_MODEL_DESCRIPTION, "Description" },
+            { BuiltInParameter.ALL_MODEL_TYPE_MARK, "Type Mark" }, { BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, "Family and Type" },
+            { BuiltInParameter.ELEM_FAMILY_PARAM, "Family" }, { BuiltInParameter.ELEM_TYPE_PARAM, "Type" },
+            { BuiltInParameter.SYMBOL_NAME_PARAM, "Type Name" }, { BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, "Family Name" },
+            { BuiltInParameter.RBS_CURVE_WIDTH_PARAM, "Width" }, { BuiltInParameter.RBS_CURVE_HEIGHT_PARAM, "Height" },
+            { BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, "Diameter" }, { BuiltInParameter.CURVE_ELEM_LENGTH, "Length" },
+            { BuiltInParameter.FAMILY_LEVEL_PARAM, "Level" }, { BuiltInParameter.RBS_START_LEVEL_PARAM, "Reference Level" },
+            { BuiltInParameter.RBS_CALCULATED_SIZE, "Size" }, { BuiltInParameter.RBS_OFFSET_PARAM, "Offset" },
+            { BuiltInParameter.TEXT_SIZE, "Text Size" }, { BuiltInParameter.TEXT_FONT, "Text Font" },
+            { BuiltInParameter.VIEW_NAME, "View Name" }, { BuiltInParameter.VIEW_SCALE, "View Scale" },
+            { BuiltInParameter.VIEW_DISCIPLINE, "Discipline" }, { BuiltInParameter.LEVEL_ELEV, "Elevation" },
+        };
+
+        public static string GetLabelFor(BuiltInParameter parameter) =>
+            ParamLabels.TryGetValue(parameter, out var s) ? s : Words(parameter.ToString());
+
+        // "PG_IDENTITY_DATA" -> "Identity Data"
+        public static string GetLabelFor(BuiltInParameterGroup group) =>
+            group == BuiltInParameterGroup.INVALID ? "Other" : Words(group.ToString().Replace("PG_", ""));
+
+        public static string GetLabelFor(DisplayUnitType unit) => Words(unit.ToString().Replace("DUT_", ""));
+
+        public static string GetLabelFor(BuiltInCategory category) => Words(category.ToString().Replace("OST_", ""));
+
+        static string Words(string s) =>
+            string.Join(" ", s.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w.Substring(1).ToLowerInvariant()));
+    }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Core;
+using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Models;
+using BusbarPluginV2_R19_R20_R21.Services;
+using Xunit;
+
+namespace BusbarPluginV2.Tests
+{
+    public class CoreTests
+    {
+        [Fact]
+        public void BusbarParameters_NameFromApiName_GuidFromLookupRows()
+        {
+            var saved = PluginDataStore.LookupParameters;
+            try
+            {
+                PluginDataStore.LookupParameters = new List<BusbarPluginLookupParameter>
+                {
+                    new BusbarPluginLookupParameter { Name = "g_mark", Guid = "5d0c7f4e-2b1a-4c3d-9e8f-0a1b2c3d4e5f" },
+                    new BusbarPluginLookupParameter { Name = "Ref", Guid = "not-a-guid" },
+                };
+                BusbarParameters.Initialize();
+
+                Assert.Equal("G_Mark", BusbarParameter.GMark.ApiName());
+                Assert.Equal("5d0c7f4e-2b1a-4c3d-9e8f-0a1b2c3d4e5f", BusbarParameters.Meta(BusbarParameter.GMark).Guid);
+                // A row whose GUID does not parse gives no GUID, so callers fall back to the name.
+                Assert.Equal("", BusbarParameters.Meta(BusbarParameter.Ref).Guid);
+                Assert.Equal("Ref", BusbarParameters.Meta(BusbarParameter.Ref).Name);
+            }
+            finally
+            {
+                PluginDataStore.LookupParameters = saved;
+                BusbarParameters.Initialize();
+            }
+        }
+
+        [Fact]
+        public void RevitUnitType_MillimetreDocument_Gives304_8PerFoot()
+        {
+            Document doc = new Application().NewProjectDocument(UnitSystem.Metric);
+            Assert.Equal(304.8, new RevitUnitType(doc).UnitFactor, 6);
+        }
+
+        [Fact]
+        public void ThemeContext_DarkThemeInsertsSuffixBeforeExtension()
+        {
+            try
+            {
+                ThemeContext.Set(UiTheme.Dark);
+                Assert.Equal("https://img.example/icons/split_dark.png?v=2", ThemeContext.ToThemedIconUrl("https://img.example/icons/split.png?v=2"));
+                // A dot only in the host name is no extension.
+                Assert.Equal("https://img.example/icons/split_dark", ThemeContext.ToThemedIconUrl("https://img.example/icons/split"));
+                ThemeContext.Set(UiTheme.Light);
+                Assert.Equal("https://img.example/icons/split.png", ThemeContext.ToThemedIconUrl("https://img.example/icons/split.png"));
+            }
+            finally { ThemeContext.Set(UiTheme.Light); }
+        }
+
+        [Fact]
+        public void AppState_IsProjectDocument_FalseForFamilyDocument()
+        {
+            var app = new Application();
+            Assert.True(AppState.IsProjectDocument(app.NewProjectDocument(null)));
+            Assert.False(AppState.IsProjectDocument(app.NewFamilyDocument(null)));
+        }
+
+        /// <summary>J03: a startup lookup parameter is written to the plug-in's shared-parameter file and bound to its category.</summary>
+        [Fact]
+        public void SharedParameterService_EnsureSharedParameters_WritesFileAndBinds()
+        {
+            const string name = "EL_CoreTestParam";
+            var guid = new Guid("0f1e2d3c-4b5a-4978-8695-a4b3c2d1e0f9");
+            var savedLp = PluginDataStore.LookupParameters;
+            var savedDt = PluginDataStore.LookupDataTypes;
+            try
+            {
+                RevitContext.Revit_Version = RevitContext.Revit_Version ?? "2021";
+                StorageService.InitializeFolders();
+                SharedParameterService.ResetParameterFile();
+                PluginDataStore.LookupDataTypes = new List<BusbarPluginLookupParametersDataType> { new BusbarPluginLookupParametersDataType { Id = 1, Name = "Text" } };
+                PluginDataStore.LookupParameters = new List<BusbarPluginLookupParameter>
+                {
+                    new BusbarPluginLookupParameter { Id = 1, Name = name, Guid = guid.ToString(), DataTypeId = 1,
+                        CategoryId = ((int)BuiltInCategory.OST_DuctFitting).ToString(), Enable = 1, IsStartupParameter = 1 },
+                };
+                var app = new Application();
+                Document doc = app.NewProjectDocument(null);
+
+                SharedParameterService.EnsureSharedParameters(new UIApplication(app), doc);
+
+                string file = Path.Combine(StorageService.PluginDataRoot, "BusbarPlugInSharedParameters.txt");
+                Assert.Contains("PARAM\t" + guid + "\t" + name, File.ReadAllText(file));
+                Binding binding = null;
+                var it = doc.ParameterBindings.ForwardIterator();
+                it.Reset();
+                while (it.MoveNext())
+                    if (it.Key?.Name == name) binding = (Binding)it.Current;
+                Assert.NotNull(binding);
+                Assert.True(((InstanceBinding)binding).Categories.Contains(Category.GetCategory(doc, BuiltInCategory.OST_DuctFitting)));
+            }
+            finally
+            {
+                PluginDataStore.LookupParameters = savedLp;
+                PluginDataStore.LookupDataTypes = savedDt;
+            }
+        }
+    }
+}

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.DB;
+using BusbarPluginV2_R19_R20_R21.Helpers;
+using BusbarPluginV2_R19_R20_R21.Managers;
+using Xunit;
+
+namespace BusbarPluginV2.Tests
+{
+    /// <summary>
+    /// One test per line job whose manager runs without WPF. Where the job's entry method names
+    /// VELVERENDialog (J28 Rotate, J32 Switch, J33 Join, J39 the command), the deepest WPF-free
+    /// method is called, by reflection when it is private.
+    /// </summary>
+    public class LineJobsTests
+    {
+        private static (Document doc, List<FamilyInstance> line) Line(int count = 3, bool connected = true)
+        {
+            var doc = TestLine.NewDocument();
+            var tx = new Transaction(doc, "build");
+            tx.Start();
+            var line = connected ? TestLine.Straights(doc, count) : new List<FamilyInstance>();
+            if (!connected)
+            {
+                var std = TestLine.Load(doc, "TST-STD");
+                line.AddRange(Enumerable.Range(0, count).Select(i => TestLine.Place(doc, std, i)));
+            }
+            foreach (var fi in line)
+            {
+                fi.LookupParameter("LineId").Set("Line-1");
+                fi.LookupParameter("Line Name").Set("Feeder A");
+            }
+            tx.Commit();
+            return (doc, line);
+        }
+
+        private static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(target, args);
+
+        [Fact]
+        public void J28_rotate_accepts_our_modules_only()   // Rotate names VELVERENDialog: IsValidForRotate
+        {
+            var (doc, line) = Line(1);
+            var tx = new Transaction(doc, "foreign");
+            tx.Start();
+            var foreign = TestLine.Place(doc, TestLine.Load(doc, "OTHER-STD", "OTHERGRP"), 5);
+            tx.Commit();
+            var manager = new BusbarRotateManager(doc, null);
+            Assert.True((bool)Call(manager, "IsValidForRotate", line[0]));
+            Assert.False((bool)Call(manager, "IsValidForRotate", foreign));
+        }
+
+        [Fact]
+        public void J30_connect_joins_two_modules_and_stamps_one_line_id()
+        {
+            var (doc, line) = Line(2, connected: false);
+            var tx = new Transaction(doc, "connect");
+            tx.Start();
+            Assert.True(BusbarElementConnectionManager.Connect(doc, line[0], line[1]));
+            BusbarElementConnectionManager.SyncLineId(doc, line[0]);
+            tx.Commit();
+
+            Assert.Equal(line[1].Id, line[0].GetDirectlyConnectedElements().Single().Id);
+            string id = line[0].LookupParameter("LineId").AsString();
+            Assert.StartsWith("Line-", id);
+            Assert.Equal(id, line[1].LookupParameter("LineId").AsString());
+        }
+
+        [Fact]
+        public void J31_disconnect_frees_every_neighbour()
+        {
+            var (doc, line) = Line();
+            var tx = new Transaction(doc, "disconnect");
+            tx.Start();
+            BusbarElementConnectionManager.DisconnectAllNeighbors(line[1]);
+            tx.Commit();
+
+            Assert.Empty(line[1].GetDirectlyConnectedElements());
+            Assert.Equal(2, line[1].GetOpenConnectors().Count);
+            Assert.Equal(2, line[0].GetOpenConnectors().Count);
+        }
+
+        [Fact]
+        public void J32_switch_swaps_two_modules_and_reconnects_the_run()   // Switch picks with dialogs: CollectInformation + MakeSwitch
+        {
+            var (doc, line) = Line();
+            var manager = new BusbarElementSwitchManager(doc, null);
+            var picks = (List<BusbarDirectionInfoBag>)typeof(BusbarElementSwitchManager)
+                .GetField("_switchElements", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            picks.Add(new BusbarDirectionInfoBag { Element = line[0] });
+            picks.Add(new BusbarDirectionInfoBag { Element = line[2] });
+            var tx = new Transaction(doc, "switch");
+            tx.Start();
+            Call(manager, "CollectInformation");
+            Call(manager, "MakeSwitch");
+            tx.Commit();
+
+            Assert.True(line[0].GetTransform().Origin.IsAlmostEqualTo(new XYZ(2, 0, 0)));
+            Assert.True(line[2].GetTransform().Origin.IsAlmostEqualTo(XYZ.Zero));
+            Assert.Equal(3, line[2].GetAllConnectedElements().Count);
+        }
+
+        [Fact]
+        public void J33_join_spans_the_outer_ends_of_the_line_in_its_product_group()   // Join names VELVERENDialog
+        {
+            var (doc, line) = Line();
+            var manager = new BusbarJoinManager(doc, null);
+            var first = new BusbarDirectionInfoBag { Element = line[0], ElementId = line[0].Id };
+            var last = new BusbarDirectionInfoBag { Element = line[2], ElementId = line[2].Id };
+
+            Assert.Equal(TestLine.Group, manager.GetDuctTypeName(first));
+            var ends = (List<XYZ>)Call(manager, "EndPointOfProducts", first, last);
+            Assert.True(ends[0].IsAlmostEqualTo(new XYZ(-0.5, 0, 0)));
+            Assert.True(ends[1].IsAlmostEqualTo(new XYZ(2.5, 0, 0)));
+        }
+
+        [Fact]
+        public void J39_isometric_box_covers_the_whole_line()   // the command names VELVERENDialog: UnionBoundingBox
+        {
+            var (_, line) = Line();
+            var elements = line[1].GetAllConnectedElements();
+            var box = (BoundingBoxXYZ)typeof(BusbarPluginV2_R19_R20_R21.Commands.CreateIsometricViewCommand)
+                .GetMethod("UnionBoundingBox", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { elements });
+
+            Assert.Equal(3, elements.Count);
+            Assert.True(box.Min.X <= -0.5 + 1e-9 && box.Max.X >= 2.5 - 1e-9);
+        }
+
+        [Fact]
+        public void J42_route_row_sums_the_line_length()
+        {
+            var (doc, line) = Line();
+            var collector = new BusbarQuantityCollector(doc);
+            var rows = collector.BuildRouteRows(collector.GetLineElements(line[0]));
+
+            Assert.Equal(3, collector.GetLineElements(line[2]).Count);
+            Assert.Equal("0.914", Assert.Single(rows).Get("TotalLength"));
+        }
+
+        [Fact]
+        public void J45_voltage_drops_along_the_line_from_the_source()
+        {
+            var (doc, line) = Line();
+            var result = VoltageDropManager.Calculate(doc, line[0], 400);
+
+            Assert.True(result.Success, result.Error);
+            Assert.Equal(3, result.ElementCount);
+            Assert.Equal(0.9144, result.TotalLineLengthM, 6);
+            for (int i = 1; i < 3; i++) Assert.Equal(result.Rows[i - 1].EndVoltageV, result.Rows[i].InputVoltageV, 9);
+            Assert.True(result.EndVoltageV < 400 && result.TotalDropV > 0);
+        }
+
+        [Fact]
+        public void J50_extract_lines_keys_each_line_by_name_with_all_modules()
+        {
+            var (doc, _) = Line();
+            var lines = BusbarLineSerializer.ExtractLines(doc);
+
+            var json = Assert.Single(lines);
+            Assert.Equal("Feeder A", json.Key);
+            Assert.Equal(3, BusbarLineSerializer.Deserialize(json.Value).Count);
+        }
+    }
+}

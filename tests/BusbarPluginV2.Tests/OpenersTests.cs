@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Commands;
+using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Hanger;
+using BusbarPluginV2_R19_R20_R21.Models;
+using Xunit;
+
+namespace BusbarPluginV2.Tests
+{
+    /// <summary>
+    /// The ribbon openers' own steps that apply what a form returns (the forms themselves need WPF).
+    /// </summary>
+    public class OpenersTests
+    {
+        // A family file in the stand-in's format with one type carrying a "Version" type parameter.
+        private static string FamilyFile(string familyName, string version, string category = "OST_DuctFitting")
+        {
+            string path = Path.Combine(Path.GetTempPath(), familyName + "-" + Guid.NewGuid().ToString("N") + ".rfa");
+            File.WriteAllText(path, "{\"FamilyName\":\"" + familyName + "\",\"Category\":\"" + category + "\"," +
+                "\"Parameters\":[{\"Name\":\"Version\",\"StorageType\":\"String\",\"IsInstance\":false,\"Value\":\"\"}]," +
+                "\"Types\":[{\"Name\":\"Standard\",\"Parameters\":{\"Version\":\"" + version + "\"}}],\"Connectors\":[],\"Faces\":[]}");
+            return path;
+        }
+
+        private static FamilyInstance Place(Document doc, string rfaPath)
+        {
+            using (var t = new Transaction(doc, "place"))
+            {
+                t.Start();
+                doc.LoadFamily(rfaPath, out Family family);
+                var symbol = (FamilySymbol)doc.GetElement(family.GetFamilySymbolIds().First());
+                symbol.Activate();
+                FamilyInstance instance = doc.Create.NewFamilyInstance(XYZ.Zero, symbol, StructuralType.NonStructural);
+                t.Commit();
+                return instance;
+            }
+        }
+
+        [Fact]
+        public void Insert_modules_prepares_one_standalone_placement_and_skips_the_combination_for_universal_categories()
+        {
+            var categories = PluginDataStore.ProductCategorizations;
+            PluginDataStore.ProductCategorizations = new List<BusbarPluginProductCategorization>
+            {
+                new BusbarPluginProductCategorization { Id = 901, AppliesCombinationParameters = 0 },
+                new BusbarPluginProductCategorization { Id = 902, AppliesCombinationParameters = 1 },
+            };
+            var handler = BusbarProductPlaceHandler.Instance;
+            try
+            {
+                OpenBusbarModulesForm.PrepareStandalone(handler, new BusbarPluginProduct { Id = 1, ProductCategorizationId = 901 }, null, new ElementId(7), 2500, null);
+                Assert.True(handler.IsStandalonePlacement);
+                Assert.True(handler.SkipCombinationParameters);
+                Assert.Equal(7, handler.StandaloneLevelId.IntegerValue);
+                Assert.Equal(2500, handler.StandaloneElevationMm);
+
+                // A busbar module category (flag 1) and no level: the combination is written, the
+                // module goes to the picked point.
+                OpenBusbarModulesForm.PrepareStandalone(handler, new BusbarPluginProduct { Id = 2, ProductCategorizationId = 902 }, null, null, 0, null);
+                Assert.False(handler.SkipCombinationParameters);
+                Assert.Equal(ElementId.InvalidElementId, handler.StandaloneLevelId);
+            }
+            finally
+            {
+                handler.IsStandalonePlacement = false;
+                handler.SelectedProduct = null;
+                PluginDataStore.ProductCategorizations = categories;
+            }
+        }
+
+        [Fact]
+        public void Hanger_insert_places_nothing_when_the_pick_is_cancelled()
+        {
+            Document doc = new Application().NewProjectDocument(null);
+            UIDocument uidoc = new UIApplication(doc.Application).OpenAndActivate(doc);
+            int before = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount();
+
+            Assert.False(OpenSupportDesignForm.InsertHanger(uidoc, new HangerRevitDto()));
+            Assert.Equal(before, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount());
+        }
+
+        [Fact]
+        public void Project_links_changes_hide_unhide_and_halftone_only_what_changed()
+        {
+            Document doc = new Application().NewProjectDocument(null);
+            View view;
+            using (var t = new Transaction(doc, "view"))
+            {
+                t.Start();
+                view = View3D.CreateIsometric(doc, new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+                    .First(v => v.ViewFamily == ViewFamily.ThreeDimensional).Id);
+                t.Commit();
+            }
+            // Any element hides and overrides the same way a RevitLinkInstance does.
+            ElementId link = Place(doc, FamilyFile("LinkStandIn", "1")).Id;
+
+            int applied = OpenManageProjectLinksForm.ApplyLinkChanges(doc, new[]
+            {
+                new LinkViewSettingsChange { LinkId = link, ViewId = view.Id, Visible = false, Halftone = true },
+                new LinkViewSettingsChange { LinkId = link, ViewId = ElementId.InvalidElementId, Visible = false },
+            });
+            Assert.Equal(1, applied);
+            Assert.True(doc.GetElement(link).IsHidden(view));
+            Assert.True(view.GetElementOverrides(link).Halftone);
+
+            // Visible back on, halftone left as it is.
+            OpenManageProjectLinksForm.ApplyLinkChanges(doc, new[] { new LinkViewSettingsChange { LinkId = link, ViewId = view.Id, Visible = true } });
+            Assert.False(doc.GetElement(link).IsHidden(view));
+            Assert.True(view.GetElementOverrides(link).Halftone);
+        }
+
+        [Fact]
+        public void Sync_finds_the_used_products_and_their_revision_and_override_reloads_the_family_values()
+        {
+            Document doc = new Application().NewProjectDocument(null);
+            string family = "SyncFeeder" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            FamilyInstance placed = Place(doc, FamilyFile(family, "1.0"));
+            var used = new BusbarPluginProduct { Id = 11, ProductName = "Feeder", FileUrl = "http://127.0.0.1/files/families/" + family + ".zip" };
+            var unused = new BusbarPluginProduct { Id = 12, ProductName = "Other", FileUrl = "http://127.0.0.1/files/families/Other.zip" };
+
+            var revisions = new Dictionary<int, string>();
+            ISet<int> ids = OpenSyncBusbarParametersForm.ScanUsedProducts(doc, new[] { used, unused }, revisions);
+            Assert.Equal(new[] { 11 }, ids.ToArray());
+            Assert.Equal("1.0", revisions[11]);
+
+            int loaded = OpenSyncBusbarParametersForm.ReloadFamilies(doc, new[] { FamilyFile(family, "2.0") }, overwriteParameterValues: true);
+            Assert.Equal(1, loaded);
+            Assert.Equal("2.0", placed.Symbol.LookupParameter("Version").AsString());
+        }
+        [Fact]
+        public void Tag_creator_saves_a_renamed_copy_with_the_label_parameters_and_loads_it()
+        {
+            var app = new Application();
+            app.SharedParametersFilename = Path.Combine(Path.GetTempPath(), "tag-sp-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(app.SharedParametersFilename, "");
+            var guid = Guid.NewGuid();
+            app.OpenSharedParameterFile().Groups.Create("Tags").Definitions.Create(
+                new ExternalDefinitionCreationOptions("Line Name", ParameterType.Text) { GUID = guid });
+            Document doc = app.NewProjectDocument(null);
+            string basePath = FamilyFile("BusbarTag", "1", "OST_DuctTags");
+            var labels = new List<TagLabelSpec>
+            {
+                new TagLabelSpec { ParameterName = "Line Name", ParameterGuid = guid.ToString(), Prefix = "L: " },
+                new TagLabelSpec { ParameterName = "Unknown", ParameterGuid = Guid.NewGuid().ToString() },
+            };
+
+            Family family = OpenBusbarTagCreatorForm.CreateTagFamily(app, doc, basePath, "Line Tag", labels);
+
+            Assert.Equal("Line Tag", family.Name);
+            string saved = Path.Combine(Path.GetDirectoryName(basePath), "Tags", "Line Tag.rfa");
+            Document copy = app.OpenDocumentFile(saved);
+            Assert.NotNull(copy.FamilyManager.get_Parameter(guid));
+            Assert.Equal(2, copy.FamilyManager.Parameters.Size);
+            copy.Close(false);
+        }
+    }
+}

@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Core;
+using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
+using BusbarPluginV2_R19_R20_R21.Helpers;
+using BusbarPluginV2_R19_R20_R21.Models;
+using BusbarPluginV2_R19_R20_R21.Services;
+using Xunit;
+
+namespace BusbarPluginV2.Tests
+{
+    /// <summary>Jobs that talk to the plug-in API, its logs, the family host and the update feed (stand-in server).</summary>
+    [Collection("PluginServer")]
+    public class ServerJobsTests
+    {
+        private const string Designer = "designer@demo-engineering.example";
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+
+        [Fact]
+        public void J01_StartupLoad_FillsStore_OnlyTolerantListsMayFail()
+        {
+            var server = PluginServerHost.Server;
+            RevitContext.Revit_Version ??= "2021";
+            try
+            {
+                PluginDataStore.IsDataLoaded = false;
+                server.FailingLists.Add("reduction-table");
+                Assert.ThrowsAny<Exception>(() => new ApiService().LoadAllDataToMemoryAsync().GetAwaiter().GetResult());
+                Assert.False(PluginDataStore.IsDataLoaded);
+
+                server.FailingLists.Clear();
+                server.FailingLists.Add("products-group-compatibility");
+                server.FailingLists.Add("main-product-recommended-supports");
+                new ApiService().LoadAllDataToMemoryAsync().GetAwaiter().GetResult();
+            }
+            finally { server.FailingLists.Clear(); }
+
+            Assert.True(PluginDataStore.IsDataLoaded);
+            Assert.Equal("VELVEREN Busbar V2", PluginDataStore.CurrentPluginInfo.TabName);
+            Assert.Equal(2, PluginDataStore.MainProductGroups.Count);
+            Assert.Contains(PluginDataStore.InterfaceButtons, b => b.ButtonCs == "EditBusbarModules" && b.ShortcutKey == "QE1");
+            Assert.Empty(PluginDataStore.ProductsGroupCompatibility);
+            // The integration configuration passed validation: parameter names resolve through it.
+            Assert.Equal("VELVEREN_PCN", ParameterNames.ProductCode);
+        }
+
+        [Fact]
+        public void J02_ShortcutKeysFromServer_WrittenToShortcutFile()
+        {
+            PluginServerHost.Loaded();
+            string version = "J02-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Autodesk Revit " + version);
+            string file = Path.Combine(dir, "KeyboardShortcuts.xml");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                new XElement("Shortcuts", Enumerable.Range(1, 25).Select(i => new XElement("ShortcutItem",
+                    new XAttribute("CommandName", "Command " + i), new XAttribute("CommandId", "ID_COMMAND_" + i), new XAttribute("Shortcuts", "K" + i)))).Save(file);
+                // The ribbon item as the add-in registers it from the same server data.
+                var ui = new UIControlledApplication(new Application());
+                ui.CreateRibbonTab("VELVEREN Busbar V2");
+                ui.CreateRibbonPanel("VELVEREN Busbar V2", "Modify").AddItem(new PushButtonData("editModules_btn", "Edit Modules",
+                    typeof(ApiService).Assembly.Location, "BusbarPluginV2_R19_R20_R21.Commands.EditBusbarModules"));
+
+                RevitShortcutService.Apply(version);
+
+                var item = XDocument.Load(file).Root.Elements("ShortcutItem")
+                    .Single(i => (string)i.Attribute("CommandId") == "CustomCtrl_%CustomCtrl_%VELVEREN Busbar V2%Modify%editModules_btn");
+                Assert.Equal("QE1", (string)item.Attribute("Shortcuts"));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void J05_ErrorReport_ReachesPluginLogs()
+        {
+            var server = PluginServerHost.Server;
+            var result = ApiService.ReportPluginErrorAsync(new PluginErrorReportRequest
+            {
+                UserId = 1, PluginId = 1, ErrorType = "InvalidOperationException", ErrorCode = "BBP-J05-001",
+                Message = "Route could not be drawn", MethodName = "J05", Timestamp = DateTime.UtcNow
+            }).GetAwaiter().GetResult();
+
+            Assert.True(result.Success, result.Response);
+            Assert.Equal("BBP-J05-001", (string)server.LogsOf("report-error").Last()["ErrorCode"]);
+        }
+
+        [Fact]
+        public void J06_UsageLogs_SentOnlyWithUserAndActiveProject()
+        {
+            var server = PluginServerHost.Loaded();
+            var button = PluginDataStore.InterfaceButtons.First(b => b.ButtonCs == "RotateBusbarLine");
+            int clicks = server.LogsOf("click").Count, inserts = server.LogsOf("insert").Count;
+            try
+            {
+                PluginDataStore.PluginUserInfo = null;
+                ActiveProjectContext.SetActiveProject(7, "Tower A");
+                UsageLogService.LogClick(button);
+                PluginDataStore.PluginUserInfo = new ApiService().GetPluginUserAsync(Designer).GetAwaiter().GetResult();
+                ActiveProjectContext.ClearActiveProject();
+                UsageLogService.LogClick(button);
+
+                ActiveProjectContext.SetActiveProject(7, "Tower A");
+                UsageLogService.LogClick(button);
+                UsageLogService.LogInsert(PluginDataStore.Products.First(p => p.Id == 1));
+
+                Assert.True(WaitFor(() => server.LogsOf("click").Count > clicks && server.LogsOf("insert").Count > inserts));
+                Thread.Sleep(300);
+                var sent = server.LogsOf("click").Skip(clicks).ToList();
+                Assert.Single(sent);
+                Assert.Equal(7, (int)sent[0]["ProjectId"]);
+                Assert.Equal(1, (int)server.LogsOf("insert").Last()["ProductId"]);
+            }
+            finally
+            {
+                ActiveProjectContext.ClearActiveProject();
+                PluginDataStore.PluginUserInfo = null;
+            }
+        }
+
+        [Fact]
+        public void J47_Login_WrongPassword_BlockedDomain_SavedSession()
+        {
+            PluginServerHost.Loaded();
+            var api = new ApiService();
+            Assert.Equal("Successful", api.LoginAsync(Designer, "Busbar-2021").GetAwaiter().GetResult().Status);
+            Assert.Equal("WrongPassword", api.LoginAsync(Designer, "busbar-2021").GetAwaiter().GetResult().Status);
+            Assert.True(api.GetPluginUserAsync(Designer).GetAwaiter().GetResult().SapAuthority);
+            // The server knows this free-mail account; the add-in refuses it before signing in.
+            Assert.NotNull(api.GetPluginUserAsync("freelancer@gmail.com").GetAwaiter().GetResult());
+            Assert.True(EmailAccessPolicy.IsBlocked("freelancer@gmail.com"));
+
+            StorageService.InitializeFolders();
+            StorageService.SaveUserSession(Designer, "Busbar-2021");
+            try { Assert.Equal((true, Designer, "Busbar-2021"), StorageService.ReadUserSession()); }
+            finally { StorageService.ClearUserSession(); }
+        }
+
+        [Fact]
+        public void J49_Project_AddedUpdatedListedDeleted()
+        {
+            PluginServerHost.Loaded();
+            var api = new ApiService();
+            var project = api.AddPluginProjectAsync(new PluginProject
+            {
+                ProjectName = "Tower A", ProjectNumber = 101, ProjectCoordinator = "Deniz", ProjectSectorId = 1,
+                ProjectDescription = "Riser busbars", ProjectCityId = 1, ProjectCountryId = 1, PluginId = 1, BimUserId = 1
+            }).GetAwaiter().GetResult();
+            project.ProjectName = "Tower A (rev 2)";
+            Assert.True(api.UpdatePluginProjectAsync(project).GetAwaiter().GetResult());
+
+            api.LoadPluginProjectsAsync(1, 1).GetAwaiter().GetResult();
+            Assert.Contains(PluginDataStore.PluginProjects, p => p.Id == project.Id && p.ProjectName == "Tower A (rev 2)");
+
+            Assert.True(api.DeletePluginProjectAsync(project.Id).GetAwaiter().GetResult());
+            api.LoadPluginProjectsAsync(1, 1).GetAwaiter().GetResult();
+            Assert.DoesNotContain(PluginDataStore.PluginProjects, p => p.Id == project.Id);
+        }
+
+        [Fact]
+        public void J50_LineContents_SavedAndDeleted()
+        {
+            PluginServerHost.Loaded();
+            var api = new ApiService();
+            int projectId = api.AddPluginProjectAsync(new PluginProject { ProjectName = "Plant B", PluginId = 1, BimUserId = 1 }).GetAwaiter().GetResult().Id;
+            var saved = api.AddProjectContentsAsync(new List<AddProjectContentDto>
+            {
+                new AddProjectContentDto { ProjectId = projectId, LineName = "L1", LineContent = "{\"lines\":[1]}" },
+                new AddProjectContentDto { ProjectId = projectId, LineName = "L2", LineContent = "{\"lines\":[2]}" }
+            }).GetAwaiter().GetResult();
+            Assert.Equal(2, saved.Count);
+
+            Assert.True(api.DeleteProjectContentAsync(saved[0].Id).GetAwaiter().GetResult());
+            Assert.Equal("L2", api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult().Single().LineName);
+            Assert.True(api.DeleteProjectContentsAsync(projectId).GetAwaiter().GetResult());
+            Assert.Empty(api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void J52_MessageSent_HistoryReloaded()
+        {
+            PluginServerHost.Loaded();
+            var api = new ApiService();
+            Assert.True(api.SendUserMessageAsync(2, 1, "Elbow sizes", "Which elbow fits a 150 mm offset?").GetAwaiter().GetResult());
+            api.LoadUserMessagesAsync(2).GetAwaiter().GetResult();
+            Assert.Contains(PluginDataStore.UserMessages, m => m.Subject == "Elbow sizes" && m.BimUserId == 2);
+        }
+
+        /// <summary>A release of Busbar_1.0.0.2.dll (+ its .addin) on the stand-in feed for the current Revit year.</summary>
+        private static string PublishRelease(PluginServer.Server server, byte[] dll)
+        {
+            string release = Path.Combine(server.DataDir, "updates", RevitContext.Revit_Version);
+            Directory.CreateDirectory(release);
+            File.WriteAllBytes(Path.Combine(release, "Busbar_1.0.0.2.dll"), dll);
+            File.WriteAllText(Path.Combine(release, "BusbarPlugin.addin"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><RevitAddIns><AddIn Type=\"Application\"><Name>VELVEREN Busbar V2</Name>" +
+                "<Assembly>VELVEREN Busbar V2\\Busbar_1.0.0.2.dll</Assembly><AddInId>d57d26f0-89be-4ae9-83af-c0814136cee9</AddInId>" +
+                "<FullClassName>BusbarPluginV2_R19_R20_R21.App</FullClassName><VendorId>VELVEREN</VendorId></AddIn></RevitAddIns>");
+            return release;
+        }
+
+        [Fact]
+        public void J53_UpdateCheck_FindsNewerVersion()
+        {
+            var server = PluginServerHost.Loaded();
+            string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
+            try
+            {
+                var check = UpdateService.CheckAsync().GetAwaiter().GetResult();
+                Assert.True(check.UpdateAvailable, check.Error);
+                Assert.Equal("1.0.0.2", check.PublishedVersion);
+            }
+            finally { Directory.Delete(release, true); }
+        }
+
+        /// <summary>UpdateInstaller checks target paths with Windows separators, so it installs on Windows only.</summary>
+        [WindowsFact]
+        public void J53_Installer_InstallsRelease_RefusesDamagedFile()
+        {
+            var server = PluginServerHost.Loaded();
+            byte[] dll = { 0x4d, 0x5a, 1, 2, 3, 4 };
+            string release = PublishRelease(server, dll);
+            string root = Path.Combine(Path.GetTempPath(), "busbar-addins-" + Guid.NewGuid().ToString("N"));
+            string pluginDir = Path.Combine(root, RevitContext.Revit_Version, "VELVEREN Busbar V2");
+            Directory.CreateDirectory(pluginDir);
+            var options = new UpdateInstallOptions
+            {
+                Year = RevitContext.Revit_Version, FeedBase = UpdateFeed.DefaultBase, PluginDir = pluginDir,
+                UserAddinRoot = Path.Combine(root, "user"), OtherSessionsRunning = () => false
+            };
+            try
+            {
+                server.CorruptDownloads.Add("Busbar_1.0.0.2.dll");
+                var refused = UpdateInstaller.Run(options);
+                Assert.Equal(UpdateInstallOutcome.Failed, refused.Outcome);
+                Assert.Contains("checksum", refused.Message);
+                Assert.False(File.Exists(Path.Combine(pluginDir, "Busbar_1.0.0.2.dll")));
+
+                server.CorruptDownloads.Clear();
+                Assert.Equal(UpdateInstallOutcome.Installed, UpdateInstaller.Run(options).Outcome);
+                Assert.Equal(dll, File.ReadAllBytes(Path.Combine(pluginDir, "Busbar_1.0.0.2.dll")));
+            }
+            finally
+            {
+                server.CorruptDownloads.Clear();
+                Directory.Delete(release, true);
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void J55_ProductParametersSynced()
+        {
+            var server = PluginServerHost.Loaded();
+            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                ProductId = 1,
+                Parameters = new[] { new { Name = "A custom", DefaultValue = "3000", MinValue = "300", MaxValue = "3000", IsEditable = true } }
+            });
+            Assert.True(new ApiService().SyncProductParametersAsync(body).GetAwaiter().GetResult());
+            Assert.Equal("A custom", (string)server.SyncedParameters(1)["Parameters"][0]["Name"]);
+        }
+
+        [Fact]
+        public void J55_FamilyZip_DownloadedCached_ReloadedOnlyWhenServerCopyNewer()
+        {
+            var server = PluginServerHost.Loaded();
+            var product = PluginDataStore.Products.First(p => p.Id == 1);
+            string rfa = Path.Combine(Path.GetTempPath(), "busbar-families-" + Guid.NewGuid().ToString("N"), "KXII_Straight.rfa");
+            string source = Path.Combine(server.DataDir, "families", "KXII_Straight.json");
+            try
+            {
+                Assert.True(FamilyFileResolver.EnsureOnDisk(product, rfa, out string error), error);
+                Assert.Contains("\"FamilyName\":\"KXII_Straight\"", File.ReadAllText(rfa));
+                Assert.False(FamilyFileResolver.IsStale(rfa, product));
+
+                var newer = DateTime.UtcNow.AddHours(1);
+                File.SetLastWriteTimeUtc(source, newer);
+                Assert.True(FamilyFileResolver.IsStale(rfa, product));
+                Assert.True(FamilyFileResolver.EnsureOnDisk(product, rfa, out error), error);
+                Assert.Equal(newer.AddTicks(-(newer.Ticks % TimeSpan.TicksPerSecond)), File.GetLastWriteTimeUtc(rfa));
+            }
+            finally { Directory.Delete(Path.GetDirectoryName(rfa), true); }
+        }
+    }
+}

@@ -1,5 +1,5 @@
 // Console host of the stand-in server: dotnet run --project stubs/PluginServer -- --port 5080 [--data <folder>]
-// Prints the environment variables that point the add-in at it and runs until Ctrl+C.
+// Prints the environment variables that point the add-in at it and runs until Ctrl+C or SIGTERM.
 using PluginServer;
 
 int port = 5080;
@@ -16,4 +16,5 @@ Console.WriteLine("Point the add-in at it with these environment variables:");
 foreach (var setting in server.Settings) Console.WriteLine("  " + setting.Key + "=" + setting.Value);
 var stop = new ManualResetEventSlim();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
 stop.Wait();

@@ -121,6 +121,37 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
+        public void J14_draw_route_completes_the_open_route_before_starting_the_next()
+        {
+            Document doc = TestLine.NewDocument();
+            var app = new UIApplication(doc.Application);
+            app.OpenAndActivate(doc);
+            var combo = new CombinationEntry { ProductGroupName = TestLine.Group, Width = "300", Height = "100" };
+            RouteSession.Start(doc, DrawRouteHandler.PlaceStub(doc, combo, null), combo);
+            string first = RouteSession.LineId;
+            int completed = 0;
+            RouteSession.OnBeforeReset = d => completed++;
+            CombinationEntry last = CombinationSession.LastSelected;
+            CombinationSession.LastSelected = combo;
+            AppState.IsDocumentTransitioning = false;
+            try
+            {
+                DrawRouteHandler.Instance.Execute(app);
+                Assert.Equal(1, completed);
+                Assert.True(RouteSession.IsActive);
+                Assert.NotEqual(first, RouteSession.LineId);
+            }
+            finally
+            {
+                RouteSession.Reset();
+                RouteSession.OnBeforeReset = null;
+                CombinationSession.LastSelected = last;
+                // ExitRoutingMode names the (WPF) routing pane.
+                typeof(RoutingModeManager).GetProperty("IsRoutingActive").SetValue(null, false);
+            }
+        }
+
+        [Fact]
         public void J17_reducer_is_placed_with_verified_ratings()
         {
             Document doc = TestLine.NewDocument();

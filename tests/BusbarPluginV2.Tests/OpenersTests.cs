@@ -7,9 +7,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using BusbarPluginV2_R19_R20_R21.Commands;
+using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Hanger;
 using BusbarPluginV2_R19_R20_R21.Models;
+using BusbarPluginV2_R19_R20_R21.Services;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
@@ -159,6 +161,27 @@ namespace BusbarPluginV2.Tests
             Assert.NotNull(copy.FamilyManager.get_Parameter(guid));
             Assert.Equal(2, copy.FamilyManager.Parameters.Size);
             copy.Close(false);
+        }
+
+        [Fact]
+        public void J48_LogOut_clears_the_user_the_store_and_the_saved_session()
+        {
+            // Signed in as login leaves it.
+            RevitContext.Revit_Version ??= "2021";
+            StorageService.InitializeFolders();
+            StorageService.SaveUserSession("viewer@demo-engineering.example", "Viewer-2021");
+            UserContext.Email = "viewer@demo-engineering.example";
+            UserContext.FullName = "Vera Viewer";
+            UserContext.IsLoggedIn = true;
+            PluginDataStore.PluginUserInfo = new PluginUser { Email = UserContext.Email };
+
+            LogOut.SignOut();
+
+            Assert.False(UserContext.IsLoggedIn);
+            Assert.Null(UserContext.Email);
+            Assert.Null(UserContext.FullName);
+            Assert.Null(PluginDataStore.PluginUserInfo);
+            Assert.Equal((false, null, null), StorageService.ReadUserSession());
         }
     }
 }

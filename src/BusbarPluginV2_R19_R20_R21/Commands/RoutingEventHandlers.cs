@@ -44,6 +44,9 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
             try
             {
+                // A route still open or pending is completed first (App's RouteSession.OnBeforeReset):
+                // Start would discard it. Draw Route is the retry that CompletionError asks for.
+                if (RouteSession.IsActive && RouteSession.Document.IsValidObject && !RouteSession.FinalizeRoute(doc)) { ShowCompletionError(); return; }
                 ElementId stubId = PlaceStub(doc, combo, uidoc.ActiveView);
                 RouteSession.Start(doc, stubId, combo);
                 RoutingModeManager.EnterRoutingMode();

@@ -534,7 +534,10 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptio
             }
         }
 
-        private static T FindAncestor<T>(DependencyObject current) where T : DependencyObject
+        // Constrained to class, not DependencyObject: a WPF type in a generic constraint stops
+        // the whole ErrorLogger type from loading where WPF is absent, and every import step logs
+        // through it.
+        private static T FindAncestor<T>(DependencyObject current) where T : class
         {
             do
             {
@@ -542,7 +545,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptio
                 // of type T is found up to the root.
                 if (current is T)
                 {
-                    return (T)current;
+                    return current as T;
                 }
                 current = VisualTreeHelper.GetParent(current);
             }

@@ -149,8 +149,8 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
 
         /// <summary>
         /// Double parameters are scaled by the unit factor: 1.5 ft × 304.8 = 457.2, or 457 for an
-        /// int target. Combinations with no conversion return null. Int text uses the current
-        /// culture and double text uses the invariant culture.
+        /// int target; angles go from radians to degrees. Combinations with no conversion return
+        /// null. Int text uses the current culture and double text uses the invariant culture.
         /// </summary>
         private object ReadAs(Parameter p, Type targetType)
         {
@@ -173,7 +173,8 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                         if (nn == typeof(double)) return (double)iv;
                         return null;
                     case StorageType.Double:
-                        double dv = p.AsDouble() * _unitFactor;
+                        // Angles are kept in radians and written in degrees, as the import reads them.
+                        double dv = p.AsDouble() * (p.Definition.ParameterType == ParameterType.Angle ? 180 / Math.PI : _unitFactor);
                         if (nn == typeof(string)) return dv.ToString(CultureInfo.InvariantCulture);
                         if (nn == typeof(int)) return (int)Math.Round(dv);
                         if (nn == typeof(double)) return dv;

@@ -5,10 +5,12 @@ using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Managers;
 using BusbarPluginV2_R19_R20_R21.Models;
 using Xunit;
@@ -148,6 +150,60 @@ namespace BusbarPluginV2.Tests
                 CombinationSession.LastSelected = last;
                 // ExitRoutingMode names the (WPF) routing pane.
                 typeof(RoutingModeManager).GetProperty("IsRoutingActive").SetValue(null, false);
+            }
+        }
+
+        [Fact]
+        public void J12_continued_module_is_aligned_and_connected_to_the_open_end()   // PlaceFirst/PlaceContinue name VELVERENDialog: their steps
+        {
+            Document doc = TestLine.NewDocument();
+            object Call(string name, params object[] args) => typeof(BusbarProductPlaceHandler)
+                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+            var handler = BusbarProductPlaceHandler.Instance;
+            handler.SelectedProduct = PluginDataStore.Products[0];
+            handler.SelectedModulCode = new BusbarPluginProductsDockablePaneModulCodes { ModulName = "STD" };
+            var formParameters = PluginDataStore.ProductListFormParameters;
+            PluginDataStore.ProductListFormParameters = new List<BusbarPluginProductListFormParameter>
+                { new BusbarPluginProductListFormParameter { ColumnName = "AMPER", ParameterName = "EL_NominalCurrent", Status = 1 } };
+            CombinationEntry last = CombinationSession.LastSelected;
+            CombinationSession.LastSelected = new CombinationEntry { ProductGroupName = TestLine.Group, LineName = "Feeder A", Amper = "1600" };
+            try
+            {
+                Call("InitLineSession");
+                var tx = new Transaction(doc, "place");
+                tx.Start();
+                FamilySymbol std = TestLine.Load(doc, "TST-STD");
+                FamilyInstance first = TestLine.Place(doc, std, 0);
+                BusbarProductPlaceHandler.ApplyCombinationParameters(first, doc);
+                typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, first);
+                typeof(BusbarProductPlaceHandler).GetProperty("LastOpenConnector").SetValue(null,
+                    Call("SelectOutputConnector", first, RevitHelper.GetOpenConnectors(first)));
+
+                var target = (Connector)Call("ResolveTargetConnector", new object[] { null });
+                FamilyInstance second = doc.Create.NewFamilyInstance(target.Origin + new XYZ(0, 0, 50), std, StructuralType.NonStructural);
+                BusbarProductPlaceHandler.ApplyCombinationParameters(second, doc);
+                var entry = (Connector)Call("SelectBestEntryConnector", doc, second, target);
+                Call("AlignGeometryToTarget", doc, second, target, entry, "STD");
+                ((Connector)Call("GetClosestConnector", second, target.Origin)).ConnectTo(target);
+                tx.Commit();
+
+                Assert.Equal(second.Id, first.GetDirectlyConnectedElements().Single().Id);
+                Assert.True(second.GetTransform().Origin.IsAlmostEqualTo(target.Origin * 2));
+                foreach (FamilyInstance fi in new[] { first, second })
+                {
+                    Assert.Equal("Feeder A", fi.LookupParameter("Line Name").AsString());
+                    Assert.Equal(1600, fi.LookupParameter("EL_NominalCurrent").AsDouble());
+                }
+                Assert.Equal(first.LookupParameter("LineId").AsString(), second.LookupParameter("LineId").AsString());
+            }
+            finally
+            {
+                CombinationSession.LastSelected = last;
+                PluginDataStore.ProductListFormParameters = formParameters;
+                handler.SelectedProduct = null;
+                handler.SelectedModulCode = null;
+                typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, null);
+                typeof(BusbarProductPlaceHandler).GetProperty("LastOpenConnector").SetValue(null, null);
             }
         }
 

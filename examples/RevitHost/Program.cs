@@ -3,7 +3,8 @@
 // UIControlledApplication, prints the ribbon it built, raises ApplicationInitialized and an Idling (running the
 // external events raised meanwhile) and, given a command class, runs that command on a new stand-in project.
 //   dotnet run --project examples/RevitHost -- [--server http://127.0.0.1:5080] [manifest.addin] [CommandClass]
-// --server points the add-in's URL settings (BUSBAR_* variables) at a running stub server; start it first.
+// --server points the add-in's URL settings (BUSBAR_* variables) at a running stub server (default
+// http://127.0.0.1:5080, the stub server's own default port); start it first.
 // On Linux it stops where WPF is first needed. Exit codes: 0 done, 1 error, 3 stopped at the first WPF use.
 using System.Reflection;
 using System.Xml.Linq;
@@ -11,14 +12,14 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 
-string manifest = Path.Combine(AppContext.BaseDirectory, "BusbarPlugin.addin"), command = null;
+string manifest = Path.Combine(AppContext.BaseDirectory, "BusbarPlugin.addin"), command = null, server = "http://127.0.0.1:5080";
 for (int i = 0; i < args.Length; i++)
 {
-    if (args[i] == "--server" && i + 1 < args.Length)
-        foreach (var setting in PluginServer.Server.SettingsFor(args[++i].TrimEnd('/'))) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+    if (args[i] == "--server" && i + 1 < args.Length) server = args[++i];
     else if (args[i].EndsWith(".addin", StringComparison.OrdinalIgnoreCase)) manifest = Path.GetFullPath(args[i]);
     else command = args[i];
 }
+foreach (var setting in PluginServer.Server.SettingsFor(server.TrimEnd('/'))) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
 
 // The manifest: one external application. Its Assembly path is relative to the manifest's folder.
 XElement addIn = XDocument.Load(manifest).Root.Elements("AddIn").First(a => (string)a.Attribute("Type") == "Application");

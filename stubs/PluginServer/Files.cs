@@ -1,13 +1,15 @@
 // Stand-in for the vendor's file hosts: family zips (the Revit stand-in's JSON family files in data/families,
 // zipped on request as <name>.rfa, Last-Modified = the data file's time), ribbon/product images (blank PNGs
-// made in code), the update feed (manifest built from data/updates/<year>/ with real SHA-256 sums) and the
-// support-design service (designs kept per e-mail, seeded from data/support-designs.json).
+// made in code), the update feed (manifest built from data/updates/<year>/ with real SHA-256 sums), the
+// support-design service (designs kept per e-mail, seeded from data/support-designs.json) and the plain files
+// in data/files: help guide and video, catalogue, installer, 3D viewer page, the web site's start page.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.StaticFiles;
 
 namespace PluginServer;
 
@@ -40,6 +42,10 @@ public sealed partial class Server
         });
 
         app.MapGet("/images/{**path}", () => Results.File(BlankPng, "image/png"));
+
+        // Plain files (web-page-links.json, plugin-infos.json, the viewer settings); "/" is the web site's start page.
+        app.MapGet("/files/{**path}", (string path) => PlainFile(path));
+        app.MapGet("/", () => PlainFile("index.html"));
 
         // Update feed: {base}/{year}/files/VELVEREN Busbar V2/<file or update-manifest.json>.
         app.MapGet("/updates/{year}/files/{product}/{**path}", (string year, string product, string path) =>
@@ -75,6 +81,15 @@ public sealed partial class Server
                 return Json(designs.DeepClone());
             }
         });
+    }
+
+    private IResult PlainFile(string path)
+    {
+        string folder = Path.GetFullPath(Path.Combine(DataDir, "files"));
+        string file = Path.GetFullPath(Path.Combine(folder, path ?? ""));
+        if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(file)) return Error(404, "no file " + path);
+        if (!new FileExtensionContentTypeProvider().TryGetContentType(file, out string type)) type = "application/octet-stream";
+        return Results.File(File.ReadAllBytes(file), type);
     }
 
     /// <summary>

@@ -56,6 +56,8 @@ public sealed partial class Server : IDisposable
         ["BUSBAR_SAP_URL"] = BaseUrl,
         ["BUSBAR_PRODUCT_DATA_URL"] = BaseUrl + "/api/Data/search",
         ["BUSBAR_PRODUCTS_API_URL"] = BaseUrl + "/api/product",
+        ["BUSBAR_GLB_VIEWER_URL"] = BaseUrl + "/files/glb_models/glb_viewer.html",
+        ["BUSBAR_SPLIT_GLB_VIEWER_URL"] = BaseUrl + "/files/glb_models/glb_viewer.html",
     };
 
     /// <summary>Starts the server on 127.0.0.1:port (0 = any free port) serving dataDir.</summary>

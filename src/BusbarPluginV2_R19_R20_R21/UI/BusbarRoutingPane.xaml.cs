@@ -59,7 +59,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
         private int _detailPicIndex;
         private int _detailImageRequest;
         private bool _webView3dReady;
-        private const string GlbViewerPageUrl = "https://eaebim.com/busbar/structures/families/glb_models/glb_viewer.html";
+        private static readonly string GlbViewerPageUrl = Services.ServiceUrls.Get("GLB_VIEWER_URL", "https://eaebim.com/busbar/structures/families/glb_models/glb_viewer.html");
         private string _catalogUrl;
         private CombinationEntry _displayedCombination;
         private string _displayedGroupName;

@@ -24,8 +24,8 @@ namespace BusbarPluginV2_R19_R20_R21.UI
         private bool _webViewReady;
         private Task _webViewInit;
         private BusbarPluginProduct _previewProduct;
-        private const string GlbViewerPageUrl =
-            "https://viewer.example/busbar/structures/families/glb_models/glb_viewer.html";
+        private static readonly string GlbViewerPageUrl = ServiceUrls.Get("SPLIT_GLB_VIEWER_URL",
+            "https://viewer.example/busbar/structures/families/glb_models/glb_viewer.html");
 
         // True when tolerance-based splitting is chosen.
         public bool UseCustom { get; private set; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Security.Principal;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.UI;
 

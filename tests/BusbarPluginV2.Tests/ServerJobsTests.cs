@@ -215,6 +215,9 @@ namespace BusbarPluginV2.Tests
         public void J53_UpdateCheck_FindsNewerVersion()
         {
             var server = PluginServerHost.Loaded();
+            // The version label (ProductVersion) is the server's AssemblyVersion: no update is due.
+            VersionService.CheckVersion();
+            Assert.False(VersionService.IsUpdateNecessary, VersionService.CurrentVersion);
             string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
             try
             {

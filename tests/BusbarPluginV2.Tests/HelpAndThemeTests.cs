@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using BusbarPluginV2_R19_R20_R21.Core;
+using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Services;
+using Xunit;
+
+namespace BusbarPluginV2.Tests
+{
+    /// <summary>
+    /// Help links (J54) and the UI theme (J07) behind sign-in. The commands and UIThemeForm name WPF types; the
+    /// tests take their WPF-free parts: the link each command hands to the shell, ThemeContext as the form uses it.
+    /// </summary>
+    [Collection("PluginServer")]
+    public class HelpAndThemeTests
+    {
+        // Signed in as the login form leaves it; signed out again after the test's body.
+        private static void SignedIn(Action body)
+        {
+            PluginServerHost.Loaded();
+            var api = new ApiService();
+            Assert.Equal("Successful", api.LoginAsync("designer@demo-engineering.example", "Busbar-2021").GetAwaiter().GetResult().Status);
+            PluginDataStore.PluginUserInfo = api.GetPluginUserAsync("designer@demo-engineering.example").GetAwaiter().GetResult();
+            UserContext.Email = PluginDataStore.PluginUserInfo.Email;
+            UserContext.IsLoggedIn = true;
+            try { Assert.True(EmailAccessPolicy.EnsureCurrentUserAllowed()); body(); }
+            finally { PluginDataStore.PluginUserInfo = null; UserContext.Email = null; UserContext.IsLoggedIn = false; }
+        }
+
+        [Fact]
+        public void J54_HelpGuideAndVideo_OpenTheServedFiles() => SignedIn(() =>
+        {
+            using var http = new HttpClient();
+            foreach (var (name, type) in new[] { ("Guide", "application/pdf"), ("Video", "text/html") })
+            {
+                // As OpenHelpPdf / OpenHelpVideo pick the link they hand to the shell.
+                string url = PluginDataStore.WebPageLinks?.FirstOrDefault(w =>
+                    string.Equals(w.Name?.Trim(), name, StringComparison.OrdinalIgnoreCase))?.Url;
+                using var response = http.GetAsync(url).GetAwaiter().GetResult();
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal(type, response.Content.Headers.ContentType?.MediaType);
+            }
+        });
+
+        [Fact]
+        public void J07_Theme_StoredAndReadBackAtTheNextStart() => SignedIn(() =>
+        {
+            string icon = PluginDataStore.InterfaceButtons.First(b => !string.IsNullOrEmpty(b.ButtonPicture)).ButtonPicture;
+            // ThemeContext keeps the choice in memory too; a new start has only what was stored.
+            FieldInfo cached = typeof(ThemeContext).GetField("_theme", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                ThemeContext.Set(UiTheme.Dark);
+                cached.SetValue(null, null);
+                Assert.True(ThemeContext.IsDark);
+                Assert.EndsWith("_dark.png", ThemeContext.ToThemedIconUrl(icon));
+            }
+            finally { ThemeContext.Set(UiTheme.Light); }
+            cached.SetValue(null, null);
+            Assert.False(ThemeContext.IsDark);
+        });
+    }
+}

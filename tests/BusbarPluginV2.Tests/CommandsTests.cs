@@ -135,7 +135,7 @@ namespace BusbarPluginV2.Tests
             RouteSession.OnBeforeReset = d => completed++;
             CombinationEntry last = CombinationSession.LastSelected;
             CombinationSession.LastSelected = combo;
-            AppState.IsDocumentTransitioning = false;
+            AppState.IsDocumentTransitioning = true;   // as the ribbon click on Draw Route leaves it (App.OnUIElementActivated)
             try
             {
                 DrawRouteHandler.Instance.Execute(app);
@@ -148,6 +148,7 @@ namespace BusbarPluginV2.Tests
                 RouteSession.Reset();
                 RouteSession.OnBeforeReset = null;
                 CombinationSession.LastSelected = last;
+                AppState.IsDocumentTransitioning = false;
                 // ExitRoutingMode names the (WPF) routing pane.
                 typeof(RoutingModeManager).GetProperty("IsRoutingActive").SetValue(null, false);
             }

@@ -29,8 +29,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
         public void Execute(UIApplication app)
         {
-            // Family editor round-trips and document switches leave no safe document to draw in.
-            if (AppState.IsDocumentTransitioning) return;
+            // A family editor or read-only document leaves no safe document to draw in.
             UIDocument uidoc = app.ActiveUIDocument;
             Document doc = uidoc?.Document;
             if (doc == null || doc.IsFamilyDocument || doc.IsReadOnly) return;

@@ -30,6 +30,7 @@ namespace BusbarPluginV2.Tests
             "{\"Name\":\"Ref\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"STD\"}," +
             "{\"Name\":\"LineId\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"Line Name\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
+            "{\"Name\":\"VELVEREN_PCN\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"EL_NominalCurrent\",\"StorageType\":\"Double\",\"IsInstance\":true,\"Value\":1000}," +
             "{\"Name\":\"Count\",\"StorageType\":\"Integer\",\"IsInstance\":true,\"Value\":0}," +
             "{\"Name\":\"Host\",\"StorageType\":\"ElementId\",\"IsInstance\":true,\"Value\":null}," +

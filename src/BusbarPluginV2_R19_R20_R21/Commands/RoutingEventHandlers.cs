@@ -262,23 +262,37 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                 if (!downstream.Contains(next.Owner.Id)) downstream.Add(next.Owner.Id);
             }
 
-            BusbarProductPlaceHandler.SetChainForInsert(host, joint);
+            // SetChain re-reads the line's counters, so the new module numbers on from the line's last.
+            BusbarProductPlaceHandler.SetChain(doc, host, joint);
             BusbarProductPlaceHandler.Instance.PlaceContinue(uidoc, doc, symbol);
             Element inserted = BusbarProductPlaceHandler.LastPlacedElement;
-            if (next == null || inserted == null || inserted.Id == host.Id) return;
+            if (inserted == null || inserted.Id == host.Id) return;
+            JoinLine(doc, host, inserted, next, downstream);
+        }
 
-            // The rest of the line moves by the module's length, then the joint is closed on the
-            // new module's free end.
-            Connector free = RevitHelper.GetOpenConnectors(inserted).OrderBy(c => c.Origin.DistanceTo(next.Origin)).FirstOrDefault();
-            if (free == null) return;
+        /// <summary>
+        /// The placed module joins the host's line: the rest of the line (downstream of the opened
+        /// joint <paramref name="next"/>) moves by the module's length, the joint is closed on the
+        /// module's free end, the module takes the host's LineId and Line Name and the line is
+        /// numbered again from its start.
+        /// </summary>
+        internal static void JoinLine(Document doc, Element host, Element inserted, Connector next, List<ElementId> downstream)
+        {
+            Connector free = next == null ? null : RevitHelper.GetOpenConnectors(inserted).OrderBy(c => c.Origin.DistanceTo(next.Origin)).FirstOrDefault();
             using (Transaction t = new Transaction(doc, "VELVEREN Busbar - Close Joint"))
             {
                 t.Start();
-                ElementTransformUtils.MoveElements(doc, downstream, free.Origin - next.Origin);
-                doc.Regenerate();
-                free.ConnectTo(next);
+                if (free != null)
+                {
+                    ElementTransformUtils.MoveElements(doc, downstream, free.Origin - next.Origin);
+                    doc.Regenerate();
+                    free.ConnectTo(next);
+                }
+                RevitHelper.SetParameterValue(inserted, BusbarParameter.LineId.ApiName(), host.Get(BusbarParameter.LineId)?.AsString());
+                RevitHelper.SetParameterValue(inserted, BusbarParameter.LineName.ApiName(), host.Get(BusbarParameter.LineName)?.AsString());
                 t.Commit();
             }
+            BusbarProductPlaceHandler.RenumberEntireChain(doc, inserted as FamilyInstance);
         }
 
         private static void ShowError(Exception ex) =>

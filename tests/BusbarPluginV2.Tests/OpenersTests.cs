@@ -19,6 +19,7 @@ namespace BusbarPluginV2.Tests
     /// <summary>
     /// The ribbon openers' own steps that apply what a form returns (the forms themselves need WPF).
     /// </summary>
+    [Collection("PluginServer")]
     public class OpenersTests
     {
         // A family file in the stand-in's format with one type carrying a "Version" type parameter.
@@ -166,22 +167,53 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J48_LogOut_clears_the_user_the_store_and_the_saved_session()
         {
-            // Signed in as login leaves it.
-            RevitContext.Revit_Version ??= "2021";
-            StorageService.InitializeFolders();
-            StorageService.SaveUserSession("viewer@demo-engineering.example", "Viewer-2021");
-            UserContext.Email = "viewer@demo-engineering.example";
-            UserContext.FullName = "Vera Viewer";
-            UserContext.IsLoggedIn = true;
-            PluginDataStore.PluginUserInfo = new PluginUser { Email = UserContext.Email };
+            // The SAP button as the ribbon registers it from the server data for a user with SapAuthority.
+            PluginServerHost.Loaded();
+            var ui = new UIControlledApplication(new Application());
+            ui.CreateRibbonTab("VELVEREN Busbar V2");
+            RibbonItem sap = ui.CreateRibbonPanel("VELVEREN Busbar V2", "Documents").AddItem(new PushButtonData("sapImport_btn", "SAP Quotation",
+                typeof(LogOut).Assembly.Location, "BusbarPluginV2_R19_R20_R21.Commands.OpenSapExportForm"));
+            UIContext.ActiveButtons["sapImport_btn"] = sap;
+            // As login leaves it (RibbonManager.AddMissingAuthorityButtons, WPF, ends with RefreshLoginLogoutButtons).
+            void SignIn(string email, bool sapAuthority)
+            {
+                PluginDataStore.PluginUserInfo = new PluginUser { Email = email, SapAuthority = sapAuthority };
+                UserContext.Email = email;
+                UserContext.FullName = "User " + email;
+                UserContext.IsLoggedIn = true;
+                UIContext.RefreshLoginLogoutButtons();
+            }
+            try
+            {
+                StorageService.InitializeFolders();
+                StorageService.SaveUserSession("designer@demo-engineering.example", "Busbar-2021");
+                SignIn("designer@demo-engineering.example", true);
+                PluginDataStore.PluginProjects = new List<PluginProject> { new PluginProject { Id = 5, ProjectName = "Plant A" } };
+                ActiveProjectContext.SetActiveProject(5, "Plant A");
 
-            LogOut.SignOut();
+                LogOut.SignOut();
 
-            Assert.False(UserContext.IsLoggedIn);
-            Assert.Null(UserContext.Email);
-            Assert.Null(UserContext.FullName);
-            Assert.Null(PluginDataStore.PluginUserInfo);
-            Assert.Equal((false, null, null), StorageService.ReadUserSession());
+                Assert.False(UserContext.IsLoggedIn);
+                Assert.Null(UserContext.Email);
+                Assert.Null(UserContext.FullName);
+                Assert.Null(PluginDataStore.PluginUserInfo);
+                Assert.Equal((false, null, null), StorageService.ReadUserSession());
+                Assert.Null(ActiveProjectContext.ActiveProjectId);
+                Assert.Empty(PluginDataStore.PluginProjects);
+                Assert.False(sap.Visible);
+
+                SignIn("viewer@demo-engineering.example", false);
+                Assert.Null(ActiveProjectContext.ActiveProjectId);
+                Assert.False(sap.Visible);
+                LogOut.SignOut();
+                SignIn("designer@demo-engineering.example", true);
+                Assert.True(sap.Visible);
+            }
+            finally
+            {
+                LogOut.SignOut();
+                UIContext.ActiveButtons.Remove("sapImport_btn");
+            }
         }
     }
 }

@@ -3,7 +3,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Models;
 using BusbarPluginV2_R19_R20_R21.Services;
+using System.Collections.Generic;
 
 namespace BusbarPluginV2_R19_R20_R21.Commands
 {
@@ -31,8 +33,9 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
         }
 
         /// <summary>
-        /// Undoes what login set: the user, the saved session (so the next start does not restore
-        /// it) and the login/logout buttons.
+        /// Undoes what login set: the user, the active project, the user's projects and messages,
+        /// the saved session (so the next start does not restore it), the login/logout buttons and
+        /// the authority buttons.
         /// </summary>
         public static void SignOut()
         {
@@ -40,6 +43,9 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             UserContext.Email = null;
             UserContext.FullName = null;
             PluginDataStore.PluginUserInfo = null;
+            PluginDataStore.PluginProjects = new List<PluginProject>();
+            PluginDataStore.UserMessages = new List<BusbarPluginUserMessage>();
+            ActiveProjectContext.ClearActiveProject();
             // The session files exist only once StorageService has set its folders up.
             try { StorageService.ClearUserSession(); } catch { }
             UIContext.RefreshLoginLogoutButtons();

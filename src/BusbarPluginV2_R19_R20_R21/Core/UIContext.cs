@@ -66,6 +66,11 @@ namespace BusbarPluginV2_R19_R20_R21.Core
                 string.Equals(button.ButtonCs?.Trim(), "ConvertToVelverenRoute", System.StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>The buttons IsAuthorityButtonAllowed gates by the user's authorities.</summary>
+        private static bool IsAuthorityButton(BusbarInterface button) => IsConvertVelverenButton(button)
+            || string.Equals(button.ButtonName?.Trim(), "easyBusbarBtn", System.StringComparison.OrdinalIgnoreCase)
+            || string.Equals(button.ButtonName?.Trim(), "sapImport_btn", System.StringComparison.OrdinalIgnoreCase);
+
         /// <summary>
         /// Requires a login, loaded user info and an authority value above zero. A value of 0 or
         /// less denies access.
@@ -124,12 +129,13 @@ namespace BusbarPluginV2_R19_R20_R21.Core
 
                     string cmd = b.ButtonCs?.Trim();
 
-                    // The convert-route button is shown and enabled only with authority, and even
-                    // then only if its own settings allow it. Enable must print as "1", and a null
-                    // Visible counts as visible.
-                    if (IsConvertVelverenButton(b) && ActiveButtons.TryGetValue(b.ButtonName, out var convertItem))
+                    // The authority buttons (convert route, EasyBusbar, SAP) are shown and enabled
+                    // only with authority, and even then only if their own settings allow it, so a
+                    // log-out hides them and the next user gets their own. Enable must print as
+                    // "1", and a null Visible counts as visible.
+                    if (IsAuthorityButton(b) && ActiveButtons.TryGetValue(b.ButtonName, out var convertItem))
                     {
-                        bool allowed = CanConvertVelverenRoute;
+                        bool allowed = IsAuthorityButtonAllowed(b);
                         // Each setter has its own try, so a failure on Enabled still lets Visible
                         // be applied.
                         try

@@ -140,17 +140,18 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void Tag_creator_saves_a_renamed_copy_with_the_label_parameters_and_loads_it()
         {
+            PluginServerHost.Loaded();
+            StorageService.InitializeFolders();
             var app = new Application();
+            // The project's shared-parameter file, without the catalogue's "Voltage Drop" (not a start-up parameter).
             app.SharedParametersFilename = Path.Combine(Path.GetTempPath(), "tag-sp-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(app.SharedParametersFilename, "");
-            var guid = Guid.NewGuid();
-            app.OpenSharedParameterFile().Groups.Create("Tags").Definitions.Create(
-                new ExternalDefinitionCreationOptions("Line Name", ParameterType.Text) { GUID = guid });
+            var guid = Guid.Parse(PluginDataStore.LookupParameters.Single(p => p.Name == "Voltage Drop").Guid);
             Document doc = app.NewProjectDocument(null);
             string basePath = FamilyFile("BusbarTag", "1", "OST_DuctTags");
             var labels = new List<TagLabelSpec>
             {
-                new TagLabelSpec { ParameterName = "Line Name", ParameterGuid = guid.ToString(), Prefix = "L: " },
+                new TagLabelSpec { ParameterName = "Voltage Drop", ParameterGuid = guid.ToString(), Prefix = "dU: " },
                 new TagLabelSpec { ParameterName = "Unknown", ParameterGuid = Guid.NewGuid().ToString() },
             };
 

@@ -58,6 +58,9 @@ namespace BusbarPluginV2.Tests
             var (doc, line) = Line(2, connected: false);
             var tx = new Transaction(doc, "connect");
             tx.Start();
+            // Another maker's trunking is refused (ConnectModule and DisconnectModule check picks the same way).
+            var foreign = TestLine.Place(doc, TestLine.Load(doc, "OTHER-STD", "OTHERGRP"), 5);
+            Assert.False(BusbarElementConnectionManager.Connect(doc, line[1], foreign));
             Assert.True(BusbarElementConnectionManager.Connect(doc, line[0], line[1]));
             BusbarElementConnectionManager.SyncLineId(doc, line[0]);
             tx.Commit();

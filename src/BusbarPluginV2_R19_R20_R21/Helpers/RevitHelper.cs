@@ -277,9 +277,10 @@ namespace BusbarPluginV2_R19_R20_R21.Helpers
 
         // ── Element checks ────────────────────────────────────────────────
 
+        /// <summary>A family instance or duct made by the plug-in (IsOurElementByNameOrGroup).</summary>
         public static bool IsValidElement(this Element element)
         {
-            return element != null && element.IsValidObject && (element is FamilyInstance || element is Duct);
+            return element != null && element.IsValidObject && (element is FamilyInstance || element is Duct) && IsOurElementByNameOrGroup(element);
         }
 
         public static bool IsElementFamilyInstance(this Element element) => element is FamilyInstance;

@@ -298,7 +298,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         {
             foreach (Element element in LineElements)
             {
-                if (element.IsValidElement())
+                if (element != null && element.IsValidObject)
                 {
 
                     try

@@ -677,14 +677,14 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         /// <summary>
         /// Stops at the first element outside the approved catalogue. Family instances must pass
         /// IsElementOurs, and every other element must be a Duct whose type name passes
-        /// IsProductGroupOurs; any other element kind stops the join. Elements failing
-        /// IsValidElement are skipped. An exception is reported but does not stop the check.
+        /// IsProductGroupOurs; any other element kind stops the join. Invalid elements are
+        /// skipped. An exception is reported but does not stop the check.
         /// </summary>
         private void ControlingAllElements()
         {
             foreach (Element element in LineElements)
             {
-                if (RevitHelper.IsValidElement(element))
+                if (element != null && element.IsValidObject)
                 {
                     try
                     {

@@ -4,7 +4,8 @@ namespace BusbarPluginV2_R19_R20_R21.Core
 {
     /// <summary>
     /// Small "NN %" label that follows the mouse cursor while a long Revit operation runs on the
-    /// UI thread. Reporting 100 (or more) hides it. Progress is best-effort: when the label cannot
+    /// UI thread. Reporting 100 (or more) hides it, and so does the UI thread going idle again (an
+    /// operation that stopped early never reports 100). Progress is best-effort: when the label cannot
     /// be shown (no WPF, no dispatcher) the managers that report it carry on unaffected.
     /// </summary>
     public static class CursorBadge
@@ -80,7 +81,11 @@ namespace BusbarPluginV2_R19_R20_R21.Core
                 _window.Left = cursor.X / scaleX + 16;
                 _window.Top = cursor.Y / scaleY + 16;
 
-                if (!_window.IsVisible) _window.Show();
+                if (!_window.IsVisible)
+                {
+                    _window.Show();
+                    _window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() => _window.Hide()));
+                }
 
                 // The caller keeps the UI thread busy, so let the label render now.
                 _window.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() => { }));

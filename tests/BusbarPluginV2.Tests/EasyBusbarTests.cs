@@ -100,10 +100,11 @@ namespace BusbarPluginV2.Tests
                 e => e.Message == "Revit name could not be determined from JSON data" && e.Details.Contains("Module Code: XX9"));
         }
 
+        // A TO's children in any order: the export walks connector 2 before 1 (HierarchyBuilder).
         private static string Describe(JToken m) =>
             (string)m["MODUL_KODU"] + (m["UZUNLUK"] != null ? " " + Math.Round((double)m["UZUNLUK"]) : "") +
             (m["ACI"] != null ? " " + Math.Round((double)m["ACI"]) + "°" : "") +
-            "(" + string.Join(",", (m["children"] ?? new JArray()).Select(Describe)) + ")";
+            "(" + string.Join(",", (m["children"] ?? new JArray()).Select(Describe).OrderBy(d => d, StringComparer.Ordinal)) + ")";
 
         [Fact]
         public void J26_Export_WritesTheImportedLineBack()

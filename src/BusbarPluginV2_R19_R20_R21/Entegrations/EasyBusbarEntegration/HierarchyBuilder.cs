@@ -46,10 +46,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
                 string Ref = parentElement.LookupParameter(ParameterNames.Ref)?.AsString();
                 if (Ref == "TO")
                 {
-                    // For TO, the walk always follows connector 1 and then 2, whatever the entry
-                    // point. This order sets the order of the children, the order in which the
-                    // import puts a TO's children on connectors 1 and 2.
-                    ProcessConnectorsById(connectors, new[] {1, 2}, parentNode, parentElement);
+                    // For TO, the walk always follows connector 2 and then 1, whatever the entry
+                    // point. This order sets the order of the children.
+                    ProcessConnectorsById(connectors, new[] {2, 1}, parentNode, parentElement);
                 }
                 else if (Ref == "TYR" || Ref == "TYL")
                 {

@@ -1,11 +1,13 @@
 using System.IO;
+using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Services;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
 {
-    /// <summary>Rules the jobs rest on: combination matching (J09-J12) and update-manifest validation (J53).</summary>
+    /// <summary>Rules the jobs rest on: combination matching (J09-J12), the combination form's product-group GIF and
+    /// update-manifest validation (J53).</summary>
     public class RulesTests
     {
         [Fact]
@@ -18,6 +20,13 @@ namespace BusbarPluginV2.Tests
             Assert.False(CombinationValueMatcher.TryNumber("NaN", out _));
             Assert.Equal(1, CombinationValueMatcher.FindIndex(new[] { "1250", "1600" }, " 1600.0 "));
             Assert.Equal("0.3", CombinationValueMatcher.PositiveNumber(0.1 + 0.2));
+        }
+
+        [Fact]
+        public void Product_group_gif_is_the_longest_key_in_the_catalogue_name()
+        {
+            Assert.EndsWith("/KXII.gif", ActiveProductGroupContext.GetProductGifUri("E-LINE KXII"));
+            Assert.EndsWith("/KXIII.gif", ActiveProductGroupContext.GetProductGifUri("E-LINE KX-III"));
         }
 
         private static string Manifest(string files, string years = "[\"2021\"]") =>

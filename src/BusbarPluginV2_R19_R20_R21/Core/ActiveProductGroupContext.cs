@@ -24,14 +24,14 @@ namespace BusbarPluginV2_R19_R20_R21.Core
 
         /// <summary>
         /// Absolute pack URI of the group's GIF, or null when none ships. Spaces and hyphens are
-        /// ignored ("KX III" is KXIII); a longer name uses the longest key it starts with
-        /// ("KX-III 1600" is KXIII).
+        /// ignored ("KX III" is KXIII); a longer name uses the longest key it contains
+        /// ("E-LINE KX-III 1600" is KXIII).
         /// </summary>
         public static string GetProductGifUri(string productGroupName)
         {
             if (string.IsNullOrWhiteSpace(productGroupName)) return null;
             string key = productGroupName.Replace(" ", "").Replace("-", "").ToUpperInvariant();
-            string match = GifGroups.Where(g => key.StartsWith(g, StringComparison.Ordinal))
+            string match = GifGroups.Where(g => key.IndexOf(g, StringComparison.Ordinal) >= 0)
                                     .OrderByDescending(g => g.Length).FirstOrDefault();
             return match == null ? null : "pack://application:,,,/Busbar_1.0.0.1;component/UI/Images/ProductGroups/" + match + ".gif";
         }

@@ -47,6 +47,13 @@ namespace BusbarPluginV2.Tests
             return server;
         }
 
+        /// <summary>The shipped data loaded again, over lists a test may have replaced in the store.</summary>
+        public static PluginServer.Server Shipped()
+        {
+            PluginDataStore.IsDataLoaded = false;
+            return Loaded();
+        }
+
         private static void CopyFolder(string from, string to)
         {
             Directory.CreateDirectory(to);

@@ -13,39 +13,19 @@ using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Managers;
 using BusbarPluginV2_R19_R20_R21.Models;
+using BusbarPluginV2_R19_R20_R21.Services;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// Command-side jobs at their deepest WPF-free layer: the handlers' placement cores (Execute
-    /// reads the forms' nested input types, which need WPF), the modular parameter reader and the
-    /// support placement along one straight.
+    /// Command-side jobs at their deepest WPF-free layer, on the shipped catalogue: the handlers' placement
+    /// cores (Execute reads the forms' nested input types, which need WPF), the modular parameter reader and
+    /// the support placement along one straight.
     /// </summary>
+    [Collection("PluginServer")]
     public class CommandsTests
     {
-        // A product family: ratings as a reducer/transition carries them and a fixed Ref.
-        private static FamilySymbol LoadRated(Document doc, string name, string reference)
-        {
-            string P(string n, string type, string value) =>
-                "{\"Name\":\"" + n + "\",\"StorageType\":\"" + type + "\",\"IsInstance\":true,\"Value\":" + value + "}";
-            string json = "{\"FamilyName\":\"" + name + "\",\"Category\":\"OST_DuctFitting\",\"Parameters\":[" +
-                string.Join(",", P("Ref", "String", "\"" + reference + "\""), P("EL_NominalCurrent", "Double", "0"),
-                    P("EL_NominalCurrentCode", "Integer", "0"), P("NominalCurrent_Output", "Double", "0"),
-                    P("NominalCurrentCode_Output", "Integer", "0"), P("EL_BusbarMaterial", "Integer", "0"),
-                    P("G_ProductGroup", "String", "\"\"")) +
-                "],\"Types\":[{\"Name\":\"Standard\",\"Parameters\":{}}],\"Connectors\":[],\"Faces\":[]}";
-            string path = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N") + ".rfa");
-            File.WriteAllText(path, json);
-            using (var t = new Transaction(doc, "load"))
-            {
-                t.Start();
-                doc.LoadFamily(path, out Family family);
-                t.Commit();
-                return (FamilySymbol)doc.GetElement(family.GetFamilySymbolIds().First());
-            }
-        }
-
         private static UIDocument Active(Document doc, params object[] picks)
         {
             RevitContext.Revit_Version = "2021";
@@ -54,6 +34,17 @@ namespace BusbarPluginV2.Tests
             foreach (object pick in picks) uidoc.Selection.Picks.Enqueue(pick);
             return uidoc;
         }
+
+        // A project on the shipped catalogue.
+        private static Document Shipped()
+        {
+            PluginServerHost.Shipped();
+            return new Application().NewProjectDocument(null);
+        }
+
+        private static BusbarMainProductGroup Group(string name) => PluginDataStore.MainProductGroups.Single(g => g.ProductGroupName == name);
+
+        private static BusbarPluginProduct Product(string name) => PluginDataStore.Products.Single(p => p.ProductName == name);
 
         private static int Count<T>(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(T)).GetElementCount();
 
@@ -72,30 +63,43 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J11_read_gives_rows_and_requested_values_and_rolls_the_preview_back()
+        public void J11_read_gives_the_customisable_rows_and_requested_values_and_rolls_the_preview_back()
         {
-            Document doc = TestLine.NewDocument();
-            using (var t = new Transaction(doc, "load")) { t.Start(); TestLine.Load(doc, "TST-STD"); t.Commit(); }
+            Document doc = Shipped();
+            DataJobsTests.Fetch("KXII_Straight");
             UIDocument uidoc = Active(doc);
-            BusbarPluginProduct product = PluginDataStore.Products[0];
-            var module = new BusbarPluginProductsDockablePaneModulCodes { ProductId = product.Id, ModulName = "STD" };
+            BusbarPluginProduct product = Product("KXII_Straight");
+            var module = PluginDataStore.DockablePaneModulCodes.First(m => m.ProductId == product.Id);
             int before = Count<FamilyInstance>(doc);
 
             ModularParameterDraft draft = ModularParametersHandler.Read(uidoc.Application, doc, product, module, null, new Dictionary<string, string>(), false);
-            ModularParameterRow count = draft.Rows.Single(r => r.Name == "Count");
-            Assert.False(count.IsType);
-            Assert.Equal("0", count.Value);
+            // The rows the Parameters tab offers: those the lookup list marks customisable.
+            var offered = draft.Rows.Where(r => PluginDataStore.LookupParameters.Any(lp => lp.UsuableForCustomization == true && lp.Name == r.Name)).ToList();
+            ModularParameterRow length = offered.Single(r => r.Name == "A custom");
+            Assert.Contains(offered, r => r.Name == "Electric current direction");
 
-            draft = ModularParametersHandler.Read(uidoc.Application, doc, product, module, draft, new Dictionary<string, string> { [count.Key] = "2" }, false);
-            Assert.Equal("2", draft.Values[count.Key]);
+            draft = ModularParametersHandler.Read(uidoc.Application, doc, product, module, draft, new Dictionary<string, string> { [length.Key] = "2000" }, false);
+            Assert.Equal("2000", draft.Values[length.Key]);
             Assert.Equal(before, Count<FamilyInstance>(doc));
         }
 
         [Fact]
-        public void J14_drawn_route_is_captured_and_completed_on_the_stub_type()
+        public void J14_drawn_route_is_captured_and_completed_with_its_ral_colour()
         {
-            Document doc = TestLine.NewDocument();
-            var combo = new CombinationEntry { ProductGroupName = TestLine.Group, Width = "300", Height = "100", Amper = "1000", BusbarCode = "1" };
+            Document doc = Shipped();
+            var app = new UIApplication(doc.Application);
+            app.OpenAndActivate(doc);
+            // The project's plug-in parameters, bound as the add-in binds them when a project opens (J03); a
+            // saved project, since the add-in binds once per project title and path.
+            string saved = Path.Combine(Path.GetTempPath(), "J14-" + Guid.NewGuid().ToString("N") + ".rvt");
+            doc.SaveAs(saved);
+            StorageService.InitializeFolders();
+            SharedParameterService.EnsureSharedParameters(app, doc);
+            var combo = new CombinationEntry
+            {
+                LineName = "Route 1", ProductGroupName = "E-LINE KXII", Material = "Aluminum", Amper = "800", BusbarCode = "08",
+                Conductor = "3P+N+PE", ProtectionDegree = "IP55", Width = "137", Height = "130", RalDescription = "RAL 9005"
+            };
             ElementId stub = DrawRouteHandler.PlaceStub(doc, combo, null);
             RouteSession.Start(doc, stub, combo);
             try
@@ -112,23 +116,28 @@ namespace BusbarPluginV2.Tests
                 BusbarPluginV2_R19_R20_R21.Updaters.DuctUpdater.CaptureRouteElements(doc, new[] { duct });
                 Assert.Contains(duct, RouteSession.ElementIds);
 
-                string lineId = RouteSession.LineId;
-                RouteSession.OnBeforeReset = d => BusbarPluginV2_R19_R20_R21.Updaters.DuctUpdater.ForceEndIfPending(d);
+                // The completion steps App.OnStartup sets.
+                RouteSession.OnBeforeReset = d =>
+                {
+                    BusbarPluginV2_R19_R20_R21.Updaters.DuctUpdater.ForceEndIfPending(d);
+                    BusbarPluginV2_R19_R20_R21.Updaters.RouteParameterFinalizer.ApplyAndVerify(d);
+                    RalParameterService.ApplyToCompletedRoute(d);
+                };
                 Assert.True(RouteSession.FinalizeRoute(doc), RouteSession.CompletionError);
-                Assert.NotNull(lineId);
                 Assert.Null(doc.GetElement(stub));
                 Assert.False(RouteSession.IsActive);
+                Assert.Equal("RAL 9005", doc.GetElement(duct).LookupParameter("VELVEREN_RAL_CODE").AsString());
             }
-            finally { RouteSession.Reset(); RouteSession.OnBeforeReset = null; }
+            finally { RouteSession.Reset(); RouteSession.OnBeforeReset = null; File.Delete(saved); }
         }
 
         [Fact]
         public void J14_draw_route_completes_the_open_route_before_starting_the_next()
         {
-            Document doc = TestLine.NewDocument();
+            Document doc = Shipped();
             var app = new UIApplication(doc.Application);
             app.OpenAndActivate(doc);
-            var combo = new CombinationEntry { ProductGroupName = TestLine.Group, Width = "300", Height = "100" };
+            var combo = new CombinationEntry { ProductGroupName = "E-LINE KXII", Width = "137", Height = "130" };
             RouteSession.Start(doc, DrawRouteHandler.PlaceStub(doc, combo, null), combo);
             string first = RouteSession.LineId;
             int completed = 0;
@@ -156,24 +165,23 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J12_continued_module_is_aligned_and_connected_to_the_open_end()   // PlaceFirst/PlaceContinue name VELVERENDialog: their steps
         {
-            Document doc = TestLine.NewDocument();
+            Document doc = Shipped();
+            DataJobsTests.Fetch("KXII_Straight");
             object Call(string name, params object[] args) => typeof(BusbarProductPlaceHandler)
                 .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
             var handler = BusbarProductPlaceHandler.Instance;
-            handler.SelectedProduct = PluginDataStore.Products[0];
-            handler.SelectedModulCode = new BusbarPluginProductsDockablePaneModulCodes { ModulName = "STD" };
-            var formParameters = PluginDataStore.ProductListFormParameters;
-            PluginDataStore.ProductListFormParameters = new List<BusbarPluginProductListFormParameter>
-                { new BusbarPluginProductListFormParameter { ColumnName = "AMPER", ParameterName = "EL_NominalCurrent", Status = 1 } };
+            handler.SelectedProduct = Product("KXII_Straight");
+            handler.SelectedModulCode = PluginDataStore.DockablePaneModulCodes.First(m => m.ProductId == handler.SelectedProduct.Id);
             CombinationEntry last = CombinationSession.LastSelected;
-            CombinationSession.LastSelected = new CombinationEntry { ProductGroupName = TestLine.Group, LineName = "Feeder A", Amper = "1600" };
+            CombinationSession.LastSelected = new CombinationEntry { ProductGroupName = "E-LINE KXII", LineName = "Feeder A", Material = "Copper", Amper = "1000", ProtectionDegree = "IP55" };
             try
             {
                 Call("InitLineSession");
+                FamilySymbol std = handler.LoadOrGetSymbol(doc, true);
                 var tx = new Transaction(doc, "place");
                 tx.Start();
-                FamilySymbol std = TestLine.Load(doc, "TST-STD");
-                FamilyInstance first = TestLine.Place(doc, std, 0);
+                std.Activate();
+                FamilyInstance first = doc.Create.NewFamilyInstance(XYZ.Zero, std, StructuralType.NonStructural);
                 BusbarProductPlaceHandler.ApplyCombinationParameters(first, doc);
                 typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, first);
                 typeof(BusbarProductPlaceHandler).GetProperty("LastOpenConnector").SetValue(null,
@@ -192,14 +200,15 @@ namespace BusbarPluginV2.Tests
                 foreach (FamilyInstance fi in new[] { first, second })
                 {
                     Assert.Equal("Feeder A", fi.LookupParameter("Line Name").AsString());
-                    Assert.Equal(1600, fi.LookupParameter("EL_NominalCurrent").AsDouble());
+                    Assert.Equal(1000, fi.LookupParameter("EL_NominalCurrent").AsDouble());
+                    Assert.Equal(2, fi.LookupParameter("EL_BusbarMaterial").AsInteger());
+                    Assert.Equal(55, fi.LookupParameter("EL_IPRate").AsInteger());
                 }
                 Assert.Equal(first.LookupParameter("LineId").AsString(), second.LookupParameter("LineId").AsString());
             }
             finally
             {
                 CombinationSession.LastSelected = last;
-                PluginDataStore.ProductListFormParameters = formParameters;
                 handler.SelectedProduct = null;
                 handler.SelectedModulCode = null;
                 typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, null);
@@ -207,36 +216,42 @@ namespace BusbarPluginV2.Tests
             }
         }
 
+        // The reducer the Insert Reducer form finds for a group ("Reduction"), rated from the group's reduction-table row.
+        private static (BusbarPluginProduct product, Dictionary<string, string> values) Reducer(string groupName)
+        {
+            BusbarMainProductGroup group = Group(groupName);
+            BusbarPluginProduct product = PluginDataStore.Products.Single(p => p.ProductsGroupId == group.Id && p.ProductDescription == "Reduction");
+            var row = PluginDataStore.ReductionTable.Single(r => r.MainProductGroupId == group.Id);
+            DataJobsTests.Fetch(product.ProductName);
+            return (product, new Dictionary<string, string>
+            {
+                ["EL_NominalCurrent"] = row.InputAmperRate.ToString(), ["EL_NominalCurrentCode"] = row.InputAmperCode.ToString(),
+                ["NominalCurrent_Output"] = row.OutputAmperRate.ToString(), ["NominalCurrentCode_Output"] = row.OutputAmperCode.ToString(),
+                ["EL_BusbarMaterial"] = row.MaterialId.ToString(), ["G_ProductGroup"] = groupName
+            });
+        }
+
         [Fact]
         public void J17_reducer_is_placed_with_verified_ratings()
         {
-            Document doc = TestLine.NewDocument();
-            LoadRated(doc, "TST-RED", "RED-1600-1000");
-            var product = new BusbarPluginProduct { Id = 5, ProductName = "TST-RED", ProductsGroupId = 1 };
+            Document doc = Shipped();
+            var (product, values) = Reducer("E-LINE KXII");
             UIDocument uidoc = Active(doc, new XYZ(3, 0, 0));
 
-            FamilyInstance reducer = InsertReducerEventHandler.Place(uidoc, product, new Dictionary<string, string>
-            {
-                ["EL_NominalCurrent"] = "1600", ["EL_NominalCurrentCode"] = "2",
-                ["NominalCurrent_Output"] = "1000", ["NominalCurrentCode_Output"] = "1", ["EL_BusbarMaterial"] = "1"
-            });
+            FamilyInstance reducer = InsertReducerEventHandler.Place(uidoc, product, values);
 
-            Assert.Equal(1600, reducer.LookupParameter("EL_NominalCurrent").AsDouble());
-            Assert.Equal(1, reducer.LookupParameter("NominalCurrentCode_Output").AsInteger());
+            Assert.Equal(800, reducer.LookupParameter("EL_NominalCurrent").AsDouble());
+            Assert.Equal(6, reducer.LookupParameter("NominalCurrentCode_Output").AsInteger());
             Assert.True(reducer.GetTransform().Origin.IsAlmostEqualTo(new XYZ(3, 0, 0)));
         }
 
         [Fact]
-        public void J17_reducer_without_a_catalogue_ref_is_rolled_back()
+        public void J17_reducer_with_a_rating_the_family_cannot_take_is_rolled_back()
         {
-            Document doc = TestLine.NewDocument();
-            LoadRated(doc, "TST-RED", "Not Found");
-            var product = new BusbarPluginProduct { Id = 5, ProductName = "TST-RED", ProductsGroupId = 1 };
+            Document doc = Shipped();
+            var (product, values) = Reducer("E-LINE KXII");
+            values["NominalCurrentCode_Output"] = "6A";
             UIDocument uidoc = Active(doc, XYZ.Zero);
-            var values = new Dictionary<string, string>
-            {
-                ["EL_NominalCurrent"] = "1600", ["EL_NominalCurrentCode"] = "2", ["NominalCurrent_Output"] = "1000", ["NominalCurrentCode_Output"] = "1"
-            };
 
             Assert.Throws<InvalidOperationException>(() => InsertReducerEventHandler.Place(uidoc, product, values));
             Assert.Equal(0, Count<FamilyInstance>(doc));
@@ -245,55 +260,56 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J18_transition_module_of_the_high_group_is_placed_for_a_registered_pair()
         {
-            Document doc = TestLine.NewDocument();
-            PluginDataStore.MainProductGroups = new List<BusbarMainProductGroup>
-            {
-                new BusbarMainProductGroup { Id = 1, ProductGroupName = TestLine.Group, TransitionId = 7 },
-                new BusbarMainProductGroup { Id = 2, ProductGroupName = "LOWGRP" }
-            };
-            PluginDataStore.Products.Add(new BusbarPluginProduct { Id = 7, ProductName = "TST-TRN", ProductsGroupId = 1 });
-            PluginDataStore.TransitionModuleConvertCodes = new List<BusbarPluginTransitionModuleConvertCode>
-            {
-                new BusbarPluginTransitionModuleConvertCode { InputProductGroupId = 1, OutputProductGroupId = 2, InputProductCode = "3", OutputBusbarCode = "1", MaterialTypeId = 1, Status = 1 }
-            };
-            LoadRated(doc, "TST-TRN", "TRN-2500-1600");
+            Document doc = Shipped();
+            BusbarPluginTransitionModuleConvertCode code = PluginDataStore.TransitionModuleConvertCodes.First();
+            BusbarMainProductGroup high = PluginDataStore.MainProductGroups.Single(g => g.Id == code.InputProductGroupId);
+            DataJobsTests.Fetch(PluginDataStore.Products.Single(p => p.Id == high.TransitionId).ProductName);
             UIDocument uidoc = Active(doc, new XYZ(1, 1, 0));
             var request = new TransitionModuleEventHandler.Request
             {
-                HighGroupId = 1, LowGroupId = 2, MaterialId = 1, HighAmpere = 2500, HighCode = "3", LowAmpere = 1600, LowCode = "1"
+                HighGroupId = code.InputProductGroupId, LowGroupId = code.OutputProductGroupId, MaterialId = code.MaterialTypeId,
+                HighAmpere = 800, HighCode = code.InputProductCode, LowAmpere = 1250, LowCode = code.OutputBusbarCode
             };
 
             FamilyInstance module = TransitionModuleEventHandler.Place(uidoc, request);
-            Assert.Equal("TST-TRN", module.Symbol.FamilyName);
-            Assert.Equal(1600, module.LookupParameter("NominalCurrent_Output").AsDouble());
-            Assert.Equal(TestLine.Group, module.LookupParameter("G_ProductGroup").AsString());
+            Assert.Equal("KXII_KXIII_Transition", module.Symbol.FamilyName);
+            Assert.Equal(1250, module.LookupParameter("NominalCurrent_Output").AsDouble());
+            Assert.Equal(high.ProductGroupName, module.LookupParameter("G_ProductGroup").AsString());
 
-            request.LowCode = "2";   // not a registered convert code
+            request.LowCode = "99";   // not a registered convert code
             Assert.Throws<InvalidOperationException>(() => TransitionModuleEventHandler.Place(uidoc, request));
         }
 
         [Fact]
-        public void J21_supports_are_spaced_along_a_straight_around_its_middle()   // PlaceAlongRoute takes the form's SupportSelection
+        public void J21_recommended_supports_are_spaced_along_a_straight_around_its_middle()   // PlaceAlongRoute takes the form's SupportSelection
         {
-            Document doc = TestLine.NewDocument();
+            Document doc = Shipped();
             using (var t = new Transaction(doc, "units")) { t.Start(); doc.SetUnits(new Units(UnitSystem.Metric)); t.Commit(); }
+            // The floor support the Place Supports form offers for the group, by its display (type) name.
+            BusbarMainProductGroup group = Group("E-LINE KXII");
+            BusbarPluginProduct product = PluginDataStore.MainProductRecommendedSupports
+                .Where(r => r.MainProductGroupId == group.Id && r.IsWallMounted == 0).OrderBy(r => r.SortIndex)
+                .Select(r => PluginDataStore.Products.Single(p => p.Id == r.ProductId)).First();
+            FamilyInstance straight = DataJobsTests.PlaceShipped(doc, "KXII_Straight", XYZ.Zero);
             var tx = new Transaction(doc, "supports");
             tx.Start();
-            FamilyInstance straight = TestLine.Straights(doc, 1)[0];
-            FamilySymbol support = TestLine.Load(doc, "TST-SUP");
+            FamilySymbol support = RevitHelper.LoadFamilySymbol(doc, FamilyFileResolver.ResolveFamilyName(product), product.ProductSymbolName, group.ProductGroupName);
+            support.Activate();
             var manager = new BusbarSupportPlacementManager(doc);
             object[] ends = { straight, null, null };
             Assert.True((bool)typeof(BusbarSupportPlacementManager).GetMethod("IsStraightTwoConnectorSegment", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, ends));
             var ids = (List<ElementId>)typeof(BusbarSupportPlacementManager).GetMethod("PlaceAlongSegment", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(manager, new object[] { straight, ends[1], ends[2], support, 100.0, false, 0.0, null, null, null });
+                .Invoke(manager, new object[] { straight, ends[1], ends[2], support, 1000.0, false, 0.0, null, null, null });
             tx.Commit();
 
-            // 1 ft = 304.8 mm holds three 100 mm steps, centred on the straight.
-            var xs = ids.Select(id => ((FamilyInstance)doc.GetElement(id)).GetTransform().Origin.X).OrderBy(x => x).ToList();
+            // The 3000 mm straight holds three 1000 mm steps, centred on it.
+            var placed = ids.Select(id => (FamilyInstance)doc.GetElement(id)).ToList();
+            Assert.All(placed, fi => Assert.Equal(product.ProductSymbolName, fi.Symbol.Name));
+            var xs = placed.Select(fi => fi.GetTransform().Origin.X).OrderBy(x => x).ToList();
             Assert.Equal(3, xs.Count);
-            Assert.Equal(-100 / 304.8, xs[0], 6);
-            Assert.Equal(0, xs[1], 6);
-            Assert.Equal(100 / 304.8, xs[2], 6);
+            Assert.Equal(-1000 / 304.8, xs[0], 4);
+            Assert.Equal(0, xs[1], 4);
+            Assert.Equal(1000 / 304.8, xs[2], 4);
         }
     }
 }

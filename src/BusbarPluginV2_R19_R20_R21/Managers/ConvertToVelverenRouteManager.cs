@@ -158,7 +158,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             // The first mechanical system type in the project, or InvalidElementId when there is
             // none. Ducts without a system of their own fall back to it.
             var fallbackSysType = new FilteredElementCollector(doc)
-                .OfCategory(BuiltInCategory.OST_MechanicalSystem)
+                .OfCategory(BuiltInCategory.OST_DuctSystem)
                 .OfClass(typeof(MechanicalSystemType)).ToElementIds().FirstOrDefault()
                 ?? ElementId.InvalidElementId;
 

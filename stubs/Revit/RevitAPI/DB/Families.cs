@@ -227,7 +227,9 @@ namespace Autodesk.Revit.DB
         public override bool Rotate(Line axis, double angle)
         {
             var origin = axis.IsBound ? axis.GetEndPoint(0) : axis.Origin;
-            Curve = _curve.CreateTransformed(Transform.CreateRotationAtPoint(axis.Direction, angle, origin));
+            var rotation = Transform.CreateRotationAtPoint(axis.Direction, angle, origin);
+            (_owner as MEPCurve)?.TurnSection(rotation);
+            Curve = _curve.CreateTransformed(rotation);
             return true;
         }
         public ElementArray get_ElementsAtJoin(int end) => new ElementArray();

@@ -178,9 +178,14 @@ namespace Autodesk.Revit.DB
         public static string GetLabelFor(BuiltInParameter parameter) =>
             ParamLabels.TryGetValue(parameter, out var s) ? s : Words(parameter.ToString());
 
-        // "PG_IDENTITY_DATA" -> "Identity Data"
+        // Revit's group labels: "PG_IDENTITY_DATA" -> "Identity Data", and the few that differ from their names.
+        static readonly Dictionary<BuiltInParameterGroup, string> GroupLabels = new Dictionary<BuiltInParameterGroup, string>
+        {
+            { BuiltInParameterGroup.INVALID, "Other" }, { BuiltInParameterGroup.PG_GEOMETRY, "Dimensions" },
+            { BuiltInParameterGroup.PG_MATERIALS, "Materials and Finishes" }, { BuiltInParameterGroup.PG_ELECTRICAL_LOADS, "Electrical - Loads" },
+        };
         public static string GetLabelFor(BuiltInParameterGroup group) =>
-            group == BuiltInParameterGroup.INVALID ? "Other" : Words(group.ToString().Replace("PG_", ""));
+            GroupLabels.TryGetValue(group, out var s) ? s : Words(group.ToString().Replace("PG_", ""));
 
         public static string GetLabelFor(DisplayUnitType unit) => Words(unit.ToString().Replace("DUT_", ""));
 

@@ -44,9 +44,20 @@ namespace Autodesk.Revit.DB
     {
         internal MEPCurve() { }
         double _w = 1.0, _h = 1.0, _d = 1.0;
+        XYZ _up;   // height direction of the section; null: world Z (world Y for a vertical run)
         public ConnectorManager ConnectorManager { get; private set; }
         public ElementId MEPSystemTypeId { get; internal set; } = ElementId.InvalidElementId;
-        public MEPSystem MEPSystem => null;
+        // A curve drawn with a system type belongs to a system of that type (Revit makes one for it).
+        public MEPSystem MEPSystem
+        {
+            get
+            {
+                if (!(Document?.GetElement(MEPSystemTypeId) is MEPSystemType st)) return null;
+                var system = this is Duct ? new MechanicalSystem() : new MEPSystem();
+                system.Document = Document; system.TypeIdValue = st.Id; system.CategoryValue = st.CategoryValue;
+                return system;
+            }
+        }
         public Level ReferenceLevel { get => Document?.GetElement(LevelId) as Level; set => LevelId = value?.Id ?? ElementId.InvalidElementId; }
         internal Curve Curve => ((LocationCurve)Location).Curve;
         internal bool Round => (Document?.GetElement(TypeIdValue) as MEPCurveType)?.Shape == ConnectorProfileType.Round;
@@ -89,14 +100,30 @@ namespace Autodesk.Revit.DB
             return c;
         }
 
+        // As Revit gives a duct's end: BasisZ out of the end, BasisY the height direction, BasisX the width direction.
         Transform EndFrame(int end)
         {
             var crv = Curve;
             var p = crv.GetEndPoint(end);
-            var dir = (crv.GetEndPoint(1) - crv.GetEndPoint(0)).Normalize();
-            var z = end == 0 ? -dir : dir;
-            var x = Plane.AnyPerpendicular(z);
-            return new Transform(p, x, z.CrossProduct(x), z);
+            var z = (crv.GetEndPoint(1) - crv.GetEndPoint(0)).Normalize();
+            var y = SectionUp(z);
+            if (end == 0) z = -z;
+            return new Transform(p, y.CrossProduct(z), y, z);
+        }
+
+        XYZ SectionUp(XYZ axis)
+        {
+            var up = _up ?? (Math.Abs(axis.Z) > 0.9 ? XYZ.BasisY : XYZ.BasisZ);
+            up = up - axis * up.DotProduct(axis);
+            return up.GetLength() > 1e-9 ? up.Normalize() : Plane.AnyPerpendicular(axis);
+        }
+
+        // A rotation of the run turns its section with it (about its own axis: the section rolls).
+        internal void TurnSection(Transform rotation)
+        {
+            var old = _up;
+            _up = rotation.OfVector(SectionUp((Curve.GetEndPoint(1) - Curve.GetEndPoint(0)).Normalize()));
+            Document?.Touch(this, () => _up = old);
         }
 
         void MoveEnd(int end, XYZ p)

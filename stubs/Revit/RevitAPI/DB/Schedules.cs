@@ -188,6 +188,9 @@ namespace Autodesk.Revit.DB
             void Add(ScheduleFieldType t, Parameter p)
             {
                 if (p?.Definition == null || p.Id == ElementId.InvalidElementId) return;
+                // A schedule of several categories shows no family parameter that is not shared (Revit's rule).
+                if (CategoryId == ElementId.InvalidElementId && !p.IsShared && p.Definition is InternalDefinition d
+                    && d.BuiltInParameter == BuiltInParameter.INVALID && !(Doc.GetElement(p.Id) is ParameterElement)) return;
                 var sf = new SchedulableField(t, p.Id) { Label = p.Definition.Name };
                 if (!list.Contains(sf)) list.Add(sf);
             }

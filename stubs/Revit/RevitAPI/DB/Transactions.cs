@@ -28,7 +28,8 @@ namespace Autodesk.Revit.DB
         public string GetName() => Name;
         public void SetName(string name) { Name = name; }
         public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        // Started until committed or rolled back; an ended transaction may be started again.
+        public bool HasStarted() => _status == TransactionStatus.Started;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) { _options = options; }
@@ -37,7 +38,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start(string name)
         {
             if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The transaction's name can not be empty.");
-            if (_status != TransactionStatus.Uninitialized) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
+            if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction started already and has not been completed yet.");
             if (_doc.OpenTransaction != null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Starting a new transaction is not permitted. It could be because another transaction already started and has not been completed yet, or the document is in a state in which it cannot start a new transaction.");
             if (_doc.IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is read-only.");
             Name = name;

@@ -5,6 +5,7 @@ using System.Reflection;
 using Autodesk.Revit.DB;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Managers;
+using BusbarPluginV2.Tests.Support;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
@@ -50,6 +51,36 @@ namespace BusbarPluginV2.Tests
             var manager = new BusbarRotateManager(doc, null);
             Assert.True((bool)Call(manager, "IsValidForRotate", line[0]));
             Assert.False((bool)Call(manager, "IsValidForRotate", foreign));
+        }
+
+        // The walk (StartChanges) names VELVERENDialog: the line's bags are read, the walk's part numbers given
+        // (from the far end, a tee-less walk order) and its transaction committed, then the numbering restarts it.
+        // Neutral_Direction is also the step Rotate (J28) runs after its quarter turn.
+        [Theory]
+        [InlineData(DirectionModifyWorkingFor.Electrical_Direction)]
+        [InlineData(DirectionModifyWorkingFor.Neutral_Direction)]
+        public void J29_switch_direction_numbers_the_line_after_the_walk_committed(DirectionModifyWorkingFor mode)
+        {
+            var (doc, line) = Line();
+            StandInDocuments.InTransaction(doc, () => line[1].LookupParameter("Ref").Set("ELB"));
+            var manager = new BusbarDirectionManager(doc, null, mode, line[0], true);
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(BusbarDirectionManager).GetField("LineElements", flags).SetValue(manager, line[0].GetAllConnectedElements(true));
+            Call(manager, "GetInformations");
+            var bags = (List<BusbarDirectionInfoBag>)typeof(BusbarDirectionManager).GetField("LineElementInformations", flags).GetValue(manager);
+            foreach (var bag in bags) bag.Part_Number = (3 - line.FindIndex(e => e.Id == bag.ElementId)).ToString();
+            var walk = new Transaction(doc, "Make Directional Changes");
+            walk.Start();
+            walk.Commit();
+
+            Call(manager, "SettingParametersIntoLine", walk);
+
+            Assert.Equal(new[] { "3", "2", "1" }, line.Select(e => e.LookupParameter("VELVEREN_PCN").AsString()));
+            Assert.Equal(new[] { "1", "2", "1" }, line.Select(e => e.LookupParameter("Position").AsString()));
+            string lineId = line[0].LookupParameter("LineId").AsString();
+            Assert.True(Guid.TryParse(lineId, out _));
+            Assert.All(line, e => Assert.Equal(lineId, e.LookupParameter("LineId").AsString()));
+            Assert.Equal(TransactionStatus.Committed, walk.GetStatus());
         }
 
         [Fact]

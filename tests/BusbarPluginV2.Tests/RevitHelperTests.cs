@@ -28,6 +28,9 @@ namespace BusbarPluginV2.Tests
             "{\"FamilyName\":\"" + name + "\",\"Category\":\"OST_DuctFitting\",\"Parameters\":[" +
             "{\"Name\":\"G_ProductGroup\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"" + group + "\"}," +
             "{\"Name\":\"Ref\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"STD\"}," +
+            "{\"Name\":\"G_Mark\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"STD\"}," +
+            "{\"Name\":\"VELVEREN_PCN\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
+            "{\"Name\":\"Position\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"LineId\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"Line Name\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"EL_NominalCurrent\",\"StorageType\":\"Double\",\"IsInstance\":true,\"Value\":1000}," +

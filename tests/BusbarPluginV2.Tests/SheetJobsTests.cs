@@ -48,7 +48,7 @@ namespace BusbarPluginV2.Tests
             new FilteredElementCollector(sheet.Document).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsNotElementType()
                 .Cast<FamilyInstance>().Single(t => t.OwnerViewId == sheet.Id);
 
-        // Start-up as App.OnStartup leaves it, and a project with three shipped straights connected in a row.
+        // Start-up as App.OnStartup leaves it, and a project with three shipped straights connected in a row, as placing a line leaves them.
         private static (UIApplication app, List<FamilyInstance> line) ShippedLine()
         {
             var app = NewProject();
@@ -67,6 +67,7 @@ namespace BusbarPluginV2.Tests
                     modules.Add(doc.Create.NewFamilyInstance(new XYZ(x, 0, 0), symbol, StructuralType.NonStructural));
                     modules[i].LookupParameter("LineId").Set(LineId);
                     modules[i].LookupParameter("Line Name").Set(LineName);
+                    modules[i].LookupParameter("VELVEREN_PCN").Set((i + 1).ToString());   // the part number placement writes
                     if (i > 0) RevitHelper.ConnectElements(modules[i - 1], modules[i]);
                 }
                 return modules;
@@ -100,7 +101,7 @@ namespace BusbarPluginV2.Tests
 
             Assert.Empty(result.Warnings);
             var sheet = Assert.Single(result.Sheets);
-            Assert.Equal(LineName + " P1200101", sheet.Name);
+            Assert.Equal(LineName + " P2", sheet.Name);
             Assert.Equal("VELVEREN_Sheet", TitleBlock(sheet).Symbol.FamilyName);
             var view = (View3D)doc.GetElement(sheet.GetAllPlacedViews().Single());
             Assert.True(line.All(m => !m.IsHidden(view)));

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -109,14 +108,14 @@ namespace BusbarPluginV2.Tests
             Assert.Contains("A4", notes);
         }
 
-        [Fact]   // the form's Create with its defaults: iso view and the BOM of the plug-in's columns
-        public void J41_line_sheet_holds_the_isometric_view_and_the_bom_of_this_line()
+        [Fact]   // the form's Create with its defaults: iso, top and front views and the BOM of the plug-in's columns
+        public void J41_line_sheet_holds_the_line_views_and_the_bom_of_this_line()
         {
             var (app, line) = ShippedLine();
             Document doc = app.ActiveUIDocument.Document;
             var options = new BusbarSheetOptions
             {
-                LineId = LineId, LineName = LineName, CreateSchedule = true,
+                LineId = LineId, LineName = LineName, CreateTopView = true, CreateFrontView = true, CreateSchedule = true,
                 LineElementIds = line[1].GetAllConnectedElements().Select(e => e.Id).ToList(),
                 ScheduleParameterNames = PluginDataStore.ProductListFormParameters.Where(p => p.Status == 1 && p.Visible == 1)
                     .OrderBy(p => p.ColumnIndex).Select(p => p.ParameterName).ToList()
@@ -133,7 +132,7 @@ namespace BusbarPluginV2.Tests
 
             Assert.Empty(result.Warnings);
             Assert.Equal("VELVEREN_Sheet", TitleBlock(result.Sheet).Symbol.FamilyName);
-            Assert.IsType<View3D>(doc.GetElement(result.Sheet.GetAllPlacedViews().Single()));
+            Assert.Equal(3, result.Sheet.GetAllPlacedViews().Count(v => doc.GetElement(v) is View3D));
             var schedule = (ViewSchedule)doc.GetElement(new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance))
                 .Cast<ScheduleSheetInstance>().Single(s => s.OwnerViewId == result.Sheet.Id).ScheduleId);
             Assert.Equal(LineId, schedule.Definition.GetFilter(0).GetStringValue());
@@ -174,7 +173,7 @@ namespace BusbarPluginV2.Tests
             var product = PluginDataStore.Products.Single(p => FamilyFileResolver.ResolveFamilyName(p) == "KXII_Straight");
             Assert.True(FamilyFileResolver.EnsureOnDisk(product, FamilyFileResolver.ResolveFamilyRfaPath(product, "E-LINE KXII"), out _));
             Document doc = app.ActiveUIDocument.Document;
-            var handler = SavedProjectsInsertHandler.Instance;
+            var handler = new SavedProjectsInsertHandler();
             var created = new List<CreatedElementData>();
             using (var tx = new Transaction(doc, "VELVEREN - Insert Saved Line"))
             {
@@ -196,7 +195,7 @@ namespace BusbarPluginV2.Tests
                 tx.Commit();
             }
 
-            var placed = Placed(app.ActiveUIDocument.Document);
+            var placed = Placed(doc);
             Assert.Equal(3, placed.Length);
             for (int i = 0; i < 3; i++)
             {

@@ -60,10 +60,12 @@ namespace BusbarPluginV2.Tests
                 var symbol = (FamilySymbol)doc.GetElement(family.GetFamilySymbolIds().First());
                 symbol.Activate();
                 var modules = new List<FamilyInstance>();
+                double length = 0;
                 for (int i = 0; i < 3; i++)
                 {
-                    double x = i == 0 ? 0 : StandInDocuments.Connectors(modules[i - 1]).Max(c => c.Origin.X);
-                    modules.Add(doc.Create.NewFamilyInstance(new XYZ(x, 0, 0), symbol, StructuralType.NonStructural));
+                    modules.Add(doc.Create.NewFamilyInstance(new XYZ(i * length, 0, 0), symbol, StructuralType.NonStructural));
+                    var ends = StandInDocuments.Connectors(modules[0]).Select(c => c.Origin.X).ToList();
+                    length = ends.Max() - ends.Min();
                     modules[i].LookupParameter("LineId").Set(LineId);
                     modules[i].LookupParameter("Line Name").Set(LineName);
                     modules[i].LookupParameter("VELVEREN_PCN").Set((i + 1).ToString());   // the part number placement writes

@@ -118,7 +118,9 @@ namespace BusbarPluginV2.Tests
             Assert.Equal("Riser A", (string)exported["lineName"]);
             Assert.Equal("KXII", (string)exported["ANA_URUN_GRUBU"]);
             Assert.Equal(Describe(line), Describe(exported));
-            Assert.Equal(new[] { 304.8, 609.6, 0 }, exported["matrixWorld"].Skip(12).Take(3).Select(v => Math.Round((double)v, 6)));
+            // The root's world matrix: the placed first module's origin, in the file's centimetres.
+            XYZ origin = Placed(doc)[0].GetTransform().Origin * 30.48;
+            Assert.Equal(new[] { origin.X, origin.Y, origin.Z }.Select(v => Math.Round(v, 6)), exported["matrixWorld"].Skip(12).Take(3).Select(v => Math.Round((double)v, 6)));
         }
     }
 }

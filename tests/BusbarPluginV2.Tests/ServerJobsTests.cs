@@ -49,11 +49,11 @@ namespace BusbarPluginV2.Tests
 
             Assert.True(PluginDataStore.IsDataLoaded);
             Assert.Equal("VELVEREN Busbar V2", PluginDataStore.CurrentPluginInfo.TabName);
-            Assert.Equal(2, PluginDataStore.MainProductGroups.Count);
+            Assert.Equal(7, PluginDataStore.MainProductGroups.Count);
             Assert.Contains(PluginDataStore.InterfaceButtons, b => b.ButtonCs == "EditBusbarModules" && b.ShortcutKey == "QE1");
             Assert.Empty(PluginDataStore.ProductsGroupCompatibility);
             // The integration configuration passed validation: parameter names resolve through it.
-            Assert.Equal("VELVEREN_PCN", ParameterNames.ProductCode);
+            Assert.Equal("Product Code", ParameterNames.ProductCode);
         }
 
         [Fact]

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using BusbarPluginV2.Tests.Support;
+using BusbarPluginV2_R19_R20_R21.Data;
+using BusbarPluginV2_R19_R20_R21.Helpers;
+using BusbarPluginV2_R19_R20_R21.Managers;
+using BusbarPluginV2_R19_R20_R21.Models;
+using Xunit;
+
+namespace BusbarPluginV2.Tests
+{
+    /// <summary>
+    /// Jobs that change a placed line, on the shipped server data: J27 the per-element step of
+    /// EditBusbarManager.Edit (Edit opens the combination form), J44 the BOM list's property edit
+    /// (BusbarElementPropertyService, as the quantity form calls it on its row's elements).
+    /// </summary>
+    [Collection("PluginServer")]
+    public class EditJobsTests : IDisposable
+    {
+        public void Dispose() => RoutingJobsTests.SignOut();
+
+        // Two shipped straight modules of the group, end to end and connected, on one line.
+        private static (Document doc, List<FamilyInstance> line) ShippedLine(BusbarMainProductGroup group)
+        {
+            Document doc = new Application().NewProjectDocument(null);
+            BusbarPluginProduct std = PluginDataStore.Products.Single(p => p.Id == group.StdId);
+            FamilySymbol symbol = RevitHelper.LoadFamilySymbol(doc, FamilyFileResolver.ResolveFamilyName(std), "Standard", group.ProductGroupName);
+            var line = StandInDocuments.InTransaction(doc, () =>
+            {
+                symbol.Activate();
+                var first = StandInDocuments.Place(doc, symbol, XYZ.Zero);
+                var second = StandInDocuments.Place(doc, symbol, StandInDocuments.Connectors(first).Max(c => c.Origin.X) * XYZ.BasisX);
+                StandInDocuments.ConnectNearest(first, second);
+                foreach (var fi in new[] { first, second })
+                {
+                    fi.LookupParameter("LineId").Set("Line-1");
+                    fi.LookupParameter("Line Name").Set("Feeder A");
+                }
+                return new List<FamilyInstance> { first, second };
+            });
+            return (doc, line);
+        }
+
+        [Fact]
+        public void J27_edit_writes_the_new_combination_and_one_new_line_id_on_every_module()   // Edit names VELVERENDialog: its per-element step
+        {
+            BusbarMainProductGroup group = RoutingJobsTests.Shipped();
+            var (doc, line) = ShippedLine(group);
+            var manager = new EditBusbarManager(doc, null);
+            EditBusbarManager.Selected = line[0];
+            CombinationEntry now = (CombinationEntry)typeof(EditBusbarManager).GetMethod("ReadCurrentValuesFromSegment", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(manager, new object[] { RevitHelper.GetAllConnectedElements(line[0]) });
+            Assert.Equal(("E-LINE KXII", "Feeder A"), (now.ProductGroupName, now.LineName));   // the form's pre-fill
+
+            // The form returns the edited combination; the transaction applies it to the line.
+            CombinationEntry edited = RoutingJobsTests.Combination(group, "Feeder B", spec: 1, conductor: 1);
+            typeof(EditBusbarManager).GetField("_combo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, edited);
+            typeof(EditBusbarManager).GetField("Line_Id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, "Line-2");
+            StandInDocuments.InTransaction(doc, () =>
+            {
+                foreach (Element e in RevitHelper.GetAllConnectedElements(line[0]))
+                    typeof(EditBusbarManager).GetMethod("ApplyComboToElement", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { e });
+                return 0;
+            });
+
+            foreach (FamilyInstance fi in line)
+            {
+                CombinationEntry read = manager.ReadCurrentValues(fi);
+                Assert.Equal(("Feeder B", "Copper", "1000", "6"), (read.LineName, read.Material, read.Amper, read.Conductor));
+                Assert.Equal("Line-2", fi.LookupParameter("LineId").AsString());
+                // Width and the conductor's height (mm), the height on the side nearer the catalogue height.
+                var sizes = new[] { "D_Width", "D_Height" }.Select(n => Math.Round(fi.LookupParameter(n).AsDouble() * 304.8, 3)).OrderBy(v => v);
+                Assert.Equal(new[] { double.Parse(edited.Width), double.Parse(edited.Height) }.OrderBy(v => v), sizes);
+            }
+        }
+
+        [Fact]
+        public void J44_bulk_edit_writes_the_value_to_every_element_of_the_row()
+        {
+            BusbarMainProductGroup group = RoutingJobsTests.Shipped();
+            var (doc, _) = ShippedLine(group);
+            var collector = new BusbarQuantityCollector(doc);
+            BusbarQuantityRow row = Assert.Single(collector.BuildProductRows(collector.GetAllBusbarElements()));
+            Assert.Equal(2, row.SourceElementIds.Count);
+
+            // Properties tab: the first element's properties; the edited Line Name is committed.
+            BusbarPropertyEntry entry = BusbarElementPropertyService.ReadProperties(doc, doc.GetElement(row.SourceElementIds[0]))
+                .Single(e => e.ParameterName == "Line Name");
+            Assert.Equal("Feeder A", entry.Value);
+            entry.DraftValue = "Feeder B";
+            entry.Commit();
+            using (var tx = new Transaction(doc, "VELVEREN - Edit '" + entry.ParameterName + "'"))
+            {
+                tx.Start();
+                BusbarElementPropertyService.WriteValue(doc, row.SourceElementIds.Select(doc.GetElement), entry);
+                tx.Commit();
+            }
+
+            Assert.All(row.SourceElementIds, id => Assert.Equal("Feeder B", doc.GetElement(id).LookupParameter("Line Name").AsString()));
+            Assert.Equal("Feeder B", Assert.Single(collector.BuildProductRows(row.SourceElementIds.Select(doc.GetElement))).Values["LineName"]);
+        }
+    }
+}

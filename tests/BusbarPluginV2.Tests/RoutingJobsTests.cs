@@ -80,7 +80,8 @@ namespace BusbarPluginV2.Tests
         public void J09_created_combination_is_selected_offered_in_the_ribbon_combo_and_picked_back_from_it()
         {
             BusbarMainProductGroup group = Shipped();
-            // The ribbon's combo as RibbonManager makes it from the server's ComboBoxData row, with App's handler.
+            // The ribbon's combo as RibbonManager makes it from the server's ComboBoxData row (CreateUI names WPF
+            // image types), with the handler App.OnStartup attaches.
             var ribbon = new UIControlledApplication(new Application());
             ribbon.CreateRibbonTab("VELVEREN Busbar V2");
             string comboName = PluginDataStore.InterfaceButtons.Single(b => b.ButtonConstructor == UI_RibbonItemType.ComboBoxData).ButtonName;
@@ -174,7 +175,7 @@ namespace BusbarPluginV2.Tests
                 Assert.True(FamilyFileResolver.EnsureOnDisk(product, FamilyFileResolver.ResolveFamilyRfaPath(product, group.ProductGroupName), out string error), error);
                 FamilySymbol symbol = handler.LoadOrGetSymbol(doc);
                 typeof(BusbarProductPlaceHandler).GetMethod("PlaceStandalone", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(handler, new object[] { uidoc, doc, symbol, handler.SkipCombinationParameters, null, 0.0 });
+                    .Invoke(handler, new object[] { uidoc, doc, symbol, handler.SkipCombinationParameters, doc.GetElement(handler.StandaloneLevelId) as Level, handler.StandaloneElevationMm });
 
                 FamilyInstance placed = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
                 Assert.True(placed.GetTransform().Origin.IsAlmostEqualTo(new XYZ(4, 2, 0)));

@@ -155,6 +155,7 @@ namespace BusbarPluginV2.Tests
             Assert.All(sections, s => Assert.Equal("Line-7", s.LookupParameter("LineId").AsString()));
             Assert.Equal(new[] { 0, 0, 1 }, sections.Select(s => s.LookupParameter(ParameterNames.SpecialEditionA).AsInteger()));
             Assert.Equal(1200, sections[2].LookupParameter(ParameterNames.ACustom).AsDouble() * 304.8, 6);
+            Assert.Equal(sections[1].Id, sections[0].GetDirectlyConnectedElements().Single().Id);   // full sections joined
         }
 
         [Fact]

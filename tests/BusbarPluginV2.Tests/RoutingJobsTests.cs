@@ -127,7 +127,6 @@ namespace BusbarPluginV2.Tests
         {
             BusbarMainProductGroup group = Shipped();
             Document doc = new Application().NewProjectDocument(null);
-            Active(doc);
             // A drawn route: the route's duct type is the product group.
             Element stub = doc.GetElement(DrawRouteHandler.PlaceStub(doc, Combination(group, "Feeder A"), null));
             var tx = new Transaction(doc, "Split Method");

@@ -35,8 +35,7 @@ namespace BusbarPluginV2.Tests
         // store), with the designer signed in as the start-up's saved session does it.
         internal static BusbarMainProductGroup Shipped(string group = "E-LINE KXII")
         {
-            PluginDataStore.IsDataLoaded = false;
-            PluginServerHost.Loaded();
+            PluginServerHost.Shipped();
             var api = new ApiService();
             Assert.Equal("Successful", api.LoginAsync("designer@demo-engineering.example", "Busbar-2021").GetAwaiter().GetResult().Status);
             PluginDataStore.PluginUserInfo = api.GetPluginUserAsync("designer@demo-engineering.example").GetAwaiter().GetResult();

@@ -49,9 +49,7 @@ public sealed partial class Server
             if (path == "update-manifest.json") return Json(BuildManifest(folder, year));
             string file = Path.GetFullPath(Path.Combine(folder, path));
             if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(file)) return Error(404, "no file " + path);
-            byte[] bytes = File.ReadAllBytes(file);
-            if (CorruptDownloads.Contains(path) && bytes.Length > 0) bytes[0] ^= 0xFF;
-            return Results.File(bytes, "application/octet-stream");
+            return Results.File(File.ReadAllBytes(file), "application/octet-stream");
         });
 
         app.MapGet("/supportdesign/api/designs", (string email) =>

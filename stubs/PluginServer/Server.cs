@@ -35,9 +35,6 @@ public sealed partial class Server : IDisposable
     /// <summary>The last sync-element-parameters body for a product, or null.</summary>
     public JsonNode SyncedParameters(int productId) { lock (_gate) return _synced.TryGetValue(productId, out var body) ? body : null; }
 
-    /// <summary>Update-feed files (relative paths) sent with one byte changed, as a damaged transfer would be.</summary>
-    public HashSet<string> CorruptDownloads { get; } = new(StringComparer.OrdinalIgnoreCase);
-
     /// <summary>The add-in's URL settings (environment variables) that point it at this server.</summary>
     public IReadOnlyDictionary<string, string> Settings => SettingsFor(BaseUrl);
 

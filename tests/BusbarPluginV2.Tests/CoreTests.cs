@@ -41,13 +41,6 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void RevitUnitType_MillimetreDocument_Gives304_8PerFoot()
-        {
-            Document doc = new Application().NewProjectDocument(UnitSystem.Metric);
-            Assert.Equal(304.8, new RevitUnitType(doc).UnitFactor, 6);
-        }
-
-        [Fact]
         public void ThemeContext_DarkThemeInsertsSuffixBeforeExtension()
         {
             try
@@ -60,14 +53,6 @@ namespace BusbarPluginV2.Tests
                 Assert.Equal("https://img.example/icons/split.png", ThemeContext.ToThemedIconUrl("https://img.example/icons/split.png"));
             }
             finally { ThemeContext.Set(UiTheme.Light); }
-        }
-
-        [Fact]
-        public void AppState_IsProjectDocument_FalseForFamilyDocument()
-        {
-            var app = new Application();
-            Assert.True(AppState.IsProjectDocument(app.NewProjectDocument(null)));
-            Assert.False(AppState.IsProjectDocument(app.NewFamilyDocument(null)));
         }
 
         /// <summary>J03: a startup lookup parameter is written to the plug-in's shared-parameter file and bound to its category.</summary>

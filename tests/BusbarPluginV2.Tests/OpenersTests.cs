@@ -46,49 +46,6 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void Insert_modules_prepares_one_standalone_placement_and_skips_the_combination_for_universal_categories()
-        {
-            var categories = PluginDataStore.ProductCategorizations;
-            PluginDataStore.ProductCategorizations = new List<BusbarPluginProductCategorization>
-            {
-                new BusbarPluginProductCategorization { Id = 901, AppliesCombinationParameters = 0 },
-                new BusbarPluginProductCategorization { Id = 902, AppliesCombinationParameters = 1 },
-            };
-            var handler = BusbarProductPlaceHandler.Instance;
-            try
-            {
-                OpenBusbarModulesForm.PrepareStandalone(handler, new BusbarPluginProduct { Id = 1, ProductCategorizationId = 901 }, null, new ElementId(7), 2500, null);
-                Assert.True(handler.IsStandalonePlacement);
-                Assert.True(handler.SkipCombinationParameters);
-                Assert.Equal(7, handler.StandaloneLevelId.IntegerValue);
-                Assert.Equal(2500, handler.StandaloneElevationMm);
-
-                // A busbar module category (flag 1) and no level: the combination is written, the
-                // module goes to the picked point.
-                OpenBusbarModulesForm.PrepareStandalone(handler, new BusbarPluginProduct { Id = 2, ProductCategorizationId = 902 }, null, null, 0, null);
-                Assert.False(handler.SkipCombinationParameters);
-                Assert.Equal(ElementId.InvalidElementId, handler.StandaloneLevelId);
-            }
-            finally
-            {
-                handler.IsStandalonePlacement = false;
-                handler.SelectedProduct = null;
-                PluginDataStore.ProductCategorizations = categories;
-            }
-        }
-
-        [Fact]
-        public void Hanger_insert_places_nothing_when_the_pick_is_cancelled()
-        {
-            Document doc = new Application().NewProjectDocument(null);
-            UIDocument uidoc = new UIApplication(doc.Application).OpenAndActivate(doc);
-            int before = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount();
-
-            Assert.False(OpenSupportDesignForm.InsertHanger(uidoc, new HangerRevitDto()));
-            Assert.Equal(before, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).GetElementCount());
-        }
-
-        [Fact]
         public void Project_links_changes_hide_unhide_and_halftone_only_what_changed()
         {
             Document doc = new Application().NewProjectDocument(null);

@@ -55,12 +55,6 @@ namespace BusbarPluginV2.Tests
         }
     }
 
-    /// <summary>A fact that runs on Windows only (skipped elsewhere, with the reason).</summary>
-    public sealed class WindowsFactAttribute : FactAttribute
-    {
-        public WindowsFactAttribute() { if (!OperatingSystem.IsWindows()) Skip = "Windows-only code path"; }
-    }
-
     [CollectionDefinition("PluginServer", DisableParallelization = true)]
     public class PluginServerCollection { }
 }

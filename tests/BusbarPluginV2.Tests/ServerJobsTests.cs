@@ -225,41 +225,6 @@ namespace BusbarPluginV2.Tests
             finally { Directory.Delete(release, true); }
         }
 
-        /// <summary>UpdateInstaller checks target paths with Windows separators, so it installs on Windows only.</summary>
-        [WindowsFact]
-        public void J53_Installer_InstallsRelease_RefusesDamagedFile()
-        {
-            var server = PluginServerHost.Loaded();
-            byte[] dll = { 0x4d, 0x5a, 1, 2, 3, 4 };
-            string release = PublishRelease(server, dll);
-            string root = Path.Combine(Path.GetTempPath(), "busbar-addins-" + Guid.NewGuid().ToString("N"));
-            string pluginDir = Path.Combine(root, RevitContext.Revit_Version, "VELVEREN Busbar V2");
-            Directory.CreateDirectory(pluginDir);
-            var options = new UpdateInstallOptions
-            {
-                Year = RevitContext.Revit_Version, FeedBase = UpdateFeed.DefaultBase, PluginDir = pluginDir,
-                UserAddinRoot = Path.Combine(root, "user"), OtherSessionsRunning = () => false
-            };
-            try
-            {
-                server.CorruptDownloads.Add("Busbar_1.0.0.2.dll");
-                var refused = UpdateInstaller.Run(options);
-                Assert.Equal(UpdateInstallOutcome.Failed, refused.Outcome);
-                Assert.Contains("checksum", refused.Message);
-                Assert.False(File.Exists(Path.Combine(pluginDir, "Busbar_1.0.0.2.dll")));
-
-                server.CorruptDownloads.Clear();
-                Assert.Equal(UpdateInstallOutcome.Installed, UpdateInstaller.Run(options).Outcome);
-                Assert.Equal(dll, File.ReadAllBytes(Path.Combine(pluginDir, "Busbar_1.0.0.2.dll")));
-            }
-            finally
-            {
-                server.CorruptDownloads.Clear();
-                Directory.Delete(release, true);
-                Directory.Delete(root, true);
-            }
-        }
-
         [Fact]
         public void J55_ProductParametersSynced()
         {

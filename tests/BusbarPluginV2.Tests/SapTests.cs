@@ -10,6 +10,7 @@ using Autodesk.Revit.DB.Structure;
 using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport;
+using BusbarPluginV2_R19_R20_R21.Entegrations.SapExport.Models;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
@@ -33,33 +34,49 @@ namespace BusbarPluginV2.Tests
             symbol.Activate();
             var instance = doc.Create.NewFamilyInstance(XYZ.Zero, symbol, StructuralType.NonStructural);
             instance.LookupParameter("Line Name").Set("Riser 1");
-            if (materialNumber != null) instance.LookupParameter("VELVEREN_PCN").Set(materialNumber);
+            if (materialNumber != null) instance.LookupParameter(AppConfiguration.SapParameters.MaterialNumberParameter).Set(materialNumber);
             return instance;
         }
 
+        /// <summary>J46 as OpenSapExportForm and the auto-mode SapExportForm run it (one quotation group).</summary>
         [Fact]
         public async Task J46_QuotationCreatedAndConfirmed_UnknownMaterialReportedNotSent()
         {
             var server = PluginServerHost.Loaded();
             Document doc = new Application().NewProjectDocument(null);
-            var elements = new List<Element>();
+            FamilyInstance unknown;
             using (var t = new Transaction(doc, "Busbar line"))
             {
                 t.Start();
-                elements.Add(Place(doc, "KXII_Straight"));
-                elements.Add(Place(doc, "KXII_Elbow"));
-                elements.Add(Place(doc, "KXII_Straight", "1299999"));
+                Place(doc, "KXII_Straight");
+                Place(doc, "KXII_Straight");
+                unknown = Place(doc, "KXII_Straight", "1299999");
                 t.Commit();
             }
             string quotation = "1137" + new Random().Next(1000, 9999);
 
-            var result = await new CompleteSapIntegration().SendSelectedElementsToSapAsync(
-                quotation, "DEFAULTUSER", "sap-password", AppConfiguration.SapApiBaseUrl, elements);
+            using var extractor = new AutoBusbarDataExtractor(doc);
+            var lines = OpenSapExportForm.CollectLines(doc, extractor);
+            extractor.SetLineOrder(lines.Keys.ToList());
+            var extracted = await extractor.ExtractGroupedQuotationItemsAsync();
+            Assert.True(extracted.IsSuccess, extracted.ErrorMessage);
+            Assert.Equal(unknown.Id.IntegerValue, Assert.Single(extracted.RejectedElements).ElementId);
+            using var sap = new SapClientService(AppConfiguration.CreateSapClientConfig("DEFAULTUSER", "sap-password"), AppConfiguration.PreValidationApiUrl);
+            var validated = await sap.PreValidateQuotationAsync(new CreateQuotationRequest
+            {
+                QuotationNumber = quotation, Language = AppConfiguration.DefaultLanguageCode,
+                Items = extracted.QuotationItems.Where(x => !x.IsLineSeparator).ToList(),
+                SapCredentials = new SapCredentials { Username = "DEFAULTUSER", Password = "sap-password" }
+            });
+            Assert.True(validated.IsSuccess, validated.ErrorMessage);
+            var created = await sap.CreateQuotationAsync(validated.Data);   // waits the monitor's 30 s before its one status check
 
-            Assert.True(result.Success, result.ErrorMessage);
-            Assert.Contains("1299999", result.WarningMessage);
-            var sent = server.Quotations[quotation]["Items"].AsArray().Select(i => (string)i["MaterialNumber"]).ToList();
-            Assert.Equal(new[] { "000000000001200101", "000000000001200102" }, sent);
+            Assert.True(created.IsSuccess && created.Data.Success, created.ErrorMessage);
+            Assert.Equal(new[] { "Riser 1" }, lines.Keys);
+            // The line's two equal modules go as one item of two.
+            var sent = Assert.Single(server.Quotations[quotation]["Items"].AsArray());
+            Assert.Equal("000000000001200101", (string)sent["MaterialNumber"]);
+            Assert.Equal(2, (double)sent["Quantity"]);
         }
 
         [Fact]

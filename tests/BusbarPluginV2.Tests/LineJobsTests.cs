@@ -140,16 +140,21 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J45_voltage_drops_along_the_line_from_the_source()
+        public void J45_tap_off_load_drops_the_voltage_from_the_source_up_to_its_module()
         {
             var (doc, line) = Line();
-            var result = VoltageDropManager.Calculate(doc, line[0], 400);
+            // As VoltageDropEventHandler calls it: 10 kW at cos φ 0.95 on the middle module, I = P / (√3 U cos φ).
+            double amps = 10000 / (Math.Sqrt(3) * 400 * 0.95);
+            var result = VoltageDropManager.Calculate(doc, line[0], 400, new Dictionary<long, double> { [line[1].Id.IntegerValue] = amps }, 0.95, 0.31);
 
             Assert.True(result.Success, result.Error);
-            Assert.Equal(3, result.ElementCount);
-            Assert.Equal(0.9144, result.TotalLineLengthM, 6);
-            for (int i = 1; i < 3; i++) Assert.Equal(result.Rows[i - 1].EndVoltageV, result.Rows[i].InputVoltageV, 9);
-            Assert.True(result.EndVoltageV < 400 && result.TotalDropV > 0);
+            var rows = result.Rows;   // from the source end, the loaded module second
+            Assert.Equal(new[] { amps, amps, 0 }, rows.Select(r => r.SectionCurrentA));
+            Assert.Equal(line[1].Id, rows[1].Id);
+            Assert.Equal(rows[0].EndVoltageV, rows[1].InputVoltageV, 9);
+            Assert.True(rows[1].EndVoltageV < rows[0].EndVoltageV && rows[0].EndVoltageV < 400);
+            Assert.Equal(0, rows[2].DropV);
+            Assert.Equal(400 - rows[1].EndVoltageV, result.TotalDropV, 9);
         }
 
         [Fact]

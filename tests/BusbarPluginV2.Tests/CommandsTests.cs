@@ -173,7 +173,7 @@ namespace BusbarPluginV2.Tests
                 var tx = new Transaction(doc, "place");
                 tx.Start();
                 FamilySymbol std = TestLine.Load(doc, "TST-STD");
-                FamilyInstance first = TestLine.Place(doc, std, 0);
+                FamilyInstance first = TestLine.Place(doc, std, 5, 3, 90);
                 BusbarProductPlaceHandler.ApplyCombinationParameters(first, doc);
                 typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, first);
                 typeof(BusbarProductPlaceHandler).GetProperty("LastOpenConnector").SetValue(null,
@@ -188,7 +188,8 @@ namespace BusbarPluginV2.Tests
                 tx.Commit();
 
                 Assert.Equal(second.Id, first.GetDirectlyConnectedElements().Single().Id);
-                Assert.True(second.GetTransform().Origin.IsAlmostEqualTo(target.Origin * 2));
+                // One module length on from the open end, in the first module's direction.
+                Assert.True(second.GetTransform().Origin.IsAlmostEqualTo(target.Origin * 2 - first.GetTransform().Origin));
                 foreach (FamilyInstance fi in new[] { first, second })
                 {
                     Assert.Equal("Feeder A", fi.LookupParameter("Line Name").AsString());

@@ -5,13 +5,16 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Helpers;
+using BusbarPluginV2_R19_R20_R21.Managers;
 using BusbarPluginV2_R19_R20_R21.Models;
 using BusbarPluginV2_R19_R20_R21.Services;
+using BusbarPluginV2.Tests.Support;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
@@ -172,17 +175,32 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J50_LineContents_SavedAndDeleted()
         {
-            PluginServerHost.Loaded();
+            var server = PluginServerHost.Loaded();
+            // Two lines of the shipped straight: L1 of two connected modules, L2 of one.
+            var doc = StandInDocuments.NewProject(out _);
+            var symbol = StandInDocuments.LoadSymbol(doc, File.ReadAllText(Path.Combine(server.DataDir, "families", "KXII_Straight.json")));
+            var modules = new[] { 0, 9.84252, 30 }.Select(x => StandInDocuments.Place(doc, symbol, new XYZ(x, 0, 0))).ToList();
+            StandInDocuments.ConnectNearest(modules[0], modules[1]);
+            StandInDocuments.InTransaction(doc, () =>
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    modules[i].LookupParameter("LineId").Set(i < 2 ? "Line-1" : "Line-2");
+                    modules[i].LookupParameter("Line Name").Set(i < 2 ? "L1" : "L2");
+                }
+                return true;
+            });
+
+            // What OpenSavedProjectsForm extracts, saved as the form's Save does.
             var api = new ApiService();
             int projectId = api.AddPluginProjectAsync(new PluginProject { ProjectName = "Plant B", PluginId = 1, BimUserId = 1 }).GetAwaiter().GetResult().Id;
-            var saved = api.AddProjectContentsAsync(new List<AddProjectContentDto>
-            {
-                new AddProjectContentDto { ProjectId = projectId, LineName = "L1", LineContent = "{\"lines\":[1]}" },
-                new AddProjectContentDto { ProjectId = projectId, LineName = "L2", LineContent = "{\"lines\":[2]}" }
-            }).GetAwaiter().GetResult();
+            var saved = api.AddProjectContentsAsync(BusbarLineSerializer.ExtractLines(doc)
+                .Select(l => new AddProjectContentDto { ProjectId = projectId, LineName = l.Key, LineContent = l.Value }).ToList()).GetAwaiter().GetResult();
             Assert.Equal(2, saved.Count);
+            var stored = api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult();
+            Assert.Equal(2, BusbarLineSerializer.Deserialize(stored.Single(c => c.LineName == "L1").LineContent).Count);
 
-            Assert.True(api.DeleteProjectContentAsync(saved[0].Id).GetAwaiter().GetResult());
+            Assert.True(api.DeleteProjectContentAsync(saved.Single(c => c.LineName == "L1").Id).GetAwaiter().GetResult());
             Assert.Equal("L2", api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult().Single().LineName);
             Assert.True(api.DeleteProjectContentsAsync(projectId).GetAwaiter().GetResult());
             Assert.Empty(api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult());

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
@@ -244,16 +246,29 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_ProductParametersSynced()
+        public void J55_ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
         {
             var server = PluginServerHost.Loaded();
-            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new
+            var product = PluginDataStore.Products.First(p => p.Id == 1);
+            string rfa = Path.Combine(Path.GetTempPath(), "busbar-upload-" + Guid.NewGuid().ToString("N"), "KXII_Straight.rfa");
+            try
             {
-                ProductId = 1,
-                Parameters = new[] { new { Name = "A custom", DefaultValue = "3000", MinValue = "300", MaxValue = "3000", IsEditable = true } }
-            });
-            Assert.True(new ApiService().SyncProductParametersAsync(body).GetAwaiter().GetResult());
-            Assert.Equal("A custom", (string)server.SyncedParameters(1)["Parameters"][0]["Name"]);
+                Assert.True(FamilyFileResolver.EnsureOnDisk(product, rfa, out string error), error);
+                Document family = new Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(rfa), new OpenOptions());
+                var command = typeof(UploadProductParameters);
+                object parameters = command.GetMethod("ReadFamilyParameters", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new UploadProductParameters(), new object[] { family });
+                family.Close(false);
+                object request = Activator.CreateInstance(command.GetNestedType("SyncEnhancedRequest", BindingFlags.NonPublic));
+                request.GetType().GetProperty("ProductId").SetValue(request, product.Id);
+                request.GetType().GetProperty("Parameters").SetValue(request, parameters);
+
+                Assert.True(new ApiService().SyncProductParametersAsync(Newtonsoft.Json.JsonConvert.SerializeObject(request)).GetAwaiter().GetResult());
+                var synced = server.SyncedParameters(1)["Parameters"].AsArray();
+                Assert.Contains(synced, p => (string)p["Name"] == "VELVEREN_PCN" && (string)p["DefaultValue"] == "1200101" && (bool)p["IsEditable"]);
+                Assert.Equal(((System.Collections.ICollection)parameters).Count, synced.Count);
+            }
+            finally { Directory.Delete(Path.GetDirectoryName(rfa), true); }
         }
 
         [Fact]

@@ -33,7 +33,6 @@ namespace BusbarPluginV2.Tests
             "{\"Name\":\"Position\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"LineId\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"Line Name\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
-            "{\"Name\":\"VELVEREN_PCN\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}," +
             "{\"Name\":\"EL_NominalCurrent\",\"StorageType\":\"Double\",\"IsInstance\":true,\"Value\":1000}," +
             "{\"Name\":\"Count\",\"StorageType\":\"Integer\",\"IsInstance\":true,\"Value\":0}," +
             "{\"Name\":\"Host\",\"StorageType\":\"ElementId\",\"IsInstance\":true,\"Value\":null}," +

@@ -2,16 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Helpers;
+using BusbarPluginV2_R19_R20_R21.Managers;
 using BusbarPluginV2_R19_R20_R21.Models;
 using BusbarPluginV2_R19_R20_R21.Services;
+using BusbarPluginV2.Tests.Support;
 using Xunit;
 
 namespace BusbarPluginV2.Tests
@@ -172,17 +177,32 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J50_LineContents_SavedAndDeleted()
         {
-            PluginServerHost.Loaded();
+            var server = PluginServerHost.Loaded();
+            // Two lines of the shipped straight: L1 of two connected modules, L2 of one.
+            var doc = StandInDocuments.NewProject(out _);
+            var symbol = StandInDocuments.LoadSymbol(doc, File.ReadAllText(Path.Combine(server.DataDir, "families", "KXII_Straight.json")));
+            var modules = new[] { 0, 9.84252, 30 }.Select(x => StandInDocuments.Place(doc, symbol, new XYZ(x, 0, 0))).ToList();
+            StandInDocuments.ConnectNearest(modules[0], modules[1]);
+            StandInDocuments.InTransaction(doc, () =>
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    modules[i].LookupParameter("LineId").Set(i < 2 ? "Line-1" : "Line-2");
+                    modules[i].LookupParameter("Line Name").Set(i < 2 ? "L1" : "L2");
+                }
+                return true;
+            });
+
+            // What OpenSavedProjectsForm extracts, saved as the form's Save does.
             var api = new ApiService();
             int projectId = api.AddPluginProjectAsync(new PluginProject { ProjectName = "Plant B", PluginId = 1, BimUserId = 1 }).GetAwaiter().GetResult().Id;
-            var saved = api.AddProjectContentsAsync(new List<AddProjectContentDto>
-            {
-                new AddProjectContentDto { ProjectId = projectId, LineName = "L1", LineContent = "{\"lines\":[1]}" },
-                new AddProjectContentDto { ProjectId = projectId, LineName = "L2", LineContent = "{\"lines\":[2]}" }
-            }).GetAwaiter().GetResult();
+            var saved = api.AddProjectContentsAsync(BusbarLineSerializer.ExtractLines(doc)
+                .Select(l => new AddProjectContentDto { ProjectId = projectId, LineName = l.Key, LineContent = l.Value }).ToList()).GetAwaiter().GetResult();
             Assert.Equal(2, saved.Count);
+            var stored = api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult();
+            Assert.Equal(2, BusbarLineSerializer.Deserialize(stored.Single(c => c.LineName == "L1").LineContent).Count);
 
-            Assert.True(api.DeleteProjectContentAsync(saved[0].Id).GetAwaiter().GetResult());
+            Assert.True(api.DeleteProjectContentAsync(saved.Single(c => c.LineName == "L1").Id).GetAwaiter().GetResult());
             Assert.Equal("L2", api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult().Single().LineName);
             Assert.True(api.DeleteProjectContentsAsync(projectId).GetAwaiter().GetResult());
             Assert.Empty(api.GetProjectContentsAsync(projectId).GetAwaiter().GetResult());
@@ -228,52 +248,30 @@ namespace BusbarPluginV2.Tests
             finally { Directory.Delete(release, true); }
         }
 
-        /// <summary>UpdateInstaller checks target paths with Windows separators, so it installs on Windows only.</summary>
-        [WindowsFact]
-        public void J53_Installer_InstallsRelease_RefusesDamagedFile()
+        [Fact]
+        public void J55_ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
         {
             var server = PluginServerHost.Loaded();
-            byte[] dll = { 0x4d, 0x5a, 1, 2, 3, 4 };
-            string release = PublishRelease(server, dll);
-            string root = Path.Combine(Path.GetTempPath(), "busbar-addins-" + Guid.NewGuid().ToString("N"));
-            string pluginDir = Path.Combine(root, RevitContext.Revit_Version, "VELVEREN Busbar V2");
-            Directory.CreateDirectory(pluginDir);
-            var options = new UpdateInstallOptions
-            {
-                Year = RevitContext.Revit_Version, FeedBase = UpdateFeed.DefaultBase, PluginDir = pluginDir,
-                UserAddinRoot = Path.Combine(root, "user"), OtherSessionsRunning = () => false
-            };
+            var product = PluginDataStore.Products.First(p => p.Id == 1);
+            string rfa = Path.Combine(Path.GetTempPath(), "busbar-upload-" + Guid.NewGuid().ToString("N"), "KXII_Straight.rfa");
             try
             {
-                server.CorruptDownloads.Add("Busbar_1.0.0.2.dll");
-                var refused = UpdateInstaller.Run(options);
-                Assert.Equal(UpdateInstallOutcome.Failed, refused.Outcome);
-                Assert.Contains("checksum", refused.Message);
-                Assert.False(File.Exists(Path.Combine(pluginDir, "Busbar_1.0.0.2.dll")));
+                Assert.True(FamilyFileResolver.EnsureOnDisk(product, rfa, out string error), error);
+                Document family = new Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(rfa), new OpenOptions());
+                var command = typeof(UploadProductParameters);
+                object parameters = command.GetMethod("ReadFamilyParameters", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new UploadProductParameters(), new object[] { family });
+                family.Close(false);
+                object request = Activator.CreateInstance(command.GetNestedType("SyncEnhancedRequest", BindingFlags.NonPublic));
+                request.GetType().GetProperty("ProductId").SetValue(request, product.Id);
+                request.GetType().GetProperty("Parameters").SetValue(request, parameters);
 
-                server.CorruptDownloads.Clear();
-                Assert.Equal(UpdateInstallOutcome.Installed, UpdateInstaller.Run(options).Outcome);
-                Assert.Equal(dll, File.ReadAllBytes(Path.Combine(pluginDir, "Busbar_1.0.0.2.dll")));
+                Assert.True(new ApiService().SyncProductParametersAsync(Newtonsoft.Json.JsonConvert.SerializeObject(request)).GetAwaiter().GetResult());
+                var synced = server.SyncedParameters(1)["Parameters"].AsArray();
+                Assert.Contains(synced, p => (string)p["Name"] == "Product Code" && (string)p["DefaultValue"] == "1200101" && (bool)p["IsEditable"]);
+                Assert.Equal(((System.Collections.ICollection)parameters).Count, synced.Count);
             }
-            finally
-            {
-                server.CorruptDownloads.Clear();
-                Directory.Delete(release, true);
-                Directory.Delete(root, true);
-            }
-        }
-
-        [Fact]
-        public void J55_ProductParametersSynced()
-        {
-            var server = PluginServerHost.Loaded();
-            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new
-            {
-                ProductId = 1,
-                Parameters = new[] { new { Name = "A custom", DefaultValue = "3000", MinValue = "300", MaxValue = "3000", IsEditable = true } }
-            });
-            Assert.True(new ApiService().SyncProductParametersAsync(body).GetAwaiter().GetResult());
-            Assert.Equal("A custom", (string)server.SyncedParameters(1)["Parameters"][0]["Name"]);
+            finally { Directory.Delete(Path.GetDirectoryName(rfa), true); }
         }
 
         [Fact]

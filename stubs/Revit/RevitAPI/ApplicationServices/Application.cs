@@ -154,26 +154,8 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
-        public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
-        public event EventHandler<DocumentSavingEventArgs> DocumentSaving;
-        public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
         public event EventHandler<DocumentSynchronizingWithCentralEventArgs> DocumentSynchronizingWithCentral;
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
-
-        // stand-in only: a host or test raises synchronisation with central (the stand-in has no central model).
-        public bool RaiseDocumentSynchronizingWithCentral(DB.Document doc, string comments = "")
-        {
-            var e = new DocumentSynchronizingWithCentralEventArgs { Document = doc, Comments = comments, Cancellable = true };
-            DocumentSynchronizingWithCentral?.Invoke(this, e);
-            return !e.IsCancelled();
-        }
-        public void RaiseDocumentSynchronizedWithCentral(DB.Document doc) =>
-            DocumentSynchronizedWithCentral?.Invoke(this, new DocumentSynchronizedWithCentralEventArgs { Document = doc });
-        // stand-in only: raises DocumentChanged for a document with the given ids.
-        public void RaiseDocumentChanged(DB.Document doc, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted) =>
-            DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc, added ?? new List<ElementId>(), modified ?? new List<ElementId>(), deleted ?? new List<ElementId>(), new List<string>()));
-        internal void RaiseSaving(DB.Document doc) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs { Document = doc });
-        internal void RaiseSaved(DB.Document doc) => DocumentSaved?.Invoke(this, new DocumentSavedEventArgs { Document = doc });
     }
 
     // The application as seen from OnStartup (UIControlledApplication.ControlledApplication): same data and events.
@@ -204,10 +186,6 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => App.DocumentOpened += value; remove => App.DocumentOpened -= value; }
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add => App.DocumentClosing += value; remove => App.DocumentClosing -= value; }
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed { add => App.DocumentClosed += value; remove => App.DocumentClosed -= value; }
-        public event EventHandler<DocumentCreatedEventArgs> DocumentCreated { add => App.DocumentCreated += value; remove => App.DocumentCreated -= value; }
-        public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add => App.DocumentChanged += value; remove => App.DocumentChanged -= value; }
-        public event EventHandler<DocumentSavingEventArgs> DocumentSaving { add => App.DocumentSaving += value; remove => App.DocumentSaving -= value; }
-        public event EventHandler<DocumentSavedEventArgs> DocumentSaved { add => App.DocumentSaved += value; remove => App.DocumentSaved -= value; }
         public event EventHandler<DocumentSynchronizingWithCentralEventArgs> DocumentSynchronizingWithCentral { add => App.DocumentSynchronizingWithCentral += value; remove => App.DocumentSynchronizingWithCentral -= value; }
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral { add => App.DocumentSynchronizedWithCentral += value; remove => App.DocumentSynchronizedWithCentral -= value; }
     }

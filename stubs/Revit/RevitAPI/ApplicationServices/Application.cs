@@ -13,9 +13,6 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public enum LanguageType { Unknown = -1, English_USA = 0, German = 1, Spanish = 2, French = 3, Italian = 4, Dutch = 5, Chinese_Simplified = 6, Chinese_Traditional = 7, Japanese = 8, Korean = 9, Russian = 10, Czech = 11, Polish = 12, Hungarian = 13, Brazilian_Portuguese = 14, English_GB = 15 }
-    public enum ProductType { Unknown = 0, Revit = 1, MEP = 2, Architecture = 3, Structure = 4, LT = 5 }
-
     public class Application : IDisposable
     {
         internal readonly List<DB.Document> OpenDocuments = new List<DB.Document>();
@@ -25,17 +22,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Application() { Create = new Autodesk.Revit.Creation.Application(); }
 
         public string VersionNumber { get; set; } = "2021";
-        public string VersionName { get; set; } = "Autodesk Revit 2021";
-        public string VersionBuild { get; set; } = "20210224_1515(x64)";
-        public string SubVersionNumber => VersionNumber + ".1";
-        public LanguageType Language { get; set; } = LanguageType.English_USA;
-        public ProductType Product => ProductType.Revit;
-        public string Username { get; set; } = Environment.UserName;
-        public string CurrentUsersDataFolderPath => Path.Combine(Path.GetTempPath(), "RevitStandIn", VersionNumber);
         public double ShortCurveTolerance => 0.00256;
-        public double VertexTolerance => 0.0005;
-        public double AngleTolerance => 0.00174532925199433;
-        public bool IsValidObject => true;
         public Autodesk.Revit.Creation.Application Create { get; }
         // stand-in only: set by the host for the add-in it runs (UIControlledApplication.ActiveAddInId reads it too).
         public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
@@ -48,8 +35,6 @@ namespace Autodesk.Revit.ApplicationServices
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
             return DefinitionFile.Load(path);
         }
-
-        public DocumentSet Documents { get { var s = new DocumentSet(); foreach (var d in OpenDocuments) s.Insert(d); return s; } }
 
         public void WriteJournalComment(string comment, bool timeStamp) { JournalComments.Add(comment); }
         // stand-in only: comments written to the journal.
@@ -165,18 +150,6 @@ namespace Autodesk.Revit.ApplicationServices
         public ControlledApplication(Application application) { App = application; }
         internal Application App;
         public string VersionNumber => App.VersionNumber;
-        public string VersionName => App.VersionName;
-        public string VersionBuild => App.VersionBuild;
-        public string SubVersionNumber => App.SubVersionNumber;
-        public LanguageType Language => App.Language;
-        public ProductType Product => App.Product;
-        public string SharedParametersFilename { get => App.SharedParametersFilename; set => App.SharedParametersFilename = value; }
-        public DefinitionFile OpenSharedParameterFile() => App.OpenSharedParameterFile();
-        public Autodesk.Revit.Creation.Application Create => App.Create;
-        public AddInId ActiveAddInId => App.ActiveAddInId;
-        public string CurrentUsersDataFolderPath => App.CurrentUsersDataFolderPath;
-        public bool IsLateAddinLoading => false;
-        public void WriteJournalComment(string comment, bool timeStamp) => App.WriteJournalComment(comment, timeStamp);
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized { add => App.ApplicationInitialized += value; remove => App.ApplicationInitialized -= value; }
         // stand-in only: a host raises it once start-up is over (the sender is the Application, as in Revit).
@@ -193,16 +166,6 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB
 {
-    public class DocumentSet : IEnumerable
-    {
-        readonly List<Document> _items = new List<Document>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Document d) { if (_items.Contains(d)) return false; _items.Add(d); return true; }
-        public bool Contains(Document d) => _items.Contains(d);
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
-
     public partial class Document
     {
         // Views and other seeds live with the view classes (views files); these hooks let them add theirs.

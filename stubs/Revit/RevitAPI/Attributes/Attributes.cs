@@ -5,7 +5,6 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode { Automatic = 0, Manual = 1, ReadOnly = 2 }
     public enum RegenerationOption { Automatic = 0, Manual = 1 }
-    public enum JournalingMode { UsingCommandData = 0, NoCommandData = 1 }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public class TransactionAttribute : Attribute
@@ -19,12 +18,5 @@ namespace Autodesk.Revit.Attributes
     {
         public RegenerationAttribute(RegenerationOption option) { Option = option; }
         public RegenerationOption Option { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public class JournalingAttribute : Attribute
-    {
-        public JournalingAttribute(JournalingMode mode) { Mode = mode; }
-        public JournalingMode Mode { get; }
     }
 }

@@ -62,14 +62,6 @@ namespace Autodesk.Revit.Creation
             return fi;
         }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType)
-        {
-            var fi = NewFamilyInstance(location, symbol, host, structuralType);
-            var x = new XYZ(referenceDirection.X, referenceDirection.Y, 0).Normalize();
-            if (!x.IsZeroLength()) fi.TransformValue = new Transform(location, x, XYZ.BasisZ.CrossProduct(x), XYZ.BasisZ);
-            return fi;
-        }
-
         FamilyInstance Place(XYZ location, FamilySymbol symbol, Level level, StructuralType st)
         {
             if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("symbol");
@@ -121,10 +113,5 @@ namespace Autodesk.Revit.Creation
     {
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categories) => new InstanceBinding(categories);
-        public InstanceBinding NewInstanceBinding() => new InstanceBinding();
-        public TypeBinding NewTypeBinding(CategorySet categories) => new TypeBinding(categories);
-        public TypeBinding NewTypeBinding() => new TypeBinding();
-        public ElementSet NewElementSet() => new ElementSet();
-        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
     }
 }

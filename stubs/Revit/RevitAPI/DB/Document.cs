@@ -45,7 +45,6 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate { get; }
         public FamilyManager FamilyManager { get; }
         public BindingMap ParameterBindings { get; }
-        public Family OwnerFamily { get; internal set; }
 
         // stand-in only: the view a UIDocument shows; settable by hosts/tests.
         public View ActiveView { get; set; }
@@ -78,22 +77,17 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
-        public bool AutoJoinElements() => true;
 
         public Units GetUnits() => _units ?? (_units = new Units(UnitSystem.Metric));
         public void SetUnits(Units units) { _units = units; }
         Units _units;
 
-        public bool Close() => Close(true);
         public bool Close(bool saveModified)
         {
             _closed = true;
             Application?.CloseDocument(this);
             return true;
         }
-        public void Save() { IsModified = false; }
-        public void Save(SaveOptions options) { IsModified = false; }
-        public void SaveAs(string path) { SaveAs(path, null); }
         public void SaveAs(string path, SaveAsOptions options)
         {
             PathName = path; Title = System.IO.Path.GetFileNameWithoutExtension(path); IsModified = false;
@@ -188,23 +182,14 @@ namespace Autodesk.Revit.DB
     {
         internal ModelPath(string path) { Path = path; }
         internal string Path;
-        public bool Empty => string.IsNullOrEmpty(Path);
-        public bool ServerPath => false;
     }
-    public class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
 
     public static class ModelPathUtils
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
-        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
     }
 
-    public class OpenOptions
-    {
-        public bool Audit { get; set; }
-        public bool AllowOpeningLocalByWrongUser { get; set; }
-    }
+    public class OpenOptions { }
 
-    public class SaveOptions { public bool Compact { get; set; } }
-    public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } public int MaximumBackups { get; set; } }
+    public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } }
 }

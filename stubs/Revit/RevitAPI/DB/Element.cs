@@ -40,13 +40,11 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
-        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId LevelId { get; internal set; } = ElementId.InvalidElementId;
         public ElementId GroupId { get; internal set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; internal set; } = WorksetId.InvalidWorksetId;
 
         public virtual ElementId GetTypeId() => TypeIdValue;
-        public bool IsValidType(ElementId typeId) => typeId != null && Document?.GetElement(typeId) is ElementType;
         public virtual Element ChangeTypeId(ElementId typeId)
         {
             var old = TypeIdValue; TypeIdValue = typeId; Document?.Touch(this, () => TypeIdValue = old);
@@ -63,13 +61,6 @@ namespace Autodesk.Revit.DB
         public Parameter LookupParameter(string name) => AllParameters().FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter bip) => AllParameters().FirstOrDefault(p => p.BuiltIn == bip && bip != BuiltInParameter.INVALID);
         public Parameter get_Parameter(Guid guid) => AllParameters().FirstOrDefault(p => p.IsShared && p.GUID == guid);
-        public Parameter get_Parameter(Definition definition)
-        {
-            if (definition == null) return null;
-            if (definition is ExternalDefinition ed) return get_Parameter(ed.GUID);
-            if (definition is InternalDefinition idf && idf.BuiltInParameter != BuiltInParameter.INVALID) return get_Parameter(idf.BuiltInParameter);
-            return AllParameters().FirstOrDefault(p => p.Definition == definition) ?? LookupParameter(definition.Name);
-        }
 
         // Own parameters plus the ones bound to this element's category through Document.ParameterBindings.
         internal IEnumerable<Parameter> AllParameters()
@@ -100,13 +91,6 @@ namespace Autodesk.Revit.DB
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
         public virtual GeometryElement get_Geometry(Options options) => null;
 
-        public ICollection<ElementId> GetDependentElements(ElementFilter filter)
-        {
-            var ids = Document?.DependentsOf(this) ?? new List<ElementId>();
-            if (filter == null || Document == null) return ids;
-            return ids.Where(i => filter.PassesFilter(Document.GetElement(i))).ToList();
-        }
-
         public bool CanBeHidden(View view) => true;
         public virtual bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
 
@@ -134,16 +118,8 @@ namespace Autodesk.Revit.DB
         }
         internal GeometryObject GeometryObjectValue;
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; internal set; }
-        public UV UVPoint { get; internal set; }
         public ElementReferenceType ElementReferenceType { get; }
-        public string ConvertToStableRepresentation(Document doc) => doc.GetElement(ElementId)?.UniqueId ?? "";
-        public static Reference ParseFromStableRepresentation(Document doc, string s)
-        {
-            var e = doc.GetElement(s);
-            return e == null ? null : new Reference(e);
-        }
     }
 
     public class WorksetId

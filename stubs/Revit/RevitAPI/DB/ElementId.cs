@@ -6,14 +6,11 @@ namespace Autodesk.Revit.DB
     public class ElementId : IComparable<ElementId>, IEquatable<ElementId>
     {
         public ElementId(int id) { IntegerValue = id; }
-        public ElementId(long id) { IntegerValue = (int)id; }
         public ElementId(BuiltInCategory category) { IntegerValue = (int)category; }
-        public ElementId(BuiltInParameter parameter) { IntegerValue = (int)parameter; }
 
         public static ElementId InvalidElementId { get; } = new ElementId(-1);
 
         public int IntegerValue { get; }
-        public long Value => IntegerValue;
 
         public int CompareTo(ElementId other) => other is null ? 1 : IntegerValue.CompareTo(other.IntegerValue);
         public bool Equals(ElementId other) => !(other is null) && other.IntegerValue == IntegerValue;
@@ -23,7 +20,5 @@ namespace Autodesk.Revit.DB
 
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.IntegerValue < b.IntegerValue;
-        public static bool operator >(ElementId a, ElementId b) => a.IntegerValue > b.IntegerValue;
     }
 }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
 
         public static XYZ Zero { get; } = new XYZ(0, 0, 0);
         public static XYZ BasisX { get; } = new XYZ(1, 0, 0);
@@ -22,7 +21,6 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize() { var l = GetLength(); return l < Tol ? new XYZ(0, 0, 0) : new XYZ(X / l, Y / l, Z / l); }
         public bool IsZeroLength() => GetLength() < Tol;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
         public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
         public XYZ Multiply(double d) => new XYZ(X * d, Y * d, Z * d);
@@ -30,7 +28,6 @@ namespace Autodesk.Revit.DB
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public double TripleProduct(XYZ a, XYZ b) => DotProduct(a.CrossProduct(b));
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) =>
@@ -45,21 +42,10 @@ namespace Autodesk.Revit.DB
             return Math.Acos(c);
         }
 
-        // Angle in [0, 2pi) measured counter-clockwise around normal.
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            var n = normal.Normalize();
-            var a = Subtract(n.Multiply(DotProduct(n)));
-            var b = right.Subtract(n.Multiply(right.DotProduct(n)));
-            var ang = Math.Atan2(n.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-            return ang < 0 ? ang + 2 * Math.PI : ang;
-        }
-
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double d) => a.Multiply(d);
-        public static XYZ operator *(double d, XYZ a) => a.Multiply(d);
         public static XYZ operator /(XYZ a, double d) => a.Divide(d);
 
         public override string ToString() => $"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})";
@@ -67,22 +53,11 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
-        public UV() { }
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
-        public static UV Zero { get; } = new UV(0, 0);
-        public static UV BasisU { get; } = new UV(1, 0);
-        public static UV BasisV { get; } = new UV(0, 1);
-        public double GetLength() => Math.Sqrt(U * U + V * V);
-        public double DistanceTo(UV o) => Math.Sqrt((U - o.U) * (U - o.U) + (V - o.V) * (V - o.V));
         public UV Add(UV o) => new UV(U + o.U, V + o.V);
-        public UV Subtract(UV o) => new UV(U - o.U, V - o.V);
-        public UV Multiply(double d) => new UV(U * d, V * d);
-        public UV Normalize() { var l = GetLength(); return l == 0 ? new UV(0, 0) : new UV(U / l, V / l); }
         public static UV operator +(UV a, UV b) => a.Add(b);
-        public static UV operator -(UV a, UV b) => a.Subtract(b);
-        public static UV operator *(UV a, double d) => a.Multiply(d);
         public static UV operator /(UV a, double d) => new UV(a.U / d, a.V / d);
         public override string ToString() => $"({U:0.000000000}, {V:0.000000000})";
     }

@@ -1,5 +1,5 @@
 // Stand-in for Autodesk Revit's RevitAPI.dll (Color, OverrideGraphicSettings, FillPattern(Element),
-// ParameterFilterElement, Material, GenericForm, RevitLinkInstance/Type, LabelUtils): own code written from
+// ParameterFilterElement, Material, GenericForm, RevitLinkInstance, LabelUtils): own code written from
 // the add-in's callers. The settings objects store what is set and give it back.
 using System;
 using System.Collections.Generic;
@@ -57,23 +57,9 @@ namespace Autodesk.Revit.DB
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color ?? Color.InvalidColorValue; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight) { ProjectionLineWeight = Weight(lineWeight); return this; }
-        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color ?? Color.InvalidColorValue; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { SurfaceBackgroundPatternColor = color ?? Color.InvalidColorValue; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId fillPatternId) { SurfaceBackgroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color ?? Color.InvalidColorValue; return this; }
-        public OverrideGraphicSettings SetCutLineWeight(int lineWeight) { CutLineWeight = Weight(lineWeight); return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color ?? Color.InvalidColorValue; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId fillPatternId) { CutForegroundPatternId = fillPatternId; return this; }
-        public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
-        {
-            if (transparency < 0 || transparency > 100) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("transparency", "Transparency must be 0..100.");
-            Transparency = transparency; return this;
-        }
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
-        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel detailLevel) { DetailLevel = detailLevel; return this; }
         public void Dispose() { }
     }
 
@@ -82,7 +68,6 @@ namespace Autodesk.Revit.DB
 
     public class FillPattern : IDisposable
     {
-        public FillPattern() { }
         public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation hostOrientation) { Name = name; Target = target; HostOrientation = hostOrientation; }
         public string Name { get; set; } = "";
         public FillPatternTarget Target { get; set; }
@@ -94,11 +79,8 @@ namespace Autodesk.Revit.DB
     public class FillPatternElement : Element
     {
         readonly FillPattern _pattern;
-        internal FillPatternElement() : this(new FillPattern()) { }
         internal FillPatternElement(FillPattern pattern) { _pattern = pattern; }
         public FillPattern GetFillPattern() => _pattern;
-        public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget target, string name) =>
-            doc.OfType<FillPatternElement>().FirstOrDefault(f => f._pattern.Target == target && f.Name == name);
     }
 
     public class FilterElement : Element { internal FilterElement() { } }
@@ -110,20 +92,9 @@ namespace Autodesk.Revit.DB
         List<ElementId> _categories = new List<ElementId>();
         internal ParameterFilterElement() { }
 
-        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
-        {
-            if (document == null || string.IsNullOrWhiteSpace(name) || categories == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("name");
-            if (document.OfType<ParameterFilterElement>().Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("A filter named \"" + name + "\" already exists.");
-            var f = document.Register(new ParameterFilterElement { _categories = categories.ToList(), _filter = elementFilter });
-            f.Name = name;
-            return f;
-        }
-        public ICollection<ElementId> GetCategories() => _categories.ToList();
         // The categories joined with the element filter, as Revit evaluates the filter.
         public ElementFilter GetElementFilter() =>
             new ElementLogicalFilterStandIn(e => e?.Category != null && _categories.Contains(e.Category.Id) && (_filter == null || _filter.PassesFilter(e)));
-        public bool SetElementFilter(ElementFilter elementFilter) { var old = _filter; _filter = elementFilter; Document?.Touch(this, () => _filter = old); return true; }
     }
 
     // stand-in only: an element filter from a predicate (what GetElementFilter hands back).
@@ -137,17 +108,13 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         internal Material() { CategoryValue = BuiltInCategory.OST_Materials; }
-        public Color Color { get; set; } = new Color(128, 128, 128);
     }
 
     // Family-document solids (extrusions and the like).
     public class GenericForm : Element
     {
         internal GenericForm() { }
-        public bool IsSolid { get; internal set; } = true;
     }
-
-    public class RevitLinkType : ElementType { internal RevitLinkType() { } }
 
     public class RevitLinkInstance : Instance
     {
@@ -183,8 +150,6 @@ namespace Autodesk.Revit.DB
             group == BuiltInParameterGroup.INVALID ? "Other" : Words(group.ToString().Replace("PG_", ""));
 
         public static string GetLabelFor(DisplayUnitType unit) => Words(unit.ToString().Replace("DUT_", ""));
-
-        public static string GetLabelFor(BuiltInCategory category) => Words(category.ToString().Replace("OST_", ""));
 
         static string Words(string s) =>
             string.Join(" ", s.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries)

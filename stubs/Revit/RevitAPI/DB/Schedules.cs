@@ -1,8 +1,7 @@
 // Stand-in for Autodesk Revit's RevitAPI.dll (ViewSchedule, ScheduleDefinition, ScheduleField, SchedulableField,
-// ScheduleFilter, ScheduleSortGroupField, TableData, TableSectionData): own code written from the add-in's callers.
-// A schedule keeps its definition (fields in order, filters, sort/group fields, itemizing, grand totals) and
-// computes its table from the document's elements of its category: the body's first row holds the column
-// headings, then one row per element (itemized) or per group of equal sort/group values, then the grand total.
+// ScheduleFilter, ScheduleSortGroupField): own code written from the add-in's callers.
+// A schedule keeps its definition (fields in order, filters, sort/group fields, itemizing, grand totals) over
+// the document's elements of its category.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,13 +21,11 @@ namespace Autodesk.Revit.DB
     }
     public enum ScheduleFieldDisplayType { Standard = 0, Totals = 1, MinMax = 2, Max = 3, Min = 4 }
     public enum ScheduleSortOrder { Ascending = 0, Descending = 1 }
-    public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
 
     public class ScheduleFieldId
     {
         public ScheduleFieldId(int id) { IntegerValue = id; }
         public int IntegerValue { get; }
-        public static ScheduleFieldId InvalidScheduleFieldId => new ScheduleFieldId(-1);
         public override bool Equals(object obj) => obj is ScheduleFieldId o && o.IntegerValue == IntegerValue;
         public override int GetHashCode() => IntegerValue;
         public static bool operator ==(ScheduleFieldId a, ScheduleFieldId b) => a is null ? b is null : a.Equals(b);
@@ -39,7 +36,6 @@ namespace Autodesk.Revit.DB
     public class SchedulableField
     {
         internal string Label = "";
-        public SchedulableField() { }
         public SchedulableField(ScheduleFieldType fieldType) { FieldType = fieldType; }
         public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) { FieldType = fieldType; ParameterId = parameterId; }
         public ScheduleFieldType FieldType { get; set; }
@@ -62,9 +58,7 @@ namespace Autodesk.Revit.DB
         public ScheduleFieldId FieldId { get; internal set; }
         public ElementId ParameterId { get; internal set; } = ElementId.InvalidElementId;
         public ScheduleFieldType FieldType { get; internal set; }
-        public int FieldIndex => Owner?.Fields.IndexOf(this) ?? -1;
         public string GetName() => FieldType == ScheduleFieldType.Count ? "Count" : Label;
-        public SchedulableField GetSchedulableField() => new SchedulableField(FieldType, ParameterId) { Label = Label };
         public bool CanTotal() => FieldType == ScheduleFieldType.Count || Owner?.IsNumeric(this) == true;
 
         public string ColumnHeading { get => _heading ?? GetName(); set => Set(() => _heading = value ?? ""); }
@@ -90,44 +84,24 @@ namespace Autodesk.Revit.DB
     public class ScheduleFilter
     {
         object _value;
-        public ScheduleFilter() { }
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType) { FieldId = fieldId; FilterType = filterType; }
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) : this(fieldId, filterType) { _value = value ?? ""; }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, double value) : this(fieldId, filterType) { _value = value; }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, int value) : this(fieldId, filterType) { _value = value; }
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) : this(fieldId, filterType) { _value = value; }
 
         public ScheduleFieldId FieldId { get; set; }
         public ScheduleFilterType FilterType { get; set; }
         public bool IsStringValue => _value is string;
-        public bool IsDoubleValue => _value is double;
-        public bool IsIntegerValue => _value is int;
-        public bool IsElementIdValue => _value is ElementId;
-        public bool IsNullValue => _value == null;
         public string GetStringValue() => _value as string ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The filter value is not a string.");
-        public double GetDoubleValue() => _value is double d ? d : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The filter value is not a double.");
-        public int GetIntegerValue() => _value is int i ? i : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The filter value is not an integer.");
-        public ElementId GetElementIdValue() => _value as ElementId ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The filter value is not an ElementId.");
-        public void SetValue(string value) => _value = value ?? "";
-        public void SetValue(double value) => _value = value;
-        public void SetValue(int value) => _value = value;
-        public void SetValue(ElementId value) => _value = value;
-        public void SetNullValue() => _value = null;
         internal object Value => _value;
         internal ScheduleFilter Clone() => (ScheduleFilter)MemberwiseClone();
     }
 
     public class ScheduleSortGroupField
     {
-        public ScheduleSortGroupField() { }
-        public ScheduleSortGroupField(ScheduleFieldId fieldId) { FieldId = fieldId; }
         public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) { FieldId = fieldId; SortOrder = sortOrder; }
         public ScheduleFieldId FieldId { get; set; }
         public ScheduleSortOrder SortOrder { get; set; }
         public bool ShowHeader { get; set; }
         public bool ShowFooter { get; set; }
-        public bool ShowFooterTitle { get; set; }
-        public bool ShowFooterCount { get; set; }
         public bool ShowBlankLine { get; set; }
         internal ScheduleSortGroupField Clone() => (ScheduleSortGroupField)MemberwiseClone();
     }
@@ -139,7 +113,7 @@ namespace Autodesk.Revit.DB
         internal List<ScheduleFilter> Filters = new List<ScheduleFilter>();
         internal List<ScheduleSortGroupField> Sorts = new List<ScheduleSortGroupField>();
         internal int NextFieldId;
-        bool _itemized = true, _headers = true, _title = true, _grandTotal, _grandTitle = true, _grandCount;
+        bool _itemized = true, _grandTotal, _grandTitle = true, _grandCount;
         string _grandTitleText = "Grand total";
 
         internal ScheduleDefinition(ViewSchedule owner, ElementId categoryId) { Owner = owner; CategoryId = categoryId; }
@@ -148,8 +122,6 @@ namespace Autodesk.Revit.DB
         public bool IsKeySchedule => false;
         public bool IsMaterialTakeoff => false;
         public bool IsItemized { get => _itemized; set => Change(() => _itemized = value); }
-        public bool ShowHeaders { get => _headers; set => Change(() => _headers = value); }
-        public bool ShowTitle { get => _title; set => Change(() => _title = value); }
         public bool ShowGrandTotal { get => _grandTotal; set => Change(() => _grandTotal = value); }
         public bool ShowGrandTotalTitle { get => _grandTitle; set => Change(() => _grandTitle = value); }
         public bool ShowGrandTotalCount { get => _grandCount; set => Change(() => _grandCount = value); }
@@ -174,7 +146,7 @@ namespace Autodesk.Revit.DB
         internal void CopyFrom(ScheduleDefinition o)
         {
             Fields = o.Fields.Select(f => f.Clone(this)).ToList(); Filters = o.Filters.Select(f => f.Clone()).ToList(); Sorts = o.Sorts.Select(s => s.Clone()).ToList();
-            NextFieldId = Math.Max(NextFieldId, o.NextFieldId); _itemized = o._itemized; _headers = o._headers; _title = o._title;
+            NextFieldId = Math.Max(NextFieldId, o.NextFieldId); _itemized = o._itemized;
             _grandTotal = o._grandTotal; _grandTitle = o._grandTitle; _grandCount = o._grandCount; _grandTitleText = o._grandTitleText;
         }
 
@@ -218,8 +190,6 @@ namespace Autodesk.Revit.DB
             Change(() => { f.FieldId = new ScheduleFieldId(NextFieldId++); Fields.Add(f); });
             return f;
         }
-        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId) => AddField(new SchedulableField(fieldType, parameterId));
-        public ScheduleField AddField(ScheduleFieldType fieldType) => AddField(new SchedulableField(fieldType));
 
         public int GetFieldCount() => Fields.Count;
         public ScheduleField GetField(int index) =>
@@ -227,14 +197,7 @@ namespace Autodesk.Revit.DB
         public ScheduleField GetField(ScheduleFieldId fieldId) =>
             Fields.FirstOrDefault(f => f.FieldId == fieldId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No field with this id.");
         public IList<ScheduleFieldId> GetFieldOrder() => Fields.Select(f => f.FieldId).ToList();
-        public ScheduleFieldId GetFieldId(int index) => GetField(index).FieldId;
         public bool IsValidFieldId(ScheduleFieldId fieldId) => Fields.Any(f => f.FieldId == fieldId);
-        public void RemoveField(ScheduleFieldId fieldId)
-        {
-            var f = GetField(fieldId);
-            Change(() => { Fields.Remove(f); Filters.RemoveAll(x => x.FieldId == fieldId); Sorts.RemoveAll(x => x.FieldId == fieldId); });
-        }
-        public void RemoveField(int index) => RemoveField(GetField(index).FieldId);
         public void ClearFields() => Change(() => { Fields.Clear(); Filters.Clear(); Sorts.Clear(); });
 
         // ---- filters ----
@@ -251,13 +214,11 @@ namespace Autodesk.Revit.DB
             Change(() => Filters.Add(copy));
         }
         public void RemoveFilter(int index) { GetFilter(index); Change(() => Filters.RemoveAt(index)); }
-        public void ClearFilters() => Change(() => Filters.Clear());
 
         // ---- sorting / grouping ----
         public int GetSortGroupFieldCount() => Sorts.Count;
         public ScheduleSortGroupField GetSortGroupField(int index) =>
             index >= 0 && index < Sorts.Count ? Sorts[index].Clone() : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("index");
-        public IList<ScheduleSortGroupField> GetSortGroupFields() => Sorts.Select(s => s.Clone()).ToList();
         public void AddSortGroupField(ScheduleSortGroupField sortGroupField)
         {
             if (sortGroupField == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("sortGroupField");
@@ -267,7 +228,6 @@ namespace Autodesk.Revit.DB
             Change(() => Sorts.Add(copy));
         }
         public void RemoveSortGroupField(int index) { GetSortGroupField(index); Change(() => Sorts.RemoveAt(index)); }
-        public void ClearSortGroupFields() => Change(() => Sorts.Clear());
 
         // ---- evaluation ----
         internal Parameter ParameterOf(Element e, ScheduleField f)
@@ -322,14 +282,6 @@ namespace Autodesk.Revit.DB
                 default: return true;
             }
         });
-
-        // Compares two cell texts as numbers when both are numbers, else as text.
-        internal static int CompareCells(string a, string b)
-        {
-            if (double.TryParse(a, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) && double.TryParse(b, NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
-                return x.CompareTo(y);
-            return string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
-        }
     }
 
     public class ViewSchedule : View
@@ -339,7 +291,6 @@ namespace Autodesk.Revit.DB
         public ScheduleDefinition Definition { get; internal set; }
         public bool IsTitleblockRevisionSchedule => false;
         public bool IsInternalKeynoteSchedule => false;
-        public bool IsHeaderFrozen { get; set; }
 
         // categoryId InvalidElementId makes a multi-category schedule.
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
@@ -381,105 +332,6 @@ namespace Autodesk.Revit.DB
                 if (cat == ElementId.InvalidElementId ? e.Category.CategoryType != CategoryType.Model : e.Category.Id != cat) continue;
                 if (!filtered || Definition.Passes(e)) yield return e;
             }
-        }
-
-        // ---- the table ----
-        public TableData GetTableData() => new TableData(this);
-        public string GetCellText(SectionType sectionType, int row, int column) => GetTableData().GetSectionData(sectionType).GetCellText(row, column);
-
-        internal List<List<string>> BodyRows()
-        {
-            var def = Definition;
-            var shown = def.Fields.Where(f => !f.IsHidden).ToList();
-            var rows = new List<List<string>>();
-            if (def.ShowHeaders) rows.Add(shown.Select(f => f.ColumnHeading).ToList());
-
-            var elements = ScheduledElements(true).ToList();
-            var sorts = def.Sorts.Select(s => (s, def.Fields.FirstOrDefault(f => f.FieldId == s.FieldId))).Where(x => x.Item2 != null).ToList();
-            Func<Element, ScheduleField, string> cell = (e, f) => f.FieldType == ScheduleFieldType.Count ? "1" : ScheduleDefinition.Text(def.ParameterOf(e, f));
-            elements.Sort((a, b) =>
-            {
-                foreach (var (s, f) in sorts)
-                {
-                    int c = ScheduleDefinition.CompareCells(cell(a, f), cell(b, f));
-                    if (c != 0) return s.SortOrder == ScheduleSortOrder.Descending ? -c : c;
-                }
-                return a.Id.IntegerValue.CompareTo(b.Id.IntegerValue);
-            });
-
-            // Not itemized: elements with equal sort/group values share one row.
-            var groups = new List<List<Element>>();
-            foreach (var e in elements)
-            {
-                var last = groups.LastOrDefault();
-                if (!def.IsItemized && last != null && sorts.All(x => string.Equals(cell(last[0], x.Item2), cell(e, x.Item2), StringComparison.OrdinalIgnoreCase)))
-                    last.Add(e);
-                else groups.Add(new List<Element> { e });
-            }
-            foreach (var g in groups)
-                rows.Add(shown.Select(f => GroupCell(g, f, cell)).ToList());
-
-            if (def.ShowGrandTotal)
-            {
-                var total = shown.Select(f => f.DisplayType == ScheduleFieldDisplayType.Totals ? GroupCell(elements, f, cell, true) : "").ToList();
-                string title = (def.ShowGrandTotalTitle ? def.GrandTotalTitle : "") + (def.ShowGrandTotalCount ? (def.ShowGrandTotalTitle ? ": " : "") + elements.Count : "");
-                if (total.Count > 0 && title.Length > 0) total[0] = total[0].Length == 0 ? title : title + " " + total[0];
-                rows.Add(total);
-            }
-            return rows;
-        }
-
-        string GroupCell(List<Element> g, ScheduleField f, Func<Element, ScheduleField, string> cell, bool total = false)
-        {
-            if (f.FieldType == ScheduleFieldType.Count) return g.Count.ToString(CultureInfo.InvariantCulture);
-            if (g.Count == 1 && !total) return cell(g[0], f);
-            if (f.DisplayType == ScheduleFieldDisplayType.Totals)
-            {
-                var ps = g.Select(e => Definition.ParameterOf(e, f)).Where(p => p != null && p.HasValue).ToList();
-                if (ps.Count > 0 && ps.All(p => p.StorageType == StorageType.Double))
-                    return Parameter.UnitFormat(ps.Sum(p => p.AsDouble()), ps[0].Definition.ParameterType);
-                if (ps.Count > 0 && ps.All(p => p.StorageType == StorageType.Integer))
-                    return ps.Sum(p => p.AsInteger()).ToString(CultureInfo.InvariantCulture);
-            }
-            if (total) return "";
-            var values = g.Select(e => cell(e, f)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            return values.Count == 1 ? values[0] : "";
-        }
-    }
-
-    public class TableData
-    {
-        readonly TableSectionData _header, _body, _empty;
-        internal TableData(ViewSchedule s)
-        {
-            var body = s.BodyRows();
-            int cols = s.Definition.Fields.Count(f => !f.IsHidden);
-            _body = new TableSectionData(body, cols);
-            _header = new TableSectionData(s.Definition.ShowTitle ? new List<List<string>> { new List<string> { s.Name } } : new List<List<string>>(), Math.Max(1, cols));
-            _empty = new TableSectionData(new List<List<string>>(), cols);
-        }
-        public int NumberOfSections => 4;
-        public TableSectionData GetSectionData(SectionType sectionType) =>
-            sectionType == SectionType.Body ? _body : sectionType == SectionType.Header ? _header : _empty;
-        public TableSectionData GetSectionData(int section) => GetSectionData((SectionType)section);
-    }
-
-    public class TableSectionData
-    {
-        readonly List<List<string>> _rows;
-        internal TableSectionData(List<List<string>> rows, int columns) { _rows = rows; NumberOfColumns = columns; }
-        public int NumberOfRows => _rows.Count;
-        public int NumberOfColumns { get; }
-        public int FirstRowNumber => 0;
-        public int LastRowNumber => _rows.Count - 1;
-        public int FirstColumnNumber => 0;
-        public int LastColumnNumber => NumberOfColumns - 1;
-        public bool HideSection => _rows.Count == 0;
-        public string GetCellText(int nRow, int nCol)
-        {
-            if (nRow < 0 || nRow >= _rows.Count || nCol < 0 || nCol >= NumberOfColumns) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("nRow");
-            var r = _rows[nRow];
-            return nCol < r.Count ? r[nCol] ?? "" : "";
         }
     }
 

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     {
         internal ElementType() { }
         public virtual string FamilyName => GetType().Name;
-        public bool CanBeDeleted => true;
         public virtual ElementType Duplicate(string name)
         {
             var copy = (ElementType)MemberwiseCloneForDuplicate();
@@ -32,19 +31,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum FamilyPlacementType { OneLevelBased = 0, OneLevelBasedHosted = 1, TwoLevelsBased = 2, ViewBased = 3, WorkPlaneBased = 4, CurveBased = 5, Adaptive = 9, Invalid = 11 }
-
     public class Family : Element
     {
         internal FamilyData Data;
         internal Family() { }
         // A Family element itself has no category (collectors by category find its symbols and instances).
         public Category FamilyCategory => Data == null ? null : Document?.Settings.Categories.get_Item(Data.Category);
-        public ElementId FamilyCategoryId => FamilyCategory?.Id ?? ElementId.InvalidElementId;
-        public bool IsEditable => true;
-        public bool IsInPlace => false;
-        public bool IsUserCreated => true;
-        public FamilyPlacementType FamilyPlacementType => FamilyPlacementType.OneLevelBased;
         public ISet<ElementId> GetFamilySymbolIds() =>
             new HashSet<ElementId>(Document.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
@@ -76,7 +68,6 @@ namespace Autodesk.Revit.DB
         internal Instance() { }
         internal Transform TransformValue = Transform.Identity;
         public Transform GetTransform() => new Transform(TransformValue);
-        public Transform GetTotalTransform() => GetTransform();
     }
 
     public class FamilyInstance : Instance
@@ -90,19 +81,7 @@ namespace Autodesk.Revit.DB
         public StructuralType StructuralType { get; internal set; }
         public Element Host { get; internal set; }
         public FamilyInstance SuperComponent { get; internal set; }
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
         public MEPModel MEPModel { get; internal set; }
-        public XYZ HandOrientation => TransformValue.BasisX * (HandFlipped ? -1 : 1);
-        public XYZ FacingOrientation => TransformValue.BasisY * (FacingFlipped ? -1 : 1);
-        public bool HandFlipped { get; private set; }
-        public bool FacingFlipped { get; private set; }
-        public bool Mirrored => TransformValue.HasReflection;
-        public bool CanFlipHand => true;
-        public bool CanFlipFacing => true;
-        public bool CanRotate => true;
-        public bool flipHand() { HandFlipped = !HandFlipped; Document?.Touch(this, () => HandFlipped = !HandFlipped); return true; }
-        public bool flipFacing() { FacingFlipped = !FacingFlipped; Document?.Touch(this, () => FacingFlipped = !FacingFlipped); return true; }
         public override string Name { get => Symbol?.Name ?? ""; set { } }
 
         internal void SetTransform(Transform t)
@@ -156,8 +135,6 @@ namespace Autodesk.Revit.DB
     {
         internal Group() { }
         internal readonly List<ElementId> Members = new List<ElementId>();
-        public IList<ElementId> GetMemberIds() => Members.ToList();
-        public ICollection<ElementId> UngroupMembers() { var m = Members.ToList(); Document.Delete(Id); return m; }
         public GroupType GroupType => Document?.GetElement(TypeIdValue) as GroupType;
     }
 
@@ -178,7 +155,6 @@ namespace Autodesk.Revit.DB
         readonly FamilyInstance _owner;
         XYZ _point = XYZ.Zero;
         internal LocationPoint(FamilyInstance owner) { _owner = owner; }
-        internal LocationPoint(XYZ point) { _point = point; }
 
         public XYZ Point
         {
@@ -187,18 +163,6 @@ namespace Autodesk.Revit.DB
             {
                 if (_owner == null) { _point = value; return; }
                 var t = _owner.GetTransform(); t.Origin = value; _owner.SetTransform(t);
-            }
-        }
-
-        // Angle of the instance's X axis in the XY plane.
-        public double Rotation
-        {
-            get
-            {
-                if (_owner == null) return 0;
-                var bx = _owner.TransformValue.BasisX;
-                var a = Math.Atan2(bx.Y, bx.X);
-                return a < 0 ? a + 2 * Math.PI : a;
             }
         }
 
@@ -230,17 +194,6 @@ namespace Autodesk.Revit.DB
             Curve = _curve.CreateTransformed(Transform.CreateRotationAtPoint(axis.Direction, angle, origin));
             return true;
         }
-        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
-    }
-
-    public class ElementArray : System.Collections.IEnumerable
-    {
-        readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(Element e) => _items.Add(e);
-        public Element get_Item(int i) => _items[i];
-        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     public static class ElementTransformUtils
@@ -259,10 +212,6 @@ namespace Autodesk.Revit.DB
         {
             var e = doc.GetElement(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("elementToRotate is not an element of the document.");
             e.Location?.Rotate(axis, angle);
-        }
-        public static void RotateElements(Document doc, ICollection<ElementId> ids, Line axis, double angle)
-        {
-            foreach (var id in ids) RotateElement(doc, id, axis, angle);
         }
         public static ICollection<ElementId> CopyElement(Document doc, ElementId id, XYZ translation) =>
             CopyElements(doc, new List<ElementId> { id }, translation);
@@ -289,6 +238,5 @@ namespace Autodesk.Revit.DB
             }
             return result;
         }
-        public static bool CanMirrorElement(Document doc, ElementId id) => true;
     }
 }

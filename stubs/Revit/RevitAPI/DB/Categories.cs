@@ -34,20 +34,12 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public Category Parent => null;
-        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
-        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
-        public bool IsTagCategory => Name.EndsWith(" Tags");
-        public bool CanAddSubcategory => CategoryType == CategoryType.Model;
         public CategoryType CategoryType =>
             BuiltInCategory == BuiltInCategory.OST_TextNotes || BuiltInCategory == BuiltInCategory.OST_Tags || BuiltInCategory == BuiltInCategory.OST_DuctTags
             || BuiltInCategory == BuiltInCategory.OST_GenericAnnotation || BuiltInCategory == BuiltInCategory.OST_Viewports
             || BuiltInCategory == BuiltInCategory.OST_Levels || BuiltInCategory == BuiltInCategory.OST_Grids || BuiltInCategory == BuiltInCategory.OST_TitleBlocks
                 ? CategoryType.Annotation
                 : BuiltInCategory == BuiltInCategory.OST_SectionBox || BuiltInCategory == BuiltInCategory.OST_Views ? CategoryType.Internal : CategoryType.Model;
-        public bool get_AllowsVisibilityControl(View view) => true;
-        public bool get_Visible(View view) => view == null || !view.HiddenCategoryIds.Contains(Id);
-        public void set_Visible(View view, bool visible) { if (visible) view.HiddenCategoryIds.Remove(Id); else view.HiddenCategoryIds.Add(Id); }
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
         public static Category GetCategory(Document doc, ElementId id) =>
@@ -55,16 +47,6 @@ namespace Autodesk.Revit.DB
 
         public override bool Equals(object obj) => obj is Category c && c.Id == Id;
         public override int GetHashCode() => Id.IntegerValue;
-    }
-
-    public class CategoryNameMap : IEnumerable
-    {
-        readonly Dictionary<string, Category> _map = new Dictionary<string, Category>();
-        public int Size => _map.Count;
-        public bool IsEmpty => _map.Count == 0;
-        public bool Contains(string name) => _map.ContainsKey(name);
-        public Category get_Item(string name) => _map.TryGetValue(name, out var c) ? c : null;
-        public IEnumerator GetEnumerator() => _map.Values.GetEnumerator();
     }
 
     // Document.Settings.Categories: one Category object per BuiltInCategory and document.
@@ -79,11 +61,7 @@ namespace Autodesk.Revit.DB
                 if (bic != BuiltInCategory.INVALID) _cats[bic] = new Category(doc, bic, DisplayName(bic));
         }
 
-        public int Size => _cats.Count;
-        public bool IsEmpty => _cats.Count == 0;
         public Category get_Item(BuiltInCategory bic) => _cats.TryGetValue(bic, out var c) ? c : null;
-        public Category get_Item(string name) => _cats.Values.FirstOrDefault(c => c.Name == name);
-        public bool Contains(string name) => get_Item(name) != null;
         public IEnumerator GetEnumerator() => _cats.Values.GetEnumerator();
 
         static readonly Dictionary<BuiltInCategory, string> Names = new Dictionary<BuiltInCategory, string>
@@ -112,22 +90,9 @@ namespace Autodesk.Revit.DB
     public class CategorySet : IEnumerable
     {
         readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category c) { if (c == null || _items.Contains(c)) return false; _items.Add(c); return true; }
         public bool Contains(Category c) => _items.Contains(c);
-        public int Erase(Category c) => _items.Remove(c) ? 1 : 0;
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public CategorySetIterator ForwardIterator() => new CategorySetIterator(_items);
-    }
-
-    public class CategorySetIterator : IEnumerator
-    {
-        readonly List<Category> _items; int _i = -1;
-        internal CategorySetIterator(List<Category> items) { _items = items; }
-        public object Current => _items[_i];
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() { _i = -1; }
     }
 }

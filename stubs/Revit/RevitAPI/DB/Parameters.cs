@@ -89,27 +89,7 @@ namespace Autodesk.Revit.DB
         public bool Set(double value) => StorageType == StorageType.Double && Assign(value);
         public bool Set(ElementId value) => StorageType == StorageType.ElementId && Assign(value);
 
-        public bool SetValueString(string text)
-        {
-            if (StorageType == StorageType.String) return Set(text);
-            if (!double.TryParse((text ?? "").Trim().TrimEnd('°', 'A', ' '), NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return false;
-            if (StorageType == StorageType.Integer) return Set((int)Math.Round(d));
-            if (StorageType == StorageType.Double)
-            {
-                if (Definition?.ParameterType == ParameterType.Length) d /= 304.8;
-                else if (Definition?.ParameterType == ParameterType.Angle) d *= Math.PI / 180;
-                return Set(d);
-            }
-            return false;
-        }
-
         internal void SetRawCopy(object v) { RawValue = v; }
-
-        public bool ClearValue()
-        {
-            if (_readOnly) return false;
-            return Assign(null);
-        }
 
         bool Assign(object value)
         {
@@ -124,21 +104,8 @@ namespace Autodesk.Revit.DB
     public class ParameterSet : IEnumerable
     {
         readonly List<Parameter> _items = new List<Parameter>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Parameter p) { if (_items.Contains(p)) return false; _items.Add(p); return true; }
-        public bool Contains(Parameter p) => _items.Contains(p);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_items);
-    }
-
-    public class ParameterSetIterator : IEnumerator
-    {
-        readonly List<Parameter> _items; int _i = -1;
-        internal ParameterSetIterator(List<Parameter> items) { _items = items; }
-        public object Current => _items[_i];
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() { _i = -1; }
     }
 
     public abstract class Definition
@@ -166,7 +133,6 @@ namespace Autodesk.Revit.DB
         }
         public BuiltInParameter BuiltInParameter { get; }
         public ElementId Id { get; }
-        public bool VariesAcrossGroups => false;
         internal Guid? SharedGuid;
     }
 
@@ -203,15 +169,10 @@ namespace Autodesk.Revit.DB
 
     public class InstanceBinding : ElementBinding
     {
-        public InstanceBinding() { }
         public InstanceBinding(CategorySet categories) : base(categories) { }
     }
 
-    public class TypeBinding : ElementBinding
-    {
-        public TypeBinding() { }
-        public TypeBinding(CategorySet categories) : base(categories) { }
-    }
+    public class TypeBinding : ElementBinding { }
 
     // Document.ParameterBindings: definitions bound to categories; elements of those categories get the parameter.
     public class BindingMap : IEnumerable
@@ -220,9 +181,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<KeyValuePair<InternalDefinition, Binding>> Entries = new List<KeyValuePair<InternalDefinition, Binding>>();
         readonly Dictionary<(int, InternalDefinition), Parameter> _values = new Dictionary<(int, InternalDefinition), Parameter>();
         internal BindingMap(Document doc) { _doc = doc; }
-
-        public int Size => Entries.Count;
-        public bool IsEmpty => Entries.Count == 0;
 
         int IndexOf(Definition def)
         {
@@ -238,10 +196,7 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Contains(Definition def) => IndexOf(def) >= 0;
-        internal Binding Get(Definition def) { var i = IndexOf(def); return i < 0 ? null : Entries[i].Value; }
-        public Binding this[Definition def] => Get(def);
 
-        public bool Insert(Definition def, Binding binding) => Insert(def, binding, def?.ParameterGroup ?? BuiltInParameterGroup.PG_DATA);
         public bool Insert(Definition def, Binding binding, BuiltInParameterGroup group)
         {
             if (def == null || binding == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("definition");
@@ -266,7 +221,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool ReInsert(Definition def, Binding binding) => ReInsert(def, binding, def?.ParameterGroup ?? BuiltInParameterGroup.PG_DATA);
         public bool ReInsert(Definition def, Binding binding, BuiltInParameterGroup group)
         {
             var i = IndexOf(def);
@@ -287,10 +241,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public void Clear() { foreach (var e in Entries.ToList()) Remove(e.Key); }
-
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Entries);
-        public DefinitionBindingMapIterator ReverseIterator() { var l = Entries.ToList(); l.Reverse(); return new DefinitionBindingMapIterator(l); }
         public IEnumerator GetEnumerator() => Entries.Select(e => e.Value).GetEnumerator();
 
         // Parameters an element gets from the bindings (instance bindings for instances, type bindings for types).
@@ -332,7 +283,6 @@ namespace Autodesk.Revit.DB
     {
         internal ParameterElement() { }
         internal InternalDefinition DefinitionValue;
-        public InternalDefinition GetDefinition() => DefinitionValue;
     }
 
     public class SharedParameterElement : ParameterElement
@@ -340,13 +290,6 @@ namespace Autodesk.Revit.DB
         internal SharedParameterElement() { }
         public Guid GuidValue { get; internal set; }
         public static SharedParameterElement Lookup(Document doc, Guid guid) => doc.OfType<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == guid);
-        public static SharedParameterElement Create(Document doc, ExternalDefinition def)
-        {
-            var pe = doc.Register(new SharedParameterElement { GuidValue = def.GUID });
-            pe.Name = def.Name;
-            pe.DefinitionValue = new InternalDefinition(def.Name, def.ParameterType, BuiltInParameterGroup.PG_DATA, pe.Id) { SharedGuid = def.GUID };
-            return pe;
-        }
     }
 
     public class DefinitionBindingMapIterator
@@ -406,11 +349,8 @@ namespace Autodesk.Revit.DB
 
     public class FormatOptions
     {
-        public FormatOptions() { }
         public FormatOptions(DisplayUnitType unit) { DisplayUnits = unit; }
         public DisplayUnitType DisplayUnits { get; set; }
-        public double Accuracy { get; set; } = 1;
-        public bool UseDefault { get; set; }
     }
 
     public class Units
@@ -425,7 +365,6 @@ namespace Autodesk.Revit.DB
             _fo[UnitType.UT_Electrical_Current] = new FormatOptions(DisplayUnitType.DUT_AMPERES);
         }
         public FormatOptions GetFormatOptions(UnitType unitType) => _fo.TryGetValue(unitType, out var f) ? f : new FormatOptions(DisplayUnitType.DUT_GENERAL);
-        public void SetFormatOptions(UnitType unitType, FormatOptions options) { _fo[unitType] = options; }
     }
 
     public static class UnitUtils
@@ -447,7 +386,6 @@ namespace Autodesk.Revit.DB
         }
         public static double ConvertToInternalUnits(double value, DisplayUnitType unit) => value / Factor(unit);
         public static double ConvertFromInternalUnits(double value, DisplayUnitType unit) => value * Factor(unit);
-        public static double Convert(double value, DisplayUnitType from, DisplayUnitType to) => ConvertFromInternalUnits(ConvertToInternalUnits(value, from), to);
         public static bool IsValidDisplayUnit(UnitType unitType, DisplayUnitType unit) => GetValidDisplayUnits(unitType).Contains(unit);
         public static IList<DisplayUnitType> GetValidDisplayUnits(UnitType unitType)
         {

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
         internal DefinitionFile(string path) { Filename = path; Groups = new DefinitionGroups(this); }
         public string Filename { get; }
         public DefinitionGroups Groups { get; }
-        public bool IsValidObject => true;
 
         static readonly Dictionary<ParameterType, string> TypeNames = new Dictionary<ParameterType, string>
         {
@@ -78,11 +77,8 @@ namespace Autodesk.Revit.DB
         readonly DefinitionFile _file;
         internal readonly List<DefinitionGroup> List = new List<DefinitionGroup>();
         internal DefinitionGroups(DefinitionFile file) { _file = file; }
-        public int Size => List.Count;
-        public bool IsEmpty => List.Count == 0;
         internal DefinitionGroup Get(string name) => List.FirstOrDefault(g => g.Name == name);
         public DefinitionGroup this[string name] => Get(name);
-        public bool Contains(DefinitionGroup g) => List.Contains(g);
         public DefinitionGroup Create(string name)
         {
             if (Get(name) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("A group with this name already exists.");
@@ -109,11 +105,8 @@ namespace Autodesk.Revit.DB
         readonly DefinitionGroup _group;
         internal readonly List<Definition> List = new List<Definition>();
         internal Definitions(DefinitionFile file, DefinitionGroup group) { _file = file; _group = group; }
-        public int Size => List.Count;
-        public bool IsEmpty => List.Count == 0;
         internal Definition Get(string name) => List.FirstOrDefault(d => d.Name == name);
         public Definition this[string name] => Get(name);
-        public bool Contains(Definition d) => List.Contains(d);
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             if (string.IsNullOrEmpty(options.Name) || Get(options.Name) != null)

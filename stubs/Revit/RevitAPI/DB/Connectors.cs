@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 128, NodeReference = 256, Logical = 512, MasterSurface = 1024, BlankEnd = 2048, Family = 4096, Composite = 8192, AnyEnd = 2049, NonEnd = 10 }
     public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
     public enum Domain { Undefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
-    public enum FlowDirectionType { Bidirectional = 0, In = 1, Out = 2 }
 
     public class Connector
     {
@@ -34,11 +33,6 @@ namespace Autodesk.Revit.DB
         public double Width { get => WidthGetter?.Invoke() ?? WidthValue; set => WidthValue = value; }
         public double Height { get => HeightGetter?.Invoke() ?? HeightValue; set => HeightValue = value; }
         public double Radius { get => RadiusGetter?.Invoke() ?? RadiusValue; set => RadiusValue = value; }
-        public FlowDirectionType Direction { get; internal set; } = FlowDirectionType.Bidirectional;
-        public string Description { get; internal set; } = "";
-        public double Angle => 0;
-        public bool IsMovable => Owner is MEPCurve;
-        public ConnectorManager ConnectorManager => (Owner as MEPCurve)?.ConnectorManager ?? (Owner as FamilyInstance)?.MEPModel?.ConnectorManager;
         public MEPSystem MEPSystem => null;
 
         public Transform CoordinateSystem => _frame();
@@ -91,10 +85,7 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Connector> _items = new List<Connector>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Connector c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
-        public bool Contains(Connector c) => _items.Contains(c);
-        public int Erase(Connector c) => _items.Remove(c) ? 1 : 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
         public ConnectorSetIterator ForwardIterator() => new ConnectorSetIterator(_items);
     }
@@ -114,29 +105,21 @@ namespace Autodesk.Revit.DB
         internal ConnectorManager(Element owner) { Owner = owner; }
         public Element Owner { get; }
         public ConnectorSet Connectors { get { var s = new ConnectorSet(); foreach (var c in List) s.Insert(c); return s; } }
-        public ConnectorSet UnusedConnectors { get { var s = new ConnectorSet(); foreach (var c in List.Where(c => !c.IsConnected)) s.Insert(c); return s; } }
-        public Connector Lookup(int index) => List.FirstOrDefault(c => c.Id == index);
     }
 
     public class MEPModel
     {
         internal MEPModel(FamilyInstance owner) { ConnectorManager = new ConnectorManager(owner); }
         public ConnectorManager ConnectorManager { get; }
-        public ElementSet ElectricalSystems => new ElementSet();
     }
 
     public class MechanicalFitting : MEPModel { internal MechanicalFitting(FamilyInstance owner) : base(owner) { } }
-    public class MechanicalEquipment : MEPModel { internal MechanicalEquipment(FamilyInstance owner) : base(owner) { } }
 
     public class MEPSystem : Element { internal MEPSystem() { } }
 
     public class ElementSet : IEnumerable
     {
         readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

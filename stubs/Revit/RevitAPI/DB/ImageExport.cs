@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
         public ImageResolution ImageResolution { get; set; } = ImageResolution.DPI_72;
         public ZoomFitType ZoomType { get; set; }
         public int PixelSize { get; set; } = 512;
-        public int Zoom { get; set; } = 50;
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => _views = viewsAndSheets?.ToList() ?? new List<ElementId>();
         public IList<ElementId> GetViewsAndSheets() => _views.ToList();
         public void Dispose() { }

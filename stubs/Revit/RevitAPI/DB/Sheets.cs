@@ -71,10 +71,6 @@ namespace Autodesk.Revit.DB
             return p != null && p.StorageType == StorageType.Double ? p.AsDouble() : 0.0;
         }
 
-        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Viewports().Select(v => v.ViewId));
-        public ICollection<ElementId> GetAllViewports() => Viewports().Select(v => v.Id).ToList();
-        internal IEnumerable<Viewport> Viewports() => Document?.OfType<Viewport>().Where(v => v.OwnerViewId == Id) ?? Enumerable.Empty<Viewport>();
-
         internal override bool ShowsIgnoringHides(Element e) => e != null && !(e is ElementType) && e.OwnerViewId == Id && e.Document == Document;
     }
 
@@ -83,7 +79,6 @@ namespace Autodesk.Revit.DB
         XYZ _center = XYZ.Zero;
         internal Viewport() { CategoryValue = BuiltInCategory.OST_Viewports; }
 
-        public ElementId SheetId => OwnerViewId;
         public ElementId ViewId { get; internal set; }
 
         public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
@@ -168,7 +163,6 @@ namespace Autodesk.Revit.DB
             get => _point;
             set { var old = _point; _point = value; Document?.Touch(this, () => _point = old); }
         }
-        public bool IsTitleblockRevisionSchedule => false;
 
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
         {

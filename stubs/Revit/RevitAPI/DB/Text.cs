@@ -28,13 +28,10 @@ namespace Autodesk.Revit.DB
 
     public class TextNoteOptions
     {
-        public TextNoteOptions() { }
         public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
         public VerticalTextAlignment VerticalAlignment { get; set; }
-        public double Rotation { get; set; }
-        public bool KeepRotatedTextReadable { get; set; }
     }
 
     public class Leader
@@ -84,13 +81,6 @@ namespace Autodesk.Revit.DB
         readonly List<Leader> _leaders = new List<Leader>();
         internal TextNote() { }
 
-        public TextNoteType TextNoteType => Symbol;
-        public int LeaderCount => _leaders.Count;
-        public IList<Leader> GetLeaders() => _leaders.ToList();
-
-        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
-            Create(document, viewId, position, 0.0, text, new TextNoteOptions(typeId));
-
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options)
         {
             if (document == null || position == null || options == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
@@ -113,6 +103,5 @@ namespace Autodesk.Revit.DB
             Document?.Touch(this, () => _leaders.Remove(leader));
             return leader;
         }
-        public void RemoveLeaders() { var old = _leaders.ToList(); _leaders.Clear(); Document?.Touch(this, () => _leaders.AddRange(old)); }
     }
 }

@@ -99,12 +99,6 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; internal set; }
         public bool IsTemplate { get; internal set; }
         public bool CanBePrinted => !IsTemplate;
-        public virtual bool IsAssemblyView => false;
-        public string Title => ViewType + ": " + Name;
-        public XYZ ViewDirection => ViewFrame().BasisZ;
-        public XYZ UpDirection => ViewFrame().BasisY;
-        public XYZ RightDirection => ViewFrame().BasisX;
-        public XYZ Origin => ViewFrame().Origin;
 
         // View names are unique among views of one view type (sheets keep their own Name rules).
         public override string Name
@@ -212,7 +206,6 @@ namespace Autodesk.Revit.DB
             if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to isolate.");
             Edit(() => Data.TempIsolated = new HashSet<ElementId>(elementIds));
         }
-        public void IsolateElementTemporary(ElementId elementId) => IsolateElementsTemporary(new List<ElementId> { elementId });
         public void HideElementsTemporary(ICollection<ElementId> elementIds)
         {
             if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to hide.");
@@ -258,7 +251,6 @@ namespace Autodesk.Revit.DB
 
         // ---- categories ----
         public bool CanCategoryBeHidden(ElementId categoryId) => categoryId != null && categoryId != ElementId.InvalidElementId;
-        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategoryIds.Contains(categoryId);
         public void SetCategoryHidden(ElementId categoryId, bool hide)
         {
             if (!CanCategoryBeHidden(categoryId)) throw new Autodesk.Revit.Exceptions.ArgumentException("This category can't be hidden.");
@@ -275,18 +267,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             Data.Overrides.TryGetValue(elementId, out var o) ? o.Copy() : new OverrideGraphicSettings();
 
-        public void AddFilter(ElementId filterElementId)
-        {
-            if (!(Document?.GetElement(filterElementId) is ParameterFilterElement)) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a filter element.");
-            if (!Data.Filters.Contains(filterElementId)) Edit(() => Data.Filters.Add(filterElementId));
-        }
         public ICollection<ElementId> GetFilters() => Data.Filters.ToList();
-        public void SetFilterVisibility(ElementId filterElementId, bool visibility)
-        {
-            if (!Data.Filters.Contains(filterElementId)) AddFilter(filterElementId);
-            Edit(() => Data.FilterVisible[filterElementId] = visibility);
-        }
-        public bool GetFilterVisibility(ElementId filterElementId) => !Data.FilterVisible.TryGetValue(filterElementId, out var v) || v;
 
         // ---- display model ----
         public ViewDisplayModel GetViewDisplayModel() => Data.DisplayModel.Copy();
@@ -337,9 +318,6 @@ namespace Autodesk.Revit.DB
                 _view.Edit(() => _view.Data.Preview = value);
             }
         }
-        public bool IsModeActive(TemporaryViewMode mode) =>
-            mode == TemporaryViewMode.TemporaryHideIsolate ? _view.IsTemporaryHideIsolateActive()
-            : mode == TemporaryViewMode.PreviewFamilyVisibility && _view.Data.Preview != PreviewFamilyVisibilityMode.Off;
     }
 
     public class ViewDisplayModel
@@ -373,7 +351,6 @@ namespace Autodesk.Revit.DB
         public bool IsLocked => Data.Locked;
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => Create(document, viewFamilyTypeId, false);
-        public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId) => Create(document, viewFamilyTypeId, true);
 
         static View3D Create(Document doc, ElementId typeId, bool perspective)
         {
@@ -390,7 +367,6 @@ namespace Autodesk.Revit.DB
             return v;
         }
 
-        public ViewOrientation3D GetOrientation() => Data.Orientation;
         public void SetOrientation(ViewOrientation3D newViewOrientation3D)
         {
             if (newViewOrientation3D == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("newViewOrientation3D");
@@ -398,8 +374,6 @@ namespace Autodesk.Revit.DB
             Edit(() => Data.Orientation = newViewOrientation3D);
         }
         public void SaveOrientationAndLock() => Edit(() => Data.Locked = true);
-        public void SaveOrientation() { }
-        public void Unlock() => Edit(() => Data.Locked = false);
 
         public bool IsSectionBoxActive
         {
@@ -457,21 +431,10 @@ namespace Autodesk.Revit.DB
         internal ViewPlan() { ViewType = ViewType.FloorPlan; }
     }
 
-    public class ViewSection : View
-    {
-        internal ViewSection() { ViewType = ViewType.Section; }
-    }
-
-    public class ViewDrafting : View
-    {
-        internal ViewDrafting() { ViewType = ViewType.DraftingView; }
-    }
-
     public class ViewFamilyType : ElementType
     {
         internal ViewFamilyType() { }
         public ViewFamily ViewFamily { get; internal set; }
-        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
     }
 
     // stand-in only: the view types, text type, solid fill and first 3D view a new document starts with.

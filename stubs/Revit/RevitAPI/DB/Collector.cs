@@ -56,13 +56,6 @@ namespace Autodesk.Revit.DB
         internal override bool Test(Element e) => e.CategoryValue != BuiltInCategory.INVALID && _ids.Contains((int)e.CategoryValue);
     }
 
-    public class ElementIdSetFilter : ElementQuickFilter
-    {
-        readonly HashSet<ElementId> _ids;
-        public ElementIdSetFilter(ICollection<ElementId> ids) : base(false) { _ids = new HashSet<ElementId>(ids); }
-        internal override bool Test(Element e) => _ids.Contains(e.Id);
-    }
-
     public class LogicalOrFilter : ElementLogicalFilter
     {
         public LogicalOrFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }

@@ -11,9 +11,6 @@ namespace Autodesk.Revit.DB
     {
         public AddInId(Guid guid) { Guid = guid; }
         internal Guid Guid;
-        public Guid GetGUID() => Guid;
-        public string GetAddInName() => "";
-        public string GetAddInNameFromDocument(Document doc) => "";
         public override bool Equals(object obj) => obj is AddInId a && a.Guid == Guid;
         public override int GetHashCode() => Guid.GetHashCode();
     }
@@ -23,8 +20,6 @@ namespace Autodesk.Revit.DB
         public UpdaterId(AddInId addInId, Guid guid) { AddInId = addInId; Guid = guid; }
         internal readonly AddInId AddInId;
         internal readonly Guid Guid;
-        public Guid GetGUID() => Guid;
-        public AddInId GetAddInId() => AddInId;
         public override bool Equals(object obj) => obj is UpdaterId u && u.Guid == Guid && Equals(u.AddInId, AddInId);
         public override int GetHashCode() => Guid.GetHashCode();
     }
@@ -38,30 +33,17 @@ namespace Autodesk.Revit.DB
 
     public class ChangeType
     {
-        internal enum Kind { Any, Addition, Deletion, Geometry, Parameter }
+        internal enum Kind { Any, Addition, Deletion }
         internal readonly Kind K;
         internal readonly ElementId ParameterId;
         internal ChangeType(Kind k, ElementId parameterId = null) { K = k; ParameterId = parameterId; }
-        public static ChangeType ConcatenateChangeTypes(ChangeType a, ChangeType b) => new CombinedChangeType(a, b);
         internal virtual bool Matches(bool added, bool modified, bool deleted) =>
             K == Kind.Addition ? added : K == Kind.Deletion ? deleted : K == Kind.Any ? added || modified || deleted : modified;
     }
 
-    class CombinedChangeType : ChangeType
-    {
-        readonly ChangeType _a, _b;
-        internal CombinedChangeType(ChangeType a, ChangeType b) : base(Kind.Any) { _a = a; _b = b; }
-        internal override bool Matches(bool added, bool modified, bool deleted) => _a.Matches(added, modified, deleted) || _b.Matches(added, modified, deleted);
-    }
-
     public partial class Element
     {
-        public static ChangeType GetChangeTypeAny() => new ChangeType(ChangeType.Kind.Any);
         public static ChangeType GetChangeTypeElementAddition() => new ChangeType(ChangeType.Kind.Addition);
-        public static ChangeType GetChangeTypeElementDeletion() => new ChangeType(ChangeType.Kind.Deletion);
-        public static ChangeType GetChangeTypeGeometry() => new ChangeType(ChangeType.Kind.Geometry);
-        public static ChangeType GetChangeTypeParameter(ElementId parameterId) => new ChangeType(ChangeType.Kind.Parameter, parameterId);
-        public static ChangeType GetChangeTypeParameter(Parameter parameter) => new ChangeType(ChangeType.Kind.Parameter, parameter.Id);
     }
 
     public interface IUpdater
@@ -81,17 +63,6 @@ namespace Autodesk.Revit.DB
         { _doc = doc; _added = added; _modified = modified; _deleted = deleted; }
         public Document GetDocument() => _doc;
         public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
-        public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
-        public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
-        public bool IsChangeTriggered(ElementId id, ChangeType type) => type.Matches(_added.Contains(id), _modified.Contains(id), _deleted.Contains(id));
-    }
-
-    public class UpdaterInfo
-    {
-        public string UpdaterName { get; internal set; }
-        public string ApplicationName { get; internal set; }
-        public string AdditionalInformation { get; internal set; }
-        public bool IsOptional { get; internal set; }
     }
 
     public static class UpdaterRegistry
@@ -105,8 +76,6 @@ namespace Autodesk.Revit.DB
         static Entry Find(UpdaterId id) => Entries.FirstOrDefault(e => Equals(e.Updater.GetUpdaterId(), id));
 
         public static void RegisterUpdater(IUpdater updater) => RegisterUpdater(updater, null, false);
-        public static void RegisterUpdater(IUpdater updater, bool isOptional) => RegisterUpdater(updater, null, isOptional);
-        public static void RegisterUpdater(IUpdater updater, Document document) => RegisterUpdater(updater, document, false);
         public static void RegisterUpdater(IUpdater updater, Document document, bool isOptional)
         {
             if (updater == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("updater");
@@ -114,20 +83,13 @@ namespace Autodesk.Revit.DB
             Entries.Add(new Entry { Updater = updater, Doc = document, Optional = isOptional });
         }
         public static void UnregisterUpdater(UpdaterId id) => Entries.Remove(Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered."));
-        public static void UnregisterUpdater(UpdaterId id, Document document) => UnregisterUpdater(id);
         public static bool IsUpdaterRegistered(UpdaterId id) => Find(id) != null;
-        public static bool IsUpdaterRegistered(UpdaterId id, Document document) => Find(id) != null;
         public static bool IsUpdaterEnabled(UpdaterId id) => Find(id)?.Enabled ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.");
         public static void EnableUpdater(UpdaterId id) => (Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.")).Enabled = true;
         public static void DisableUpdater(UpdaterId id) => (Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.")).Enabled = false;
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change) => AddTrigger(id, null, filter, change);
         public static void AddTrigger(UpdaterId id, Document document, ElementFilter filter, ChangeType change)
             => (Find(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The updater is not registered.")).Triggers.Add((filter, change, document));
-        public static void AddTrigger(UpdaterId id, Document document, ICollection<ElementId> ids, ChangeType change)
-            => AddTrigger(id, document, new ElementIdSetFilter(ids), change);
-        public static void RemoveAllTriggers(UpdaterId id) => Find(id)?.Triggers.Clear();
-        public static IList<UpdaterInfo> GetRegisteredUpdaterInfos() =>
-            Entries.Select(e => new UpdaterInfo { UpdaterName = e.Updater.GetUpdaterName(), AdditionalInformation = e.Updater.GetAdditionalInformation(), IsOptional = e.Optional }).ToList();
 
         // Called at Transaction.Commit: each matching updater runs once, in ChangePriority order.
         internal static void RunUpdaters(Document doc)

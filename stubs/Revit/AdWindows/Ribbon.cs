@@ -20,7 +20,6 @@ namespace Autodesk.Windows
         public string Id { get; set; }
         public string Name { get; set; }
         public string Title { get; set; }
-        public bool IsVisible { get; set; } = true;
         public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 
@@ -55,8 +54,6 @@ namespace Autodesk.Windows
         public bool IsVisible { get; set; } = true;
         public bool IsEnabled { get; set; } = true;
         public RibbonItemSize Size { get; set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
     }
 
     public class RibbonButton : RibbonItem { }

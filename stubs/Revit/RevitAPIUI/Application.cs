@@ -28,7 +28,6 @@ namespace Autodesk.Revit.UI
     public class ExternalCommandData
     {
         public UIApplication Application { get; set; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
         public View View { get; set; }
     }
 
@@ -97,8 +96,6 @@ namespace Autodesk.Revit.UI
             AdWindowsMirror.Add(tabName, null, null, null);
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => AddPanel(AddInsTab, panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!_panels.ContainsKey(tabName ?? ""))
@@ -117,8 +114,6 @@ namespace Autodesk.Revit.UI
             AdWindowsMirror.Add(tabName, panelName, null, null);
             return panel;
         }
-
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels(AddInsTab);
 
         public List<RibbonPanel> GetRibbonPanels(string tabName)
         {
@@ -141,7 +136,6 @@ namespace Autodesk.Revit.UI
 
         // ---- stand-in only: what a host reads and raises ----
 
-        public IReadOnlyList<string> RibbonTabs => _tabs;
         public IReadOnlyList<DockablePane> RegisteredPanes => _panes;
 
         public void RaiseApplicationInitialized() => ControlledApplication.RaiseApplicationInitialized();

@@ -20,14 +20,12 @@ namespace Autodesk.Revit.UI
     public class DockablePaneState
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Floating;
-        public DockablePaneId TabBehind { get; set; }
     }
 
     public class DockablePaneProviderData
     {
         public FrameworkElement FrameworkElement { get; set; }
         public DockablePaneState InitialState { get; set; }
-        public bool VisibleByDefault { get; set; } = true;
     }
 
     public interface IDockablePaneProvider
@@ -46,7 +44,6 @@ namespace Autodesk.Revit.UI
         internal DockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) { Id = id; _title = title; Provider = provider; }
 
         public DockablePaneId Id { get; }
-        public bool IsValidObject => true;
         public string GetTitle() => _title;
         public bool IsShown() => _shown;
         public void Hide() { _shown = false; }

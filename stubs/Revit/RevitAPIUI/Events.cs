@@ -4,12 +4,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : EventArgs
-    {
-        // Asks for the next Idling without waiting for user activity; the stand-in's host raises Idling itself.
-        public void SetRaiseWithoutDelay() { RaiseWithoutDelay = true; }
-        internal bool RaiseWithoutDelay;
-    }
+    public class IdlingEventArgs : EventArgs { }
 
     public class ViewActivatedEventArgs : EventArgs
     {

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.UI
         public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
         public ContextualHelpType HelpType { get; set; }
         public string HelpPath { get; set; }
-        public string HelpTopicUrl { get; set; }
     }
 
     // ---- item data ----
@@ -70,7 +69,6 @@ namespace Autodesk.Revit.UI
     public class ComboBoxData : RibbonItemData
     {
         public ComboBoxData(string name) : base(name) { }
-        public ImageSource Image { get => (ImageSource)ImageValue; set => ImageValue = value; }
         internal object ImageValue;
         internal override RibbonItem CreateItem(RibbonPanel panel, string commandPath) => new ComboBox(this, panel, commandPath);
     }
@@ -118,7 +116,6 @@ namespace Autodesk.Revit.UI
             => new List<RibbonItem> { AddItem(item1), AddItem(item2), AddItem(item3) };
 
         public void AddSeparator() { }
-        public void AddSlideOut() { }
 
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
@@ -152,12 +149,9 @@ namespace Autodesk.Revit.UI
         public string ItemText { get => _text; set { _text = value; AdWindowsMirror.Set(_native, "Text", value); } }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get => (ImageSource)ToolTipImageValue; set => ToolTipImageValue = value; }
         internal object ToolTipImageValue;
         public bool Enabled { get => _enabled; set { _enabled = value; AdWindowsMirror.Set(_native, "IsEnabled", value); } }
         public bool Visible { get => _visible; set { _visible = value; AdWindowsMirror.Set(_native, "IsVisible", value); } }
-        public void SetContextualHelp(ContextualHelp contextualHelp) { _help = contextualHelp; }
-        public ContextualHelp GetContextualHelp() => _help;
 
         // Revit's own accessor for the ribbon control item behind this item (found by reflection).
         object getRibbonItem() => _native;
@@ -197,15 +191,12 @@ namespace Autodesk.Revit.UI
             return button;
         }
 
-        public void AddSeparator() { }
         public IList<PushButton> GetItems() => _buttons.ToList();
     }
 
     public class SplitButton : PulldownButton
     {
         internal SplitButton(SplitButtonData data, RibbonPanel panel, string commandPath) : base(data, panel, commandPath) { }
-        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton CurrentButton { get; set; }
     }
 
     public class ComboBoxMember : RibbonItem
@@ -213,7 +204,6 @@ namespace Autodesk.Revit.UI
         internal ComboBoxMember(ComboBoxMemberData data, RibbonPanel panel, string commandPath) : base(data, null, commandPath, data.Text)
         { GroupName = data.GroupName; ImageValue = data.ImageValue; }
         public string GroupName { get; }
-        public ImageSource Image { get => (ImageSource)ImageValue; set => ImageValue = value; }
         internal object ImageValue;
     }
 
@@ -225,7 +215,6 @@ namespace Autodesk.Revit.UI
         internal ComboBox(ComboBoxData data, RibbonPanel panel, string commandPath) : base(data, panel, commandPath, data.Name)
         { ImageValue = data.ImageValue; }
 
-        public ImageSource Image { get => (ImageSource)ImageValue; set => ImageValue = value; }
         internal object ImageValue;
 
         public event EventHandler<ComboBoxCurrentChangedEventArgs> CurrentChanged;
@@ -239,8 +228,6 @@ namespace Autodesk.Revit.UI
             if (_current == null) _current = member;
             return member;
         }
-
-        public IList<ComboBoxMember> AddItems(IList<ComboBoxMemberData> memberData) => memberData.Select(AddItem).ToList();
 
         public IList<ComboBoxMember> GetItems() => _members.ToList();
 
@@ -267,7 +254,6 @@ namespace Autodesk.Revit.UI
         RevitCommandId(string name, int id) { Name = name; Id = id; }
         public string Name { get; }
         public int Id { get; }
-        public bool CanHaveShortcut => true;
 
         // Null when no command has this name (the stand-in knows the add-ins' ribbon commands).
         public static RevitCommandId LookupCommandId(string name)

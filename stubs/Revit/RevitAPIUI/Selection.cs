@@ -44,13 +44,10 @@ namespace Autodesk.Revit.UI.Selection
 
         public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, null);
         public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter) => PickObject(objectType, selectionFilter, null);
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
             => Accept(ToReference(Next()), selectionFilter);
 
-        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, null);
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => PickObjects(objectType, selectionFilter, null);
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
             var next = Next();
@@ -58,9 +55,7 @@ namespace Autodesk.Revit.UI.Selection
             return items.Select(o => Accept(ToReference(o), selectionFilter)).ToList();
         }
 
-        public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
         public XYZ PickPoint(string statusPrompt) => PickPoint(ObjectSnapTypes.None, statusPrompt);
-        public XYZ PickPoint(ObjectSnapTypes snapSettings) => PickPoint(snapSettings, null);
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt)
         {
             if (Next() is XYZ point) return point;

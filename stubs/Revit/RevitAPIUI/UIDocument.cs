@@ -62,7 +62,6 @@ namespace Autodesk.Revit.UI
         }
 
         public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
-        public void ShowElements(Element element) => ShowElements(element?.Id);
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             if (elementIds == null || elementIds.Count == 0 || elementIds.All(id => Document.GetElement(id) == null))

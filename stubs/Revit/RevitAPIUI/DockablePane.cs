@@ -15,7 +15,7 @@ namespace Autodesk.Revit.UI
         public override int GetHashCode() => Guid.GetHashCode();
     }
 
-    public enum DockPosition { Top = 56, Left = 59, Right = 60, Bottom = 57, Floating = 61, Tabbed = 62 }
+    public enum DockPosition { Right = 60, Floating = 61 }
 
     public class DockablePaneState
     {

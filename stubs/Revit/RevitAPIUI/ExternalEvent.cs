@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2 }
 
     public interface IExternalEventHandler
     {

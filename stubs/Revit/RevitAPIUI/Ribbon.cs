@@ -10,7 +10,7 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
-    public enum ContextualHelpType { None = 0, ContextId = 1, ChmFile = 2, Url = 3 }
+    public enum ContextualHelpType { None = 0, ChmFile = 2 }
 
     public class ContextualHelp
     {
@@ -275,5 +275,5 @@ namespace Autodesk.Revit.UI
     }
 
     // The Revit commands the add-in posts (a subset of the real enum).
-    public enum PostableCommand { CreateSimilar, Duct }
+    public enum PostableCommand { CreateSimilar }
 }

@@ -8,13 +8,12 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectType { Nothing = 0, Element = 1 }
 
     [System.Flags]
     public enum ObjectSnapTypes
     {
-        None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32,
-        Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512
+        None = 0, Endpoints = 1, Midpoints = 2, Intersections = 16
     }
 
     public interface ISelectionFilter

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         OST_DetailComponents = -2002000, OST_IOSModelGroups = -2000095,
     }
 
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3 }
 
     public class Category
     {

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 128, NodeReference = 256, Logical = 512, MasterSurface = 1024, BlankEnd = 2048, Family = 4096, Composite = 8192, AnyEnd = 2049, NonEnd = 10 }
+    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2 }
     public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
     public enum Domain { Undefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
 

@@ -176,7 +176,7 @@ namespace Autodesk.Revit.DB
         public Categories Categories { get; }
     }
 
-    public enum ElementTypeGroup { DuctType, PipeType, CableTrayType, ConduitType, TextNoteType, ViewType3D, ViewTypeFloorPlan, ViewTypeSection, TitleBlock, ModelTextType, DimensionType, LevelType, FlexDuctType, FlexPipeType }
+    public enum ElementTypeGroup { DuctType, PipeType, TextNoteType, ViewType3D }
 
     public class ModelPath
     {

@@ -102,7 +102,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => GetType().FullName;
     }
 
-    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
+    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_SURFACE }
 
     public class Reference
     {

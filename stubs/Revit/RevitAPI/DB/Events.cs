@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB.Events
 {
-    public enum DocumentType { Project = 0, Family = 1, Template = 2, Other = 3 }
+    public enum DocumentType { Project = 0, Family = 1 }
 
     public class RevitAPIEventArgs : EventArgs
     {

@@ -63,8 +63,8 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public enum FillPatternTarget { Drafting = 0, Model = 1 }
-    public enum FillPatternHostOrientation { ToView = 0, ToHost = 1 }
+    public enum FillPatternTarget { Drafting = 0 }
+    public enum FillPatternHostOrientation { ToView = 0 }
 
     public class FillPattern : IDisposable
     {

@@ -10,10 +10,10 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     public enum ExportRange { VisibleRegionOfCurrentView = 0, CurrentView = 1, SetOfViews = 2 }
-    public enum FitDirectionType { Horizontal = 0, Vertical = 1 }
-    public enum ImageFileType { BMP = 0, JPEGLossless = 1, JPEGMedium = 2, JPEGSmallest = 3, PNG = 4, TARGA = 5, TIFF = 6 }
-    public enum ImageResolution { DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3 }
-    public enum ZoomFitType { FitToPage = 0, Zoom = 1 }
+    public enum FitDirectionType { Horizontal = 0 }
+    public enum ImageFileType { BMP = 0, PNG = 4 }
+    public enum ImageResolution { DPI_72 = 0, DPI_150 = 1 }
+    public enum ZoomFitType { FitToPage = 0 }
 
     public class ImageExportOptions : IDisposable
     {

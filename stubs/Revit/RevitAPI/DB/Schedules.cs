@@ -11,15 +11,14 @@ namespace Autodesk.Revit.DB
 {
     public enum ScheduleFieldType
     {
-        Instance = 0, ElementType = 1, Count = 2, ViewBased = 3, Formula = 4, Percentage = 5, Room = 6, FromRoom = 7, ToRoom = 8,
-        ProjectInfo = 9, Material = 10, MaterialQuantity = 11, RevitLinkInstance = 12, RevitLinkType = 13, StructuralMaterial = 14, Space = 15
+        Instance = 0, ElementType = 1, Count = 2
     }
     public enum ScheduleFilterType
     {
         Equal = 0, NotEqual = 1, GreaterThan = 2, GreaterThanOrEqual = 3, LessThan = 4, LessThanOrEqual = 5, Contains = 6, NotContains = 7,
         BeginsWith = 8, NotBeginsWith = 9, EndsWith = 10, NotEndsWith = 11, HasParameter = 12, HasValue = 13, HasNoValue = 14
     }
-    public enum ScheduleFieldDisplayType { Standard = 0, Totals = 1, MinMax = 2, Max = 3, Min = 4 }
+    public enum ScheduleFieldDisplayType { Standard = 0, Totals = 1 }
     public enum ScheduleSortOrder { Ascending = 0, Descending = 1 }
 
     public class ScheduleFieldId

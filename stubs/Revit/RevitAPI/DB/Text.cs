@@ -7,9 +7,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum HorizontalTextAlignment { Left = 0, Center = 1, Right = 2 }
-    public enum VerticalTextAlignment { Top = 0, Middle = 1, Bottom = 2 }
-    public enum TextNoteLeaderTypes { TNLT_ARC_R = 0, TNLT_ARC_L = 1, TNLT_STRAIGHT_R = 2, TNLT_STRAIGHT_L = 3 }
+    public enum HorizontalTextAlignment { Left = 0 }
+    public enum VerticalTextAlignment { Top = 0 }
+    public enum TextNoteLeaderTypes { TNLT_ARC_R = 0 }
 
     public class TextNoteType : ElementType
     {

@@ -26,9 +26,7 @@ namespace Autodesk.Revit.DB
 
     public enum ChangePriority
     {
-        GridsLevelsReferencePlanes = 0, Annotations = 1, Views = 2, FloorsRoofsStructuralWalls = 3, DoorsOpeningsWindows = 4,
-        FreeStandingComponents = 5, Structure = 6, RoomsSpacesZones = 7, MEPAccessoriesFittingsSegmentsWires = 8,
-        MEPFixtures = 9, MEPSystems = 10, MassingAndSite = 11, Rebar = 12,
+        GridsLevelsReferencePlanes = 0, MEPSystems = 10,
     }
 
     public class ChangeType

@@ -11,23 +11,20 @@ namespace Autodesk.Revit.DB
     public enum ViewType
     {
         Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
-        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, EngineeringPlan = 115, AreaPlan = 116,
-        Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
-        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemBrowser = 7, Internal = 214
+        DraftingView = 10, Legend = 11, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118,
+        Walkthrough = 124, Rendering = 125
     }
 
     public enum ViewFamily
     {
-        Invalid = 0, ThreeDimensional, Walkthrough, ImageView, Schedule, CostReport, LoadsReport, PressureLossReport,
-        Legend, PanelSchedule, GraphicalColumnSchedule, StructuralPlan, Elevation, Section, Detail, FloorPlan,
-        AreaPlan, CeilingPlan, Sheet, Drafting
+        Invalid = 0, ThreeDimensional, Schedule, Legend, Elevation, Section, FloorPlan, CeilingPlan, Sheet, Drafting
     }
 
-    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7, RealisticWithEdges = 8, Raytrace = 9 }
+    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7 }
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-    public enum TemporaryViewMode { RevealHiddenElements = 1, TemporaryHideIsolate = 2, WorksharingDisplay = 3, TemporaryViewProperties = 4, Raytrace = 5, ExplodedView = 6, RevealConstraints = 7, PreviewFamilyVisibility = 8 }
-    public enum PreviewFamilyVisibilityMode { Off = 0, On = 1, Uncut = 2 }
-    public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
+    public enum TemporaryViewMode { TemporaryHideIsolate = 2, PreviewFamilyVisibility = 8 }
+    public enum PreviewFamilyVisibilityMode { Off = 0, On = 1 }
+    public enum ViewDuplicateOption { Duplicate = 0, WithDetailing = 2 }
 
     public partial class View : Element
     {

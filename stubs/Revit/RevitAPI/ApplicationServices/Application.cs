@@ -2,7 +2,6 @@
 // own code written from the add-in's callers. Documents are made in memory; events are real C# events that a
 // host or a test raises through the stand-in-only Raise... methods (opening/closing a document raises its own).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -78,9 +77,8 @@ namespace Autodesk.Revit.ApplicationServices
             if (!File.Exists(fileName)) throw new Autodesk.Revit.Exceptions.FileNotFoundException("The file does not exist: " + fileName);
             FamilyData data = null;
             try { data = FamilyData.Read(fileName); } catch { }
-            var opening = new DocumentOpeningEventArgs { PathName = fileName, DocumentType = data != null ? DocumentType.Family : DocumentType.Project, Cancellable = true };
+            var opening = new DocumentOpeningEventArgs { PathName = fileName, DocumentType = data != null ? DocumentType.Family : DocumentType.Project };
             DocumentOpening?.Invoke(this, opening);
-            if (opening.IsCancelled()) throw new Autodesk.Revit.Exceptions.OperationCanceledException("Opening was cancelled.");
             DB.Document doc;
             if (data != null)
             {

@@ -1,22 +1,14 @@
 // Stand-in for Autodesk Revit's RevitAPI.dll (Autodesk.Revit.DB.Events event arguments):
 // own code written from the add-in's callers.
 using System;
-using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB.Events
 {
     public enum DocumentType { Project = 0, Family = 1 }
 
-    public class RevitAPIEventArgs : EventArgs
-    {
-        public bool Cancellable { get; internal set; }
-    }
+    public class RevitAPIEventArgs : EventArgs { }
 
-    public class RevitAPIPreEventArgs : RevitAPIEventArgs
-    {
-        internal bool Cancelled;
-        public bool IsCancelled() => Cancelled;
-    }
+    public class RevitAPIPreEventArgs : RevitAPIEventArgs { }
 
     public class RevitAPIPostEventArgs : RevitAPIEventArgs { }
 

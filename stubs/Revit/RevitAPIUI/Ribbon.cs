@@ -69,7 +69,6 @@ namespace Autodesk.Revit.UI
     public class ComboBoxData : RibbonItemData
     {
         public ComboBoxData(string name) : base(name) { }
-        internal object ImageValue;
         internal override RibbonItem CreateItem(RibbonPanel panel, string commandPath) => new ComboBox(this, panel, commandPath);
     }
 
@@ -126,7 +125,6 @@ namespace Autodesk.Revit.UI
     {
         string _text;
         bool _enabled = true, _visible = true;
-        ContextualHelp _help;
         // The matching AdWindows stand-in item (null where it could not be made, e.g. without WPF).
         readonly object _native;
 
@@ -136,8 +134,6 @@ namespace Autodesk.Revit.UI
             _text = text;
             ToolTip = data.ToolTip;
             LongDescription = data.LongDescription;
-            ToolTipImageValue = data.ToolTipImageValue;
-            _help = data.GetContextualHelp();
             CommandPath = commandPath;
             // Revit knows a command id for every command item the add-in adds.
             if (!(this is ComboBox) && !(this is ComboBoxMember)) RevitCommandId.Register(commandPath);
@@ -149,7 +145,6 @@ namespace Autodesk.Revit.UI
         public string ItemText { get => _text; set { _text = value; AdWindowsMirror.Set(_native, "Text", value); } }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        internal object ToolTipImageValue;
         public bool Enabled { get => _enabled; set { _enabled = value; AdWindowsMirror.Set(_native, "IsEnabled", value); } }
         public bool Visible { get => _visible; set { _visible = value; AdWindowsMirror.Set(_native, "IsVisible", value); } }
 
@@ -202,9 +197,8 @@ namespace Autodesk.Revit.UI
     public class ComboBoxMember : RibbonItem
     {
         internal ComboBoxMember(ComboBoxMemberData data, RibbonPanel panel, string commandPath) : base(data, null, commandPath, data.Text)
-        { GroupName = data.GroupName; ImageValue = data.ImageValue; }
+        { GroupName = data.GroupName; }
         public string GroupName { get; }
-        internal object ImageValue;
     }
 
     public class ComboBox : RibbonItem
@@ -212,10 +206,7 @@ namespace Autodesk.Revit.UI
         readonly List<ComboBoxMember> _members = new List<ComboBoxMember>();
         ComboBoxMember _current;
 
-        internal ComboBox(ComboBoxData data, RibbonPanel panel, string commandPath) : base(data, panel, commandPath, data.Name)
-        { ImageValue = data.ImageValue; }
-
-        internal object ImageValue;
+        internal ComboBox(ComboBoxData data, RibbonPanel panel, string commandPath) : base(data, panel, commandPath, data.Name) { }
 
         public event EventHandler<ComboBoxCurrentChangedEventArgs> CurrentChanged;
 

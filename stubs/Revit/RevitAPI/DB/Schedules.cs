@@ -4,7 +4,6 @@
 // the document's elements of its category.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Autodesk.Revit.DB

@@ -15,19 +15,17 @@ namespace Autodesk.Revit.UI
         public override int GetHashCode() => Guid.GetHashCode();
     }
 
-    public enum DockPosition { Top = 56, Left = 59, Right = 60, Bottom = 57, Floating = 61, Tabbed = 62 }
+    public enum DockPosition { Right = 60, Floating = 61 }
 
     public class DockablePaneState
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Floating;
-        public DockablePaneId TabBehind { get; set; }
     }
 
     public class DockablePaneProviderData
     {
         public FrameworkElement FrameworkElement { get; set; }
         public DockablePaneState InitialState { get; set; }
-        public bool VisibleByDefault { get; set; } = true;
     }
 
     public interface IDockablePaneProvider
@@ -46,7 +44,6 @@ namespace Autodesk.Revit.UI
         internal DockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) { Id = id; _title = title; Provider = provider; }
 
         public DockablePaneId Id { get; }
-        public bool IsValidObject => true;
         public string GetTitle() => _title;
         public bool IsShown() => _shown;
         public void Hide() { _shown = false; }

@@ -8,13 +8,12 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectType { Nothing = 0, Element = 1 }
 
     [System.Flags]
     public enum ObjectSnapTypes
     {
-        None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32,
-        Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512
+        None = 0, Endpoints = 1, Midpoints = 2, Intersections = 16
     }
 
     public interface ISelectionFilter
@@ -44,13 +43,10 @@ namespace Autodesk.Revit.UI.Selection
 
         public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, null);
         public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter) => PickObject(objectType, selectionFilter, null);
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
             => Accept(ToReference(Next()), selectionFilter);
 
-        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, null);
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => PickObjects(objectType, selectionFilter, null);
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
             var next = Next();
@@ -58,9 +54,7 @@ namespace Autodesk.Revit.UI.Selection
             return items.Select(o => Accept(ToReference(o), selectionFilter)).ToList();
         }
 
-        public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
         public XYZ PickPoint(string statusPrompt) => PickPoint(ObjectSnapTypes.None, statusPrompt);
-        public XYZ PickPoint(ObjectSnapTypes snapSettings) => PickPoint(snapSettings, null);
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt)
         {
             if (Next() is XYZ point) return point;

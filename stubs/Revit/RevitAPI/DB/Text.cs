@@ -7,9 +7,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum HorizontalTextAlignment { Left = 0, Center = 1, Right = 2 }
-    public enum VerticalTextAlignment { Top = 0, Middle = 1, Bottom = 2 }
-    public enum TextNoteLeaderTypes { TNLT_ARC_R = 0, TNLT_ARC_L = 1, TNLT_STRAIGHT_R = 2, TNLT_STRAIGHT_L = 3 }
+    public enum HorizontalTextAlignment { Left = 0 }
+    public enum VerticalTextAlignment { Top = 0 }
+    public enum TextNoteLeaderTypes { TNLT_ARC_R = 0 }
 
     public class TextNoteType : ElementType
     {
@@ -28,13 +28,10 @@ namespace Autodesk.Revit.DB
 
     public class TextNoteOptions
     {
-        public TextNoteOptions() { }
         public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
         public VerticalTextAlignment VerticalAlignment { get; set; }
-        public double Rotation { get; set; }
-        public bool KeepRotatedTextReadable { get; set; }
     }
 
     public class Leader
@@ -84,13 +81,6 @@ namespace Autodesk.Revit.DB
         readonly List<Leader> _leaders = new List<Leader>();
         internal TextNote() { }
 
-        public TextNoteType TextNoteType => Symbol;
-        public int LeaderCount => _leaders.Count;
-        public IList<Leader> GetLeaders() => _leaders.ToList();
-
-        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
-            Create(document, viewId, position, 0.0, text, new TextNoteOptions(typeId));
-
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options)
         {
             if (document == null || position == null || options == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
@@ -113,6 +103,5 @@ namespace Autodesk.Revit.DB
             Document?.Touch(this, () => _leaders.Remove(leader));
             return leader;
         }
-        public void RemoveLeaders() { var old = _leaders.ToList(); _leaders.Clear(); Document?.Touch(this, () => _leaders.AddRange(old)); }
     }
 }

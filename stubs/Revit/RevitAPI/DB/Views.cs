@@ -11,23 +11,20 @@ namespace Autodesk.Revit.DB
     public enum ViewType
     {
         Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
-        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, EngineeringPlan = 115, AreaPlan = 116,
-        Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
-        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemBrowser = 7, Internal = 214
+        DraftingView = 10, Legend = 11, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118,
+        Walkthrough = 124, Rendering = 125
     }
 
     public enum ViewFamily
     {
-        Invalid = 0, ThreeDimensional, Walkthrough, ImageView, Schedule, CostReport, LoadsReport, PressureLossReport,
-        Legend, PanelSchedule, GraphicalColumnSchedule, StructuralPlan, Elevation, Section, Detail, FloorPlan,
-        AreaPlan, CeilingPlan, Sheet, Drafting
+        Invalid = 0, ThreeDimensional, Schedule, Legend, Elevation, Section, FloorPlan, CeilingPlan, Sheet, Drafting
     }
 
-    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7, RealisticWithEdges = 8, Raytrace = 9 }
+    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7 }
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-    public enum TemporaryViewMode { RevealHiddenElements = 1, TemporaryHideIsolate = 2, WorksharingDisplay = 3, TemporaryViewProperties = 4, Raytrace = 5, ExplodedView = 6, RevealConstraints = 7, PreviewFamilyVisibility = 8 }
-    public enum PreviewFamilyVisibilityMode { Off = 0, On = 1, Uncut = 2 }
-    public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
+    public enum TemporaryViewMode { TemporaryHideIsolate = 2, PreviewFamilyVisibility = 8 }
+    public enum PreviewFamilyVisibilityMode { Off = 0, On = 1 }
+    public enum ViewDuplicateOption { Duplicate = 0, WithDetailing = 2 }
 
     public partial class View : Element
     {
@@ -99,12 +96,6 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; internal set; }
         public bool IsTemplate { get; internal set; }
         public bool CanBePrinted => !IsTemplate;
-        public virtual bool IsAssemblyView => false;
-        public string Title => ViewType + ": " + Name;
-        public XYZ ViewDirection => ViewFrame().BasisZ;
-        public XYZ UpDirection => ViewFrame().BasisY;
-        public XYZ RightDirection => ViewFrame().BasisX;
-        public XYZ Origin => ViewFrame().Origin;
 
         // View names are unique among views of one view type (sheets keep their own Name rules).
         public override string Name
@@ -212,7 +203,6 @@ namespace Autodesk.Revit.DB
             if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to isolate.");
             Edit(() => Data.TempIsolated = new HashSet<ElementId>(elementIds));
         }
-        public void IsolateElementTemporary(ElementId elementId) => IsolateElementsTemporary(new List<ElementId> { elementId });
         public void HideElementsTemporary(ICollection<ElementId> elementIds)
         {
             if (elementIds == null || elementIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("No elements to hide.");
@@ -258,7 +248,6 @@ namespace Autodesk.Revit.DB
 
         // ---- categories ----
         public bool CanCategoryBeHidden(ElementId categoryId) => categoryId != null && categoryId != ElementId.InvalidElementId;
-        public bool GetCategoryHidden(ElementId categoryId) => HiddenCategoryIds.Contains(categoryId);
         public void SetCategoryHidden(ElementId categoryId, bool hide)
         {
             if (!CanCategoryBeHidden(categoryId)) throw new Autodesk.Revit.Exceptions.ArgumentException("This category can't be hidden.");
@@ -275,18 +264,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
             Data.Overrides.TryGetValue(elementId, out var o) ? o.Copy() : new OverrideGraphicSettings();
 
-        public void AddFilter(ElementId filterElementId)
-        {
-            if (!(Document?.GetElement(filterElementId) is ParameterFilterElement)) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a filter element.");
-            if (!Data.Filters.Contains(filterElementId)) Edit(() => Data.Filters.Add(filterElementId));
-        }
         public ICollection<ElementId> GetFilters() => Data.Filters.ToList();
-        public void SetFilterVisibility(ElementId filterElementId, bool visibility)
-        {
-            if (!Data.Filters.Contains(filterElementId)) AddFilter(filterElementId);
-            Edit(() => Data.FilterVisible[filterElementId] = visibility);
-        }
-        public bool GetFilterVisibility(ElementId filterElementId) => !Data.FilterVisible.TryGetValue(filterElementId, out var v) || v;
 
         // ---- display model ----
         public ViewDisplayModel GetViewDisplayModel() => Data.DisplayModel.Copy();
@@ -337,9 +315,6 @@ namespace Autodesk.Revit.DB
                 _view.Edit(() => _view.Data.Preview = value);
             }
         }
-        public bool IsModeActive(TemporaryViewMode mode) =>
-            mode == TemporaryViewMode.TemporaryHideIsolate ? _view.IsTemporaryHideIsolateActive()
-            : mode == TemporaryViewMode.PreviewFamilyVisibility && _view.Data.Preview != PreviewFamilyVisibilityMode.Off;
     }
 
     public class ViewDisplayModel
@@ -373,7 +348,6 @@ namespace Autodesk.Revit.DB
         public bool IsLocked => Data.Locked;
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => Create(document, viewFamilyTypeId, false);
-        public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId) => Create(document, viewFamilyTypeId, true);
 
         static View3D Create(Document doc, ElementId typeId, bool perspective)
         {
@@ -390,7 +364,6 @@ namespace Autodesk.Revit.DB
             return v;
         }
 
-        public ViewOrientation3D GetOrientation() => Data.Orientation;
         public void SetOrientation(ViewOrientation3D newViewOrientation3D)
         {
             if (newViewOrientation3D == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("newViewOrientation3D");
@@ -398,8 +371,6 @@ namespace Autodesk.Revit.DB
             Edit(() => Data.Orientation = newViewOrientation3D);
         }
         public void SaveOrientationAndLock() => Edit(() => Data.Locked = true);
-        public void SaveOrientation() { }
-        public void Unlock() => Edit(() => Data.Locked = false);
 
         public bool IsSectionBoxActive
         {
@@ -457,21 +428,10 @@ namespace Autodesk.Revit.DB
         internal ViewPlan() { ViewType = ViewType.FloorPlan; }
     }
 
-    public class ViewSection : View
-    {
-        internal ViewSection() { ViewType = ViewType.Section; }
-    }
-
-    public class ViewDrafting : View
-    {
-        internal ViewDrafting() { ViewType = ViewType.DraftingView; }
-    }
-
     public class ViewFamilyType : ElementType
     {
         internal ViewFamilyType() { }
         public ViewFamily ViewFamily { get; internal set; }
-        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
     }
 
     // stand-in only: the view types, text type, solid fill and first 3D view a new document starts with.

@@ -88,6 +88,7 @@ namespace Autodesk.Revit.DB
             Application?.CloseDocument(this);
             return true;
         }
+        public void SaveAs(string path) { SaveAs(path, null); }
         public void SaveAs(string path, SaveAsOptions options)
         {
             PathName = path; Title = System.IO.Path.GetFileNameWithoutExtension(path); IsModified = false;

@@ -105,6 +105,7 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Parameter> _items = new List<Parameter>();
         public bool Insert(Parameter p) { if (_items.Contains(p)) return false; _items.Add(p); return true; }
+        public int Size => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

@@ -71,6 +71,8 @@ namespace Autodesk.Revit.DB
             return p != null && p.StorageType == StorageType.Double ? p.AsDouble() : 0.0;
         }
 
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Document?.OfType<Viewport>().Where(v => v.OwnerViewId == Id).Select(v => v.ViewId) ?? Enumerable.Empty<ElementId>());
+
         internal override bool ShowsIgnoringHides(Element e) => e != null && !(e is ElementType) && e.OwnerViewId == Id && e.Document == Document;
     }
 

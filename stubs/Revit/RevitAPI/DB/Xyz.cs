@@ -46,6 +46,7 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double d) => a.Multiply(d);
+        public static XYZ operator *(double d, XYZ a) => a.Multiply(d);
         public static XYZ operator /(XYZ a, double d) => a.Divide(d);
 
         public override string ToString() => $"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})";

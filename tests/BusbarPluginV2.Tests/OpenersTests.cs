@@ -10,6 +10,7 @@ using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Hanger;
+using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Models;
 using BusbarPluginV2_R19_R20_R21.Services;
 using Xunit;
@@ -23,10 +24,10 @@ namespace BusbarPluginV2.Tests
     public class OpenersTests
     {
         // A family file in the stand-in's format with one type carrying a "Version" type parameter.
-        private static string FamilyFile(string familyName, string version, string category = "OST_DuctFitting")
+        private static string FamilyFile(string familyName, string version)
         {
             string path = Path.Combine(Path.GetTempPath(), familyName + "-" + Guid.NewGuid().ToString("N") + ".rfa");
-            File.WriteAllText(path, "{\"FamilyName\":\"" + familyName + "\",\"Category\":\"" + category + "\"," +
+            File.WriteAllText(path, "{\"FamilyName\":\"" + familyName + "\",\"Category\":\"OST_DuctFitting\"," +
                 "\"Parameters\":[{\"Name\":\"Version\",\"StorageType\":\"String\",\"IsInstance\":false,\"Value\":\"\"}]," +
                 "\"Types\":[{\"Name\":\"Standard\",\"Parameters\":{\"Version\":\"" + version + "\"}}],\"Connectors\":[],\"Faces\":[]}");
             return path;
@@ -79,18 +80,18 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void Sync_finds_the_used_products_and_their_revision_and_override_reloads_the_family_values()
         {
+            PluginServerHost.Loaded();
             Document doc = new Application().NewProjectDocument(null);
-            string family = "SyncFeeder" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            FamilyInstance placed = Place(doc, FamilyFile(family, "1.0"));
-            var used = new BusbarPluginProduct { Id = 11, ProductName = "Feeder", FileUrl = "http://127.0.0.1/files/families/" + family + ".zip" };
-            var unused = new BusbarPluginProduct { Id = 12, ProductName = "Other", FileUrl = "http://127.0.0.1/files/families/Other.zip" };
+            FamilyInstance placed = DataJobsTests.PlaceShipped(doc, "KXII_Straight", XYZ.Zero);
+            int id = PluginDataStore.Products.Single(p => p.ProductName == "KXII_Straight").Id;
 
             var revisions = new Dictionary<int, string>();
-            ISet<int> ids = OpenSyncBusbarParametersForm.ScanUsedProducts(doc, new[] { used, unused }, revisions);
-            Assert.Equal(new[] { 11 }, ids.ToArray());
-            Assert.Equal("1.0", revisions[11]);
+            ISet<int> ids = OpenSyncBusbarParametersForm.ScanUsedProducts(doc, PluginDataStore.Products, revisions);
+            Assert.Equal(new[] { id }, ids.ToArray());
+            Assert.Equal("1", revisions[id]);
 
-            int loaded = OpenSyncBusbarParametersForm.ReloadFamilies(doc, new[] { FamilyFile(family, "2.0") }, overwriteParameterValues: true);
+            // The server's newer revision of the family, reloaded over the placed one.
+            int loaded = OpenSyncBusbarParametersForm.ReloadFamilies(doc, new[] { FamilyFile("KXII_Straight", "2.0") }, overwriteParameterValues: true);
             Assert.Equal(1, loaded);
             Assert.Equal("2.0", placed.Symbol.LookupParameter("Version").AsString());
         }
@@ -105,7 +106,10 @@ namespace BusbarPluginV2.Tests
             File.WriteAllText(app.SharedParametersFilename, "");
             var guid = Guid.Parse(PluginDataStore.LookupParameters.Single(p => p.Name == "Voltage Drop").Guid);
             Document doc = app.NewProjectDocument(null);
-            string basePath = FamilyFile("BusbarTag", "1", "OST_DuctTags");
+            // The catalogue's tag family (categorisation 4, as the form lists it), downloaded as the opener does.
+            var tag = PluginDataStore.Products.Single(p => p.Status == 1 && p.ProductCategorizationId == 4);
+            string basePath = OpenSyncBusbarParametersForm.ProductRfaPath(tag);
+            Assert.True(FamilyFileResolver.EnsureOnDisk(tag, basePath, out string error), error);
             var labels = new List<TagLabelSpec>
             {
                 new TagLabelSpec { ParameterName = "Voltage Drop", ParameterGuid = guid.ToString(), Prefix = "dU: " },

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -12,6 +13,7 @@ using Xunit;
 
 namespace BusbarPluginV2.Tests
 {
+    [Collection("PluginServer")]
     public class CoreTests
     {
         [Fact]
@@ -55,45 +57,29 @@ namespace BusbarPluginV2.Tests
             finally { ThemeContext.Set(UiTheme.Light); }
         }
 
-        /// <summary>J03: a startup lookup parameter is written to the plug-in's shared-parameter file and bound to its category.</summary>
+        /// <summary>J03: the catalogue's start-up RAL parameter is written to the plug-in's shared-parameter file and bound to ducts and duct fittings.</summary>
         [Fact]
         public void SharedParameterService_EnsureSharedParameters_WritesFileAndBinds()
         {
-            const string name = "EL_CoreTestParam";
-            var guid = new Guid("0f1e2d3c-4b5a-4978-8695-a4b3c2d1e0f9");
-            var savedLp = PluginDataStore.LookupParameters;
-            var savedDt = PluginDataStore.LookupDataTypes;
-            try
-            {
-                RevitContext.Revit_Version = RevitContext.Revit_Version ?? "2021";
-                StorageService.InitializeFolders();
-                SharedParameterService.ResetParameterFile();
-                PluginDataStore.LookupDataTypes = new List<BusbarPluginLookupParametersDataType> { new BusbarPluginLookupParametersDataType { Id = 1, Name = "Text" } };
-                PluginDataStore.LookupParameters = new List<BusbarPluginLookupParameter>
-                {
-                    new BusbarPluginLookupParameter { Id = 1, Name = name, Guid = guid.ToString(), DataTypeId = 1,
-                        CategoryId = ((int)BuiltInCategory.OST_DuctFitting).ToString(), Enable = 1, IsStartupParameter = 1 },
-                };
-                var app = new Application();
-                Document doc = app.NewProjectDocument(null);
+            PluginServerHost.Shipped();
+            StorageService.InitializeFolders();
+            SharedParameterService.ResetParameterFile();
+            BusbarPluginLookupParameter ral = PluginDataStore.LookupParameters.Single(p => p.Name == "VELVEREN_RAL_CODE" && p.IsStartupParameter == 1);
+            var app = new Application();
+            Document doc = app.NewProjectDocument(null);
 
-                SharedParameterService.EnsureSharedParameters(new UIApplication(app), doc);
+            SharedParameterService.EnsureSharedParameters(new UIApplication(app), doc);
 
-                string file = Path.Combine(StorageService.PluginDataRoot, "BusbarPlugInSharedParameters.txt");
-                Assert.Contains("PARAM\t" + guid + "\t" + name, File.ReadAllText(file));
-                Binding binding = null;
-                var it = doc.ParameterBindings.ForwardIterator();
-                it.Reset();
-                while (it.MoveNext())
-                    if (it.Key?.Name == name) binding = (Binding)it.Current;
-                Assert.NotNull(binding);
-                Assert.True(((InstanceBinding)binding).Categories.Contains(Category.GetCategory(doc, BuiltInCategory.OST_DuctFitting)));
-            }
-            finally
-            {
-                PluginDataStore.LookupParameters = savedLp;
-                PluginDataStore.LookupDataTypes = savedDt;
-            }
+            string file = Path.Combine(StorageService.PluginDataRoot, "BusbarPlugInSharedParameters.txt");
+            Assert.Contains("PARAM\t" + ral.Guid + "\t" + ral.Name, File.ReadAllText(file));
+            Binding binding = null;
+            var it = doc.ParameterBindings.ForwardIterator();
+            it.Reset();
+            while (it.MoveNext())
+                if (it.Key?.Name == ral.Name) binding = (Binding)it.Current;
+            Assert.NotNull(binding);
+            foreach (BuiltInCategory category in new[] { BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_DuctFitting })
+                Assert.True(((InstanceBinding)binding).Categories.Contains(Category.GetCategory(doc, category)));
         }
     }
 }

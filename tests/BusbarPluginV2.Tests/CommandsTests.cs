@@ -236,24 +236,18 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J13_module_inserted_into_a_finished_line_takes_its_line_and_numbering()   // PlaceContinue names VELVERENDialog: the step after it
         {
-            Document doc = TestLine.NewDocument();
-            var tx = new Transaction(doc, "line");
-            tx.Start();
-            FamilySymbol std = TestLine.Load(doc, "TST-STD");
-            var line = Enumerable.Range(0, 3).Select(i => TestLine.Place(doc, std, i)).ToList();
-            foreach (FamilyInstance fi in line)
-            {
-                fi.LookupParameter("LineId").Set("Line-1");
-                fi.LookupParameter("Line Name").Set("Feeder A");
-                fi.LookupParameter("VELVEREN_PCN").Set((line.IndexOf(fi) + 1).ToString());
-            }
+            var (doc, line) = LineJobsTests.Line(connected: false);
             // The joint after the first module opened and a module placed on it, as Insert and PlaceContinue leave
             // them once routing has ended: no LineId, the part number after the line's last.
-            RevitHelper.ConnectElements(line[1], line[2]);
-            FamilyInstance inserted = TestLine.Place(doc, std, 1);
-            inserted.LookupParameter("VELVEREN_PCN").Set("4");
-            RevitHelper.ConnectElements(line[0], inserted);
-            tx.Commit();
+            FamilyInstance inserted = DataJobsTests.PlaceShipped(doc, "KXII_Straight", LineJobsTests.Length(line[0]) * XYZ.BasisX);
+            Support.StandInDocuments.InTransaction(doc, () =>
+            {
+                foreach (FamilyInstance fi in line) fi.LookupParameter("VELVEREN_PCN").Set((line.IndexOf(fi) + 1).ToString());
+                inserted.LookupParameter("VELVEREN_PCN").Set("4");
+                RevitHelper.ConnectElements(line[1], line[2]);
+                RevitHelper.ConnectElements(line[0], inserted);
+                return inserted;
+            });
 
             BusbarInsertModuleHandler.JoinLine(doc, line[0], inserted, RevitHelper.GetOpenConnectors(line[1]).Single(), new List<ElementId> { line[1].Id, line[2].Id });
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Managers;
@@ -11,31 +12,45 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// One test per line job whose manager runs without WPF. Where the job's entry method names
-    /// VELVERENDialog (J28 Rotate, J32 Switch, J33 Join, J39 the command), the deepest WPF-free
-    /// method is called, by reflection when it is private.
+    /// One test per line job whose manager runs without WPF, on a line of the shipped KXII straights.
+    /// Where the job's entry method names VELVERENDialog (J28 Rotate, J32 Switch, J33 Join, J39 the
+    /// command), the deepest WPF-free method is called, by reflection when it is private.
     /// </summary>
+    [Collection("PluginServer")]
     public class LineJobsTests
     {
-        private static (Document doc, List<FamilyInstance> line) Line(int count = 3, bool connected = true)
+        // A project on the shipped catalogue with shipped KXII straights placed end to end along X as the add-in loads
+        // them (centred on their origins, one module length apart), on one line, connected in a row unless asked not to.
+        internal static (Document doc, List<FamilyInstance> line) Line(int count = 3, bool connected = true)
         {
-            var doc = TestLine.NewDocument();
-            var tx = new Transaction(doc, "build");
-            tx.Start();
-            var line = connected ? TestLine.Straights(doc, count) : new List<FamilyInstance>();
-            if (!connected)
+            PluginServerHost.Shipped();
+            var doc = new Application().NewProjectDocument(null);
+            var line = new List<FamilyInstance> { DataJobsTests.PlaceShipped(doc, "KXII_Straight", XYZ.Zero) };
+            double length = Length(line[0]);
+            for (int i = 1; i < count; i++) line.Add(DataJobsTests.PlaceShipped(doc, "KXII_Straight", i * length * XYZ.BasisX));
+            StandInDocuments.InTransaction(doc, () =>
             {
-                var std = TestLine.Load(doc, "TST-STD");
-                line.AddRange(Enumerable.Range(0, count).Select(i => TestLine.Place(doc, std, i)));
-            }
-            foreach (var fi in line)
-            {
-                fi.LookupParameter("LineId").Set("Line-1");
-                fi.LookupParameter("Line Name").Set("Feeder A");
-            }
-            tx.Commit();
+                for (int i = 0; i < count; i++)
+                {
+                    line[i].LookupParameter("LineId").Set("Line-1");
+                    line[i].LookupParameter("Line Name").Set("Feeder A");
+                    if (connected && i > 0) RevitHelper.ConnectElements(line[i - 1], line[i]);
+                }
+                return line;
+            });
             return (doc, line);
         }
+
+        // A straight's length, between its two connectors.
+        internal static double Length(Element straight)
+        {
+            var ends = StandInDocuments.Connectors(straight).Select(c => c.Origin.X).ToList();
+            return ends.Max() - ends.Min();
+        }
+
+        // Another maker's module (a test-written 1 ft straight of a group not in the catalogue) centred at x.
+        private static FamilyInstance Foreign(Document doc, double x) =>
+            StandInDocuments.InTransaction(doc, () => TestLine.Place(doc, TestLine.Load(doc, "OTHER-STD", "OTHERGRP"), x));
 
         private static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(target, args);
@@ -44,10 +59,7 @@ namespace BusbarPluginV2.Tests
         public void J28_rotate_accepts_our_modules_only()   // Rotate names VELVERENDialog: IsValidForRotate
         {
             var (doc, line) = Line(1);
-            var tx = new Transaction(doc, "foreign");
-            tx.Start();
-            var foreign = TestLine.Place(doc, TestLine.Load(doc, "OTHER-STD", "OTHERGRP"), 5);
-            tx.Commit();
+            var foreign = Foreign(doc, 5);
             var manager = new BusbarRotateManager(doc, null);
             Assert.True((bool)Call(manager, "IsValidForRotate", line[0]));
             Assert.False((bool)Call(manager, "IsValidForRotate", foreign));
@@ -90,7 +102,7 @@ namespace BusbarPluginV2.Tests
             var tx = new Transaction(doc, "connect");
             tx.Start();
             // Another maker's trunking is refused (ConnectModule and DisconnectModule check picks the same way).
-            var foreign = TestLine.Place(doc, TestLine.Load(doc, "OTHER-STD", "OTHERGRP"), 5);
+            var foreign = Foreign(doc, 1.5 * Length(line[0]) + 0.5);   // end to end with the second module
             Assert.False(BusbarElementConnectionManager.Connect(doc, line[1], foreign));
             Assert.True(BusbarElementConnectionManager.Connect(doc, line[0], line[1]));
             BusbarElementConnectionManager.SyncLineId(doc, line[0]);
@@ -131,7 +143,7 @@ namespace BusbarPluginV2.Tests
             Call(manager, "MakeSwitch");
             tx.Commit();
 
-            Assert.True(line[0].GetTransform().Origin.IsAlmostEqualTo(new XYZ(2, 0, 0)));
+            Assert.True(line[0].GetTransform().Origin.IsAlmostEqualTo(new XYZ(2 * Length(line[0]), 0, 0)));
             Assert.True(line[2].GetTransform().Origin.IsAlmostEqualTo(XYZ.Zero));
             Assert.Equal(3, line[2].GetAllConnectedElements().Count);
         }
@@ -144,10 +156,11 @@ namespace BusbarPluginV2.Tests
             var first = new BusbarDirectionInfoBag { Element = line[0], ElementId = line[0].Id };
             var last = new BusbarDirectionInfoBag { Element = line[2], ElementId = line[2].Id };
 
-            Assert.Equal(TestLine.Group, manager.GetDuctTypeName(first));
+            Assert.Equal("E-LINE KXII", manager.GetDuctTypeName(first));
             var ends = (List<XYZ>)Call(manager, "EndPointOfProducts", first, last);
-            Assert.True(ends[0].IsAlmostEqualTo(new XYZ(-0.5, 0, 0)));
-            Assert.True(ends[1].IsAlmostEqualTo(new XYZ(2.5, 0, 0)));
+            double length = Length(line[0]);
+            Assert.True(ends[0].IsAlmostEqualTo(new XYZ(-0.5 * length, 0, 0)));
+            Assert.True(ends[1].IsAlmostEqualTo(new XYZ(2.5 * length, 0, 0)));
         }
 
         [Fact]
@@ -159,7 +172,8 @@ namespace BusbarPluginV2.Tests
                 .GetMethod("UnionBoundingBox", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { elements });
 
             Assert.Equal(3, elements.Count);
-            Assert.True(box.Min.X <= -0.5 + 1e-9 && box.Max.X >= 2.5 - 1e-9);
+            double length = Length(line[0]);
+            Assert.True(box.Min.X <= -0.5 * length + 1e-9 && box.Max.X >= 2.5 * length - 1e-9);
         }
 
         [Fact]
@@ -170,7 +184,7 @@ namespace BusbarPluginV2.Tests
             var rows = collector.BuildRouteRows(collector.GetLineElements(line[0]));
 
             Assert.Equal(3, collector.GetLineElements(line[2]).Count);
-            Assert.Equal("0.914", Assert.Single(rows).Get("TotalLength"));
+            Assert.Equal("9.000", Assert.Single(rows).Get("TotalLength"));   // three 3 m straights, in metres
         }
 
         [Fact]

@@ -23,33 +23,11 @@ namespace BusbarPluginV2.Tests
     {
         public void Dispose() => RoutingJobsTests.SignOut();
 
-        // Two shipped straight modules of the group, end to end and connected, on one line.
-        private static (Document doc, List<FamilyInstance> line) ShippedLine(BusbarMainProductGroup group)
-        {
-            Document doc = new Application().NewProjectDocument(null);
-            BusbarPluginProduct std = PluginDataStore.Products.Single(p => p.Id == group.StdId);
-            FamilySymbol symbol = RevitHelper.LoadFamilySymbol(doc, FamilyFileResolver.ResolveFamilyName(std), "Standard", group.ProductGroupName);
-            var line = StandInDocuments.InTransaction(doc, () =>
-            {
-                symbol.Activate();
-                var first = StandInDocuments.Place(doc, symbol, XYZ.Zero);
-                var second = StandInDocuments.Place(doc, symbol, StandInDocuments.Connectors(first).Max(c => c.Origin.X) * XYZ.BasisX);
-                StandInDocuments.ConnectNearest(first, second);
-                foreach (var fi in new[] { first, second })
-                {
-                    fi.LookupParameter("LineId").Set("Line-1");
-                    fi.LookupParameter("Line Name").Set("Feeder A");
-                }
-                return new List<FamilyInstance> { first, second };
-            });
-            return (doc, line);
-        }
-
         [Fact]
         public void J27_edit_writes_the_new_combination_and_one_new_line_id_on_every_module()   // Edit names VELVERENDialog: its per-element step
         {
             BusbarMainProductGroup group = RoutingJobsTests.Shipped();
-            var (doc, line) = ShippedLine(group);
+            var (doc, line) = LineJobsTests.Line(2);
             var manager = new EditBusbarManager(doc, null);
             EditBusbarManager.Selected = line[0];
             CombinationEntry now = (CombinationEntry)typeof(EditBusbarManager).GetMethod("ReadCurrentValuesFromSegment", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -81,8 +59,8 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J44_bulk_edit_writes_the_value_to_every_element_of_the_row()
         {
-            BusbarMainProductGroup group = RoutingJobsTests.Shipped();
-            var (doc, _) = ShippedLine(group);
+            RoutingJobsTests.Shipped();
+            var (doc, _) = LineJobsTests.Line(2);
             var collector = new BusbarQuantityCollector(doc);
             BusbarQuantityRow row = Assert.Single(collector.BuildProductRows(collector.GetAllBusbarElements()));
             Assert.Equal(2, row.SourceElementIds.Count);

@@ -17,18 +17,6 @@ namespace BusbarPluginV2.Tests.Support
             return app.NewProjectDocument(null);
         }
 
-        // A straight piece along X: connectors at x=0 (facing -X) and x=length (facing +X), one top face.
-        public static string StraightFamilyJson(string familyName, string typeName, double length = 1.0, double width = 0.3, double height = 0.1) =>
-            "{\"FamilyName\":\"" + familyName + "\",\"Category\":\"OST_DuctFitting\"," +
-            "\"Parameters\":[{\"Name\":\"Ref\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"\"}]," +
-            "\"Types\":[{\"Name\":\"" + typeName + "\",\"Parameters\":{}}]," +
-            "\"Connectors\":[" +
-            "{\"Origin\":[0,0,0],\"Direction\":[-1,0,0],\"Shape\":\"Rectangular\",\"Width\":" + Num(width) + ",\"Height\":" + Num(height) + ",\"Domain\":\"DomainHvac\"}," +
-            "{\"Origin\":[" + Num(length) + ",0,0],\"Direction\":[1,0,0],\"Shape\":\"Rectangular\",\"Width\":" + Num(width) + ",\"Height\":" + Num(height) + ",\"Domain\":\"DomainHvac\"}]," +
-            "\"Faces\":[{\"Origin\":[" + Num(length / 2) + ",0," + Num(height / 2) + "],\"Normal\":[0,0,1],\"Area\":" + Num(length * width) + "}]}";
-
-        static string Num(double d) => d.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-
         public static string WriteFamilyFile(string json, string fileName = null)
         {
             var dir = Path.Combine(Path.GetTempPath(), "standin-families", Guid.NewGuid().ToString("N"));

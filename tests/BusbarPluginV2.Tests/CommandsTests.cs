@@ -97,7 +97,7 @@ namespace BusbarPluginV2.Tests
             SharedParameterService.EnsureSharedParameters(app, doc);
             var combo = new CombinationEntry
             {
-                LineName = "Route 1", ProductGroupName = "E-LINE KXII", Material = "Aluminum", Amper = "800", BusbarCode = "08",
+                LineName = "Route 1", ProductGroupName = "E-LINE KXII", Material = "Copper", Amper = "1000", BusbarCode = "10",
                 Conductor = "3P+N+PE", ProtectionDegree = "IP55", Width = "137", Height = "130", RalDescription = "RAL 9005"
             };
             ElementId stub = DrawRouteHandler.PlaceStub(doc, combo, null);
@@ -113,7 +113,9 @@ namespace BusbarPluginV2.Tests
                     duct = Autodesk.Revit.DB.Mechanical.Duct.Create(doc, system, stubDuct.GetTypeId(), stubDuct.LevelId, new XYZ(0, 5, 0), new XYZ(10, 5, 0)).Id;
                     t.Commit();
                 }
-                BusbarPluginV2_R19_R20_R21.Updaters.DuctUpdater.CaptureRouteElements(doc, new[] { duct });
+                // A fitting at the route's bend (the stand-in places none itself): the group's elbow.
+                FamilyInstance bend = DataJobsTests.PlaceShipped(doc, "KXII_Elbow", new XYZ(10, 5, 0));
+                BusbarPluginV2_R19_R20_R21.Updaters.DuctUpdater.CaptureRouteElements(doc, new[] { duct, bend.Id });
                 Assert.Contains(duct, RouteSession.ElementIds);
 
                 // The completion steps App.OnStartup sets.
@@ -123,10 +125,14 @@ namespace BusbarPluginV2.Tests
                     BusbarPluginV2_R19_R20_R21.Updaters.RouteParameterFinalizer.ApplyAndVerify(d);
                     RalParameterService.ApplyToCompletedRoute(d);
                 };
+                string lineId = RouteSession.LineId;
                 Assert.True(RouteSession.FinalizeRoute(doc), RouteSession.CompletionError);
                 Assert.Null(doc.GetElement(stub));
                 Assert.False(RouteSession.IsActive);
                 Assert.Equal("RAL 9005", doc.GetElement(duct).LookupParameter("VELVEREN_RAL_CODE").AsString());
+                // The fitting stamped with the route's line and the combination's catalogue values (copper, 1000 A, code 10).
+                Assert.Equal(("Route 1", lineId), (bend.LookupParameter("Line Name").AsString(), bend.LookupParameter("LineId").AsString()));
+                Assert.Equal((2, 1000.0, 10), (bend.LookupParameter("EL_BusbarMaterial").AsInteger(), bend.LookupParameter("EL_NominalCurrent").AsDouble(), bend.LookupParameter("EL_NominalCurrentCode").AsInteger()));
             }
             finally { RouteSession.Reset(); RouteSession.OnBeforeReset = null; File.Delete(saved); }
         }
@@ -255,6 +261,8 @@ namespace BusbarPluginV2.Tests
             Assert.Equal("Line-1", inserted.LookupParameter("LineId").AsString());
             Assert.Equal("Feeder A", inserted.LookupParameter("Line Name").AsString());
             Assert.Equal(new[] { "1", "2", "3", "4" }, new[] { line[0], inserted, line[1], line[2] }.Select(fi => fi.LookupParameter("VELVEREN_PCN").AsString()));
+            // The same straight four times: one Reference Number, mirrored in Position.
+            Assert.All(line.Append(inserted), fi => Assert.Equal(("1", "1"), (fi.LookupParameter("Reference Number").AsString(), fi.LookupParameter("Position").AsString())));
         }
 
         [Fact]
@@ -336,6 +344,8 @@ namespace BusbarPluginV2.Tests
             Assert.Equal(-1000 / 304.8, xs[0], 4);
             Assert.Equal(0, xs[1], 4);
             Assert.Equal(1000 / 304.8, xs[2], 4);
+            // A horizontal run: each support is lifted onto the top of the straight's box.
+            Assert.All(placed, fi => Assert.Equal(straight.get_BoundingBox(null).Max.Z, fi.GetTransform().Origin.Z, 6));
         }
     }
 }

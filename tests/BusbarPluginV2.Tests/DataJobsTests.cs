@@ -156,7 +156,12 @@ namespace BusbarPluginV2.Tests
             FamilyInstance next = PlaceShipped(doc, "KXII_Straight", new XYZ(9.84252, 0, 0));
             Support.StandInDocuments.InTransaction(doc, () =>
             {
-                foreach (var fi in new[] { module, next }) { fi.LookupParameter("LineId").Set("L-24"); fi.LookupParameter("G_ProductGroup").Set(group.ProductGroupName); }
+                foreach (var fi in new[] { module, next })
+                {
+                    fi.LookupParameter("LineId").Set("L-24");
+                    fi.LookupParameter("G_ProductGroup").Set(group.ProductGroupName);
+                    fi.LookupParameter("EL_BusbarMaterial").Set(2);   // a copper line
+                }
                 RevitHelper.ConnectElements(module, next);
                 return module;
             });
@@ -191,6 +196,8 @@ namespace BusbarPluginV2.Tests
             Assert.False(module.IsValidObject);
             Assert.Equal(next.Id, feeder.GetDirectlyConnectedElements().Single().Id);
             Assert.Equal("L-24", feeder.LookupParameter("LineId").AsString());
+            // The line's material carried over, and the feeder marked a special edition.
+            Assert.Equal((2, 1), (feeder.LookupParameter("EL_BusbarMaterial").AsInteger(), feeder.LookupParameter("Special edition A").AsInteger()));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
@@ -6,8 +7,10 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
+using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptions;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services;
+using BusbarPluginV2.Tests.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -87,6 +90,25 @@ namespace BusbarPluginV2.Tests
             Assert.Equal(Math.PI / 2, Param(placed[1], "Angle 1_custom"), 6);
             Assert.Equal(new[] { Math.Round(1000 / 304.8, 6), Math.Round(2000 / 304.8, 6) },
                 placed.Skip(3).Select(f => Math.Round(Param(f, "A custom"), 6)));
+        }
+
+        [Fact]
+        public void J25_BareElbowAngle_FoldedToItsSupplementAsTheRotation()
+        {
+            // No shipped family maps the bare elbow codes (U, D, L, R): the import's parameter step on a module with the rotation parameter.
+            PluginServerHost.Loaded();
+            Document doc = StandInDocuments.NewProject(out _);
+            FamilySymbol symbol = StandInDocuments.LoadSymbol(doc, "{\"FamilyName\":\"Bare elbow\",\"Category\":\"OST_DuctFitting\",\"Parameters\":[{\"Name\":\""
+                + ParameterNames.RotationAngle + "\",\"StorageType\":\"Double\",\"IsInstance\":true,\"Value\":0}],\"Types\":[{\"Name\":\"Standard\",\"Parameters\":{}}]}");
+            FamilyInstance elbow = StandInDocuments.Place(doc, symbol, XYZ.Zero);
+
+            StandInDocuments.InTransaction(doc, () =>
+            {
+                new ImportEasyBusbarFile().SetParameters(new Dictionary<string, object>(), new ElementJsonDatas { MODUL_KODU = "L", ACI = 135 }, elbow, 304.8);
+                return elbow;
+            });
+
+            Assert.Equal(Math.PI / 4, Param(elbow, ParameterNames.RotationAngle), 6);
         }
 
         [Fact]

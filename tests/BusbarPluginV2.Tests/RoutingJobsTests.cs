@@ -121,8 +121,8 @@ namespace BusbarPluginV2.Tests
             }
         }
 
-        [Fact]
-        public void J15_split_cuts_the_duct_into_joined_sections_carrying_the_line_id()   // Split's steps name VELVERENDialog: the generator it runs per duct
+        // A drawn KXII route of the given length along X, split as Split runs the generator per duct.
+        private static List<FamilyInstance> Split(double lengthMm)
         {
             BusbarMainProductGroup group = Shipped();
             Document doc = new Application().NewProjectDocument(null);
@@ -131,7 +131,7 @@ namespace BusbarPluginV2.Tests
             var tx = new Transaction(doc, "Split Method");
             tx.Start();
             ElementId system = new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystemType)).FirstElementId();
-            Duct duct = Duct.Create(doc, system, stub.GetTypeId(), stub.LevelId, XYZ.Zero, new XYZ(7200 / 304.8, 0, 0));
+            Duct duct = Duct.Create(doc, system, stub.GetTypeId(), stub.LevelId, XYZ.Zero, new XYZ(lengthMm / 304.8, 0, 0));
             doc.Delete(stub.Id);
             var line = new List<ParameterStructure>
             {
@@ -147,6 +147,13 @@ namespace BusbarPluginV2.Tests
             generator.Generate();
             generator.ConnectInstances();
             tx.Commit();
+            return sections;
+        }
+
+        [Fact]
+        public void J15_split_cuts_the_duct_into_joined_sections_carrying_the_line_id()   // Split's steps name VELVERENDialog: the generator it runs per duct
+        {
+            List<FamilyInstance> sections = Split(7200);
 
             // 7200 mm with 3000 mm sections: 3000, 3000 and the 1200 mm rest as a custom length, end to end.
             Assert.Equal(new[] { 1500.0, 4500.0, 6600.0 }, sections.Select(s => Math.Round(s.GetTransform().Origin.X * 304.8, 3)));
@@ -154,6 +161,17 @@ namespace BusbarPluginV2.Tests
             Assert.Equal(new[] { 0, 0, 1 }, sections.Select(s => s.LookupParameter(ParameterNames.SpecialEditionA).AsInteger()));
             Assert.Equal(1200, sections[2].LookupParameter(ParameterNames.ACustom).AsDouble() * 304.8, 6);
             Assert.Equal(sections[1].Id, sections[0].GetDirectlyConnectedElements().Single().Id);   // full sections joined
+        }
+
+        [Fact]
+        public void J15_split_shares_a_rest_below_the_minimum_with_the_last_full_section()
+        {
+            List<FamilyInstance> sections = Split(6200);
+
+            // The 200 mm rest is under KXII's 300 mm minimum: 3000, then 1500 and 1500 + 200 as custom lengths, end to end.
+            Assert.Equal(new[] { 1500.0, 3750.0, 5350.0 }, sections.Select(s => Math.Round(s.GetTransform().Origin.X * 304.8, 3)));
+            Assert.Equal(new[] { 0, 1, 1 }, sections.Select(s => s.LookupParameter(ParameterNames.SpecialEditionA).AsInteger()));
+            Assert.Equal(new[] { 1500.0, 1700.0 }, sections.Skip(1).Select(s => Math.Round(s.LookupParameter(ParameterNames.ACustom).AsDouble() * 304.8, 6)));
         }
 
         [Fact]

@@ -10,7 +10,6 @@ using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptions;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services;
-using BusbarPluginV2.Tests.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -97,12 +96,12 @@ namespace BusbarPluginV2.Tests
         {
             // No shipped family maps the bare elbow codes (U, D, L, R): the import's parameter step on a module with the rotation parameter.
             PluginServerHost.Loaded();
-            Document doc = StandInDocuments.NewProject(out _);
-            FamilySymbol symbol = StandInDocuments.LoadSymbol(doc, "{\"FamilyName\":\"Bare elbow\",\"Category\":\"OST_DuctFitting\",\"Parameters\":[{\"Name\":\""
+            Document doc = Support.StandInDocuments.NewProject(out _);
+            FamilySymbol symbol = Support.StandInDocuments.LoadSymbol(doc, "{\"FamilyName\":\"Bare elbow\",\"Category\":\"OST_DuctFitting\",\"Parameters\":[{\"Name\":\""
                 + ParameterNames.RotationAngle + "\",\"StorageType\":\"Double\",\"IsInstance\":true,\"Value\":0}],\"Types\":[{\"Name\":\"Standard\",\"Parameters\":{}}]}");
-            FamilyInstance elbow = StandInDocuments.Place(doc, symbol, XYZ.Zero);
+            FamilyInstance elbow = Support.StandInDocuments.Place(doc, symbol, XYZ.Zero);
 
-            StandInDocuments.InTransaction(doc, () =>
+            Support.StandInDocuments.InTransaction(doc, () =>
             {
                 new ImportEasyBusbarFile().SetParameters(new Dictionary<string, object>(), new ElementJsonDatas { MODUL_KODU = "L", ACI = 135 }, elbow, 304.8);
                 return elbow;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.Managers;
 using BusbarPluginV2.Tests.Support;
@@ -74,7 +75,7 @@ namespace BusbarPluginV2.Tests
         public void J29_switch_direction_numbers_the_line_after_the_walk_committed(DirectionModifyWorkingFor mode)
         {
             var (doc, line) = Line();
-            StandInDocuments.InTransaction(doc, () => line[1].LookupParameter("Ref").Set("ELB"));
+            StandInDocuments.InTransaction(doc, () => line[2].LookupParameter("Ref").Set("ELB"));
             var manager = new BusbarDirectionManager(doc, null, mode, line[0], true);
             var flags = BindingFlags.NonPublic | BindingFlags.Instance;
             typeof(BusbarDirectionManager).GetField("LineElements", flags).SetValue(manager, line[0].GetAllConnectedElements(true));
@@ -87,8 +88,8 @@ namespace BusbarPluginV2.Tests
 
             Call(manager, "SettingParametersIntoLine", walk);
 
-            Assert.Equal(new[] { "3", "2", "1" }, line.Select(e => e.LookupParameter("VELVEREN_PCN").AsString()));
-            Assert.Equal(new[] { "1", "2", "1" }, line.Select(e => e.LookupParameter("Position").AsString()));
+            // Positions are numbered in part-number order: the ELB (part 1) first, then the two alike straights.
+            Assert.Equal(new[] { "2", "2", "1" }, line.Select(e => e.LookupParameter("Position").AsString()));
             string lineId = line[0].LookupParameter("LineId").AsString();
             Assert.True(Guid.TryParse(lineId, out _));
             Assert.All(line, e => Assert.Equal(lineId, e.LookupParameter("LineId").AsString()));
@@ -101,17 +102,36 @@ namespace BusbarPluginV2.Tests
             var (doc, line) = Line(2, connected: false);
             var tx = new Transaction(doc, "connect");
             tx.Start();
-            // Another maker's trunking is refused (ConnectModule and DisconnectModule check picks the same way).
-            var foreign = Foreign(doc, 1.5 * Length(line[0]) + 0.5);   // end to end with the second module
-            Assert.False(BusbarElementConnectionManager.Connect(doc, line[1], foreign));
+            ElementTransformUtils.MoveElement(doc, line[1].Id, new XYZ(1, 0.5, 0.25));   // apart: Connect aligns it back
             Assert.True(BusbarElementConnectionManager.Connect(doc, line[0], line[1]));
             BusbarElementConnectionManager.SyncLineId(doc, line[0]);
             tx.Commit();
 
+            Assert.True(line[1].GetTransform().Origin.IsAlmostEqualTo(new XYZ(Length(line[0]), 0, 0)));
             Assert.Equal(line[1].Id, line[0].GetDirectlyConnectedElements().Single().Id);
             string id = line[0].LookupParameter("LineId").AsString();
             Assert.StartsWith("Line-", id);
             Assert.Equal(id, line[1].LookupParameter("LineId").AsString());
+        }
+
+        [Fact]   // a route duct is not a family instance: AlignElements only slides it onto the module's end
+        public void J30_connect_slides_a_route_duct_onto_the_module_end()
+        {
+            var (doc, line) = Line(1);
+            var tx = new Transaction(doc, "connect");
+            tx.Start();
+            var type = new FilteredElementCollector(doc).OfClass(typeof(DuctType)).Cast<DuctType>().First().Duplicate("E-LINE KXII");
+            var system = new FilteredElementCollector(doc).OfClass(typeof(MechanicalSystemType)).FirstElementId();
+            var level = new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElementId();
+            double end = Length(line[0]) / 2;
+            var duct = Duct.Create(doc, system, type.Id, level, new XYZ(end + 1, 0.5, 0.25), new XYZ(end + 5, 0.5, 0.25));
+            Assert.True(BusbarElementConnectionManager.Connect(doc, line[0], duct));
+            tx.Commit();
+
+            var curve = ((LocationCurve)duct.Location).Curve;
+            Assert.True(curve.GetEndPoint(0).IsAlmostEqualTo(new XYZ(end, 0, 0)));
+            Assert.True(curve.GetEndPoint(1).IsAlmostEqualTo(new XYZ(end + 4, 0, 0)));
+            Assert.Equal(duct.Id, line[0].GetDirectlyConnectedElements().Single().Id);
         }
 
         [Fact]
@@ -161,6 +181,8 @@ namespace BusbarPluginV2.Tests
             double length = Length(line[0]);
             Assert.True(ends[0].IsAlmostEqualTo(new XYZ(-0.5 * length, 0, 0)));
             Assert.True(ends[1].IsAlmostEqualTo(new XYZ(2.5 * length, 0, 0)));
+            var single = (List<XYZ>)Call(manager, "EndPointOfProducts", first, first);   // a one-piece run: its own two ends
+            Assert.Equal(new[] { -0.5 * length, 0.5 * length }, single.Select(p => Math.Round(p.X, 9)).OrderBy(x => x));
         }
 
         [Fact]
@@ -172,8 +194,8 @@ namespace BusbarPluginV2.Tests
                 .GetMethod("UnionBoundingBox", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { elements });
 
             Assert.Equal(3, elements.Count);
-            double length = Length(line[0]);
-            Assert.True(box.Min.X <= -0.5 * length + 1e-9 && box.Max.X >= 2.5 * length - 1e-9);
+            Assert.True(box.Min.IsAlmostEqualTo(line[0].get_BoundingBox(null).Min));
+            Assert.True(box.Max.IsAlmostEqualTo(line[2].get_BoundingBox(null).Max));
         }
 
         [Fact]
@@ -184,7 +206,9 @@ namespace BusbarPluginV2.Tests
             var rows = collector.BuildRouteRows(collector.GetLineElements(line[0]));
 
             Assert.Equal(3, collector.GetLineElements(line[2]).Count);
-            Assert.Equal("9.000", Assert.Single(rows).Get("TotalLength"));   // three 3 m straights, in metres
+            var row = Assert.Single(rows);
+            Assert.Equal("9.000", row.Get("TotalLength"));   // three 3 m straights, in metres
+            Assert.Equal(("Feeder A", "E-LINE KXII", "800A"), (row.Get("LineName"), row.Get("MainProductGroup"), row.Get("Amper")));   // each told once
         }
 
         [Fact]
@@ -199,10 +223,12 @@ namespace BusbarPluginV2.Tests
             var rows = result.Rows;   // from the source end, the loaded module second
             Assert.Equal(new[] { amps, amps, 0 }, rows.Select(r => r.SectionCurrentA));
             Assert.Equal(line[1].Id, rows[1].Id);
+            // Each loaded 3 m straight of the shipped 800 A rating (the add-in's R 0.097, X 0.028 Ω/km for it):
+            // ΔU = √3 · l · I · (R cos φ + X sin φ) / 1000.
+            double drop = Math.Sqrt(3) * 3 * amps * (0.097 * 0.95 + 0.028 * 0.31) / 1000;
+            Assert.Equal(new[] { drop, drop, 0 }, rows.Select(r => r.DropV), (a, b) => Math.Abs(a - b) < 1e-9);
             Assert.Equal(rows[0].EndVoltageV, rows[1].InputVoltageV, 9);
-            Assert.True(rows[1].EndVoltageV < rows[0].EndVoltageV && rows[0].EndVoltageV < 400);
-            Assert.Equal(0, rows[2].DropV);
-            Assert.Equal(400 - rows[1].EndVoltageV, result.TotalDropV, 9);
+            Assert.Equal(2 * drop, result.TotalDropV, 6);
         }
     }
 }

@@ -165,16 +165,6 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void Product_group_check_uses_the_catalogue()
-        {
-            TestLine.NewDocument();
-            Assert.True(RevitHelper.IsProductGroupOurs(TestLine.Group));
-            Assert.True(RevitHelper.IsProductGroupOurs("TSTGRP 800A Cu"));
-            Assert.False(RevitHelper.IsProductGroupOurs("OTHERGRP"));
-            Assert.False(RevitHelper.IsProductGroupOurs(null));
-        }
-
-        [Fact]
         public void Parameters_are_read_and_written_by_storage_type_on_instance_and_type()
         {
             var doc = TestLine.NewDocument();

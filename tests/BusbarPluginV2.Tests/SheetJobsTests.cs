@@ -134,7 +134,10 @@ namespace BusbarPluginV2.Tests
 
             Assert.Empty(result.Warnings);
             Assert.Equal("VELVEREN_Sheet", TitleBlock(result.Sheet).Symbol.FamilyName);
-            Assert.Equal(3, result.Sheet.GetAllPlacedViews().Count(v => doc.GetElement(v) is View3D));
+            var views = result.Sheet.GetAllPlacedViews().Select(doc.GetElement).OfType<View3D>().ToList();
+            Assert.Equal(3, views.Count);
+            var top = views.Single(v => v.Name.StartsWith("VELVEREN_BB_Top_")).CropBox.Transform;   // view frame: Z towards the viewer
+            Assert.True(top.BasisZ.IsAlmostEqualTo(XYZ.BasisZ) && top.BasisY.IsAlmostEqualTo(XYZ.BasisY));   // looking down, +Y up
             var schedule = (ViewSchedule)doc.GetElement(new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance))
                 .Cast<ScheduleSheetInstance>().Single(s => s.OwnerViewId == result.Sheet.Id).ScheduleId);
             Assert.Equal(LineId, schedule.Definition.GetFilter(0).GetStringValue());

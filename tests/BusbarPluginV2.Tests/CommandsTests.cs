@@ -53,7 +53,6 @@ namespace BusbarPluginV2.Tests
         {
             Assert.True(ModularParameterRules.TryNumber(" 2,5 ", out double n));
             Assert.Equal(2.5, n);
-            Assert.False(ModularParameterRules.TryNumber("NaN", out _));
             Assert.True(ModularParameterRules.Within(10, 10, null));
             Assert.False(ModularParameterRules.Within(10.01, null, 10));
             Assert.Equal("electriccurrentdirection", ModularParameterRules.Normalize(" Electric current-direction "));

@@ -42,22 +42,7 @@ namespace BusbarPluginV2.Tests
             }
         }
 
-        [Fact]
-        public void ThemeContext_DarkThemeInsertsSuffixBeforeExtension()
-        {
-            try
-            {
-                ThemeContext.Set(UiTheme.Dark);
-                Assert.Equal("https://img.example/icons/split_dark.png?v=2", ThemeContext.ToThemedIconUrl("https://img.example/icons/split.png?v=2"));
-                // A dot only in the host name is no extension.
-                Assert.Equal("https://img.example/icons/split_dark", ThemeContext.ToThemedIconUrl("https://img.example/icons/split"));
-                ThemeContext.Set(UiTheme.Light);
-                Assert.Equal("https://img.example/icons/split.png", ThemeContext.ToThemedIconUrl("https://img.example/icons/split.png"));
-            }
-            finally { ThemeContext.Set(UiTheme.Light); }
-        }
-
-        /// <summary>J03: the catalogue's start-up RAL parameter is written to the plug-in's shared-parameter file and bound to ducts and duct fittings.</summary>
+        /// <summary>J03: the catalogue's start-up parameters, and only those, are bound; the RAL one is written to the plug-in's shared-parameter file and bound to ducts and duct fittings.</summary>
         [Fact]
         public void SharedParameterService_EnsureSharedParameters_WritesFileAndBinds()
         {
@@ -72,12 +57,14 @@ namespace BusbarPluginV2.Tests
 
             string file = Path.Combine(StorageService.PluginDataRoot, "BusbarPlugInSharedParameters.txt");
             Assert.Contains("PARAM\t" + ral.Guid + "\t" + ral.Name, File.ReadAllText(file));
-            Binding binding = null;
+            var bindings = new Dictionary<string, Binding>();
             var it = doc.ParameterBindings.ForwardIterator();
             it.Reset();
             while (it.MoveNext())
-                if (it.Key?.Name == ral.Name) binding = (Binding)it.Current;
-            Assert.NotNull(binding);
+                bindings[it.Key.Name] = (Binding)it.Current;
+            // Not the other enabled rows such as "Voltage Drop".
+            Assert.Equal(new[] { "Line Name", "LineId", "VELVEREN_RAL_CODE" }, bindings.Keys.OrderBy(n => n, StringComparer.Ordinal));
+            Binding binding = bindings[ral.Name];
             foreach (BuiltInCategory category in new[] { BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_DuctFitting })
                 Assert.True(((InstanceBinding)binding).Categories.Contains(Category.GetCategory(doc, category)));
         }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Reflection;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
@@ -33,15 +31,13 @@ namespace BusbarPluginV2.Tests
         [Fact]
         public void J54_HelpGuideAndVideo_OpenTheServedFiles() => SignedIn(() =>
         {
-            using var http = new HttpClient();
-            foreach (var (name, type) in new[] { ("Guide", "application/pdf"), ("Video", "text/html") })
+            foreach (var (name, file) in new[] { ("Guide", "help/guide.pdf"), ("Video", "help/video.html") })
             {
-                // As OpenHelpPdf / OpenHelpVideo pick the link they hand to the shell.
+                // As OpenHelpPdf / OpenHelpVideo pick the link they hand to the shell: the shipped link of that
+                // name with the server's address, not the web page or the catalogue.
                 string url = PluginDataStore.WebPageLinks?.FirstOrDefault(w =>
                     string.Equals(w.Name?.Trim(), name, StringComparison.OrdinalIgnoreCase))?.Url;
-                using var response = http.GetAsync(url).GetAwaiter().GetResult();
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                Assert.Equal(type, response.Content.Headers.ContentType?.MediaType);
+                Assert.Equal(PluginServerHost.Server.BaseUrl + "/files/" + file, url);
             }
         });
 

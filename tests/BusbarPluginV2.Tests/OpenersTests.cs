@@ -160,6 +160,7 @@ namespace BusbarPluginV2.Tests
                 Assert.Null(UserContext.FullName);
                 Assert.Null(PluginDataStore.PluginUserInfo);
                 Assert.Equal((false, null, null), StorageService.ReadUserSession());
+                Assert.Empty(File.ReadAllText(StorageService.PassTxtPath));
                 Assert.Null(ActiveProjectContext.ActiveProjectId);
                 Assert.Empty(PluginDataStore.PluginProjects);
                 Assert.False(sap.Visible);

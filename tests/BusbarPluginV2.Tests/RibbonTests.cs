@@ -57,11 +57,11 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void Sap_import_button_only_for_a_signed_in_user_with_SapAuthority()
+        public void EasyBusbar_import_button_only_for_a_signed_in_user_with_HasEasyBusbarAuthority()
         {
-            Assert.Contains("sapImport_btn", PushButtonsFor("designer@demo-engineering.example").Keys);
-            Assert.DoesNotContain("sapImport_btn", PushButtonsFor("viewer@demo-engineering.example").Keys);
-            Assert.DoesNotContain("sapImport_btn", PushButtonsFor(null).Keys);
+            Assert.Contains("easyBusbarBtn", PushButtonsFor("designer@demo-engineering.example").Keys);
+            Assert.DoesNotContain("easyBusbarBtn", PushButtonsFor("viewer@demo-engineering.example").Keys);
+            Assert.DoesNotContain("easyBusbarBtn", PushButtonsFor(null).Keys);
         }
     }
 }

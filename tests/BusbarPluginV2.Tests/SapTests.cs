@@ -50,6 +50,8 @@ namespace BusbarPluginV2.Tests
                 t.Start();
                 Place(doc, "KXII_Straight");
                 Place(doc, "KXII_Straight");
+                // The same material in another colour: another item.
+                Place(doc, "KXII_Straight").LookupParameter("Color").Set("RAL 9005");
                 unknown = Place(doc, "KXII_Straight", "1299999");
                 t.Commit();
             }
@@ -73,10 +75,11 @@ namespace BusbarPluginV2.Tests
 
             Assert.True(created.IsSuccess && created.Data.Success, created.ErrorMessage);
             Assert.Equal(new[] { "Riser 1" }, lines.Keys);
-            // The line's two equal modules go as one item of two.
-            var sent = Assert.Single(server.Quotations[quotation]["Items"].AsArray());
-            Assert.Equal("000000000001200101", (string)sent["MaterialNumber"]);
-            Assert.Equal(2, (double)sent["Quantity"]);
+            // The line's two equal modules go as one item of two, the other colour as an item of one.
+            var sent = server.Quotations[quotation]["Items"].AsArray();
+            Assert.All(sent, i => Assert.Equal("000000000001200101", (string)i["MaterialNumber"]));
+            Assert.Equal(new[] { ("RAL 7035", 2.0), ("RAL 9005", 1.0) },
+                sent.Select(i => ((string)i["Characteristics"].AsArray().Single(c => (string)c["Name"] == "RENK")["Value"], (double)i["Quantity"])));
         }
 
         [Fact]

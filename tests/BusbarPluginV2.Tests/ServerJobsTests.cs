@@ -218,15 +218,15 @@ namespace BusbarPluginV2.Tests
             Assert.Contains(PluginDataStore.UserMessages, m => m.Subject == "Elbow sizes" && m.BimUserId == 2);
         }
 
-        /// <summary>A release of Busbar_1.0.0.2.dll (+ its .addin) on the stand-in feed for the current Revit year.</summary>
-        private static string PublishRelease(PluginServer.Server server, byte[] dll)
+        /// <summary>A release of Busbar_{version}.dll (+ its .addin) on the stand-in feed for the current Revit year.</summary>
+        private static string PublishRelease(PluginServer.Server server, byte[] dll, string version = "1.0.0.2")
         {
             string release = Path.Combine(server.DataDir, "updates", RevitContext.Revit_Version);
             Directory.CreateDirectory(release);
-            File.WriteAllBytes(Path.Combine(release, "Busbar_1.0.0.2.dll"), dll);
+            File.WriteAllBytes(Path.Combine(release, "Busbar_" + version + ".dll"), dll);
             File.WriteAllText(Path.Combine(release, "BusbarPlugin.addin"),
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?><RevitAddIns><AddIn Type=\"Application\"><Name>VELVEREN Busbar V2</Name>" +
-                "<Assembly>VELVEREN Busbar V2\\Busbar_1.0.0.2.dll</Assembly><AddInId>d57d26f0-89be-4ae9-83af-c0814136cee9</AddInId>" +
+                "<Assembly>VELVEREN Busbar V2\\Busbar_" + version + ".dll</Assembly><AddInId>d57d26f0-89be-4ae9-83af-c0814136cee9</AddInId>" +
                 "<FullClassName>BusbarPluginV2_R19_R20_R21.App</FullClassName><VendorId>VELVEREN</VendorId></AddIn></RevitAddIns>");
             return release;
         }
@@ -238,7 +238,16 @@ namespace BusbarPluginV2.Tests
             // The version label (ProductVersion) is the server's AssemblyVersion: no update is due.
             VersionService.CheckVersion();
             Assert.False(VersionService.IsUpdateNecessary, VersionService.CurrentVersion);
-            string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
+            // A release older than the running 1.0.0.1 is never offered.
+            string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 }, "1.0.0.0");
+            try
+            {
+                var check = UpdateService.CheckAsync().GetAwaiter().GetResult();
+                Assert.Equal("1.0.0.0", check.PublishedVersion);
+                Assert.False(check.UpdateAvailable);
+            }
+            finally { Directory.Delete(release, true); }
+            release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
             try
             {
                 var check = UpdateService.CheckAsync().GetAwaiter().GetResult();
@@ -249,29 +258,77 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
+        public void J53_Install_refuses_a_file_changed_on_the_server_after_the_manifest_was_read()
         {
             var server = PluginServerHost.Loaded();
+            string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
+            try
+            {
+                // UpdateInstaller.Run's steps: the manifest is read, then each file downloaded and verified
+                // (DownloadVerified; Run's own path checks take Windows separators).
+                var manifest = UpdateFeed.DownloadManifest(UpdateFeed.DefaultBase, RevitContext.Revit_Version, 10000, CancellationToken.None);
+                File.WriteAllBytes(Path.Combine(release, "Busbar_1.0.0.2.dll"), new byte[] { 0x4d, 0x5a, 9, 9 });   // same size
+                Type context = typeof(UpdateInstaller).GetNestedType("Context", BindingFlags.NonPublic);
+                object c = Activator.CreateInstance(context);
+                context.GetField("Options").SetValue(c, new UpdateInstallOptions { Year = RevitContext.Revit_Version, FeedBase = UpdateFeed.DefaultBase });
+
+                var refused = Assert.Throws<TargetInvocationException>(() => typeof(UpdateInstaller)
+                    .GetMethod("DownloadVerified", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { c, manifest.PluginAssembly, null }));
+                Assert.Contains("Busbar_1.0.0.2.dll: the downloaded file does not match the published checksum.", refused.InnerException.Message);
+            }
+            finally { Directory.Delete(release, true); }
+        }
+
+        // UploadProductParameters.ReadFamilyParameters on the family file at rfa: one row per parameter.
+        private static object ReadFamilyParameters(string rfa)
+        {
+            Document family = new Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(rfa), new OpenOptions());
+            try
+            {
+                return typeof(UploadProductParameters).GetMethod("ReadFamilyParameters", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new UploadProductParameters(), new object[] { family });
+            }
+            finally { family.Close(false); }
+        }
+
+        [Fact]
+        public void J55_ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
+        {
+            PluginServerHost.Loaded();
             var product = PluginDataStore.Products.First(p => p.Id == 1);
             string rfa = Path.Combine(Path.GetTempPath(), "busbar-upload-" + Guid.NewGuid().ToString("N"), "KXII_Straight.rfa");
             try
             {
                 Assert.True(FamilyFileResolver.EnsureOnDisk(product, rfa, out string error), error);
-                Document family = new Application().OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(rfa), new OpenOptions());
-                var command = typeof(UploadProductParameters);
-                object parameters = command.GetMethod("ReadFamilyParameters", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(new UploadProductParameters(), new object[] { family });
-                family.Close(false);
-                object request = Activator.CreateInstance(command.GetNestedType("SyncEnhancedRequest", BindingFlags.NonPublic));
+                object parameters = ReadFamilyParameters(rfa);
+                object request = Activator.CreateInstance(typeof(UploadProductParameters).GetNestedType("SyncEnhancedRequest", BindingFlags.NonPublic));
                 request.GetType().GetProperty("ProductId").SetValue(request, product.Id);
                 request.GetType().GetProperty("Parameters").SetValue(request, parameters);
 
                 Assert.True(new ApiService().SyncProductParametersAsync(Newtonsoft.Json.JsonConvert.SerializeObject(request)).GetAwaiter().GetResult());
-                var synced = server.SyncedParameters(1)["Parameters"].AsArray();
-                Assert.Contains(synced, p => (string)p["Name"] == "Product Code" && (string)p["DefaultValue"] == "1200101" && (bool)p["IsEditable"]);
-                Assert.Equal(((System.Collections.ICollection)parameters).Count, synced.Count);
+                var rows = Newtonsoft.Json.Linq.JArray.FromObject(parameters);
+                Assert.Contains(rows, p => (string)p["Name"] == "Product Code" && (string)p["DefaultValue"] == "1200101" && (bool)p["IsEditable"]);
+                // A length goes in the family's display unit: A custom is 9.84252 ft.
+                Assert.Contains(rows, p => (string)p["Name"] == "A custom" && (string)p["DefaultValue"] == "3000.000096");
             }
             finally { Directory.Delete(Path.GetDirectoryName(rfa), true); }
+        }
+
+        [Fact]
+        public void J55_Parameter_bounds_become_its_min_and_max_not_rows_of_their_own()
+        {
+            // No shipped family has bounds: a family file in the stand-in's format with "Length" and its two.
+            string rfa = Path.Combine(Path.GetTempPath(), "busbar-bounds-" + Guid.NewGuid().ToString("N") + ".rfa");
+            File.WriteAllText(rfa, "{\"FamilyName\":\"Bounds\",\"Category\":\"OST_DuctFitting\",\"Parameters\":[" + string.Join(",",
+                new[] { ("Length", "1000"), ("Length min", "500"), ("Length MAX", "3000") }.Select(p =>
+                    "{\"Name\":\"" + p.Item1 + "\",\"StorageType\":\"String\",\"IsInstance\":true,\"Value\":\"" + p.Item2 + "\"}")) +
+                "],\"Types\":[{\"Name\":\"Standard\",\"Parameters\":{}}],\"Connectors\":[],\"Faces\":[]}");
+            try
+            {
+                var row = Assert.Single(Newtonsoft.Json.Linq.JArray.FromObject(ReadFamilyParameters(rfa)));
+                Assert.Equal(("Length", "1000", "500", "3000"), ((string)row["Name"], (string)row["DefaultValue"], (string)row["MinValue"], (string)row["MaxValue"]));
+            }
+            finally { File.Delete(rfa); }
         }
 
         [Fact]

@@ -111,7 +111,7 @@ namespace BusbarPluginV2_R19_R20_R21.Core
 
         /// <summary>
         /// Login / LogOut ribbon düğmelerini UserContext.IsLoggedIn'e göre günceller.
-        /// Login/LogOut görünürlüğü ve ConvertToVelverenRoute yetkisi tek noktada yönetilir.
+        /// Login/LogOut görünürlüğü ve yetki düğmeleri (ConvertToVelverenRoute, EasyBusbar, SAP) tek noktada yönetilir.
         /// </summary>
         public static void RefreshLoginLogoutButtons()
         {
@@ -133,14 +133,14 @@ namespace BusbarPluginV2_R19_R20_R21.Core
                     // only with authority, and even then only if their own settings allow it, so a
                     // log-out hides them and the next user gets their own. Enable must print as
                     // "1", and a null Visible counts as visible.
-                    if (IsAuthorityButton(b) && ActiveButtons.TryGetValue(b.ButtonName, out var convertItem))
+                    if (IsAuthorityButton(b) && ActiveButtons.TryGetValue(b.ButtonName, out var authorityItem))
                     {
                         bool allowed = IsAuthorityButtonAllowed(b);
                         // Each setter has its own try, so a failure on Enabled still lets Visible
                         // be applied.
                         try
                         {
-                            convertItem.Enabled = allowed && b.Enable.ToString() == "1";
+                            authorityItem.Enabled = allowed && b.Enable.ToString() == "1";
                         }
                         catch
                         {
@@ -149,7 +149,7 @@ namespace BusbarPluginV2_R19_R20_R21.Core
 
                         try
                         {
-                            convertItem.Visible = allowed && (b.Visible ?? true);
+                            authorityItem.Visible = allowed && (b.Visible ?? true);
                         }
                         catch
                         {

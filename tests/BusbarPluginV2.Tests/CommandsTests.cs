@@ -164,57 +164,93 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J12_continued_module_is_aligned_and_connected_to_the_open_end()   // PlaceFirst/PlaceContinue name VELVERENDialog: their steps
+        public void J12_chained_straight_elbow_straight_tee_and_branch_straight_form_one_numbered_line()   // PlaceFirst/PlaceContinue name VELVERENDialog: their steps
         {
             Document doc = Shipped();
-            DataJobsTests.Fetch("KXII_Straight");
+            DataJobsTests.Fetch("KXII_Straight", "KXII_Elbow", "KXII_Tee");
             object Call(string name, params object[] args) => typeof(BusbarProductPlaceHandler)
                 .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+            void Set(string name, object value) => typeof(BusbarProductPlaceHandler).GetProperty(name).SetValue(null, value);
             var handler = BusbarProductPlaceHandler.Instance;
-            handler.SelectedProduct = Product("KXII_Straight");
-            handler.SelectedModulCode = PluginDataStore.DockablePaneModulCodes.First(m => m.ProductId == handler.SelectedProduct.Id);
+            // The pane's module row of the product (the KXII tree: straight, elbow, tee, panel connection).
+            FamilySymbol Select(string product)
+            {
+                handler.SelectedProduct = Product(product);
+                handler.SelectedModulCode = PluginDataStore.DockablePaneModulCodes.Single(m => m.ProductId == handler.SelectedProduct.Id);
+                return handler.LoadOrGetSymbol(doc, true);
+            }
+            string ExpectedRef(FamilyInstance fi) => (string)typeof(BusbarProductPlaceHandler)
+                .GetMethod("GetExpectedRefForInstance", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(handler, new object[] { fi });
+            // The neutral-face normal of a module at a joint (the face areas the handler tells apart).
+            XYZ Neutral(FamilyInstance fi, XYZ at) => RevitHelper.ExtractSolids(fi.get_Geometry(new Options())).SelectMany(s => s.Faces.Cast<Face>())
+                .Where(f => Math.Abs(f.Area - TestLine.Neutral) < 1e-6).OrderBy(f => RevitHelper.FaceCenter(f).DistanceTo(at)).Select(RevitHelper.FaceNormal).First();
             CombinationEntry last = CombinationSession.LastSelected;
             CombinationSession.LastSelected = new CombinationEntry { ProductGroupName = "E-LINE KXII", LineName = "Feeder A", Material = "Copper", Amper = "1000", ProtectionDegree = "IP55" };
             try
             {
                 Call("InitLineSession");
-                FamilySymbol std = handler.LoadOrGetSymbol(doc, true);
+                FamilySymbol std = Select("KXII_Straight");
+                var chain = new List<FamilyInstance>();
                 var tx = new Transaction(doc, "place");
                 tx.Start();
+                // PlaceFirst's steps, then PlaceContinue's for each next module from the open end it leaves.
                 std.Activate();
                 FamilyInstance first = TestLine.Place(doc, std, 5, 3, 90);
                 BusbarProductPlaceHandler.ApplyCombinationParameters(first, doc);
-                typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, first);
-                typeof(BusbarProductPlaceHandler).GetProperty("LastOpenConnector").SetValue(null,
-                    Call("SelectOutputConnector", first, RevitHelper.GetOpenConnectors(first)));
-
-                var target = (Connector)Call("ResolveTargetConnector", new object[] { null });
-                FamilyInstance second = doc.Create.NewFamilyInstance(target.Origin + new XYZ(0, 0, 50), std, StructuralType.NonStructural);
-                BusbarProductPlaceHandler.ApplyCombinationParameters(second, doc);
-                var entry = (Connector)Call("SelectBestEntryConnector", doc, second, target);
-                Call("AlignGeometryToTarget", doc, second, target, entry, "STD");
-                ((Connector)Call("GetClosestConnector", second, target.Origin)).ConnectTo(target);
+                Call("ReconcileRef", doc, first, ExpectedRef(first));
+                Call("AssignSequentialNumbers", doc, first);
+                chain.Add(first);
+                Set("LastPlacedElement", first);
+                Set("LastOpenConnector", Call("SelectOutputConnector", first, RevitHelper.GetOpenConnectors(first)));
                 tx.Commit();
+                Connector branch = null;
+                foreach (string product in new[] { "KXII_Elbow", "KXII_Straight", "KXII_Tee", "KXII_Straight" })
+                {
+                    FamilySymbol symbol = Select(product);
+                    tx.Start();
+                    var target = (Connector)Call("ResolveTargetConnector", new object[] { null });
+                    symbol.Activate();
+                    FamilyInstance next = doc.Create.NewFamilyInstance(target.Origin + new XYZ(0, 0, 50), symbol, StructuralType.NonStructural);
+                    BusbarProductPlaceHandler.ApplyCombinationParameters(next, doc);
+                    string expectedRef = ExpectedRef(next);
+                    Call("ReconcileRef", doc, next, expectedRef);
+                    var entry = (Connector)Call("SelectBestEntryConnector", doc, next, target);
+                    entry = (Connector)Call("AlignGeometryToTarget", doc, next, target, entry, expectedRef);
+                    Call("ApplyEcdAlignment", doc, next, expectedRef, target, entry);
+                    ((Connector)Call("GetClosestConnector", next, target.Origin)).ConnectTo(target);
+                    Call("AssignSequentialNumbers", doc, next);
+                    Assert.True(target.Owner.Id == chain.Last().Id && next.GetDirectlyConnectedElements().Any(e => e.Id == chain.Last().Id));
+                    Assert.True(Neutral(next, target.Origin).IsAlmostEqualTo(Neutral(chain.Last(), target.Origin)));
+                    chain.Add(next);
+                    Set("LastPlacedElement", next);
+                    List<Connector> open = RevitHelper.GetOpenConnectors(next);
+                    // The tee leaves two open branches: the user picks one, others continue from the far end.
+                    Assert.Equal(product == "KXII_Tee", BusbarProductPlaceHandler.RequiresBranchSelection(next, open));
+                    if (product == "KXII_Tee") branch = open[1];
+                    Set("LastOpenConnector", branch ?? open.OrderByDescending(c => c.Origin.DistanceTo(target.Origin)).First());
+                    tx.Commit();
+                }
 
-                Assert.Equal(second.Id, first.GetDirectlyConnectedElements().Single().Id);
-                // One module length on from the open end, in the first module's direction.
-                Assert.True(second.GetTransform().Origin.IsAlmostEqualTo(target.Origin * 2 - first.GetTransform().Origin));
-                foreach (FamilyInstance fi in new[] { first, second })
+                // The last straight runs on from the chosen branch, half a module length along it.
+                FamilyInstance onBranch = chain.Last();
+                Assert.True(onBranch.GetTransform().Origin.IsAlmostEqualTo(branch.Origin + branch.CoordinateSystem.BasisZ * 4.92126));
+                Assert.Single(chain.Select(fi => fi.LookupParameter("LineId").AsString()).Distinct(), id => !string.IsNullOrEmpty(id));
+                Assert.Equal(new[] { "1", "2", "3", "4", "5" }, chain.Select(fi => fi.LookupParameter("VELVEREN_PCN").AsString()));
+                foreach (FamilyInstance fi in chain)
                 {
                     Assert.Equal("Feeder A", fi.LookupParameter("Line Name").AsString());
                     Assert.Equal(1000, fi.LookupParameter("EL_NominalCurrent").AsDouble());
                     Assert.Equal(2, fi.LookupParameter("EL_BusbarMaterial").AsInteger());
                     Assert.Equal(55, fi.LookupParameter("EL_IPRate").AsInteger());
                 }
-                Assert.Equal(first.LookupParameter("LineId").AsString(), second.LookupParameter("LineId").AsString());
             }
             finally
             {
                 CombinationSession.LastSelected = last;
                 handler.SelectedProduct = null;
                 handler.SelectedModulCode = null;
-                typeof(BusbarProductPlaceHandler).GetProperty("LastPlacedElement").SetValue(null, null);
-                typeof(BusbarProductPlaceHandler).GetProperty("LastOpenConnector").SetValue(null, null);
+                Set("LastPlacedElement", null);
+                Set("LastOpenConnector", null);
             }
         }
 

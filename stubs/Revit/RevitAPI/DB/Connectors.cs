@@ -136,14 +136,14 @@ namespace Autodesk.Revit.DB
 
     internal static class ConnectorFrames
     {
-        // World frame of a family connector: origin and direction through the owner's transform; BasisZ = direction.
+        // World frame of a family connector: its frame in the family (BasisZ = direction, BasisX the family's X where
+        // possible) through the owner's transform, so the section turns with the instance.
         internal static Transform Frame(XYZ unused, ConnectorData d, Transform owner)
         {
-            var z = owner.OfVector(d.Direction).Normalize();
-            var x = Plane.AnyPerpendicular(z);
-            // keep BasisX in the owner's frame where possible
-            var ox = owner.BasisX.Normalize();
-            if (Math.Abs(ox.DotProduct(z)) < 0.999) x = (ox - z * ox.DotProduct(z)).Normalize();
+            var lz = d.Direction.Normalize();
+            var lx = Math.Abs(lz.X) < 0.999 ? (XYZ.BasisX - lz * lz.X).Normalize() : Plane.AnyPerpendicular(lz);
+            var z = owner.OfVector(lz).Normalize();
+            var x = owner.OfVector(lx).Normalize();
             var y = z.CrossProduct(x).Normalize();
             return new Transform(owner.OfPoint(d.Origin), x, y, z);
         }

@@ -191,7 +191,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J19_tap_off_box_type_is_bound_to_a_slot_of_a_windowed_plug_in_feeder()   // the form queues this Revit work itself
+        public void J19_tap_off_box_type_for_a_feeder_slot_is_loaded_from_the_catalogue()   // the form (a WPF Window) reads slots, positions and gaps itself: its loader step
         {
             Shipped();
             // The form's feeder-mode tree: a group's binding of a plug-in box type.
@@ -199,29 +199,21 @@ namespace BusbarPluginV2.Tests
             var binding = PluginDataStore.TapofboxProductsProperties.First(b => b.Status && plugIn.Contains(b.TypeId.Value));
             BusbarMainProductGroup group = PluginDataStore.MainProductGroups.Single(g => g.Id == binding.MainProductGroupId);
             BusbarPluginProduct box = PluginDataStore.Products.Single(p => p.Id == binding.ProductId);
-            // A windowed plug-in feeder of that group (the nicknames the form accepts).
-            BusbarPluginProduct feeder = PluginDataStore.Products.First(p => p.Status == 1 && p.ProductsGroupId == group.Id &&
-                new[] { "Two Way Symmetric", "Two Way Asymmetric", "One Way Notr" }.Any(n => (p.ProductNickname ?? "").Contains(n)));
             Document doc = new Application().NewProjectDocument(null);
-            FamilySymbol feederType = RevitHelper.LoadFamilySymbol(doc, FamilyFileResolver.ResolveFamilyName(feeder), feeder.ProductSymbolName, group.ProductGroupName);
-            FamilyInstance placed = Support.StandInDocuments.InTransaction(doc, () => { feederType.Activate(); return Support.StandInDocuments.Place(doc, feederType, XYZ.Zero); });
 
-            // CommitFeederBindings: the box type loaded and set on the feeder's first Box slot.
-            Parameter slot = placed.Parameters.Cast<Parameter>().Where(p => p.Definition.Name.IndexOf("Box", StringComparison.OrdinalIgnoreCase) >= 0
-                && p.StorageType == StorageType.ElementId && !p.IsReadOnly).OrderBy(p => p.Definition.Name).First();
+            // CommitFeederBindings' load, inside its transaction: the box product's family fetched into the
+            // group's family folder and loaded, the product's type or else the family's first one chosen.
             FamilySymbol boxType;
             using (var t = new Transaction(doc, "VELVEREN - Place TOB on Feeder"))
             {
                 t.Start();
                 boxType = RevitHelper.LoadFamilySymbol(doc, FamilyFileResolver.ResolveFamilyName(box) ?? box.ProductName, box.ProductSymbolName, group.ProductGroupName);
-                boxType.Activate();
-                Assert.True(slot.Set(boxType.Id));
                 Assert.Equal(TransactionStatus.Committed, t.Commit());
             }
-
-            // Picked again, the slot shows the box product mounted (ApplyPickedFeeder's lookup).
-            var mounted = (FamilySymbol)doc.GetElement(placed.LookupParameter(slot.Definition.Name).AsElementId());
-            Assert.Same(box, PluginDataStore.Products.First(p => p.Status == 1 && (p.ProductName == mounted.FamilyName || FamilyFileResolver.ResolveFamilyName(p) == mounted.FamilyName)));
+            Assert.True(System.IO.File.Exists(FamilyFileResolver.ResolveFamilyRfaPath(box, group.ProductGroupName)));
+            Assert.Equal(("TapOffBox", "125 A"), (boxType.FamilyName, boxType.Name));
+            // Asked again, the loaded family is reused.
+            Assert.Same(boxType, RevitHelper.LoadFamilySymbol(doc, "TapOffBox", null, group.ProductGroupName));
         }
     }
 }

@@ -200,8 +200,9 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             if (anchor == null) return;
 
             // The walk follows one unvisited neighbour at a time from the anchor, so the numbering
-            // order is the path order.
+            // order is the path order. Elements off that path follow in connection order.
             var ordered = TraverseChainOrdered(anchor);
+            ordered.AddRange(all.Where(fi => !ordered.Any(o => o.Id == fi.Id)).ToList());
 
             using (Transaction t = new Transaction(doc, "VELVEREN - Renumber Chain"))
             {
@@ -1923,7 +1924,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                     firstH = parts[1].Trim();
             }
             if (!string.IsNullOrWhiteSpace(combo.Height))
-                firstH = combo.Height.Trim();
+                firstH = combo.Height.Split('-')[0].Trim();
 
             string modulName = selMod?.ModulName ?? "";
             if (!string.IsNullOrEmpty(firstW) || !string.IsNullOrEmpty(firstH))
@@ -2277,7 +2278,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                         firstH = parts[1].Trim();
                 }
                 if (!string.IsNullOrWhiteSpace(combo.Height))
-                    firstH = combo.Height.Trim();
+                    firstH = combo.Height.Split('-')[0].Trim();
                 if (!string.IsNullOrEmpty(firstW))
                     SetMmParamAny(el, doc, firstW,
                         BusbarParameter.DWidth.ApiName(), BusbarParameter.BusductWidth.ApiName());

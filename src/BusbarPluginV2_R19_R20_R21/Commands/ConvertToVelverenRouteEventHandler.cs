@@ -33,7 +33,10 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                 // opened.
                 operation?.Invoke(app);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                VELVERENDialog.ShowWarning("Convert VELVEREN failed: " + ex.Message, "Convert VELVEREN");
+            }
         }
 
         public string GetName()

@@ -210,6 +210,8 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                         $"Length: {importedJsonContent?.Length ?? 0}",
                         ex);
                     message = "Failed to read or deserialize JSON file: " + ex.Message;
+                    InstanceUpdater.Register(RevitContext.AddInId);
+                    DuctUpdater.Register(RevitContext.AddInId);
                     return Result.Failed;
                 }
 

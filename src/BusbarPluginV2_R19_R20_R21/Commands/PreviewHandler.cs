@@ -229,7 +229,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                             using(ZipArchive test=ZipFile.OpenRead(partial)) if(!test.Entries.Any(e=>e.FullName.EndsWith(".rfa",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("ZIP contains no RFA.");
                             downloaded=candidate;attempts.Add(candidate+" : OK");break;
                         }
-                        catch(Exception e)when(e is HttpRequestException||e is IOException||e is OperationCanceledException){if(File.Exists(partial))File.Delete(partial);token.ThrowIfCancellationRequested();attempts.Add(candidate+" : "+e.Message);}
+                        catch(Exception e)when(e is HttpRequestException||e is IOException||e is InvalidDataException||e is OperationCanceledException){if(File.Exists(partial))File.Delete(partial);token.ThrowIfCancellationRequested();attempts.Add(candidate+" : "+e.Message);}
                     }
                 }
                 File.WriteAllLines(Path.Combine(folder,"download-attempts.txt"),attempts);

@@ -288,7 +288,7 @@ namespace BusbarPluginV2_R19_R20_R21.Core
         public static readonly BuiltInParameter TypeNameId = BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM;
         public static readonly string TypeName = LabelUtils.GetLabelFor(TypeNameId);
 
-        public static readonly BuiltInParameter FamilyNameId = BuiltInParameter.SYMBOL_NAME_PARAM;
+        public static readonly BuiltInParameter FamilyNameId = BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM;
         public static readonly string FamilyName = LabelUtils.GetLabelFor(FamilyNameId);
 
         public static readonly BuiltInParameter WidthId = BuiltInParameter.RBS_CURVE_WIDTH_PARAM;

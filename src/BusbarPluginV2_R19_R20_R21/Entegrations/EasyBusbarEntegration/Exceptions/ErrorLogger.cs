@@ -657,7 +657,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptio
                 // always written, possibly with an empty cell.
                 if (linesWithErrors.Any())
                 {
-                    html.AppendLine("      <tr><th>Top Lines with Errors</th><td>" + string.Join("<br>", linesWithErrors.Select(x => $"{x.LineName}: {x.Count}")) + "</td></tr>");
+                    html.AppendLine("      <tr><th>Top Lines with Errors</th><td>" + string.Join("<br>", linesWithErrors.Select(x => $"{WebUtility.HtmlEncode(x.LineName)}: {x.Count}")) + "</td></tr>");
                 }
 
                 var methodsWithErrors = errors.Where(e => !string.IsNullOrEmpty(e.SourceMethod))

@@ -42,6 +42,16 @@ namespace Autodesk.Revit.DB
             return Math.Acos(c);
         }
 
+        // Counterclockwise angle about normal from this vector to right, both projected on the
+        // plane normal to it, in [0, 2*pi).
+        public double AngleOnPlaneTo(XYZ right, XYZ normal)
+        {
+            var n = normal.Normalize();
+            XYZ a = Subtract(n.Multiply(DotProduct(n))), b = right.Subtract(n.Multiply(right.DotProduct(n)));
+            var angle = Math.Atan2(a.CrossProduct(b).DotProduct(n), a.DotProduct(b));
+            return angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator -(XYZ a) => a.Negate();

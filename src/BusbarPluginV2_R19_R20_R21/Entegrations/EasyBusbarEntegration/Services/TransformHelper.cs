@@ -224,19 +224,19 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 if (!lineBasisX.IsAlmostEqualTo(cabinetBasisX))
                 {
                     rotationAxis = lineBasisZ;
-                    // AngleTo gives an unsigned value in [0, π]. The turn direction therefore
-                    // comes only from the chosen axis, counterclockwise about it.
-                    angle = lineBasisX.AngleTo(cabinetBasisX);
+                    // AngleOnPlaneTo gives the counterclockwise angle about the chosen axis in
+                    // [0, 2π), so the turn carries the line axis onto the cabinet axis.
+                    angle = lineBasisX.AngleOnPlaneTo(cabinetBasisX, rotationAxis);
                 }
                 else if (!lineBasisY.IsAlmostEqualTo(cabinetBasisY))
                 {
                     rotationAxis = lineBasisX;
-                    angle = lineBasisY.AngleTo(cabinetBasisY);
+                    angle = lineBasisY.AngleOnPlaneTo(cabinetBasisY, rotationAxis);
                 }
                 else if (!lineBasisZ.IsAlmostEqualTo(cabinetBasisZ))
                 {
                     rotationAxis = lineBasisY;
-                    angle = lineBasisZ.AngleTo(cabinetBasisZ);
+                    angle = lineBasisZ.AngleOnPlaneTo(cabinetBasisZ, rotationAxis);
                 }
 
                 // A zero angle, meaning all three pairs match, leaves the instance untouched.
@@ -446,8 +446,8 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         }
 
         /// <summary>
-        /// Pre-multiplies the current orientation by a fixed quaternion and rotates by the
-        /// resulting axis and angle, pivoting at the connector. Angles of 0.001 rad or less are
+        /// Pre-multiplies the current orientation by a fixed quaternion by rotating through that
+        /// quaternion's axis and angle, pivoting at the connector. Angles of 0.001 rad or less are
         /// skipped.
         /// </summary>
         public void Rotate180DegreesOffsets(FamilyInstance instance, Connector connector, string modulKodu)
@@ -457,7 +457,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 var matrix = instance.GetTransform();
                 var axeAngle = Quaternion.FromRotationMatrix(matrix.BasisX, matrix.BasisY, matrix.BasisZ);
                 axeAngle = new Quaternion(0, 0, 1, 0) * axeAngle;
-                Quaternion.QuaternionToAxisAngle(axeAngle, out XYZ rotationAxis, out double rotationAngleValue);
+                Quaternion.QuaternionToAxisAngle(new Quaternion(0, 0, 1, 0), out XYZ rotationAxis, out double rotationAngleValue);
                 if (!rotationAxis.IsZeroLength() && Math.Abs(rotationAngleValue) > 0.001)
                 {
                     Line axisLine = Line.CreateBound(connector.Origin, connector.Origin + rotationAxis);

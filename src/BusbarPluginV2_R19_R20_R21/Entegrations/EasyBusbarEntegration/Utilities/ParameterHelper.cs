@@ -55,7 +55,12 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Utilitie
                         }
                         break;
                     case StorageType.ElementId:
-                        if (value is int)
+                        ElementId idValue = value as ElementId;
+                        if (idValue != null)
+                        {
+                            parameter.Set(idValue);
+                        }
+                        else if (value is int)
                         {
                             int intValue = (int)value;
                             parameter.Set(new ElementId(intValue));
@@ -172,7 +177,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Utilitie
             if (value is int)
             {
                 int intValue = (int)value;
-                parameter.Set(intValue);
+                parameter.Set((double)intValue);
             }
         }
 

@@ -96,7 +96,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapExport
             int orderCounter = 1;
             foreach (var kvp in lineGroups
                 .Select(kvp => new { LineId = kvp.Key, Count = kvp.Value,
-                    DisplayName = lineDisplayNames.ContainsKey(kvp.Key) ? lineDisplayNames[kvp.Key] : kvp.Key })
+                    DisplayName = _originalDisplayNames.ContainsKey(kvp.Key) ? _originalDisplayNames[kvp.Key] : kvp.Key })
                 .OrderBy(x => x.DisplayName, StringComparer.OrdinalIgnoreCase))
             {
                 AddLine(new LineRow

@@ -202,7 +202,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapExport
                 }
                 else if (result.Contains(","))
                 {
-                    return decimal.Parse(result.Replace(",", ""));
+                    return step1;
                 }
                 else
                 {

@@ -418,7 +418,11 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapExport
         {
             try
             {
-                await CheckQuotationStatusAsync(new List<string> { "TEST_CONNECTION" });
+                var statusResult = await CheckQuotationStatusAsync(new List<string> { "TEST_CONNECTION" });
+                if (!statusResult.IsSuccess)
+                {
+                    return ApiResult<bool>.Failure("Connection test failed");
+                }
                 return ApiResult<bool>.Success(true);
             }
             catch (Exception ex)

@@ -908,7 +908,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 else if (connectorCount.Equals(3))
                 {
                     Connector? connectedConnector = starterElementConnectors.FirstOrDefault(x => x.IsConnected);
-                    if (DirectionModifyWorkingFor == DirectionModifyWorkingFor.Electrical_Direction || DirectionModifyWorkingFor == DirectionModifyWorkingFor.Current_Direction)
+                    if (connectedConnector != null && (DirectionModifyWorkingFor == DirectionModifyWorkingFor.Electrical_Direction || DirectionModifyWorkingFor == DirectionModifyWorkingFor.Current_Direction))
                     {
                         BusbarConnectorInfo? busbarConnector = starterElementInfos.BusbarConnectorInfos
                                                                         .FirstOrDefault(x => x.Connector.Id == connectedConnector.Id);
@@ -949,7 +949,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                             starterElementInfos.DirectionWasCorrected = true;
                         }
                     }
-                    else if (DirectionModifyWorkingFor == DirectionModifyWorkingFor.Neutral_Direction)
+                    else if (connectedConnector != null && DirectionModifyWorkingFor == DirectionModifyWorkingFor.Neutral_Direction)
                     {
                         BusbarConnectorInfo? busbarConnector = starterElementInfos.BusbarConnectorInfos
                                                                         .FirstOrDefault(x => x.Connector.Id == connectedConnector.Id);

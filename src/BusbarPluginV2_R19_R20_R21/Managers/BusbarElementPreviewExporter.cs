@@ -12,7 +12,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
     /// </summary>
     public static class BusbarElementPreviewExporter
     {
-        private const string PreviewViewName = "{3D - VELVEREN_BB_Preview}";
+        private const string PreviewViewName = "3D - VELVEREN_BB_Preview";
         private const string ProductPreviewViewName = "VELVEREN - BOM Product Preview";
         private const double SectionBoxPaddingFt = 0.05;
         private const int DefaultPixelSize = 1000;
@@ -102,6 +102,20 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                     try
                     {
+                        List<ElementId> hidden = new FilteredElementCollector(doc)
+                            .WhereElementIsNotElementType()
+                            .Where(e => e.IsHidden(view))
+                            .Select(e => e.Id)
+                            .ToList();
+                        if (hidden.Count > 0)
+                        {
+                            view.UnhideElements(hidden);
+                        }
+                    }
+                    catch { }
+
+                    try
+                    {
                         view.DisplayStyle = DisplayStyle.ShadingWithEdges;
                     }
                     catch { }
@@ -171,6 +185,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     }
 
                     view.IsolateElementsTemporary(ids.ToList());
+                    view.ConvertTemporaryHideIsolateToPermanent();
                     t.Commit();
                 }
                 catch

@@ -181,7 +181,9 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
             // Comparing absolute components ignores sign, so modules facing opposite ways still
             // match. For example, (0,-1,0) and (0,1,0) both become (0,1,0).
-            if (Abs(firstDir).IsAlmostEqualTo(Abs(secondDir)))
+            // The second pick must also belong to the run connected to the first pick.
+            if (Abs(firstDir).IsAlmostEqualTo(Abs(secondDir))
+                && _allElements.Any(e => e.Id == _switchElements.Last().ElementId))
             {
                 return true;
             }

@@ -58,6 +58,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 return;
             }
 
+            Transaction ts = null;
             if (!IsValidForRotate(selectedElement))
             {
                 VELVERENDialog.ShowInfo("Please select an element created by the VELVEREN Busbar Plugin.", "Information");
@@ -67,7 +68,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             try
             {
                 
-                Transaction ts = new Transaction(doc, "Rotate Line");
+                ts = new Transaction(doc, "Rotate Line");
                 ts.Start();
 
                 //接続済み有効ライン探索
@@ -165,6 +166,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     }
                     catch (Exception ex)
                     {
+                        throw;
                     }
                 }
 
@@ -194,7 +196,12 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     global::BusbarPluginV2_R19_R20_R21.Core.CursorBadge.Report(100);
                 }
             }
-            catch (Exception ex) { }
+            catch
+            {
+                // The rollback undoes the unpinning too; RotateBusbarLine reports the error.
+                if (ts != null && ts.GetStatus() == TransactionStatus.Started) ts.RollBack();
+                throw;
+            }
         }
 
         /// <summary>

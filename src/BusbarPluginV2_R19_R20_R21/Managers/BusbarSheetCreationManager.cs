@@ -83,13 +83,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     {
                         left = DuplicateWithOrientation(doc, iso,
                             $"VELVEREN_BB_Left_{safeName}_{seed}",
-                            XYZ.Zero, XYZ.BasisZ, -XYZ.BasisX, options.LeftScale, result);
+                            XYZ.Zero, XYZ.BasisZ, XYZ.BasisX, options.LeftScale, result);
                     }
                     if (options.CreateRightView && !options.IsProductionSheet)
                     {
                         right = DuplicateWithOrientation(doc, iso,
                             $"VELVEREN_BB_Right_{safeName}_{seed}",
-                            XYZ.Zero, XYZ.BasisZ, XYZ.BasisX, options.RightScale, result);
+                            XYZ.Zero, XYZ.BasisZ, -XYZ.BasisX, options.RightScale, result);
                     }
 
                     // The iso view is deleted only after all duplicates exist, because they are

@@ -592,11 +592,9 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                                     if (string.IsNullOrEmpty(param.Value?.ToString()))
                                     {
-                                        // _lineCount is static, so generated names keep counting
-                                        // across runs in the same session: "Line1", "Line2", and
-                                        // so on.
-                                        _lineCount++;
-                                        param.Value = "Line" + _lineCount;
+                                        // Left empty so a later element of the line can supply
+                                        // the value.
+                                        param.Value = null;
                                     }
                                 }
                             }
@@ -683,6 +681,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 {
                     canProcessContinue = false;
                     WindowForm.ShowInfo("This line has already splitted!\nPlease select not splitted line!", "Information");
+                    SafeRegisterUpdaters();
                 }
             }
         }
@@ -696,6 +695,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 {
                     canProcessContinue = false;
                     WindowForm.ShowInfo($"The following parameter is empty: {missingParam.Name}. Please check it first!", "Information");
+                    SafeRegisterUpdaters();
                 }
                 else canProcessContinue = true;
             }

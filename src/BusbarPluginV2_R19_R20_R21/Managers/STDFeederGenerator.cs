@@ -172,7 +172,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             else
             {
                 int maxFeedersCount = (int)(ductCurve.Length / feederMaxLength);
-                double spare = ductCurve.Length % feederMaxLength;
+                double spare = ModifyLength(ductCurve.Length - maxFeedersCount * feederMaxLength);
 
                 XYZ currentStartPoint = ductCurve.Evaluate(0, false);
 

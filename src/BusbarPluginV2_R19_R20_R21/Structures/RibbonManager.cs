@@ -54,6 +54,8 @@ namespace BusbarPluginV2_R19_R20_R21.Structures
                     // Resolve real Tab
                     string targetTabName = PluginDataStore.InterfaceTabInfos
                         .FirstOrDefault(t => t.Id == uiPanel.TabId)?.Name ?? tabName;
+                    if (targetTabName != tabName)
+                        try { _app.CreateRibbonTab(targetTabName); } catch { /* Tab exists is fine */ }
 
                     // An existing panel with the same name in the target tab is reused rather than
                     // created again. Repeated calls and duplicate panel names therefore land in

@@ -92,7 +92,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
         {
             // Cancels the RAL fetch once the window is gone, so LoadRalOptionsAsync stops updating
             // its controls.
-            Closed += (s, args) => _ralCancellation.Cancel();
+            Closed += (s, args) => { _ralCancellation.Cancel(); _gifTimer?.Stop(); };
 
             // The cached list is shown at once so the combo is usable straight away.
             // LoadRalOptionsAsync then replaces it with the fetched list.
@@ -478,10 +478,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             // Configurations decides how many options exist. A shorter ConductorCodes list leaves
             // the remaining options with empty codes, and extra codes are ignored. Example: three
             // configurations with codes "1,2" give "1", "2", "".
-            if (!string.IsNullOrEmpty(group.Configurations) && !string.IsNullOrEmpty(group.ConductorCodes))
+            if (!string.IsNullOrEmpty(group.Configurations))
             {
                 var configs = group.Configurations.Split(',');
-                var codes = group.ConductorCodes.Split(',');
+                var codes = (group.ConductorCodes ?? string.Empty).Split(',');
                 for (int i = 0; i < configs.Length; i++)
                 {
                     string code = i < codes.Length ? codes[i].Trim() : string.Empty;
@@ -612,10 +612,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
         {
             outputConductorCombo.Items.Clear();
             _outputConductorCodes.Clear();
-            if (!string.IsNullOrEmpty(group.Configurations) && !string.IsNullOrEmpty(group.ConductorCodes))
+            if (!string.IsNullOrEmpty(group.Configurations))
             {
                 var configs = group.Configurations.Split(',');
-                var codes = group.ConductorCodes.Split(',');
+                var codes = (group.ConductorCodes ?? string.Empty).Split(',');
                 for (int i = 0; i < configs.Length; i++)
                 {
                     string code = i < codes.Length ? codes[i].Trim() : string.Empty;

@@ -225,6 +225,13 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                         pickedIds = pickAgain
                             ? picked.Select(r => r.ElementId).Distinct().ToList()
                             : _pickedElementIds.ToList();
+                        // Ids kept from an earlier pick belong to the document they were picked in.
+                        if (!pickAgain && (_referenceDocument == null || !_referenceDocument.IsValidObject
+                            || !doc.Equals(_referenceDocument)))
+                        {
+                            throw new InvalidOperationException(
+                                "The active document is not the one the reference elements were picked in. Switch back to it or pick again.");
+                        }
 
                         // Drop anything no longer resolvable (e.g. deleted since
                         // the last pick).
@@ -950,6 +957,16 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                 if (doc == null)
                 {
                     SetConverting(false);
+                    return;
+                }
+                // The captured ids belong to the document the reference elements were picked in.
+                if (_referenceDocument == null || !_referenceDocument.IsValidObject
+                    || !doc.Equals(_referenceDocument))
+                {
+                    SetConverting(false);
+                    VELVERENDialog.ShowError(
+                        "The active document is not the one the reference elements were picked in. Switch back to it and convert again.",
+                        "Convert to VELVEREN Route");
                     return;
                 }
 

@@ -20,6 +20,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
     public partial class CustomSplitForm : Window
     {
         private int _picIndex;
+        private int _imageRequestId;
         private string _catalogUrl;
         private bool _webViewReady;
         private Task _webViewInit;
@@ -259,6 +260,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             // Cleared first so the previous picture does not stay visible while a URL picture
             // downloads.
             previewImage.Source = null;
+            _imageRequestId++;
             if (_pictures.Count == 0)
             {
                 noPhotoText.Visibility = Visibility.Visible;
@@ -298,6 +300,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
         private async Task LoadImageFromUrlAsync(string url)
         {
+            int request = _imageRequestId;
             try
             {
                 byte[] bytes;
@@ -315,10 +318,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                     bmp.EndInit();
                     // A frozen bitmap can be handed from a worker thread to the UI thread.
                     bmp.Freeze();
-                    Dispatcher.Invoke(() => previewImage.Source = bmp);
+                    Dispatcher.Invoke(() => { if (request == _imageRequestId) previewImage.Source = bmp; });
                 }
             }
-            catch { Dispatcher.Invoke(() => ShowNoPhoto()); }
+            catch { Dispatcher.Invoke(() => { if (request == _imageRequestId) ShowNoPhoto(); }); }
         }
 
         private static System.Windows.Media.Imaging.BitmapImage BitmapFromBase64(string base64)

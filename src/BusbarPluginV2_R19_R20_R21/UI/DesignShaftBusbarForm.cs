@@ -449,6 +449,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                 {
                     // user pressed Escape – handled below
                 }
+                catch (Autodesk.Revit.Exceptions.InvalidOperationException)
+                {
+                    // The active view cannot pick points; origin stays null and the form is reshown below.
+                }
 
                 if (origin == null)
                 {

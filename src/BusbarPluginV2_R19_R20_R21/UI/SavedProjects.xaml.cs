@@ -89,9 +89,16 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             // Order matters here. The active id must be read before the tree loads, because
             // loading fills _activeSavedLineNames from the active project only, and ShowNewLines
             // needs that set to decide which model lines are unsaved.
-            LoadActiveProjectInfo();
-            await LoadAllProjectsAsync();
-            ShowNewLines();
+            try
+            {
+                LoadActiveProjectInfo();
+                await LoadAllProjectsAsync();
+                ShowNewLines();
+            }
+            catch (Exception ex)
+            {
+                VELVERENDialog.ShowError("Could not load saved projects:\n" + ex.Message, "Saved Projects");
+            }
         }
 
         private void LoadActiveProjectInfo()

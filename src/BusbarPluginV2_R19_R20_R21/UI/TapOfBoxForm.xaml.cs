@@ -2759,7 +2759,8 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             ApplyDistanceParamsToSlots();
 
             bool draggedIsBottom = !IsTopRow(_draggingSlot);
-            var sameRowSlots = _boxSlots.Where(s => IsTopRow(s) == IsTopRow(_draggingSlot)).ToList();
+            PartitionSlots(out var topRowSlots, out var botRowSlots);
+            var sameRowSlots = draggedIsBottom ? botRowSlots : topRowSlots;
             LayoutCanvasSlots(_dragCanvas, sameRowSlots, isBottomRow: draggedIsBottom);
 
             // The other row may hold the paired gap label, so it is re-laid out as well.
@@ -2776,7 +2777,8 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             {
                 if (!ReferenceEquals(child, _dragCanvas))
                 {
-                    var otherSlots = _boxSlots.Where(s => IsTopRow(s) != draggedIsTop).ToList();
+                    PartitionSlots(out var topRowSlots, out var botRowSlots);
+                    var otherSlots = draggedIsTop ? botRowSlots : topRowSlots;
                     LayoutCanvasSlots(child, otherSlots, isBottomRow: draggedIsTop);
                     return;
                 }
@@ -2900,7 +2902,8 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             ApplyDistanceParamsToSlots();
 
             bool draggedIsBottom = !IsTopRow(_draggingSlot);
-            var sameRowSlots = _boxSlots.Where(s => IsTopRow(s) == IsTopRow(_draggingSlot)).ToList();
+            PartitionSlots(out var topRowSlots, out var botRowSlots);
+            var sameRowSlots = draggedIsBottom ? botRowSlots : topRowSlots;
             LayoutCanvasSlots(_dragCanvas, sameRowSlots, isBottomRow: draggedIsBottom);
 
             // Paired label lives on the other row's canvas — re-layout it too.

@@ -219,7 +219,20 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             LoadProjectGrid();
 
             if (_mode == FormMode.AddNew)
-                ShowEmptyState();
+            {
+                var added = VM.Projects.LastOrDefault(p => p.ProjectName == name && p.ProjectNumber == num)
+                            ?? VM.Projects.LastOrDefault();
+                if (added == null)
+                    ShowEmptyState();
+                else
+                {
+                    projectBody.Visibility = Visibility.Visible;
+                    emptyStatePanel.Visibility = Visibility.Collapsed;
+                    projectDataGrid.SelectedIndex = VM.Projects.IndexOf(added);
+                    ShowProjectInForm(added);
+                    UpdateBottomBar();
+                }
+            }
             else
             {
                 _mode = FormMode.View;
@@ -591,7 +604,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             //   * Height=ActualHeight gives the grid a fixed frame so newly-added
             //     rows can't push the outer Border (the card panel) taller.
             //   * VisibleScrollBars=Disabled hides any residual scroll chrome.
-            projectDataGrid.Width  = projectDataGrid.ActualWidth;
+            if (projectDataGrid.ActualWidth > 0) projectDataGrid.Width = projectDataGrid.ActualWidth;
             double gridHeight      = projectDataGrid.ActualHeight > 0
                 ? projectDataGrid.ActualHeight
                 : projectDataGrid.Height;

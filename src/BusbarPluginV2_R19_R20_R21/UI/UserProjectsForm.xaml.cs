@@ -175,6 +175,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             var sectorName  = PluginDataStore.ProjectSectors.FirstOrDefault(s => s.Id == p.ProjectSectorId)?.SectorName ?? "";
             var countryName = PluginDataStore.ProjectCountries.FirstOrDefault(c => c.Id == p.ProjectCountryId)?.Name ?? "";
             var cityName    = PluginDataStore.ProjectCities.FirstOrDefault(c => c.Id == p.ProjectCityId)?.Name ?? "";
+            projectSectorCombo.SelectedIndex = -1;
             SelectComboByName(projectSectorCombo, sectorName);
             // Country must be selected before city, because changing the country clears and
             // refills the city list; a city selected first would be wiped out.
@@ -388,7 +389,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             // not required, so it may be null here.
             var sector  = PluginDataStore.ProjectSectors.FirstOrDefault(s => s.SectorName == projectSectorCombo.SelectedItem?.ToString());
             var country = PluginDataStore.ProjectCountries.FirstOrDefault(c => c.Name == projectCountryCombo.SelectedItem?.ToString());
-            var city    = PluginDataStore.ProjectCities.FirstOrDefault(c => c.Name == projectCityCombo.SelectedItem?.ToString());
+            var city    = PluginDataStore.ProjectCities.FirstOrDefault(c => c.CountryId == country?.Id && c.Name == projectCityCombo.SelectedItem?.ToString());
             // Empty, non-numeric or out-of-range text gives 0; for example "" gives 0 and
             // "99999999999" gives 0 because it exceeds int.MaxValue.
             int.TryParse(projectNumberTxt.Text, out int projNumber);

@@ -791,7 +791,7 @@ namespace BusbarPluginV2_R19_R20_R21.Updaters
                 // Each pair must match within 1 unit of the Size text. For example,
                 // "400x100-100x400" gives 400≈400 and 100≈100, so it is true; "400x100-400x100" is
                 // false.
-                var isTrans = Math.Abs(w1 - h2) < 1 && Math.Abs(h1 - w2) < 1;
+                var isTrans = Math.Abs(w1 - h2) < 1 && Math.Abs(h1 - w2) < 1 && Math.Abs(w1 - h1) >= 1;
                 log += $"\nisTrans = {isTrans}";
                 return isTrans;
             }

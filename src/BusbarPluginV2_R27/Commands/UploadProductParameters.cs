@@ -387,9 +387,9 @@ namespace BusbarPluginV2_R27.Commands
                             // Birim dönüşümü başarısız olursa iç birimde bırak
                         }
 
-                        // Rounded to 6 decimals. "G" uses the current culture, so the decimal
-                        // separator follows the machine's regional settings.
-                        return Math.Round(converted, 6).ToString("G");
+                        // Rounded to 6 decimals. "G" uses the invariant culture, so the decimal
+                        // separator is always a period whatever the machine's regional settings.
+                        return Math.Round(converted, 6).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
 
                     case StorageType.ElementId:
                         var elemId = firstType.AsElementId(fp);

@@ -661,7 +661,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Exceptions
 				if (errorsByLine.Any())
 				{
 					html.AppendLine("      <tr><th>Top Lines with Errors</th><td>" +
-									string.Join("<br>", errorsByLine.Select(x => $"{x.LineName}: {x.Count}")) + "</td></tr>");
+									string.Join("<br>", errorsByLine.Select(x => $"{System.Net.WebUtility.HtmlEncode(x.LineName)}: {x.Count}")) + "</td></tr>");
 				}
 				var errorsByMethod = errors
 					.Where(e => !string.IsNullOrEmpty(e.SourceMethod))

@@ -187,7 +187,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Services
                 }
 
                 // If file doesn't exist locally and is not in document, try downloading with retries
-                if (!System.IO.File.Exists(location + filename + ".zip") && !Helper.IsFamilyExist(doc, filename))
+                if (!System.IO.File.Exists(location + filename + ".zip") && !System.IO.File.Exists(location + filename + ".rfa") && !Helper.IsFamilyExist(doc, filename))
                 {
                     int maxAttempts = 3;
                     WebException lastWebException = null;

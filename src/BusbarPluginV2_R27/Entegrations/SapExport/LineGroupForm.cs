@@ -100,7 +100,7 @@ namespace BusbarPluginV2_R27.Entegrations.SapExport
                          .Select(kvp => new {
                              kvp.Key,
                              Count = kvp.Value,
-                             DisplayName = lineDisplayNames.ContainsKey(kvp.Key) ? lineDisplayNames[kvp.Key] : kvp.Key
+                             DisplayName = lineDisplayNames != null && lineDisplayNames.ContainsKey(kvp.Key) ? lineDisplayNames[kvp.Key] : kvp.Key
                          })
                          .OrderBy(x => x.DisplayName, StringComparer.OrdinalIgnoreCase)) {
                 AddLine(new LineRow {

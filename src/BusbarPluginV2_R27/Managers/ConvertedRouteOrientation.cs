@@ -701,7 +701,7 @@ internal static class ConvertedRouteOrientation
             gapAxis = lateral / gap;
             firstPoint = p0.Point + p0Out * (along / 2.0);
         }
-        else if (Math.Abs(p0.Normal.DotProduct(p1.Normal)) < 1.0 - AxisTolerance)
+        else if (Math.Abs(p0.Normal.DotProduct(p1.Normal)) < ParallelSine)
         {
             XYZ commonPlane = p0.Normal.CrossProduct(p1.Normal).Normalize();
             double along = delta.DotProduct(commonPlane);

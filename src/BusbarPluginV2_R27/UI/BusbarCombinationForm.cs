@@ -536,6 +536,7 @@ namespace BusbarPluginV2_R27.UI
             // material is reported as a mismatch. Ampere rate goes before busbar code because
             // selecting a rate repopulates the codes.
             if (entry == null) return;
+            if (!string.IsNullOrEmpty(entry.LineName)) outputLineNameTxt.Text = entry.LineName;
             PrefillCombo(outputMaterialCombo, entry.Material, "Output material");
             PrefillCombo(outputAmperRateCombo, entry.Amper, "Output ampere rate");
             PrefillCombo(outputBusbarCodeCombo, entry.BusbarCode, "Output busbar code");

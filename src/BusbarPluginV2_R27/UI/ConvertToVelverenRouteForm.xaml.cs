@@ -779,11 +779,14 @@ namespace BusbarPluginV2_R27.UI
             UpdateConvertButton();
         }
 
-        /// <summary>Convert needs every row mapped and every target parameter chosen.</summary>
+        /// <summary>Convert needs every classified row mapped and every target parameter chosen.</summary>
         private void UpdateConvertButton()
         {
-            // With no rows Convert is disabled, even if every parameter is chosen.
-            bool rowsMapped = _rows.Count > 0 && _rows.All(r => r.SelectedOption != null);
+            // With no rows Convert is disabled, even if every parameter is chosen. Unclassified
+            // rows are left untouched, so they need no mapping.
+            bool rowsMapped = _rows.Count > 0 && _rows
+                .Where(r => r.Kind != RefElementKind.Unclassified)
+                .All(r => r.SelectedOption != null);
             bool parametersChosen = paramGroupCombo.SelectedItem != null
                 && materialCombo.SelectedItem != null
                 && amperCombo.SelectedItem != null
@@ -850,7 +853,7 @@ namespace BusbarPluginV2_R27.UI
         private void ConvertBtn_Click(object sender, RoutedEventArgs e)
         {
             // Repeats the checks of UpdateConvertButton in case the button state is stale.
-            if (_rows.Any(r => r.SelectedOption == null))
+            if (_rows.Any(r => r.Kind != RefElementKind.Unclassified && r.SelectedOption == null))
             {
                 VELVERENDialog.ShowWarning("Every row needs an VELVEREN equivalent selected before converting.",
                     "Convert to VELVEREN Route");

@@ -22,6 +22,7 @@ namespace BusbarPluginV2_R27.UI
     public partial class CustomSplitForm : Window
     {
         private int _picIndex;
+        private int _imageRequest;
         private string _catalogUrl;
         private bool _webViewReady;
         private Task _webViewInit;
@@ -196,6 +197,7 @@ namespace BusbarPluginV2_R27.UI
             // The old image is cleared first so it is not shown while a URL image is still
             // loading.
             previewImage.Source = null;
+            _imageRequest++;
             if (_pictures.Count == 0) { noPhotoText.Visibility = Visibility.Visible; photoCounter.Text = ""; return; }
             noPhotoText.Visibility = Visibility.Hidden;
             // Clamped with no wrap-around: with 3 pictures, index 3 shows the third and -1 shows
@@ -220,6 +222,7 @@ namespace BusbarPluginV2_R27.UI
 
         private async Task LoadImageFromUrlAsync(string url)
         {
+            int request = _imageRequest;
             try
             {
                 var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -239,11 +242,11 @@ namespace BusbarPluginV2_R27.UI
                         bmp.EndInit();
                         // A frozen bitmap built on a worker thread can be used by the UI thread.
                         bmp.Freeze();
-                        Dispatcher.Invoke(() => previewImage.Source = bmp);
+                        Dispatcher.Invoke(() => { if (request == _imageRequest) previewImage.Source = bmp; });
                     }
                 }
             }
-            catch { Dispatcher.Invoke(ShowNoPhoto); }
+            catch { Dispatcher.Invoke(() => { if (request == _imageRequest) ShowNoPhoto(); }); }
         }
 
         private static BitmapImage BitmapFromBase64(string base64)

@@ -331,16 +331,20 @@ namespace BusbarPluginV2_R27.UI
 
         private void PlaceBtn_Click(object sender, RoutedEventArgs e)
         {
-            // With the invariant culture the decimal separator is '.', so "2.5" gives 2.5, and a
-            // comma is read as a thousands separator.
-            if (!double.TryParse(horizontalSpacingBox.Text, NumberStyles.Any,
-                    CultureInfo.InvariantCulture, out double hSpacing) || hSpacing <= 0)
+            // The current culture is tried first and then the invariant culture; group separators
+            // are not accepted, so a decimal comma or point is never read as a thousands separator.
+            if (!(double.TryParse(horizontalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.CurrentCulture, out double hSpacing)
+                  || double.TryParse(horizontalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out hSpacing)) || hSpacing <= 0)
             {
                 VELVERENDialog.ShowWarning("Enter a valid horizontal spacing greater than zero.", "Place Supports");
                 return;
             }
-            if (!double.TryParse(verticalSpacingBox.Text, NumberStyles.Any,
-                    CultureInfo.InvariantCulture, out double vSpacing) || vSpacing <= 0)
+            if (!(double.TryParse(verticalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.CurrentCulture, out double vSpacing)
+                  || double.TryParse(verticalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out vSpacing)) || vSpacing <= 0)
             {
                 VELVERENDialog.ShowWarning("Enter a valid vertical spacing greater than zero.", "Place Supports");
                 return;

@@ -69,10 +69,15 @@ namespace BusbarPluginV2_R27.UI
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Must run before loading, because ordering and the active flag read _activeProjectId.
-            LoadActiveProjectInfo();
-            await LoadAllProjectsAsync();
-            // Runs after loading because it depends on _activeSavedLineNames.
-            ShowNewLines();   // Start on unsaved lines (nothing selected).
+            try
+            {
+                LoadActiveProjectInfo();
+                await LoadAllProjectsAsync();
+                // Runs after loading because it depends on _activeSavedLineNames.
+                ShowNewLines();   // Start on unsaved lines (nothing selected).
+            }
+            catch (Exception ex)
+            { VELVERENDialog.ShowError("Could not load saved projects:\n" + ex.Message, "Saved Projects"); }
         }
 
         private void LoadActiveProjectInfo()

@@ -19,8 +19,8 @@ namespace BusbarPluginV2_R27.UI
     public partial class SyncBusbarParametersForm : Window
     {
         private BusbarMainProductGroup _activeGroup;
-        private List<BusbarPluginProduct> _currentProducts;
-        private List<BusbarPluginProduct> _filteredProducts;
+        private List<BusbarPluginProduct> _currentProducts = new List<BusbarPluginProduct>();
+        private List<BusbarPluginProduct> _filteredProducts = new List<BusbarPluginProduct>();
 
         // Product ID -> check state for the active group. Rows hidden by the
         // search filter are simply not rendered but their check state survives.

@@ -483,10 +483,10 @@ namespace BusbarPluginV2_R27.UI
                 .FirstOrDefault(s => s.SectorName == projectSectorCombo.SelectedItem?.ToString());
             var country = PluginDataStore.ProjectCountries
                 .FirstOrDefault(c => c.Name == projectCountryCombo.SelectedItem?.ToString());
-            // The city is matched by name across all countries. The first store entry with that
-            // name supplies the Id.
+            // The city is matched by name within the selected country. The first store entry with
+            // that name supplies the Id.
             var city = PluginDataStore.ProjectCities
-                .FirstOrDefault(c => c.Name == projectCityCombo.SelectedItem?.ToString());
+                .FirstOrDefault(c => c.Name == projectCityCombo.SelectedItem?.ToString() && c.CountryId == country?.Id);
 
             // A failed parse leaves 0. Examples: an empty field, or "3000000000", which is above
             // int.MaxValue (2147483647).

@@ -301,6 +301,24 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
+        public void J13_module_inserted_into_an_unnumbered_line_numbers_every_module_once()
+        {
+            // The line's modules carry no part numbers yet, so the numbering starts at the inserted module, mid-line.
+            var (doc, line) = LineJobsTests.Line(connected: false);
+            FamilyInstance inserted = DataJobsTests.PlaceShipped(doc, "KXII_Straight", LineJobsTests.Length(line[0]) * XYZ.BasisX);
+            Support.StandInDocuments.InTransaction(doc, () =>
+            {
+                RevitHelper.ConnectElements(line[1], line[2]);
+                RevitHelper.ConnectElements(line[0], inserted);
+                return inserted;
+            });
+
+            BusbarInsertModuleHandler.JoinLine(doc, line[0], inserted, RevitHelper.GetOpenConnectors(line[1]).Single(), new List<ElementId> { line[1].Id, line[2].Id });
+
+            Assert.Equal(new[] { "1", "2", "3", "4" }, line.Append(inserted).Select(fi => fi.LookupParameter("VELVEREN_PCN").AsString()).OrderBy(n => n));
+        }
+
+        [Fact]
         public void J17_reducer_is_placed_with_verified_ratings()
         {
             Document doc = Shipped();

@@ -10,6 +10,7 @@ using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptions;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services;
+using BusbarPluginV2_R19_R20_R21.Updaters;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -119,6 +120,18 @@ namespace BusbarPluginV2.Tests
             Assert.Equal(4, Placed(doc).Length);
             Assert.Contains(ErrorLogger.GetErrorsByCode(ErrorCode.FamilyLoadFailed),
                 e => e.Message == "Revit name could not be determined from JSON data" && e.Details.Contains("Module Code: XX9"));
+        }
+
+        [Fact]
+        public void J25_MalformedFile_FailsAndLeavesTheUpdatersRegistered()
+        {
+            PluginServerHost.Loaded();
+            var app = new UIApplication(new Application());
+            app.OpenAndActivate(app.Application.NewProjectDocument(null));
+
+            Assert.Equal(Result.Failed, new ImportEasyBusbarFile().RunImportFromJson(app, "{\"type\": \"Project\", \"children\": ["));
+            Assert.True(UpdaterRegistry.IsUpdaterRegistered(new InstanceUpdater(RevitContext.AddInId).GetUpdaterId()));
+            Assert.True(UpdaterRegistry.IsUpdaterRegistered(new DuctUpdater(RevitContext.AddInId).GetUpdaterId()));
         }
 
         // A TO's children in any order: the export walks connector 2 before 1 (HierarchyBuilder).

@@ -964,7 +964,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 widthMm = parts[0].Trim();
                 if (parts.Length > 1 && !string.IsNullOrWhiteSpace(parts[1])) heightMm = parts[1].Trim();
             }
-            if (!string.IsNullOrWhiteSpace(combo?.Height)) heightMm = combo.Height.Trim();
+            if (!string.IsNullOrWhiteSpace(combo?.Height)) heightMm = combo.Height.Split('-')[0].Trim();
             return (MmToFeet(widthMm), MmToFeet(heightMm));
         }
 

@@ -101,7 +101,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                 // "400-120" in Width holds both sizes; a separate Height wins.
                 string[] parts = (combo.Width ?? "").Split('-');
                 double width = Millimetres(parts[0]);
-                double height = Millimetres(!string.IsNullOrWhiteSpace(combo.Height) ? combo.Height : parts.Length > 1 ? parts[1] : null);
+                double height = Millimetres(!string.IsNullOrWhiteSpace(combo.Height) ? combo.Height.Split('-')[0] : parts.Length > 1 ? parts[1] : null);
                 if (width > 0) stub.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM)?.Set(width);
                 if (height > 0) stub.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM)?.Set(height);
 

@@ -493,7 +493,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 // as "100-200" uses only its first part, 100. Both values must be positive, or
                 // nothing is resized.
                 bool wParsed = double.TryParse(wValue.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double width) && width > 0;
-                bool hParsed = double.TryParse((_combo.Height ?? string.Empty).Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double height) && height > 0;
+                bool hParsed = double.TryParse((_combo.Height ?? string.Empty).Split('-')[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double height) && height > 0;
                 if (!wParsed || !hParsed) return;
 
                 string cond = GetConductorCode().ToString();
@@ -507,7 +507,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     // to w because IndexOf returns the first minimum.
                     double elemHeight = Math.Round(element.LookupParameter(w).AsDouble() * unitType.UnitFactor, 1, MidpointRounding.AwayFromZero);
                     double elemWidth = Math.Round(element.LookupParameter(h).AsDouble() * unitType.UnitFactor, 1, MidpointRounding.AwayFromZero);
-                    double profHeight = Convert.ToDouble(profHeightFromExcel);
+                    double profHeight = Convert.ToDouble(profHeightFromExcel.Split('-')[0]);
                     var hValues = new List<double> { Math.Abs(elemHeight - profHeight), Math.Abs(elemWidth - profHeight) };
                     int index = hValues.IndexOf(hValues.Min());
                     if (index == 0)

@@ -1418,7 +1418,11 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
                         }
                         break;
                     case StorageType.ElementId:
-                        if (value is int intValue)
+                        if (value is ElementId idValue)
+                        {
+                            parameter.Set(idValue);
+                        }
+                        else if (value is int intValue)
                         {
                             ElementId elementId = new ElementId(intValue);
                             parameter.Set(elementId);
@@ -1541,7 +1545,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
             }
             else if (value is int iValue)  // Handle int to double conversion if needed
             {
-                parameter.Set(iValue);
+                parameter.Set((double)iValue);
             }
         }
 

@@ -180,7 +180,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Utilities
             }
             else if (value is int intValue)
             {
-                parameter.Set(intValue);
+                parameter.Set((double)intValue);
             }
         }
         

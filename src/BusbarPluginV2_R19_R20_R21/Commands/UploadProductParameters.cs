@@ -335,9 +335,9 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                             }
                         }
                         catch { }
-                        // Rounded to 6 decimals and formatted with the current culture, so the
-                        // decimal separator follows the user's locale.
-                        return Math.Round(value, 6).ToString("G");
+                        // Rounded to 6 decimals and formatted with the invariant culture, so the
+                        // decimal separator is always a period whatever the user's locale.
+                        return Math.Round(value, 6).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
                     case StorageType.ElementId:
                         ElementId id = firstType.AsElementId(fp);
                         // An ElementId is sent as its integer; the referenced element is not

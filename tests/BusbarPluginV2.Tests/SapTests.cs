@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -80,6 +81,19 @@ namespace BusbarPluginV2.Tests
             Assert.All(sent, i => Assert.Equal("000000000001200101", (string)i["MaterialNumber"]));
             Assert.Equal(new[] { ("RAL 7035", 2.0), ("RAL 9005", 1.0) },
                 sent.Select(i => ((string)i["Characteristics"].AsArray().Single(c => (string)c["Name"] == "RENK")["Value"], (double)i["Quantity"])));
+        }
+
+        [Fact]
+        public async Task J46_Quantity_converted_to_the_sales_unit_keeps_its_fraction_under_a_comma_culture()
+        {
+            PluginServerHost.Loaded();
+            using var validation = new MaterialValidationService();
+            // KXIII straight module: sold by the metre, 4 m a piece.
+            var material = Assert.Single((await validation.ValidateMaterialsAsync(new List<string> { "1300101" })).ValidatedMaterials);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            try { Assert.Equal(10.4m, validation.CalculateQuantity(2.6m, material)); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -312,6 +313,23 @@ namespace BusbarPluginV2.Tests
                 Assert.Contains(rows, p => (string)p["Name"] == "A custom" && (string)p["DefaultValue"] == "3000.000096");
             }
             finally { Directory.Delete(Path.GetDirectoryName(rfa), true); }
+        }
+
+        [Fact]
+        public void J55_Lengths_go_with_a_period_under_a_comma_culture()
+        {
+            PluginServerHost.Loaded();
+            var product = PluginDataStore.Products.First(p => p.Id == 1);
+            string rfa = Path.Combine(Path.GetTempPath(), "busbar-upload-" + Guid.NewGuid().ToString("N"), "KXII_Straight.rfa");
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                Assert.True(FamilyFileResolver.EnsureOnDisk(product, rfa, out string error), error);
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                var rows = Newtonsoft.Json.Linq.JArray.FromObject(ReadFamilyParameters(rfa));
+                Assert.Contains(rows, p => (string)p["Name"] == "A custom" && (string)p["DefaultValue"] == "3000.000096");
+            }
+            finally { CultureInfo.CurrentCulture = culture; Directory.Delete(Path.GetDirectoryName(rfa), true); }
         }
 
         [Fact]

@@ -68,13 +68,13 @@ namespace BusbarPluginV2_R27.Managers
                                 XYZ.Zero, XYZ.BasisY, XYZ.BasisZ, options.FrontScale, result)
                             : DuplicateWithOrientation(doc, iso, $"VELVEREN_BB_Front_{lineSafe}_{seed}",
                                 XYZ.Zero, XYZ.BasisZ, XYZ.BasisY, options.FrontScale, result);
-                    // LEFT (looking -X) and RIGHT (looking +X) only for the standard sheet.
+                    // LEFT (looking +X) and RIGHT (looking -X) only for the standard sheet.
                     if (options.CreateLeftView && !options.IsProductionSheet)
                         leftView = DuplicateWithOrientation(doc, iso, $"VELVEREN_BB_Left_{lineSafe}_{seed}",
-                            XYZ.Zero, XYZ.BasisZ, -XYZ.BasisX, options.LeftScale, result);
+                            XYZ.Zero, XYZ.BasisZ, XYZ.BasisX, options.LeftScale, result);
                     if (options.CreateRightView && !options.IsProductionSheet)
                         rightView = DuplicateWithOrientation(doc, iso, $"VELVEREN_BB_Right_{lineSafe}_{seed}",
-                            XYZ.Zero, XYZ.BasisZ, XYZ.BasisX, options.RightScale, result);
+                            XYZ.Zero, XYZ.BasisZ, -XYZ.BasisX, options.RightScale, result);
 
                     // The iso master itself is only a source for the directional duplicates. When the
                     // caller did not ask for it, delete it instead of leaving an extra view.

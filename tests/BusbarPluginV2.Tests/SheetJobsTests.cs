@@ -144,6 +144,31 @@ namespace BusbarPluginV2.Tests
             Assert.All(line, m => Assert.Equal(LineId, m.get_Parameter(SharedParameterService.LineKeyParamGuid).AsString()));
         }
 
+        [Fact]   // the form's Create with the left and right views: the form shows them as seen from the left and the right side
+        public void J41_left_and_right_views_look_at_the_line_from_the_front_views_left_and_right()
+        {
+            var (app, line) = ShippedLine();
+            Document doc = app.ActiveUIDocument.Document;
+            var options = new BusbarSheetOptions
+            {
+                LineId = LineId, LineName = LineName, CreateFrontView = true, CreateLeftView = true, CreateRightView = true,
+                LineElementIds = line[1].GetAllConnectedElements().Select(e => e.Id).ToList()
+            };
+            BusbarSheetResult result;
+            using (var t = new Transaction(doc, "VELVEREN - Create Busbar Sheet"))
+            {
+                t.Start();
+                result = BusbarSheetCreationManager.Create(doc, options);
+                t.Commit();
+            }
+
+            var views = result.Sheet.GetAllPlacedViews().Select(doc.GetElement).OfType<View3D>().ToList();
+            Transform Frame(string prefix) => views.Single(v => v.Name.StartsWith(prefix)).CropBox.Transform;   // Z towards the viewer
+            XYZ frontRight = Frame("VELVEREN_BB_Front_").BasisX;
+            Assert.True(Frame("VELVEREN_BB_Left_").BasisZ.IsAlmostEqualTo(-frontRight));
+            Assert.True(Frame("VELVEREN_BB_Right_").BasisZ.IsAlmostEqualTo(frontRight));
+        }
+
         [Fact]   // Create schedule of the quantity form: its request from the product rows of all lines
         public void J43_bom_schedule_lists_exactly_the_listed_modules_under_the_configured_columns()
         {

@@ -700,9 +700,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
         private void UpdateConvertButton()
         {
-            // Every row needs a mapping and all six parameter combos need a value. RAL is
-            // optional.
-            bool allMapped = _rows.Count > 0 && _rows.All(r => r.SelectedOption != null);
+            // Every classified row needs a mapping (unclassified rows are left untouched) and all
+            // six parameter combos need a value. RAL is optional.
+            bool allMapped = _rows.Count > 0
+                && _rows.Where(r => r.Kind != RefElementKind.Unclassified).All(r => r.SelectedOption != null);
             bool paramsPicked = paramGroupCombo.SelectedItem != null
                 && materialCombo.SelectedItem != null
                 && amperCombo.SelectedItem != null
@@ -860,7 +861,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
         private void ConvertBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (_rows.Any(r => r.SelectedOption == null))
+            if (_rows.Any(r => r.Kind != RefElementKind.Unclassified && r.SelectedOption == null))
             {
                 VELVERENDialog.ShowWarning("Every row needs an VELVEREN equivalent selected before converting.", "Convert to VELVEREN Route");
                 return;

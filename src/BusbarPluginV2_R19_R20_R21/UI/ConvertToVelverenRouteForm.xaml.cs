@@ -587,12 +587,12 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                 return;
             }
 
-            if (!string.IsNullOrEmpty(group.Configurations) && !string.IsNullOrEmpty(group.ConductorCodes))
+            if (!string.IsNullOrEmpty(group.Configurations))
             {
                 // Example: configurations "A,B,C" with codes "1,2" give names A, B, C and codes
                 // "1", "2", "". A missing code becomes empty.
                 var conductorNames = group.Configurations.Split(',');
-                var conductorCodeArray = group.ConductorCodes.Split(',');
+                var conductorCodeArray = (group.ConductorCodes ?? string.Empty).Split(',');
                 var names = new List<string>();
                 for (int i = 0; i < conductorNames.Length; i++)
                 {

@@ -648,6 +648,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
         private void PrePopulateOutputFromEntry(CombinationEntry entry)
         {
             if (entry == null) return;
+            if (!string.IsNullOrEmpty(entry.LineName)) outputLineNameTxt.Text = entry.LineName;
             PrefillCombo(outputMaterialCombo, entry.Material, "Output material");
             PrefillCombo(outputAmperRateCombo, entry.Amper, "Output ampere rate");
             PrefillCombo(outputBusbarCodeCombo, entry.BusbarCode, "Output busbar code");

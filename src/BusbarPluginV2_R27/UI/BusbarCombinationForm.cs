@@ -70,7 +70,7 @@ namespace BusbarPluginV2_R27.UI
         {
             // Cancels a RAL load still in flight when the window closes, so the load never touches
             // a closed window.
-            Closed += (s, args) => _ralCancellation.Cancel();
+            Closed += (s, args) => { _ralCancellation.Cancel(); _gifTimer?.Stop(); };
             // Fill from the cached list first so the combo is usable, and an existing RAL is
             // shown, before the async load finishes.
             SetRalOptions(PluginDataStore.ProductRalCodes, _prePopulate?.RalDescription);

@@ -248,6 +248,11 @@ namespace BusbarPluginV2_R27.UI
                     pickedIds = pickAgain
                         ? picked.Select(r => r.ElementId).Distinct().ToList()
                         : new List<ElementId>(_pickedElementIds);
+                    // Stored ids belong to the document they were picked in.
+                    if (!pickAgain && (_referenceDocument == null || !_referenceDocument.IsValidObject
+                        || !doc.Equals(_referenceDocument)))
+                        throw new InvalidOperationException(
+                            "The active document is not the one the reference elements were picked in. Switch back to it or pick again.");
 
                     // Elements deleted since the last pick resolve to null and are dropped.
                     // pickedIds is then rebuilt from the survivors, so the summary counts only
@@ -961,6 +966,15 @@ namespace BusbarPluginV2_R27.UI
                 Document doc = uiApp.ActiveUIDocument?.Document;
                 // Without a document the form is unlocked and nothing else happens.
                 if (doc == null) { SetConverting(false); return; }
+                // The snapshot ids belong to the document the reference elements were picked in.
+                if (_referenceDocument == null || !_referenceDocument.IsValidObject || !doc.Equals(_referenceDocument))
+                {
+                    SetConverting(false);
+                    VELVERENDialog.ShowError(
+                        "The active document is not the one the reference elements were picked in. Switch back to it and convert again.",
+                        "Convert to VELVEREN Route");
+                    return;
+                }
 
                 ConversionResult result = new ConversionResult
                 {

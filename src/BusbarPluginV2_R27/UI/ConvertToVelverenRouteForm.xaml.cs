@@ -677,10 +677,10 @@ namespace BusbarPluginV2_R27.UI
 
             // Configurations and ConductorCodes are parallel comma lists paired by position. With
             // "A,B,C" and "1,2", C gets an empty code.
-            if (!string.IsNullOrEmpty(group.Configurations) && !string.IsNullOrEmpty(group.ConductorCodes))
+            if (!string.IsNullOrEmpty(group.Configurations))
             {
                 string[] configurations = group.Configurations.Split(',');
-                string[] codes = group.ConductorCodes.Split(',');
+                string[] codes = (group.ConductorCodes ?? string.Empty).Split(',');
                 List<string> conductors = new List<string>();
                 // Entries are not filtered for blanks here, so _conductorCodes stays index-aligned
                 // with the combo's items.

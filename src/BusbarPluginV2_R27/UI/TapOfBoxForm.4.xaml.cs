@@ -64,7 +64,8 @@ namespace BusbarPluginV2_R27.UI
             // The side is taken from the slot's row on the canvas, not from slot.IsBack. This
             // keeps it consistent with how the rows were drawn.
             bool dragIsBack = !IsTopRow(_draggingSlot);
-            var siblings = _boxSlots.Where(s => IsTopRow(s) == IsTopRow(_draggingSlot)).ToList();
+            PartitionSlots(out var topSlots, out var bottomSlots);
+            var siblings = dragIsBack ? bottomSlots : topSlots;
             LayoutCanvasSlots(_dragCanvas, siblings, dragIsBack);
 
             // Refresh the other side's diagram too — it depends on the same shared gap values.
@@ -89,7 +90,8 @@ namespace BusbarPluginV2_R27.UI
             foreach (var c in feederLayoutHost.Children.OfType<Canvas>())
             {
                 if (object.ReferenceEquals(c, _dragCanvas)) continue;
-                var otherSlots = _boxSlots.Where(s => IsTopRow(s) != draggedIsTop).ToList();
+                PartitionSlots(out var topSlots, out var bottomSlots);
+                var otherSlots = draggedIsTop ? bottomSlots : topSlots;
                 // The other row is the back row exactly when the dragged row is the top one, so
                 // draggedIsTop doubles as its isBack flag.
                 LayoutCanvasSlots(c, otherSlots, draggedIsTop);
@@ -236,7 +238,8 @@ namespace BusbarPluginV2_R27.UI
             // Re-render THIS canvas with the new slot positions so the user sees the gap
             // size change live while dragging. IsBack is taken from the dragged slot.
             bool dragIsBack = !IsTopRow(_draggingSlot);
-            var siblings = _boxSlots.Where(s => IsTopRow(s) == IsTopRow(_draggingSlot)).ToList();
+            PartitionSlots(out var topSlots, out var bottomSlots);
+            var siblings = dragIsBack ? bottomSlots : topSlots;
             LayoutCanvasSlots(_dragCanvas, siblings, dragIsBack);
 
             // Keep the opposite-side diagram in sync with the shared gap change.

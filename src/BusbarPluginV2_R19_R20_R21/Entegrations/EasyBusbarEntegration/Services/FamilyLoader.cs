@@ -143,8 +143,8 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         }
 
         /// <summary>
-        /// Also returns true when nothing had to be downloaded, because a local zip exists or the
-        /// document already has the family. Returns false only after logging.
+        /// Also returns true when nothing had to be downloaded, because a local zip or .rfa exists
+        /// or the document already has the family. Returns false only after logging.
         /// </summary>
         public bool DownladFile(string filename, string productGroupName)
         {
@@ -167,9 +167,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                     }
                 }
 
-                // Downloads only when no zip remains and the document lacks the family. An .rfa
-                // with no zip next to it does not prevent the download.
-                if (!File.Exists(folderPath + filename + ".zip") && !Commands.Helper.IsFamilyExist(doc, filename))
+                // Downloads only when neither the zip nor the .rfa remains and the document lacks
+                // the family.
+                if (!File.Exists(folderPath + filename + ".zip") && !File.Exists(folderPath + filename + ".rfa") && !Commands.Helper.IsFamilyExist(doc, filename))
                 {
                     System.Net.WebException lastWebException = null;
                     bool success = false;

@@ -93,6 +93,26 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
+        public void J25_Import_LoadsAFamilyFileWhoseZipIsGone()
+        {
+            // Placing from the ribbon (FamilyFileResolver) leaves the .rfa without a zip in the same folder.
+            Import(Line("STD"), out _);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Autodesk", "Revit", "Addins", RevitContext.Revit_Version, "VELVEREN Busbar V2", "E-LINE KXII", "Families");
+            foreach (string zip in Directory.GetFiles(folder, "*.zip")) File.Delete(zip);
+
+            var app = new UIApplication(new Application());
+            Document doc = app.Application.NewProjectDocument(null);
+            app.OpenAndActivate(doc);
+            var project = new JObject { ["type"] = "Project", ["projectName"] = "Plant 1", ["children"] = new JArray(Line("STD")) };
+            Result result = new ImportEasyBusbarFile().RunImportFromJson(app, project.ToString());
+
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Empty(ErrorLogger.GetErrors());
+            Assert.Equal(5, Placed(doc).Length);
+        }
+
+        [Fact]
         public void J25_BareElbowAngle_FoldedToItsSupplementAsTheRotation()
         {
             // No shipped family maps the bare elbow codes (U, D, L, R): the import's parameter step on a module with the rotation parameter.

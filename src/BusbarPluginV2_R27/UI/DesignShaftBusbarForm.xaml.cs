@@ -445,6 +445,8 @@ namespace BusbarPluginV2_R27.UI
                     pickedPoint = uidoc.Selection.PickPoint("Pick the shaft's plan location.");
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException) { }
+                // The active view has no work plane to pick on.
+                catch (Autodesk.Revit.Exceptions.InvalidOperationException) { }
 
                 if (pickedPoint == null)
                 {

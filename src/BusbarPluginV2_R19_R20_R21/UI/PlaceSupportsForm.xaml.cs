@@ -372,16 +372,20 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
         private void PlaceBtn_Click(object sender, RoutedEventArgs e)
         {
-            // NumberStyles.Any with the invariant culture allows a thousands separator, so "1,5"
-            // parses as 15, not 1.5.
-            if (!double.TryParse(horizontalSpacingBox.Text, NumberStyles.Any,
-                    CultureInfo.InvariantCulture, out double hSpacing) || hSpacing <= 0)
+            // The current culture is tried first and then the invariant culture; group separators
+            // are not accepted, so a decimal comma or point is never read as a thousands separator.
+            if (!(double.TryParse(horizontalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.CurrentCulture, out double hSpacing)
+                  || double.TryParse(horizontalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out hSpacing)) || hSpacing <= 0)
             {
                 VELVERENDialog.ShowWarning("Enter a valid horizontal spacing greater than zero.", "Place Supports");
                 return;
             }
-            if (!double.TryParse(verticalSpacingBox.Text, NumberStyles.Any,
-                    CultureInfo.InvariantCulture, out double vSpacing) || vSpacing <= 0)
+            if (!(double.TryParse(verticalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.CurrentCulture, out double vSpacing)
+                  || double.TryParse(verticalSpacingBox.Text, NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out vSpacing)) || vSpacing <= 0)
             {
                 VELVERENDialog.ShowWarning("Enter a valid vertical spacing greater than zero.", "Place Supports");
                 return;

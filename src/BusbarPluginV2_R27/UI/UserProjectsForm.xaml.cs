@@ -193,6 +193,7 @@ namespace BusbarPluginV2_R27.UI
             string countryName = PluginDataStore.ProjectCountries.FirstOrDefault(c => c.Id == project.ProjectCountryId)?.Name ?? "";
             string cityName = PluginDataStore.ProjectCities.FirstOrDefault(c => c.Id == project.ProjectCityId)?.Name ?? "";
 
+            projectSectorCombo.SelectedIndex = -1;
             SelectComboByName(projectSectorCombo, sectorName);
             // If the country name is already selected, SelectionChanged does not fire and the city
             // list is left as it was.

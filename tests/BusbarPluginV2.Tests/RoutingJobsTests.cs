@@ -175,6 +175,16 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
+        public void J15_split_cuts_an_exact_multiple_into_full_sections_only()
+        {
+            List<FamilyInstance> sections = Split(27000);
+
+            // 27000 mm is nine 3000 mm sections, end to end, with no rest.
+            Assert.Equal(Enumerable.Range(0, 9).Select(i => 1500.0 + 3000 * i), sections.Select(s => Math.Round(s.GetTransform().Origin.X * 304.8, 3)));
+            Assert.All(sections, s => Assert.Equal(0, s.LookupParameter(ParameterNames.SpecialEditionA).AsInteger()));
+        }
+
+        [Fact]
         public void J16_standalone_module_is_placed_at_the_pick_with_the_combination_written()   // Execute names VELVERENDialog: its steps
         {
             BusbarMainProductGroup group = Shipped();

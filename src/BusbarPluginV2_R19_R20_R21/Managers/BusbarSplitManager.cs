@@ -604,17 +604,6 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         }
                     }
 
-                    // Fallback for the line name
-                    var lineNameParam = controlledParameters.FirstOrDefault(p => p.Name == "Line Name");
-                    if (lineNameParam != null)
-                    {
-                        if (string.IsNullOrEmpty(lineNameParam.Value?.ToString()))
-                        {
-                            _lineCount++;
-                            lineNameParam.Value = "Line" + _lineCount;
-                        }
-                    }
-
                     if (!ElementIsRectangularDuct(collectedParams))
                     {
                         if (collectedParams is FamilyInstance fi)
@@ -628,6 +617,17 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     {
                         string straightParametrValue = collectedParams.Get(BusbarParameter.Straight).AsInteger().ToString();
                         elementStraightParameters.Add(straightParametrValue);
+                    }
+                }
+
+                // Fallback for the line name
+                var lineNameParam = controlledParameters.FirstOrDefault(p => p.Name == "Line Name");
+                if (lineNameParam != null)
+                {
+                    if (string.IsNullOrEmpty(lineNameParam.Value?.ToString()))
+                    {
+                        _lineCount++;
+                        lineNameParam.Value = "Line" + _lineCount;
                     }
                 }
 

@@ -722,7 +722,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 offsetVector = perp / offset;
                 jOut = A.Point + normal1 * (ju / 2);
             }
-            else if (Math.Abs(A.Normal.DotProduct(B.Normal)) < 1 - AxisTolerance)
+            else if (Math.Abs(A.Normal.DotProduct(B.Normal)) < ParallelSine)
             {
                 var side = A.Normal.CrossProduct(B.Normal).Normalize();
                 var projected = d2.DotProduct(side);

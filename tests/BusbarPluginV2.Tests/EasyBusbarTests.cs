@@ -10,6 +10,7 @@ using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Exceptions;
 using BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services;
+using BusbarPluginV2_R19_R20_R21.Updaters;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -92,6 +93,26 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
+        public void J25_Import_LoadsAFamilyFileWhoseZipIsGone()
+        {
+            // Placing from the ribbon (FamilyFileResolver) leaves the .rfa without a zip in the same folder.
+            Import(Line("STD"), out _);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Autodesk", "Revit", "Addins", RevitContext.Revit_Version, "VELVEREN Busbar V2", "E-LINE KXII", "Families");
+            foreach (string zip in Directory.GetFiles(folder, "*.zip")) File.Delete(zip);
+
+            var app = new UIApplication(new Application());
+            Document doc = app.Application.NewProjectDocument(null);
+            app.OpenAndActivate(doc);
+            var project = new JObject { ["type"] = "Project", ["projectName"] = "Plant 1", ["children"] = new JArray(Line("STD")) };
+            Result result = new ImportEasyBusbarFile().RunImportFromJson(app, project.ToString());
+
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Empty(ErrorLogger.GetErrors());
+            Assert.Equal(5, Placed(doc).Length);
+        }
+
+        [Fact]
         public void J25_BareElbowAngle_FoldedToItsSupplementAsTheRotation()
         {
             // No shipped family maps the bare elbow codes (U, D, L, R): the import's parameter step on a module with the rotation parameter.
@@ -119,6 +140,18 @@ namespace BusbarPluginV2.Tests
             Assert.Equal(4, Placed(doc).Length);
             Assert.Contains(ErrorLogger.GetErrorsByCode(ErrorCode.FamilyLoadFailed),
                 e => e.Message == "Revit name could not be determined from JSON data" && e.Details.Contains("Module Code: XX9"));
+        }
+
+        [Fact]
+        public void J25_MalformedFile_FailsAndLeavesTheUpdatersRegistered()
+        {
+            PluginServerHost.Loaded();
+            var app = new UIApplication(new Application());
+            app.OpenAndActivate(app.Application.NewProjectDocument(null));
+
+            Assert.Equal(Result.Failed, new ImportEasyBusbarFile().RunImportFromJson(app, "{\"type\": \"Project\", \"children\": ["));
+            Assert.True(UpdaterRegistry.IsUpdaterRegistered(new InstanceUpdater(RevitContext.AddInId).GetUpdaterId()));
+            Assert.True(UpdaterRegistry.IsUpdaterRegistered(new DuctUpdater(RevitContext.AddInId).GetUpdaterId()));
         }
 
         // A TO's children in any order: the export walks connector 2 before 1 (HierarchyBuilder).

@@ -592,28 +592,15 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                                     if (string.IsNullOrEmpty(param.Value?.ToString()))
                                     {
-                                        // _lineCount is static, so generated names keep counting
-                                        // across runs in the same session: "Line1", "Line2", and
-                                        // so on.
-                                        _lineCount++;
-                                        param.Value = "Line" + _lineCount;
+                                        // Left empty so a later element of the line can supply
+                                        // the value.
+                                        param.Value = null;
                                     }
                                 }
                             }
                             catch { }
 
                             computedParams += $"{param.Name} = {param.Value} (from {collectedParams.Name})\n";
-                        }
-                    }
-
-                    // Fallback for the line name
-                    var lineNameParam = controlledParameters.FirstOrDefault(p => p.Name == "Line Name");
-                    if (lineNameParam != null)
-                    {
-                        if (string.IsNullOrEmpty(lineNameParam.Value?.ToString()))
-                        {
-                            _lineCount++;
-                            lineNameParam.Value = "Line" + _lineCount;
                         }
                     }
 
@@ -630,6 +617,17 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     {
                         string straightParametrValue = collectedParams.Get(BusbarParameter.Straight).AsInteger().ToString();
                         elementStraightParameters.Add(straightParametrValue);
+                    }
+                }
+
+                // Fallback for the line name
+                var lineNameParam = controlledParameters.FirstOrDefault(p => p.Name == "Line Name");
+                if (lineNameParam != null)
+                {
+                    if (string.IsNullOrEmpty(lineNameParam.Value?.ToString()))
+                    {
+                        _lineCount++;
+                        lineNameParam.Value = "Line" + _lineCount;
                     }
                 }
 
@@ -683,6 +681,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 {
                     canProcessContinue = false;
                     WindowForm.ShowInfo("This line has already splitted!\nPlease select not splitted line!", "Information");
+                    SafeRegisterUpdaters();
                 }
             }
         }
@@ -696,6 +695,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 {
                     canProcessContinue = false;
                     WindowForm.ShowInfo($"The following parameter is empty: {missingParam.Name}. Please check it first!", "Information");
+                    SafeRegisterUpdaters();
                 }
                 else canProcessContinue = true;
             }

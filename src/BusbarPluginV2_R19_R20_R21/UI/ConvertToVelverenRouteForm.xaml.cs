@@ -225,6 +225,13 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                         pickedIds = pickAgain
                             ? picked.Select(r => r.ElementId).Distinct().ToList()
                             : _pickedElementIds.ToList();
+                        // Ids kept from an earlier pick belong to the document they were picked in.
+                        if (!pickAgain && (_referenceDocument == null || !_referenceDocument.IsValidObject
+                            || !doc.Equals(_referenceDocument)))
+                        {
+                            throw new InvalidOperationException(
+                                "The active document is not the one the reference elements were picked in. Switch back to it or pick again.");
+                        }
 
                         // Drop anything no longer resolvable (e.g. deleted since
                         // the last pick).
@@ -580,12 +587,12 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                 return;
             }
 
-            if (!string.IsNullOrEmpty(group.Configurations) && !string.IsNullOrEmpty(group.ConductorCodes))
+            if (!string.IsNullOrEmpty(group.Configurations))
             {
                 // Example: configurations "A,B,C" with codes "1,2" give names A, B, C and codes
                 // "1", "2", "". A missing code becomes empty.
                 var conductorNames = group.Configurations.Split(',');
-                var conductorCodeArray = group.ConductorCodes.Split(',');
+                var conductorCodeArray = (group.ConductorCodes ?? string.Empty).Split(',');
                 var names = new List<string>();
                 for (int i = 0; i < conductorNames.Length; i++)
                 {
@@ -693,9 +700,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
         private void UpdateConvertButton()
         {
-            // Every row needs a mapping and all six parameter combos need a value. RAL is
-            // optional.
-            bool allMapped = _rows.Count > 0 && _rows.All(r => r.SelectedOption != null);
+            // Every classified row needs a mapping (unclassified rows are left untouched) and all
+            // six parameter combos need a value. RAL is optional.
+            bool allMapped = _rows.Count > 0
+                && _rows.Where(r => r.Kind != RefElementKind.Unclassified).All(r => r.SelectedOption != null);
             bool paramsPicked = paramGroupCombo.SelectedItem != null
                 && materialCombo.SelectedItem != null
                 && amperCombo.SelectedItem != null
@@ -853,7 +861,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
 
         private void ConvertBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (_rows.Any(r => r.SelectedOption == null))
+            if (_rows.Any(r => r.Kind != RefElementKind.Unclassified && r.SelectedOption == null))
             {
                 VELVERENDialog.ShowWarning("Every row needs an VELVEREN equivalent selected before converting.", "Convert to VELVEREN Route");
                 return;
@@ -950,6 +958,16 @@ namespace BusbarPluginV2_R19_R20_R21.UI
                 if (doc == null)
                 {
                     SetConverting(false);
+                    return;
+                }
+                // The captured ids belong to the document the reference elements were picked in.
+                if (_referenceDocument == null || !_referenceDocument.IsValidObject
+                    || !doc.Equals(_referenceDocument))
+                {
+                    SetConverting(false);
+                    VELVERENDialog.ShowError(
+                        "The active document is not the one the reference elements were picked in. Switch back to it and convert again.",
+                        "Convert to VELVEREN Route");
                     return;
                 }
 

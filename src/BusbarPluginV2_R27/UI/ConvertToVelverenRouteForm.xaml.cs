@@ -248,6 +248,11 @@ namespace BusbarPluginV2_R27.UI
                     pickedIds = pickAgain
                         ? picked.Select(r => r.ElementId).Distinct().ToList()
                         : new List<ElementId>(_pickedElementIds);
+                    // Stored ids belong to the document they were picked in.
+                    if (!pickAgain && (_referenceDocument == null || !_referenceDocument.IsValidObject
+                        || !doc.Equals(_referenceDocument)))
+                        throw new InvalidOperationException(
+                            "The active document is not the one the reference elements were picked in. Switch back to it or pick again.");
 
                     // Elements deleted since the last pick resolve to null and are dropped.
                     // pickedIds is then rebuilt from the survivors, so the summary counts only
@@ -672,10 +677,10 @@ namespace BusbarPluginV2_R27.UI
 
             // Configurations and ConductorCodes are parallel comma lists paired by position. With
             // "A,B,C" and "1,2", C gets an empty code.
-            if (!string.IsNullOrEmpty(group.Configurations) && !string.IsNullOrEmpty(group.ConductorCodes))
+            if (!string.IsNullOrEmpty(group.Configurations))
             {
                 string[] configurations = group.Configurations.Split(',');
-                string[] codes = group.ConductorCodes.Split(',');
+                string[] codes = (group.ConductorCodes ?? string.Empty).Split(',');
                 List<string> conductors = new List<string>();
                 // Entries are not filtered for blanks here, so _conductorCodes stays index-aligned
                 // with the combo's items.
@@ -779,11 +784,14 @@ namespace BusbarPluginV2_R27.UI
             UpdateConvertButton();
         }
 
-        /// <summary>Convert needs every row mapped and every target parameter chosen.</summary>
+        /// <summary>Convert needs every classified row mapped and every target parameter chosen.</summary>
         private void UpdateConvertButton()
         {
-            // With no rows Convert is disabled, even if every parameter is chosen.
-            bool rowsMapped = _rows.Count > 0 && _rows.All(r => r.SelectedOption != null);
+            // With no rows Convert is disabled, even if every parameter is chosen. Unclassified
+            // rows are left untouched, so they need no mapping.
+            bool rowsMapped = _rows.Count > 0 && _rows
+                .Where(r => r.Kind != RefElementKind.Unclassified)
+                .All(r => r.SelectedOption != null);
             bool parametersChosen = paramGroupCombo.SelectedItem != null
                 && materialCombo.SelectedItem != null
                 && amperCombo.SelectedItem != null
@@ -850,7 +858,7 @@ namespace BusbarPluginV2_R27.UI
         private void ConvertBtn_Click(object sender, RoutedEventArgs e)
         {
             // Repeats the checks of UpdateConvertButton in case the button state is stale.
-            if (_rows.Any(r => r.SelectedOption == null))
+            if (_rows.Any(r => r.Kind != RefElementKind.Unclassified && r.SelectedOption == null))
             {
                 VELVERENDialog.ShowWarning("Every row needs an VELVEREN equivalent selected before converting.",
                     "Convert to VELVEREN Route");
@@ -958,6 +966,15 @@ namespace BusbarPluginV2_R27.UI
                 Document doc = uiApp.ActiveUIDocument?.Document;
                 // Without a document the form is unlocked and nothing else happens.
                 if (doc == null) { SetConverting(false); return; }
+                // The snapshot ids belong to the document the reference elements were picked in.
+                if (_referenceDocument == null || !_referenceDocument.IsValidObject || !doc.Equals(_referenceDocument))
+                {
+                    SetConverting(false);
+                    VELVERENDialog.ShowError(
+                        "The active document is not the one the reference elements were picked in. Switch back to it and convert again.",
+                        "Convert to VELVEREN Route");
+                    return;
+                }
 
                 ConversionResult result = new ConversionResult
                 {

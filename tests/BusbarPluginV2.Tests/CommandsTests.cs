@@ -62,7 +62,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J11_read_gives_the_customisable_rows_and_requested_values_and_rolls_the_preview_back()
+        public void read_gives_the_customisable_rows_and_requested_values_and_rolls_the_preview_back()
         {
             Document doc = Shipped();
             DataJobsTests.Fetch("KXII_Straight");
@@ -83,7 +83,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J14_drawn_route_is_captured_and_completed_with_its_ral_colour()
+        public void drawn_route_is_captured_and_completed_with_its_ral_colour()
         {
             Document doc = Shipped();
             var app = new UIApplication(doc.Application);
@@ -137,7 +137,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J14_draw_route_completes_the_open_route_before_starting_the_next()
+        public void draw_route_completes_the_open_route_before_starting_the_next()
         {
             Document doc = Shipped();
             var app = new UIApplication(doc.Application);
@@ -169,7 +169,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J12_chained_straight_elbow_straight_tee_and_branch_straight_form_one_numbered_line()   // PlaceFirst/PlaceContinue name VELVERENDialog: their steps
+        public void chained_straight_elbow_straight_tee_and_branch_straight_form_one_numbered_line()   // PlaceFirst/PlaceContinue name VELVERENDialog: their steps
         {
             Document doc = Shipped();
             DataJobsTests.Fetch("KXII_Straight", "KXII_Elbow", "KXII_Tee");
@@ -275,7 +275,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J13_module_inserted_into_a_finished_line_takes_its_line_and_numbering()   // PlaceContinue names VELVERENDialog: the step after it
+        public void module_inserted_into_a_finished_line_takes_its_line_and_numbering()   // PlaceContinue names VELVERENDialog: the step after it
         {
             var (doc, line) = LineJobsTests.Line(connected: false);
             // The joint after the first module opened and a module placed on it, as Insert and PlaceContinue leave
@@ -301,7 +301,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J17_reducer_is_placed_with_verified_ratings()
+        public void reducer_is_placed_with_verified_ratings()
         {
             Document doc = Shipped();
             var (product, values) = Reducer("E-LINE KXII");
@@ -315,7 +315,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J17_reducer_with_a_rating_the_family_cannot_take_is_rolled_back()
+        public void reducer_with_a_rating_the_family_cannot_take_is_rolled_back()
         {
             Document doc = Shipped();
             var (product, values) = Reducer("E-LINE KXII");
@@ -327,7 +327,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J18_transition_module_of_the_high_group_is_placed_for_a_registered_pair()
+        public void transition_module_of_the_high_group_is_placed_for_a_registered_pair()
         {
             Document doc = Shipped();
             BusbarPluginTransitionModuleConvertCode code = PluginDataStore.TransitionModuleConvertCodes.First();
@@ -350,7 +350,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J21_recommended_supports_are_spaced_along_a_straight_around_its_middle()   // PlaceAlongRoute takes the form's SupportSelection
+        public void recommended_supports_are_spaced_along_a_straight_around_its_middle()   // PlaceAlongRoute takes the form's SupportSelection
         {
             Document doc = Shipped();
             using (var t = new Transaction(doc, "units")) { t.Start(); doc.SetUnits(new Units(UnitSystem.Metric)); t.Commit(); }

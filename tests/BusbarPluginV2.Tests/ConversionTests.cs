@@ -24,7 +24,7 @@ namespace BusbarPluginV2.Tests
         private const double Mm = 1 / 304.8;
 
         [Fact]
-        public void J23_duct_route_becomes_a_connected_VELVEREN_route_with_a_panel_connection_at_its_free_end()
+        public void duct_route_becomes_a_connected_VELVEREN_route_with_a_panel_connection_at_its_free_end()
         {
             PluginDataStore.IsDataLoaded = false;   // the catalogue as start-up loads it (other tests put rows of their own)
             PluginServerHost.Loaded();

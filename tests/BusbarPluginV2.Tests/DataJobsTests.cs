@@ -55,7 +55,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J08_each_group_button_activates_its_group_and_shows_only_its_combinations()
+        public void each_group_button_activates_its_group_and_shows_only_its_combinations()
         {
             PluginServerHost.Shipped();
             var ui = new UIControlledApplication(new Application());
@@ -108,7 +108,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J20_shaft_rises_through_two_levels_with_a_vertical_expansion_below_the_floor()
+        public void shaft_rises_through_two_levels_with_a_vertical_expansion_below_the_floor()
         {
             PluginServerHost.Shipped();
             Document doc = new Application().NewProjectDocument(null);
@@ -146,7 +146,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J24_straight_module_is_replaced_by_the_groups_plug_in_feeder()   // Convert and LoadFeederSymbol name WPF dialogs: their steps
+        public void straight_module_is_replaced_by_the_groups_plug_in_feeder()   // Convert and LoadFeederSymbol name WPF dialogs: their steps
         {
             PluginServerHost.Shipped();
             Document doc = new Application().NewProjectDocument(null);

@@ -70,7 +70,7 @@ namespace BusbarPluginV2.Tests
         private static double Param(Element e, string name) => e.LookupParameter(name).AsDouble();
 
         [Fact]
-        public void J25_Import_PlacesConnectsAndMapsParameters()
+        public void Import_PlacesConnectsAndMapsParameters()
         {
             Document doc = Import(Line("STD"), out Result result);
 
@@ -92,7 +92,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J25_BareElbowAngle_FoldedToItsSupplementAsTheRotation()
+        public void BareElbowAngle_FoldedToItsSupplementAsTheRotation()
         {
             // No shipped family maps the bare elbow codes (U, D, L, R): the import's parameter step on a module with the rotation parameter.
             PluginServerHost.Loaded();
@@ -111,7 +111,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J25_UnknownModuleCode_LoggedAndNotPlaced()
+        public void UnknownModuleCode_LoggedAndNotPlaced()
         {
             // On this platform the error dialog (WPF) can't open, so the command's result is not checked.
             Document doc = Import(Line("XX9"), out _);
@@ -128,7 +128,7 @@ namespace BusbarPluginV2.Tests
             "(" + string.Join(",", (m["children"] ?? new JArray()).Select(Describe).OrderBy(d => d, StringComparer.Ordinal)) + ")";
 
         [Fact]
-        public void J26_Export_WritesTheImportedLineBack()
+        public void Export_WritesTheImportedLineBack()
         {
             JObject line = Line("STD");
             Document doc = Import(line, out _);

@@ -24,7 +24,7 @@ namespace BusbarPluginV2.Tests
         public void Dispose() => RoutingJobsTests.SignOut();
 
         [Fact]
-        public void J27_edit_writes_the_new_combination_and_one_new_line_id_on_every_module()   // Edit names VELVERENDialog: its per-element step
+        public void edit_writes_the_new_combination_and_one_new_line_id_on_every_module()   // Edit names VELVERENDialog: its per-element step
         {
             BusbarMainProductGroup group = RoutingJobsTests.Shipped();
             var (doc, line) = LineJobsTests.Line(2);
@@ -57,7 +57,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J44_bulk_edit_writes_the_value_to_every_element_of_the_row()
+        public void bulk_edit_writes_the_value_to_every_element_of_the_row()
         {
             RoutingJobsTests.Shipped();
             var (doc, _) = LineJobsTests.Line(2);

@@ -20,7 +20,7 @@ namespace BusbarPluginV2.Tests
     public class HangerTests
     {
         [Fact]
-        public async Task J22_DesignOfAnEmail_ItsHangerFamiliesDownloadedAndLoaded()
+        public async Task DesignOfAnEmail_ItsHangerFamiliesDownloadedAndLoaded()
         {
             PluginServerHost.Loaded();
             var service = new SupportDesignApiService();

@@ -29,7 +29,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J54_HelpGuideAndVideo_OpenTheServedFiles() => SignedIn(() =>
+        public void HelpGuideAndVideo_OpenTheServedFiles() => SignedIn(() =>
         {
             foreach (var (name, file) in new[] { ("Guide", "help/guide.pdf"), ("Video", "help/video.html") })
             {
@@ -42,7 +42,7 @@ namespace BusbarPluginV2.Tests
         });
 
         [Fact]
-        public void J07_Theme_StoredAndReadBackAtTheNextStart() => SignedIn(() =>
+        public void Theme_StoredAndReadBackAtTheNextStart() => SignedIn(() =>
         {
             string icon = PluginDataStore.InterfaceButtons.First(b => !string.IsNullOrEmpty(b.ButtonPicture)).ButtonPicture;
             // ThemeContext keeps the choice in memory too; a new start has only what was stored.

@@ -57,7 +57,7 @@ namespace BusbarPluginV2.Tests
             target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(target, args);
 
         [Fact]
-        public void J28_rotate_accepts_our_modules_only()   // Rotate names VELVERENDialog: IsValidForRotate
+        public void rotate_accepts_our_modules_only()   // Rotate names VELVERENDialog: IsValidForRotate
         {
             var (doc, line) = Line(1);
             var foreign = Foreign(doc, 5);
@@ -72,7 +72,7 @@ namespace BusbarPluginV2.Tests
         [Theory]
         [InlineData(DirectionModifyWorkingFor.Electrical_Direction)]
         [InlineData(DirectionModifyWorkingFor.Neutral_Direction)]
-        public void J29_switch_direction_numbers_the_line_after_the_walk_committed(DirectionModifyWorkingFor mode)
+        public void switch_direction_numbers_the_line_after_the_walk_committed(DirectionModifyWorkingFor mode)
         {
             var (doc, line) = Line();
             StandInDocuments.InTransaction(doc, () => line[2].LookupParameter("Ref").Set("ELB"));
@@ -97,7 +97,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J30_connect_joins_two_modules_and_stamps_one_line_id()
+        public void connect_joins_two_modules_and_stamps_one_line_id()
         {
             var (doc, line) = Line(2, connected: false);
             var tx = new Transaction(doc, "connect");
@@ -115,7 +115,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]   // a route duct is not a family instance: AlignElements only slides it onto the module's end
-        public void J30_connect_slides_a_route_duct_onto_the_module_end()
+        public void connect_slides_a_route_duct_onto_the_module_end()
         {
             var (doc, line) = Line(1);
             var tx = new Transaction(doc, "connect");
@@ -135,7 +135,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J31_disconnect_frees_every_neighbour()
+        public void disconnect_frees_every_neighbour()
         {
             var (doc, line) = Line();
             var tx = new Transaction(doc, "disconnect");
@@ -149,7 +149,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J32_switch_swaps_two_modules_and_reconnects_the_run()   // Switch picks with dialogs: CollectInformation + MakeSwitch
+        public void switch_swaps_two_modules_and_reconnects_the_run()   // Switch picks with dialogs: CollectInformation + MakeSwitch
         {
             var (doc, line) = Line();
             var manager = new BusbarElementSwitchManager(doc, null);
@@ -169,7 +169,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J33_join_spans_the_outer_ends_of_the_line_in_its_product_group()   // Join names VELVERENDialog
+        public void join_spans_the_outer_ends_of_the_line_in_its_product_group()   // Join names VELVERENDialog
         {
             var (doc, line) = Line();
             var manager = new BusbarJoinManager(doc, null);
@@ -186,7 +186,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J39_isometric_box_covers_the_whole_line()   // the command names VELVERENDialog: UnionBoundingBox
+        public void isometric_box_covers_the_whole_line()   // the command names VELVERENDialog: UnionBoundingBox
         {
             var (_, line) = Line();
             var elements = line[1].GetAllConnectedElements();
@@ -199,7 +199,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J42_route_row_sums_the_line_length()
+        public void route_row_sums_the_line_length()
         {
             var (doc, line) = Line();
             var collector = new BusbarQuantityCollector(doc);
@@ -212,7 +212,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J45_tap_off_load_drops_the_voltage_from_the_source_up_to_its_module()
+        public void tap_off_load_drops_the_voltage_from_the_source_up_to_its_module()
         {
             var (doc, line) = Line();
             // As VoltageDropEventHandler calls it: 10 kW at cos φ 0.95 on the middle module, I = P / (√3 U cos φ).

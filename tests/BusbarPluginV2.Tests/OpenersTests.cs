@@ -127,7 +127,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J48_LogOut_clears_the_user_the_store_and_the_saved_session()
+        public void LogOut_clears_the_user_the_store_and_the_saved_session()
         {
             // The SAP button as the ribbon registers it from the server data for a user with SapAuthority.
             PluginServerHost.Loaded();

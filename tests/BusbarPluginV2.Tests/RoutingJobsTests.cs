@@ -76,7 +76,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J09_created_combination_is_selected_offered_in_the_ribbon_combo_and_picked_back_from_it()
+        public void created_combination_is_selected_offered_in_the_ribbon_combo_and_picked_back_from_it()
         {
             BusbarMainProductGroup group = Shipped();
             // The ribbon's combo as RibbonManager makes it from the server's ComboBoxData row (CreateUI names WPF
@@ -151,7 +151,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J15_split_cuts_the_duct_into_joined_sections_carrying_the_line_id()   // Split's steps name VELVERENDialog: the generator it runs per duct
+        public void split_cuts_the_duct_into_joined_sections_carrying_the_line_id()   // Split's steps name VELVERENDialog: the generator it runs per duct
         {
             List<FamilyInstance> sections = Split(7200);
 
@@ -164,7 +164,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J15_split_shares_a_rest_below_the_minimum_with_the_last_full_section()
+        public void split_shares_a_rest_below_the_minimum_with_the_last_full_section()
         {
             List<FamilyInstance> sections = Split(6200);
 
@@ -175,7 +175,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J16_standalone_module_is_placed_at_the_pick_with_the_combination_written()   // Execute names VELVERENDialog: its steps
+        public void standalone_module_is_placed_at_the_pick_with_the_combination_written()   // Execute names VELVERENDialog: its steps
         {
             BusbarMainProductGroup group = Shipped();
             Document doc = new Application().NewProjectDocument(null);
@@ -209,7 +209,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J19_tap_off_box_type_for_a_feeder_slot_is_loaded_from_the_catalogue()   // the form (a WPF Window) reads slots, positions and gaps itself: its loader step
+        public void tap_off_box_type_for_a_feeder_slot_is_loaded_from_the_catalogue()   // the form (a WPF Window) reads slots, positions and gaps itself: its loader step
         {
             Shipped();
             // The form's feeder-mode tree: a group's binding of a plug-in box type.

@@ -40,7 +40,7 @@ namespace BusbarPluginV2.Tests
 
         /// <summary>J46 as OpenSapExportForm and the auto-mode SapExportForm run it (one quotation group).</summary>
         [Fact]
-        public async Task J46_QuotationCreatedAndConfirmed_UnknownMaterialReportedNotSent()
+        public async Task QuotationCreatedAndConfirmed_UnknownMaterialReportedNotSent()
         {
             var server = PluginServerHost.Loaded();
             Document doc = new Application().NewProjectDocument(null);
@@ -83,7 +83,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public async Task J11_SapLimits_MinMaxOfModuleCharacteristics()
+        public async Task SapLimits_MinMaxOfModuleCharacteristics()
         {
             PluginServerHost.Loaded();
             var module = PluginDataStore.DockablePaneModulCodes.First(m => m.ModulName == "PL12");

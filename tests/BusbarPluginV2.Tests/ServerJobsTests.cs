@@ -34,7 +34,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J01_StartupLoad_FillsStore_OnlyTolerantListsMayFail()
+        public void StartupLoad_FillsStore_OnlyTolerantListsMayFail()
         {
             var server = PluginServerHost.Server;
             RevitContext.Revit_Version ??= "2021";
@@ -62,7 +62,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J02_ShortcutKeysFromServer_WrittenToShortcutFile()
+        public void ShortcutKeysFromServer_WrittenToShortcutFile()
         {
             PluginServerHost.Loaded();
             string version = "J02-" + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -89,7 +89,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J05_ErrorReport_ReachesPluginLogs()
+        public void ErrorReport_ReachesPluginLogs()
         {
             var server = PluginServerHost.Server;
             var result = ApiService.ReportPluginErrorAsync(new PluginErrorReportRequest
@@ -103,7 +103,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J06_UsageLogs_SentOnlyWithUserAndActiveProject()
+        public void UsageLogs_SentOnlyWithUserAndActiveProject()
         {
             var server = PluginServerHost.Loaded();
             var button = PluginDataStore.InterfaceButtons.First(b => b.ButtonCs == "RotateBusbarLine");
@@ -136,7 +136,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J47_Login_WrongPassword_BlockedDomain_SavedSession()
+        public void Login_WrongPassword_BlockedDomain_SavedSession()
         {
             PluginServerHost.Loaded();
             var api = new ApiService();
@@ -154,7 +154,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J49_Project_AddedUpdatedListedDeleted()
+        public void Project_AddedUpdatedListedDeleted()
         {
             PluginServerHost.Loaded();
             var api = new ApiService();
@@ -175,7 +175,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J50_LineContents_SavedAndDeleted()
+        public void LineContents_SavedAndDeleted()
         {
             var server = PluginServerHost.Loaded();
             // Two lines of the shipped straight: L1 of two connected modules, L2 of one.
@@ -209,7 +209,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J52_MessageSent_HistoryReloaded()
+        public void MessageSent_HistoryReloaded()
         {
             PluginServerHost.Loaded();
             var api = new ApiService();
@@ -232,7 +232,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J53_UpdateCheck_FindsNewerVersion()
+        public void UpdateCheck_FindsNewerVersion()
         {
             var server = PluginServerHost.Loaded();
             // The version label (ProductVersion) is the server's AssemblyVersion: no update is due.
@@ -258,7 +258,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J53_Install_refuses_a_file_changed_on_the_server_after_the_manifest_was_read()
+        public void Install_refuses_a_file_changed_on_the_server_after_the_manifest_was_read()
         {
             var server = PluginServerHost.Loaded();
             string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
@@ -292,7 +292,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
+        public void ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
         {
             PluginServerHost.Loaded();
             var product = PluginDataStore.Products.First(p => p.Id == 1);
@@ -315,7 +315,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_Parameter_bounds_become_its_min_and_max_not_rows_of_their_own()
+        public void Parameter_bounds_become_its_min_and_max_not_rows_of_their_own()
         {
             // No shipped family has bounds: a family file in the stand-in's format with "Length" and its two.
             string rfa = Path.Combine(Path.GetTempPath(), "busbar-bounds-" + Guid.NewGuid().ToString("N") + ".rfa");
@@ -332,7 +332,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_FamilyZip_DownloadedCached_ReloadedOnlyWhenServerCopyNewer()
+        public void FamilyZip_DownloadedCached_ReloadedOnlyWhenServerCopyNewer()
         {
             var server = PluginServerHost.Loaded();
             var product = PluginDataStore.Products.First(p => p.Id == 1);

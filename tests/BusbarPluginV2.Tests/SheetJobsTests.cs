@@ -77,7 +77,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]   // the live pick hands each element to ReadProperties and its rows to the form
-        public void J34_properties_of_a_picked_module_are_its_parameter_values()
+        public void properties_of_a_picked_module_are_its_parameter_values()
         {
             var (app, line) = ShippedLine();
             var entries = BusbarElementPropertyService.ReadProperties(app.ActiveUIDocument.Document, line[1]);
@@ -88,7 +88,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]   // the form's Create: one picked module, in the form's transaction
-        public void J40_site_measurement_sheet_shows_the_module_its_neighbours_and_the_table()
+        public void site_measurement_sheet_shows_the_module_its_neighbours_and_the_table()
         {
             var (app, line) = ShippedLine();
             Document doc = app.ActiveUIDocument.Document;
@@ -111,7 +111,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]   // the form's Create with its defaults: iso, top and front views and the BOM of the plug-in's columns
-        public void J41_line_sheet_holds_the_line_views_and_the_bom_of_this_line()
+        public void line_sheet_holds_the_line_views_and_the_bom_of_this_line()
         {
             var (app, line) = ShippedLine();
             Document doc = app.ActiveUIDocument.Document;
@@ -145,7 +145,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]   // Create schedule of the quantity form: its request from the product rows of all lines
-        public void J43_bom_schedule_lists_exactly_the_listed_modules_under_the_configured_columns()
+        public void bom_schedule_lists_exactly_the_listed_modules_under_the_configured_columns()
         {
             var (app, line) = ShippedLine();
             Document doc = app.ActiveUIDocument.Document;
@@ -169,7 +169,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]   // Execute names VELVERENDialog: its steps, as it takes them
-        public void J51_saved_line_is_inserted_as_the_same_connected_modules()
+        public void saved_line_is_inserted_as_the_same_connected_modules()
         {
             var (source, line) = ShippedLine();
             var saved = BusbarLineSerializer.ExtractLines(source.ActiveUIDocument.Document);

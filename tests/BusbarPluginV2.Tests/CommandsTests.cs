@@ -88,9 +88,9 @@ namespace BusbarPluginV2.Tests
             Document doc = Shipped();
             var app = new UIApplication(doc.Application);
             app.OpenAndActivate(doc);
-            // The project's plug-in parameters, bound as the add-in binds them when a project opens (J03); a
+            // The project's plug-in parameters, bound as the add-in binds them when a project opens; a
             // saved project, since the add-in binds once per project title and path.
-            string saved = Path.Combine(Path.GetTempPath(), "J14-" + Guid.NewGuid().ToString("N") + ".rvt");
+            string saved = Path.Combine(Path.GetTempPath(), "draw-route-" + Guid.NewGuid().ToString("N") + ".rvt");
             doc.SaveAs(saved);
             StorageService.InitializeFolders();
             SharedParameterService.EnsureSharedParameters(app, doc);

@@ -14,7 +14,7 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// J23 Convert to VELVEREN Route: the form (WPF) builds the rows and the combination from the shipped catalogue
+    /// Convert to VELVEREN Route: the form (WPF) builds the rows and the combination from the shipped catalogue
     /// and hands them to ConvertToVelverenRouteEventHandler's operation; here the same steps run on
     /// ConvertToVelverenRouteManager, signed in as the shipped designer.
     /// </summary>
@@ -31,13 +31,13 @@ namespace BusbarPluginV2.Tests
             var user = new ApiService().GetPluginUserAsync("designer@demo-engineering.example").GetAwaiter().GetResult();
             PluginDataStore.PluginUserInfo = user;
             UserContext.IsLoggedIn = true;
-            string saved = Path.Combine(Path.GetTempPath(), "J23-" + Guid.NewGuid().ToString("N") + ".rvt");
+            string saved = Path.Combine(Path.GetTempPath(), "convert-route-" + Guid.NewGuid().ToString("N") + ".rvt");
             try
             {
                 Assert.True(UIContext.CanConvertVelverenRoute);
                 // The reference route: two tall ducts of the Return Air system in a row.
                 var doc = StandInDocuments.NewProject(out var app);
-                // The project's plug-in parameters, bound as the add-in binds them when a saved project opens (J03).
+                // The project's plug-in parameters, bound as the add-in binds them when a saved project opens.
                 doc.SaveAs(saved);
                 StorageService.InitializeFolders();
                 SharedParameterService.EnsureSharedParameters(new Autodesk.Revit.UI.UIApplication(app), doc);

@@ -42,7 +42,7 @@ namespace BusbarPluginV2.Tests
             }
         }
 
-        /// <summary>J03: the catalogue's start-up parameters, and only those, are bound; the RAL one is written to the plug-in's shared-parameter file and bound to ducts and duct fittings.</summary>
+        /// <summary>Binding the plug-in's shared parameters into a project: the catalogue's start-up parameters, and only those, are bound; the RAL one is written to the plug-in's shared-parameter file and bound to ducts and duct fittings.</summary>
         [Fact]
         public void SharedParameterService_EnsureSharedParameters_WritesFileAndBinds()
         {

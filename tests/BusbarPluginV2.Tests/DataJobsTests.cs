@@ -59,8 +59,8 @@ namespace BusbarPluginV2.Tests
         {
             PluginServerHost.Shipped();
             var ui = new UIControlledApplication(new Application());
-            ui.CreateRibbonTab("J08");
-            var combo = (ComboBox)ui.CreateRibbonPanel("J08", "Product Groups").AddItem(new ComboBoxData("createdBusbarCombinations_btn"));
+            ui.CreateRibbonTab("Busbar");
+            var combo = (ComboBox)ui.CreateRibbonPanel("Busbar", "Product Groups").AddItem(new ComboBoxData("createdBusbarCombinations_btn"));
             UIContext.ActiveComboBoxes["createdBusbarCombinations_btn"] = combo;
             CombinationEntry last = CombinationSession.LastSelected;
             var keys = new List<string>();
@@ -77,13 +77,13 @@ namespace BusbarPluginV2.Tests
                     foreach (string code in group.ConductorCodes.Split(','))
                         Assert.Contains(PluginDataStore.ProductHeights, h => h.ProductGroupName == group.ProductGroupName && h.Conductor == code);
                     BusbarPluginProduct std = PluginDataStore.Products.Single(p => p.Id == group.StdId);
-                    string rfa = Path.Combine(Path.GetTempPath(), "j08-" + Guid.NewGuid().ToString("N"), std.ProductName + ".rfa");
+                    string rfa = Path.Combine(Path.GetTempPath(), "group-family-" + Guid.NewGuid().ToString("N"), std.ProductName + ".rfa");
                     Assert.True(FamilyFileResolver.EnsureOnDisk(std, rfa, out string error), error);
                     Directory.Delete(Path.GetDirectoryName(rfa), true);
 
                     CreateBusbarCombination.AddToCreatedCombinationsComboBox(new CombinationEntry
                     {
-                        LineName = "J08 " + group.Id, ProductGroupName = group.ProductGroupName, Material = spec.Material, Amper = spec.Amper,
+                        LineName = "Group " + group.Id, ProductGroupName = group.ProductGroupName, Material = spec.Material, Amper = spec.Amper,
                         BusbarCode = spec.BusbarCode, Conductor = group.Configurations.Split(',')[0], ProtectionDegree = group.ProtectionDegree, Width = spec.Width
                     });
                     keys.Add(CreateBusbarCombination.ComboMemberMap.Last().Key);

@@ -14,8 +14,8 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// Jobs that change a placed line, on the shipped server data: J27 the per-element step of
-    /// EditBusbarManager.Edit (Edit opens the combination form), J44 the BOM list's property edit
+    /// Jobs that change a placed line, on the shipped server data: editing a line's modules, the per-element step of
+    /// EditBusbarManager.Edit (Edit opens the combination form); bulk property editing, the BOM list's property edit
     /// (BusbarElementPropertyService, as the quantity form calls it on its row's elements).
     /// </summary>
     [Collection("PluginServer")]

@@ -9,7 +9,7 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// Help links (J54) and the UI theme (J07) behind sign-in. The commands and UIThemeForm name WPF types; the
+    /// Help links and the UI theme behind sign-in. The commands and UIThemeForm name WPF types; the
     /// tests take their WPF-free parts: the link each command hands to the shell, ThemeContext as the form uses it.
     /// </summary>
     [Collection("PluginServer")]

@@ -14,7 +14,7 @@ namespace BusbarPluginV2.Tests
 {
     /// <summary>
     /// One test per line job whose manager runs without WPF, on a line of the shipped KXII straights.
-    /// Where the job's entry method names VELVERENDialog (J28 Rotate, J32 Switch, J33 Join, J39 the
+    /// Where the job's entry method names VELVERENDialog (Rotate, Switch, Join, the isometric view's
     /// command), the deepest WPF-free method is called, by reflection when it is private.
     /// </summary>
     [Collection("PluginServer")]
@@ -68,7 +68,7 @@ namespace BusbarPluginV2.Tests
 
         // The walk (StartChanges) names VELVERENDialog: the line's bags are read, the walk's part numbers given
         // (from the far end, a tee-less walk order) and its transaction committed, then the numbering restarts it.
-        // Neutral_Direction is also the step Rotate (J28) runs after its quarter turn.
+        // Neutral_Direction is also the step Rotate runs after its quarter turn.
         [Theory]
         [InlineData(DirectionModifyWorkingFor.Electrical_Direction)]
         [InlineData(DirectionModifyWorkingFor.Neutral_Direction)]

@@ -24,8 +24,8 @@ namespace BusbarPluginV2.Tests
 {
     /// <summary>
     /// Combination and placing jobs on the shipped server data, each at its deepest WPF-free layer:
-    /// J09 what the Create Combination command does with the form's entry, J15 the section generator
-    /// Split hands each duct to, J16 the standalone placement Execute runs, J19 the binding the
+    /// creating a combination: what the Create Combination command does with the form's entry; splitting a route: the section generator
+    /// Split hands each duct to; inserting a standalone module: the placement Execute runs; placing tap-off boxes: the binding the
     /// tap-off box form queues (its Revit work is written inside the form).
     /// </summary>
     [Collection("PluginServer")]

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace BusbarPluginV2.Tests
 {
-    /// <summary>Rules the jobs rest on: combination matching (J09-J12), the combination form's product-group GIF and
-    /// update-manifest validation (J53).</summary>
+    /// <summary>Rules the jobs rest on: combination matching (creating and selecting a combination, browsing, customising and placing modules), the combination form's product-group GIF and
+    /// update-manifest validation (updating the plug-in).</summary>
     public class RulesTests
     {
         [Fact]

@@ -38,7 +38,7 @@ namespace BusbarPluginV2.Tests
             return instance;
         }
 
-        /// <summary>J46 as OpenSapExportForm and the auto-mode SapExportForm run it (one quotation group).</summary>
+        /// <summary>Sending busbar quantities to SAP as quotations, as OpenSapExportForm and the auto-mode SapExportForm run it (one quotation group).</summary>
         [Fact]
         public async Task QuotationCreatedAndConfirmed_UnknownMaterialReportedNotSent()
         {

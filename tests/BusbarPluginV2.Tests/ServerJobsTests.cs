@@ -65,7 +65,7 @@ namespace BusbarPluginV2.Tests
         public void ShortcutKeysFromServer_WrittenToShortcutFile()
         {
             PluginServerHost.Loaded();
-            string version = "J02-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string version = "shortcuts-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Autodesk Revit " + version);
             string file = Path.Combine(dir, "KeyboardShortcuts.xml");
             Directory.CreateDirectory(dir);
@@ -94,12 +94,12 @@ namespace BusbarPluginV2.Tests
             var server = PluginServerHost.Server;
             var result = ApiService.ReportPluginErrorAsync(new PluginErrorReportRequest
             {
-                UserId = 1, PluginId = 1, ErrorType = "InvalidOperationException", ErrorCode = "BBP-J05-001",
-                Message = "Route could not be drawn", MethodName = "J05", Timestamp = DateTime.UtcNow
+                UserId = 1, PluginId = 1, ErrorType = "InvalidOperationException", ErrorCode = "BBP-ROUTE-001",
+                Message = "Route could not be drawn", MethodName = "DrawRoute", Timestamp = DateTime.UtcNow
             }).GetAwaiter().GetResult();
 
             Assert.True(result.Success, result.Response);
-            Assert.Equal("BBP-J05-001", (string)server.LogsOf("report-error").Last()["ErrorCode"]);
+            Assert.Equal("BBP-ROUTE-001", (string)server.LogsOf("report-error").Last()["ErrorCode"]);
         }
 
         [Fact]

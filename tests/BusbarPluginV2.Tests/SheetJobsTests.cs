@@ -19,7 +19,7 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// Properties, sheets, schedules and saved lines (J34, J40, J41, J43, J51) on a line of the server's
+    /// Properties, site-measurement and line sheets, the BOM schedule and saved lines on a line of the server's
     /// shipped KXII straight modules, each entered where the form or handler hands its work to the manager.
     /// </summary>
     [Collection("PluginServer")]

@@ -192,7 +192,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                 // cos φ 0.95 gives 10000 / (1.732 · 400 · 0.95) ≈ 15.19 A.
                 double i  = (t.PowerKw * 1000.0) / (Math.Sqrt(3.0) * input.SourceVoltageV * pf);
                 // If an element appears twice, the last snapshot's current wins here.
-                currentByElementId[(long)t.ElementId.IntegerValue] = i;
+                currentByElementId[t.ElementId.IntegerValue] = i;
             }
 
             // Defaults: cos φ = 0.95, R = 0.31 Ω/km.
@@ -255,7 +255,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
 
                         // Write user inputs to EL_LoadPower / EL_LoadCosPhi at any element that
                         // has a loaded tap-off in our list.
-                        if (tapByElementId.TryGetValue((long)row.Id.IntegerValue, out var tap))
+                        if (tapByElementId.TryGetValue(row.Id.IntegerValue, out var tap))
                         {
                             TrySetDouble(el, "EL_LoadPower",  tap.PowerKw);
                             // This is the cos φ as entered, not the 0.95 fallback used for the

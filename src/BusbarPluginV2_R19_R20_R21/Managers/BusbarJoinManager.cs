@@ -58,7 +58,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
             try
             {
-                StarterElement = doc.GetElement(reference as Reference);
+                StarterElement = doc.GetElement(reference);
             }
             catch
             {
@@ -162,9 +162,9 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         ElementId = element.Id,
                         FamilySymbolName = (element as FamilyInstance).Symbol.FamilyName,
                         Product_Group = ReadElementProductGroup(element),
-                        Ref = ((Element)element).Read<string>(BusbarParameter.Ref),
+                        Ref = element.Read<string>(BusbarParameter.Ref),
                         NoutralDirection = RevitHelper.GetNeutralDirection(element),
-                        G_Mark = ((Element)element).Read<string>(BusbarParameter.GMark),
+                        G_Mark = element.Read<string>(BusbarParameter.GMark),
                         ConnectorCount = RevitHelper.GetConnectors(element).Count(),
                         EmptyConnectorCount = RevitHelper.GetOpenConnectors(element).Count()
                     };

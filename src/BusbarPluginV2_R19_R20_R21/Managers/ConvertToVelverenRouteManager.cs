@@ -707,8 +707,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                 // Recorded as (module id, (converted owner id, converted port id), module port
                 // id). CopyReferenceComments later uses the owner id to find the reference.
-                result.EndModules.Add(((long)instance.Id.IntegerValue,
-                    ((long)converted.Owner.Id.IntegerValue, converted.Id), modulePort));
+                result.EndModules.Add((instance.Id.IntegerValue,
+                    (converted.Owner.Id.IntegerValue, converted.Id), modulePort));
                 result.FittingsCreated++;
             }
         }

@@ -82,7 +82,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             var parentOf   = new Dictionary<long, long>();
             // The source is marked visited before the loop so a neighbour pointing back at it is
             // never queued again.
-            var visited    = new HashSet<long> { (long)source.Id.IntegerValue };
+            var visited    = new HashSet<long> { source.Id.IntegerValue };
             var queue      = new Queue<Element>();
             queue.Enqueue(source);
 
@@ -209,7 +209,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
             var source   = FindSourceElement(all) ?? seedElement;
             var allIds   = new HashSet<long>(all.Where(e => e?.Id != null).Select(e => (long)e.Id.IntegerValue));
-            var visited  = new HashSet<long> { (long)source.Id.IntegerValue };
+            var visited  = new HashSet<long> { source.Id.IntegerValue };
             var queue    = new Queue<Element>();
             var result   = new List<Element>();
             queue.Enqueue(source);
@@ -319,7 +319,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             try { cs = fi.MEPModel?.ConnectorManager?.Connectors; } catch { }
             if (cs == null) return result;
 
-            var seen = new HashSet<long> { (long)e.Id.IntegerValue };
+            var seen = new HashSet<long> { e.Id.IntegerValue };
             foreach (Connector c in cs)
             {
                 if (c == null) continue;

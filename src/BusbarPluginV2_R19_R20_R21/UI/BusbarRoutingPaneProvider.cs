@@ -16,7 +16,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
         public void SetupDockablePane(DockablePaneProviderData data)
         {
             // Tell Revit which WPF UserControl to host in the pane.
-            data.FrameworkElement = (FrameworkElement)BusbarRoutingPane.Instance;
+            data.FrameworkElement = BusbarRoutingPane.Instance;
 
             // Docked on the right on first show. User can drag it to another
             // edge at any time; Revit remembers the new position per pane ID

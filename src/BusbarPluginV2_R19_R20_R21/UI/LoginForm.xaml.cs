@@ -34,7 +34,7 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             // password box.
             if (e.Key == Key.Return)
                 await AttemptLogin();
-            else if (e.Key == Key.Tab && sender == (object)emailTxt)
+            else if (e.Key == Key.Tab && sender == emailTxt)
                 passwordBox.Focus();
         }
 

@@ -35,7 +35,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
     public static class SiteMeasurementManager
     {
         private const double FtToMm = 304.8;
-        private const double PadFt = 2d;
+        private const double PadFt = 2d;    // feet of context around the scope.
 
         private sealed class SheetLayout
         {
@@ -152,9 +152,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             BoundingBoxXYZ box = UnionBox(doc, scopeIds);
             if (box != null)
             {
-                const double pad = 2.0;                   // feet of context around the scope.
-                box.Min = new XYZ(box.Min.X - pad, box.Min.Y - pad, box.Min.Z - pad);
-                box.Max = new XYZ(box.Max.X + pad, box.Max.Y + pad, box.Max.Z + pad);
+                box.Min = new XYZ(box.Min.X - PadFt, box.Min.Y - PadFt, box.Min.Z - PadFt);
+                box.Max = new XYZ(box.Max.X + PadFt, box.Max.Y + PadFt, box.Max.Z + PadFt);
                 try { view.SetSectionBox(box); view.IsSectionBoxActive = true; } catch { }
                 // The section-box outline is hidden so only the scoped elements are drawn.
                 try { view.SetCategoryHidden(new ElementId(BuiltInCategory.OST_SectionBox), true); } catch { }

@@ -782,11 +782,10 @@ namespace BusbarPluginV2_R19_R20_R21.UI
             previewCanvas.Children.Clear();
 
             // Title-block strip on the right edge (a fixed-size reference block, not draggable).
-            const double titleStripWFt = 0.32;
             // The canvas is 560 × 396 px, which is PaperWFt × PaperHFt at 200 px/ft. This 64 px
             // strip therefore starts at 496 px, the same right edge that DrawPreviewBlock and the
             // drag clamp keep blocks to the left of.
-            double titleStripPx = titleStripWFt * PreviewPxPerFt;
+            double titleStripPx = TitleStripWFt * PreviewPxPerFt;
             var titleStrip = new System.Windows.Shapes.Rectangle
             {
                 Width = titleStripPx,

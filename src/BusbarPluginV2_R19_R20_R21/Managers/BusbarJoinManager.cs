@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI.Selection;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Models;
@@ -177,7 +178,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         // 1. Elektriksel yön (Alan: 0.001217206821997, Guide: null)
                         XYZ electricalDirection = RevitHelper.GetFaceDirectionByArea(
                             element,
-                            0.001217206821997,
+                            BusbarDirectionAreas.Electrical,
                             null,
                             elementConnector
                         );
@@ -185,7 +186,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         // 1P. Elektriksel yön noktası
                         XYZ electricalDirectionPoint = RevitHelper.GetFaceDirectionByArea(
                             element,
-                            0.001217206821997,
+                            BusbarDirectionAreas.Electrical,
                             null,
                             elementConnector,
                             true
@@ -194,16 +195,16 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         // 2. Nötr yön (Alan: 0.000845282515275903, Guide: 0.000717594027780672)
                         XYZ neutralDirection = RevitHelper.GetFaceDirectionByArea(
                             element,
-                            0.000845282515275903,
-                            0.000717594027780672,
+                            BusbarDirectionAreas.NeutralMain,
+                            BusbarDirectionAreas.NeutralBlend,
                             elementConnector
                         );
 
                         // 2P. Nötr yön noktası
                         XYZ neutralDirectionPoint = RevitHelper.GetFaceDirectionByArea(
                             element,
-                            0.000845282515275903,
-                            0.000717594027780672,
+                            BusbarDirectionAreas.NeutralMain,
+                            BusbarDirectionAreas.NeutralBlend,
                             elementConnector,
                             true
                         );

@@ -6,6 +6,7 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Helpers;
@@ -196,12 +197,12 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     foreach (var connector in connectorsOfElement)
                     {
                         // Electric Current Direction Calculation
-                        var electricalBasedDirection = element.GetFaceDirectionByArea(0.001217206821997, null, connector);
-                        var electricalBasedPointAndDirection = element.GetFaceDirectionByArea(0.001217206821997, null, connector, true);
+                        var electricalBasedDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.Electrical, null, connector);
+                        var electricalBasedPointAndDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.Electrical, null, connector, true);
 
                         // Neutral Current Direction Calculation
-                        var neutralBasedDirection = element.GetFaceDirectionByArea(0.000845282515275903, 0.000717594027780672, connector);
-                        var neutralBasedPointAndDirection = element.GetFaceDirectionByArea(0.000845282515275903, 0.000717594027780672, connector, true);
+                        var neutralBasedDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.NeutralMain, BusbarDirectionAreas.NeutralBlend, connector);
+                        var neutralBasedPointAndDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.NeutralMain, BusbarDirectionAreas.NeutralBlend, connector, true);
                         var connectorInfo = new BusbarConnectorInfo()
                         {
                             Id = connector.Id,

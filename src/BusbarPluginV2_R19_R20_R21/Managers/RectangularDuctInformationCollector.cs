@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using System;
@@ -106,8 +107,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     {
                         XYZ neutralDirection = RevitHelper.GetFaceDirectionByArea(
                             element,
-                            0.000845282515275903,
-                            0.000717594027780672,
+                            BusbarDirectionAreas.NeutralMain,
+                            BusbarDirectionAreas.NeutralBlend,
                             connectionConnector,
                             false);
 
@@ -118,7 +119,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                             ductInformation.closestNeutralDirection = neutralDirection.Normalize();
                             XYZ electricalDirection = RevitHelper.GetFaceDirectionByArea(
                                 element,
-                                0.001217206821997,
+                                BusbarDirectionAreas.Electrical,
                                 null,
                                 connectionConnector,
                                 false);

@@ -151,8 +151,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
 
                     try
                     {
-                        var dimensions = JsonConvert.DeserializeObject<BusbarDimensionsDto>(responseBody);
-                        return dimensions;
+                        return JsonConvert.DeserializeObject<BusbarDimensionsDto>(responseBody);
                     }
                     catch (Exception ex)
                     {

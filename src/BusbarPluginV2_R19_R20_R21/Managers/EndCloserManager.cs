@@ -504,7 +504,6 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         private void ConnectorRotateManager(XYZ refConnectorDirection,
             Connector endCloserConnector, FamilyInstance familyInstance)
         {
-            var translate = refConnectorDirection;
             double angle = Math.PI / 180;
             string[] axisOrder = { "BasisX", "BasisY", "BasisZ" };
             for (int i = 0; i < 3; i++)
@@ -513,7 +512,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 // Loop added for several turns
                 for (int j = 1; j <= 360; j++)
                 {
-                    double doting = Math.Abs(endCloserConnector.CoordinateSystem.BasisZ.Normalize().DotProduct(translate) - (-1));
+                    double doting = Math.Abs(endCloserConnector.CoordinateSystem.BasisZ.Normalize().DotProduct(refConnectorDirection) - (-1));
 
                     // Arrangement of end Closer Connector Direction according to Busbar Connector's Direction
                     if (doting < 0.0001)

@@ -453,8 +453,8 @@ namespace BusbarPluginV2_R19_R20_R21
             try { ComponentManager.UIElementActivated -= OnUIElementActivated; } catch { }
             // Unsubscribe combo handler
             if (UIContext.ActiveComboBoxes.TryGetValue(
-                    "createdBusbarCombinations_btn", out ComboBox? detroyTrunkCombo))
-                detroyTrunkCombo.CurrentChanged -= OnCreateCombinationComboChanged;
+                    "createdBusbarCombinations_btn", out ComboBox? destroyTrunkCombo))
+                destroyTrunkCombo.CurrentChanged -= OnCreateCombinationComboChanged;
 
             // Unregister the data tracker
             InstanceUpdater.Unregister();

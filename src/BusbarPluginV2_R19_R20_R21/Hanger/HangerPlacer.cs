@@ -272,14 +272,14 @@ namespace BusbarPluginV2_R19_R20_R21.Hanger
                 _doc.Regenerate();
                 measured = true; 
 
-                double csoleLength = 0;
+                double consoleLength = 0;
                 double borderDepth = 0;
                 
                 var lParam = inst.LookupParameter("L");
                 if (lParam != null && lParam.StorageType == StorageType.Double)
                 {
                     // AsDouble returns internal units, i.e. feet.
-                    csoleLength = lParam.AsDouble(); 
+                    consoleLength = lParam.AsDouble(); 
                 }
                 
                 var thParam = inst.LookupParameter("VELVEREN_AA_Thickness");
@@ -290,10 +290,10 @@ namespace BusbarPluginV2_R19_R20_R21.Hanger
                 
                 // Example: L = 1.000 ft and thickness 0.010 ft give 1.020 ft. Adding a 100 mm
                 // profile width (0.328 ft) gives 1.348 ft.
-                if (csoleLength > 0 )
+                if (consoleLength > 0 )
                 {
                     // Profile outer edge to Profile outer edge distance.
-                    consoleInsetFt = csoleLength + (2 * borderDepth);
+                    consoleInsetFt = consoleLength + (2 * borderDepth);
                 }
                 else
                 {

@@ -511,13 +511,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     var hValues = new List<double> { Math.Abs(elemHeight - profHeight), Math.Abs(elemWidth - profHeight) };
                     int index = hValues.IndexOf(hValues.Min());
                     if (index == 0)
-                        SetPatemeters(element, height, width);
+                        SetParameters(element, height, width);
                     else
-                        SetPatemeters(element, width, height);
+                        SetParameters(element, width, height);
                 }
                 else
                 {
-                    SetPatemeters(element, width, height);
+                    SetParameters(element, width, height);
                 }
             }
             catch { }
@@ -605,7 +605,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             return _combo.ProtectionDegree ?? string.Empty;
         }
 
-        private void SetPatemeters(Element item, double width, double height)
+        private void SetParameters(Element item, double width, double height)
         {
             try
             {

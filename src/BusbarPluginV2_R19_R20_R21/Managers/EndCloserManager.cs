@@ -29,7 +29,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         List<Autodesk.Revit.DB.Element> LineElements = new List<Autodesk.Revit.DB.Element>();
         List<BusbarDirectionInfoBag> LineElementInformations = new List<BusbarDirectionInfoBag>();
         List<ParameterStructure> controlledParameters = new List<ParameterStructure>();
-        Autodesk.Revit.DB.FamilySymbol endClserSymbol;
+        Autodesk.Revit.DB.FamilySymbol endCloserSymbol;
         Autodesk.Revit.DB.FamilyInstance newEndCloser;
         Connector refElementConnector;
         Connector refEndCloserConnector;
@@ -452,8 +452,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             if (refConnectorInfo.Connector.Owner.Read<string>(BusbarParameter.GProductGroup).Contains("CCR"))
             {
                 var connectors = endCloser.GetConnectors();
-                var neutralDiirectionOrigin = endCloser.GetNeutralDirectionsAndPoints().Last(); // 2 direction neutral 1. leg
-                var closestNeutralDirection = connectors.OrderByDescending(c => c.Origin.DistanceTo(neutralDiirectionOrigin)).FirstOrDefault();
+                var neutralDirectionOrigin = endCloser.GetNeutralDirectionsAndPoints().Last(); // 2 direction neutral 1. leg
+                var closestNeutralDirection = connectors.OrderByDescending(c => c.Origin.DistanceTo(neutralDirectionOrigin)).FirstOrDefault();
 
                 if (closestNeutralDirection != null)
                     closestConnector = closestNeutralDirection;
@@ -620,10 +620,10 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                                 var type = DefineEndCloserType(info);
 
                                 // Ref element = busbar itself so end cap will be generate accordingly
-                                endClserSymbol = RevitHelper.LoadFamilySymbol(doc, endCloserName, "Standard", busbarDirectionInfoBag.Product_Group);
+                                endCloserSymbol = RevitHelper.LoadFamilySymbol(doc, endCloserName, "Standard", busbarDirectionInfoBag.Product_Group);
                                 // An empty name was already logged by GetEndCloserName, so only a
                                 // named family that fails to load is logged here.
-                                if (endClserSymbol == null)
+                                if (endCloserSymbol == null)
                                 {
                                     if (!string.IsNullOrEmpty(endCloserName))
                                     {
@@ -634,13 +634,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                                 // Revit requires an inactive symbol to be activated before an
                                 // instance of it is placed.
-                                endClserSymbol.Activate();
+                                endCloserSymbol.Activate();
                                 doc.Regenerate();
                                 // Placed at the busbar connector on the busbar's level;
                                 // EndCloserAligner then sets the exact position.
                                 newEndCloser = doc.Create.NewFamilyInstance(
                                                     info.Connector.Origin,
-                                                    endClserSymbol,
+                                                    endCloserSymbol,
                                                     doc.GetElement(busbarDirectionInfoBag.Element.LevelId),
                                                     StructuralType.NonStructural);
                                 // Recorded before alignment and connection, so the list also holds

@@ -946,27 +946,27 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
         private void KXPUPD2021Process(Element element, string modulKodu)
         {
             Parameter electricCurrentDirectionParameter = element.LookupParameter(ParameterNames.ElectricCurrentDirection);
-            Parameter neutralInsiteParameter = element.LookupParameter(ParameterNames.NeutralInside);
+            Parameter neutralInsideParameter = element.LookupParameter(ParameterNames.NeutralInside);
             switch (modulKodu)
             {
                 case "PD20":
                     electricCurrentDirectionParameter.Set(1);
-                    neutralInsiteParameter.Set(1);
+                    neutralInsideParameter.Set(1);
                     break;
 
                 case "PD21":
                     electricCurrentDirectionParameter.Set(0);
-                    neutralInsiteParameter.Set(1);
+                    neutralInsideParameter.Set(1);
                     break;
 
                 case "PU20":
                     electricCurrentDirectionParameter.Set(1);
-                    neutralInsiteParameter.Set(0);
+                    neutralInsideParameter.Set(0);
                     break;
 
                 case "PU21":
                     electricCurrentDirectionParameter.Set(0);
-                    neutralInsiteParameter.Set(0);
+                    neutralInsideParameter.Set(0);
                     break;
 
                 // Unlike the other handlers, an unmatched code here leaves both parameters
@@ -979,27 +979,27 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
         private void KXPL30PL31PR30PR31Process(Element element, string modulKodu)
         {
             Parameter electricCurrentDirectionParameter = element.LookupParameter(ParameterNames.ElectricCurrentDirection);
-            Parameter neutralInsiteParameter = element.LookupParameter(ParameterNames.NeutralInside);
+            Parameter neutralInsideParameter = element.LookupParameter(ParameterNames.NeutralInside);
             switch (modulKodu)
             {
                 case "PL30":
                     electricCurrentDirectionParameter.Set(1);
-                    neutralInsiteParameter.Set(0);
+                    neutralInsideParameter.Set(0);
                     break;
 
                 case "PL31":
                     electricCurrentDirectionParameter.Set(0);
-                    neutralInsiteParameter.Set(1);
+                    neutralInsideParameter.Set(1);
                     break;
 
                 case "PR30":
                     electricCurrentDirectionParameter.Set(1);
-                    neutralInsiteParameter.Set(1);
+                    neutralInsideParameter.Set(1);
                     break;
 
                 case "PR31":
                     electricCurrentDirectionParameter.Set(0);
-                    neutralInsiteParameter.Set(0);
+                    neutralInsideParameter.Set(0);
                     break;
 
                 default:

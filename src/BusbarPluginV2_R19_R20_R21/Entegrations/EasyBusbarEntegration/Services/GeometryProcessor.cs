@@ -17,9 +17,9 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         /// one of these to that precision to be picked up. Two values count as neutral faces and
         /// one as a direction face.
         /// </summary>
-        static double referanceFaceAreaNeutral = 0.0008452825152759033;
-        static double referanceFaceAreaNeutralBlend = 0.0007175940277806715;
-        static double referanceFaceAreaDirection = 0.0012172068219972832;
+        static double referenceFaceAreaNeutral = 0.0008452825152759033;
+        static double referenceFaceAreaNeutralBlend = 0.0007175940277806715;
+        static double referenceFaceAreaDirection = 0.0012172068219972832;
 
         /// <summary>
         /// For each marker face, records the normal at the centre of its UV bounding box and the
@@ -54,15 +54,15 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                                     XYZ faceNormal = face.ComputeNormal(middle).Normalize();
 
                                     // Eğer belirlenen alanlardaysa
-                                    if (Math.Round(face.Area, 12) == Math.Round(referanceFaceAreaNeutral, 12) ||
-                                        Math.Round(face.Area, 12) == Math.Round(referanceFaceAreaNeutralBlend, 12))
+                                    if (Math.Round(face.Area, 12) == Math.Round(referenceFaceAreaNeutral, 12) ||
+                                        Math.Round(face.Area, 12) == Math.Round(referenceFaceAreaNeutralBlend, 12))
                                     {
                                         PlanarFace planarFace = face as PlanarFace;
 
                                         // Datayı kaydet
                                         dataList.Add(new Data(faceNormal, planarFace.Origin, true));
                                     }
-                                    else if (Math.Round(face.Area, 12) == Math.Round(referanceFaceAreaDirection, 12))
+                                    else if (Math.Round(face.Area, 12) == Math.Round(referenceFaceAreaDirection, 12))
                                     {
                                         PlanarFace planarFace = face as PlanarFace;
                                         // Datayı kaydet

@@ -55,12 +55,12 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J08_each_group_button_activates_its_group_and_shows_only_its_combinations()
+        public void each_group_button_activates_its_group_and_shows_only_its_combinations()
         {
             PluginServerHost.Shipped();
             var ui = new UIControlledApplication(new Application());
-            ui.CreateRibbonTab("J08");
-            var combo = (ComboBox)ui.CreateRibbonPanel("J08", "Product Groups").AddItem(new ComboBoxData("createdBusbarCombinations_btn"));
+            ui.CreateRibbonTab("Busbar");
+            var combo = (ComboBox)ui.CreateRibbonPanel("Busbar", "Product Groups").AddItem(new ComboBoxData("createdBusbarCombinations_btn"));
             UIContext.ActiveComboBoxes["createdBusbarCombinations_btn"] = combo;
             CombinationEntry last = CombinationSession.LastSelected;
             var keys = new List<string>();
@@ -77,13 +77,13 @@ namespace BusbarPluginV2.Tests
                     foreach (string code in group.ConductorCodes.Split(','))
                         Assert.Contains(PluginDataStore.ProductHeights, h => h.ProductGroupName == group.ProductGroupName && h.Conductor == code);
                     BusbarPluginProduct std = PluginDataStore.Products.Single(p => p.Id == group.StdId);
-                    string rfa = Path.Combine(Path.GetTempPath(), "j08-" + Guid.NewGuid().ToString("N"), std.ProductName + ".rfa");
+                    string rfa = Path.Combine(Path.GetTempPath(), "group-family-" + Guid.NewGuid().ToString("N"), std.ProductName + ".rfa");
                     Assert.True(FamilyFileResolver.EnsureOnDisk(std, rfa, out string error), error);
                     Directory.Delete(Path.GetDirectoryName(rfa), true);
 
                     CreateBusbarCombination.AddToCreatedCombinationsComboBox(new CombinationEntry
                     {
-                        LineName = "J08 " + group.Id, ProductGroupName = group.ProductGroupName, Material = spec.Material, Amper = spec.Amper,
+                        LineName = "Group " + group.Id, ProductGroupName = group.ProductGroupName, Material = spec.Material, Amper = spec.Amper,
                         BusbarCode = spec.BusbarCode, Conductor = group.Configurations.Split(',')[0], ProtectionDegree = group.ProtectionDegree, Width = spec.Width
                     });
                     keys.Add(CreateBusbarCombination.ComboMemberMap.Last().Key);
@@ -108,7 +108,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J20_shaft_rises_through_two_levels_with_a_vertical_expansion_below_the_floor()
+        public void shaft_rises_through_two_levels_with_a_vertical_expansion_below_the_floor()
         {
             PluginServerHost.Shipped();
             Document doc = new Application().NewProjectDocument(null);
@@ -146,7 +146,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J24_straight_module_is_replaced_by_the_groups_plug_in_feeder()   // Convert and LoadFeederSymbol name WPF dialogs: their steps
+        public void straight_module_is_replaced_by_the_groups_plug_in_feeder()   // Convert and LoadFeederSymbol name WPF dialogs: their steps
         {
             PluginServerHost.Shipped();
             Document doc = new Application().NewProjectDocument(null);

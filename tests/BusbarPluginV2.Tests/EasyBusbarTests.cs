@@ -71,7 +71,7 @@ namespace BusbarPluginV2.Tests
         private static double Param(Element e, string name) => e.LookupParameter(name).AsDouble();
 
         [Fact]
-        public void J25_Import_PlacesConnectsAndMapsParameters()
+        public void Import_PlacesConnectsAndMapsParameters()
         {
             Document doc = Import(Line("STD"), out Result result);
 
@@ -93,7 +93,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J25_Import_LoadsAFamilyFileWhoseZipIsGone()
+        public void Import_LoadsAFamilyFileWhoseZipIsGone()
         {
             // Placing from the ribbon (FamilyFileResolver) leaves the .rfa without a zip in the same folder.
             Import(Line("STD"), out _);
@@ -113,7 +113,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J25_BareElbowAngle_FoldedToItsSupplementAsTheRotation()
+        public void BareElbowAngle_FoldedToItsSupplementAsTheRotation()
         {
             // No shipped family maps the bare elbow codes (U, D, L, R): the import's parameter step on a module with the rotation parameter.
             PluginServerHost.Loaded();
@@ -132,7 +132,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J25_UnknownModuleCode_LoggedAndNotPlaced()
+        public void UnknownModuleCode_LoggedAndNotPlaced()
         {
             // On this platform the error dialog (WPF) can't open, so the command's result is not checked.
             Document doc = Import(Line("XX9"), out _);
@@ -143,7 +143,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J25_MalformedFile_FailsAndLeavesTheUpdatersRegistered()
+        public void MalformedFile_FailsAndLeavesTheUpdatersRegistered()
         {
             PluginServerHost.Loaded();
             var app = new UIApplication(new Application());
@@ -161,7 +161,7 @@ namespace BusbarPluginV2.Tests
             "(" + string.Join(",", (m["children"] ?? new JArray()).Select(Describe).OrderBy(d => d, StringComparer.Ordinal)) + ")";
 
         [Fact]
-        public void J26_Export_WritesTheImportedLineBack()
+        public void Export_WritesTheImportedLineBack()
         {
             JObject line = Line("STD");
             Document doc = Import(line, out _);

@@ -14,8 +14,8 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// Jobs that change a placed line, on the shipped server data: J27 the per-element step of
-    /// EditBusbarManager.Edit (Edit opens the combination form), J44 the BOM list's property edit
+    /// Jobs that change a placed line, on the shipped server data: editing a line's modules, the per-element step of
+    /// EditBusbarManager.Edit (Edit opens the combination form); bulk property editing, the BOM list's property edit
     /// (BusbarElementPropertyService, as the quantity form calls it on its row's elements).
     /// </summary>
     [Collection("PluginServer")]
@@ -24,7 +24,7 @@ namespace BusbarPluginV2.Tests
         public void Dispose() => RoutingJobsTests.SignOut();
 
         [Fact]
-        public void J27_edit_writes_the_new_combination_and_one_new_line_id_on_every_module()   // Edit names VELVERENDialog: its per-element step
+        public void edit_writes_the_new_combination_and_one_new_line_id_on_every_module()   // Edit names VELVERENDialog: its per-element step
         {
             BusbarMainProductGroup group = RoutingJobsTests.Shipped();
             var (doc, line) = LineJobsTests.Line(2);
@@ -57,7 +57,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J44_bulk_edit_writes_the_value_to_every_element_of_the_row()
+        public void bulk_edit_writes_the_value_to_every_element_of_the_row()
         {
             RoutingJobsTests.Shipped();
             var (doc, _) = LineJobsTests.Line(2);

@@ -9,7 +9,7 @@ using Xunit;
 namespace BusbarPluginV2.Tests
 {
     /// <summary>
-    /// Help links (J54) and the UI theme (J07) behind sign-in. The commands and UIThemeForm name WPF types; the
+    /// Help links and the UI theme behind sign-in. The commands and UIThemeForm name WPF types; the
     /// tests take their WPF-free parts: the link each command hands to the shell, ThemeContext as the form uses it.
     /// </summary>
     [Collection("PluginServer")]
@@ -29,7 +29,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J54_HelpGuideAndVideo_OpenTheServedFiles() => SignedIn(() =>
+        public void HelpGuideAndVideo_OpenTheServedFiles() => SignedIn(() =>
         {
             foreach (var (name, file) in new[] { ("Guide", "help/guide.pdf"), ("Video", "help/video.html") })
             {
@@ -42,7 +42,7 @@ namespace BusbarPluginV2.Tests
         });
 
         [Fact]
-        public void J07_Theme_StoredAndReadBackAtTheNextStart() => SignedIn(() =>
+        public void Theme_StoredAndReadBackAtTheNextStart() => SignedIn(() =>
         {
             string icon = PluginDataStore.InterfaceButtons.First(b => !string.IsNullOrEmpty(b.ButtonPicture)).ButtonPicture;
             // ThemeContext keeps the choice in memory too; a new start has only what was stored.

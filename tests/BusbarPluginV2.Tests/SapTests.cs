@@ -39,9 +39,9 @@ namespace BusbarPluginV2.Tests
             return instance;
         }
 
-        /// <summary>J46 as OpenSapExportForm and the auto-mode SapExportForm run it (one quotation group).</summary>
+        /// <summary>Sending busbar quantities to SAP as quotations, as OpenSapExportForm and the auto-mode SapExportForm run it (one quotation group).</summary>
         [Fact]
-        public async Task J46_QuotationCreatedAndConfirmed_UnknownMaterialReportedNotSent()
+        public async Task QuotationCreatedAndConfirmed_UnknownMaterialReportedNotSent()
         {
             var server = PluginServerHost.Loaded();
             Document doc = new Application().NewProjectDocument(null);
@@ -84,7 +84,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public async Task J46_Quantity_converted_to_the_sales_unit_keeps_its_fraction_under_a_comma_culture()
+        public async Task Quantity_converted_to_the_sales_unit_keeps_its_fraction_under_a_comma_culture()
         {
             PluginServerHost.Loaded();
             using var validation = new MaterialValidationService();
@@ -97,7 +97,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public async Task J11_SapLimits_MinMaxOfModuleCharacteristics()
+        public async Task SapLimits_MinMaxOfModuleCharacteristics()
         {
             PluginServerHost.Loaded();
             var module = PluginDataStore.DockablePaneModulCodes.First(m => m.ModulName == "PL12");

@@ -35,7 +35,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J01_StartupLoad_FillsStore_OnlyTolerantListsMayFail()
+        public void StartupLoad_FillsStore_OnlyTolerantListsMayFail()
         {
             var server = PluginServerHost.Server;
             RevitContext.Revit_Version ??= "2021";
@@ -63,10 +63,10 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J02_ShortcutKeysFromServer_WrittenToShortcutFile()
+        public void ShortcutKeysFromServer_WrittenToShortcutFile()
         {
             PluginServerHost.Loaded();
-            string version = "J02-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string version = "shortcuts-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "Revit", "Autodesk Revit " + version);
             string file = Path.Combine(dir, "KeyboardShortcuts.xml");
             Directory.CreateDirectory(dir);
@@ -90,21 +90,21 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J05_ErrorReport_ReachesPluginLogs()
+        public void ErrorReport_ReachesPluginLogs()
         {
             var server = PluginServerHost.Server;
             var result = ApiService.ReportPluginErrorAsync(new PluginErrorReportRequest
             {
-                UserId = 1, PluginId = 1, ErrorType = "InvalidOperationException", ErrorCode = "BBP-J05-001",
-                Message = "Route could not be drawn", MethodName = "J05", Timestamp = DateTime.UtcNow
+                UserId = 1, PluginId = 1, ErrorType = "InvalidOperationException", ErrorCode = "BBP-ROUTE-001",
+                Message = "Route could not be drawn", MethodName = "DrawRoute", Timestamp = DateTime.UtcNow
             }).GetAwaiter().GetResult();
 
             Assert.True(result.Success, result.Response);
-            Assert.Equal("BBP-J05-001", (string)server.LogsOf("report-error").Last()["ErrorCode"]);
+            Assert.Equal("BBP-ROUTE-001", (string)server.LogsOf("report-error").Last()["ErrorCode"]);
         }
 
         [Fact]
-        public void J06_UsageLogs_SentOnlyWithUserAndActiveProject()
+        public void UsageLogs_SentOnlyWithUserAndActiveProject()
         {
             var server = PluginServerHost.Loaded();
             var button = PluginDataStore.InterfaceButtons.First(b => b.ButtonCs == "RotateBusbarLine");
@@ -137,7 +137,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J47_Login_WrongPassword_BlockedDomain_SavedSession()
+        public void Login_WrongPassword_BlockedDomain_SavedSession()
         {
             PluginServerHost.Loaded();
             var api = new ApiService();
@@ -155,7 +155,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J49_Project_AddedUpdatedListedDeleted()
+        public void Project_AddedUpdatedListedDeleted()
         {
             PluginServerHost.Loaded();
             var api = new ApiService();
@@ -176,7 +176,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J50_LineContents_SavedAndDeleted()
+        public void LineContents_SavedAndDeleted()
         {
             var server = PluginServerHost.Loaded();
             // Two lines of the shipped straight: L1 of two connected modules, L2 of one.
@@ -210,7 +210,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J52_MessageSent_HistoryReloaded()
+        public void MessageSent_HistoryReloaded()
         {
             PluginServerHost.Loaded();
             var api = new ApiService();
@@ -233,7 +233,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J53_UpdateCheck_FindsNewerVersion()
+        public void UpdateCheck_FindsNewerVersion()
         {
             var server = PluginServerHost.Loaded();
             // The version label (ProductVersion) is the server's AssemblyVersion: no update is due.
@@ -259,7 +259,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J53_Install_refuses_a_file_changed_on_the_server_after_the_manifest_was_read()
+        public void Install_refuses_a_file_changed_on_the_server_after_the_manifest_was_read()
         {
             var server = PluginServerHost.Loaded();
             string release = PublishRelease(server, new byte[] { 0x4d, 0x5a, 1, 2 });
@@ -293,7 +293,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
+        public void ProductParametersSynced()   // OnExecute names VELVERENDialog: its per-product steps
         {
             PluginServerHost.Loaded();
             var product = PluginDataStore.Products.First(p => p.Id == 1);
@@ -316,7 +316,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_Lengths_go_with_a_period_under_a_comma_culture()
+        public void Lengths_go_with_a_period_under_a_comma_culture()
         {
             PluginServerHost.Loaded();
             var product = PluginDataStore.Products.First(p => p.Id == 1);
@@ -333,7 +333,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_Parameter_bounds_become_its_min_and_max_not_rows_of_their_own()
+        public void Parameter_bounds_become_its_min_and_max_not_rows_of_their_own()
         {
             // No shipped family has bounds: a family file in the stand-in's format with "Length" and its two.
             string rfa = Path.Combine(Path.GetTempPath(), "busbar-bounds-" + Guid.NewGuid().ToString("N") + ".rfa");
@@ -350,7 +350,7 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
-        public void J55_FamilyZip_DownloadedCached_ReloadedOnlyWhenServerCopyNewer()
+        public void FamilyZip_DownloadedCached_ReloadedOnlyWhenServerCopyNewer()
         {
             var server = PluginServerHost.Loaded();
             var product = PluginDataStore.Products.First(p => p.Id == 1);

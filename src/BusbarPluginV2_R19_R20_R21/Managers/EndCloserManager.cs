@@ -6,6 +6,7 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Data;
 using BusbarPluginV2_R19_R20_R21.Helpers;
@@ -28,7 +29,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         List<Autodesk.Revit.DB.Element> LineElements = new List<Autodesk.Revit.DB.Element>();
         List<BusbarDirectionInfoBag> LineElementInformations = new List<BusbarDirectionInfoBag>();
         List<ParameterStructure> controlledParameters = new List<ParameterStructure>();
-        Autodesk.Revit.DB.FamilySymbol endClserSymbol;
+        Autodesk.Revit.DB.FamilySymbol endCloserSymbol;
         Autodesk.Revit.DB.FamilyInstance newEndCloser;
         Connector refElementConnector;
         Connector refEndCloserConnector;
@@ -196,12 +197,12 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     foreach (var connector in connectorsOfElement)
                     {
                         // Electric Current Direction Calculation
-                        var electricalBasedDirection = element.GetFaceDirectionByArea(0.001217206821997, null, connector);
-                        var electricalBasedPointAndDirection = element.GetFaceDirectionByArea(0.001217206821997, null, connector, true);
+                        var electricalBasedDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.Electrical, null, connector);
+                        var electricalBasedPointAndDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.Electrical, null, connector, true);
 
                         // Neutral Current Direction Calculation
-                        var neutralBasedDirection = element.GetFaceDirectionByArea(0.000845282515275903, 0.000717594027780672, connector);
-                        var neutralBasedPointAndDirection = element.GetFaceDirectionByArea(0.000845282515275903, 0.000717594027780672, connector, true);
+                        var neutralBasedDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.NeutralMain, BusbarDirectionAreas.NeutralBlend, connector);
+                        var neutralBasedPointAndDirection = element.GetFaceDirectionByArea(BusbarDirectionAreas.NeutralMain, BusbarDirectionAreas.NeutralBlend, connector, true);
                         var connectorInfo = new BusbarConnectorInfo()
                         {
                             Id = connector.Id,
@@ -451,8 +452,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             if (refConnectorInfo.Connector.Owner.Read<string>(BusbarParameter.GProductGroup).Contains("CCR"))
             {
                 var connectors = endCloser.GetConnectors();
-                var neutralDiirectionOrigin = endCloser.GetNeutralDirectionsAndPoints().Last(); // 2 direction neutral 1. leg
-                var closestNeutralDirection = connectors.OrderByDescending(c => c.Origin.DistanceTo(neutralDiirectionOrigin)).FirstOrDefault();
+                var neutralDirectionOrigin = endCloser.GetNeutralDirectionsAndPoints().Last(); // 2 direction neutral 1. leg
+                var closestNeutralDirection = connectors.OrderByDescending(c => c.Origin.DistanceTo(neutralDirectionOrigin)).FirstOrDefault();
 
                 if (closestNeutralDirection != null)
                     closestConnector = closestNeutralDirection;
@@ -503,7 +504,6 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         private void ConnectorRotateManager(XYZ refConnectorDirection,
             Connector endCloserConnector, FamilyInstance familyInstance)
         {
-            var translate = refConnectorDirection;
             double angle = Math.PI / 180;
             string[] axisOrder = { "BasisX", "BasisY", "BasisZ" };
             for (int i = 0; i < 3; i++)
@@ -512,7 +512,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 // Loop added for several turns
                 for (int j = 1; j <= 360; j++)
                 {
-                    double doting = Math.Abs(endCloserConnector.CoordinateSystem.BasisZ.Normalize().DotProduct(translate) - (-1));
+                    double doting = Math.Abs(endCloserConnector.CoordinateSystem.BasisZ.Normalize().DotProduct(refConnectorDirection) - (-1));
 
                     // Arrangement of end Closer Connector Direction according to Busbar Connector's Direction
                     if (doting < 0.0001)
@@ -620,10 +620,10 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                                 var type = DefineEndCloserType(info);
 
                                 // Ref element = busbar itself so end cap will be generate accordingly
-                                endClserSymbol = RevitHelper.LoadFamilySymbol(doc, endCloserName, "Standard", busbarDirectionInfoBag.Product_Group);
+                                endCloserSymbol = RevitHelper.LoadFamilySymbol(doc, endCloserName, "Standard", busbarDirectionInfoBag.Product_Group);
                                 // An empty name was already logged by GetEndCloserName, so only a
                                 // named family that fails to load is logged here.
-                                if (endClserSymbol == null)
+                                if (endCloserSymbol == null)
                                 {
                                     if (!string.IsNullOrEmpty(endCloserName))
                                     {
@@ -634,13 +634,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                                 // Revit requires an inactive symbol to be activated before an
                                 // instance of it is placed.
-                                endClserSymbol.Activate();
+                                endCloserSymbol.Activate();
                                 doc.Regenerate();
                                 // Placed at the busbar connector on the busbar's level;
                                 // EndCloserAligner then sets the exact position.
                                 newEndCloser = doc.Create.NewFamilyInstance(
                                                     info.Connector.Origin,
-                                                    endClserSymbol,
+                                                    endCloserSymbol,
                                                     doc.GetElement(busbarDirectionInfoBag.Element.LevelId),
                                                     StructuralType.NonStructural);
                                 // Recorded before alignment and connection, so the list also holds

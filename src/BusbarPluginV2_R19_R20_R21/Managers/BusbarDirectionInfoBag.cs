@@ -17,13 +17,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         public string Ref { get; set; }
         public string G_Mark { get; set; }
         public string Part_Number { get; set; }
-        public int RefereneceNumber { get; set; }
+        public int ReferenceNumber { get; set; }
         public int G_ProductTypeId { get; set; }
         public int Special_Edition_O { get; set; }
         public int Special_Edition_C { get; set; }
         public int Special_Edition_AO { get; set; }
         public int Special_Edition_AC { get; set; }
-        public int NoutralValue { get; set; }
+        public int NeutralValue { get; set; }
         public int FirstElectricalValue { get; set; }
         public int ElectricalVal { get; set; }
         public int Elbow_ElectricalVal { get; set; }
@@ -31,7 +31,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         public int EmptyConnectorCount { get; set; }
         public int UsageCount { get; set; }
         public bool DirectionWasCorrected { get; set; }
-        public XYZ NoutralDirection { get; set; }
+        public XYZ NeutralDirection { get; set; }
         public XYZ MidPoint { get; set; }
         public double O_Custom { get; set; }
         public double C_Custom { get; set; }

@@ -208,7 +208,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             doc.Regenerate();
             infoBag.ElectricalVal = infoBag.Element.Read<int>(BusbarParameter.ElectricCurrentDirection);
             infoBag.Elbow_ElectricalVal = infoBag.Element.Read<int>(BusbarParameter.ElbowCurrentDirection);
-            infoBag.NoutralValue = infoBag.Element.Read<int>(BusbarParameter.NeutralInside);
+            infoBag.NeutralValue = infoBag.Element.Read<int>(BusbarParameter.NeutralInside);
 
             // Connector infos are replaced, not updated, so entries held from before no longer
             // belong to this list.
@@ -376,7 +376,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     Special_Edition_C = element.Read<int>(BusbarParameter.SpecialEditionC),
                     Special_Edition_AO = element.Read<int>(BusbarParameter.SpecialEditionAO),
                     Special_Edition_AC = element.Read<int>(BusbarParameter.SpecialEditionAC),
-                    NoutralValue = element.Read<int>(BusbarParameter.NeutralInside),
+                    NeutralValue = element.Read<int>(BusbarParameter.NeutralInside),
                     FirstElectricalValue = element.Read<int>(BusbarParameter.ElectricCurrentDirection),
                     ElectricalVal = element.Read<int>(BusbarParameter.ElectricCurrentDirection),
                     Elbow_ElectricalVal = element.Read<int>(BusbarParameter.ElbowCurrentDirection),
@@ -570,10 +570,10 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     && p.D_RotationAngle.Equals(busbarElement.D_RotationAngle));
 
                 if (foundFromBefore != null)
-                    busbarElement.RefereneceNumber = foundFromBefore.RefereneceNumber;
+                    busbarElement.ReferenceNumber = foundFromBefore.ReferenceNumber;
                 else
                 {
-                    busbarElement.RefereneceNumber = ReferenceNumberCount;
+                    busbarElement.ReferenceNumber = ReferenceNumberCount;
                     distinctRecords.Add(busbarElement);
                     ReferenceNumberCount++;
                 }
@@ -582,8 +582,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 WriteToAll(busbarElement.Element, BusbarParameter.VelverenPcn, busbarElement.Part_Number);
                 // ReferenceNumber goes only through Write, while the other two values also reach
                 // same-named parameters.
-                busbarElement.Element.Write(BusbarParameter.ReferenceNumber, busbarElement.RefereneceNumber.ToString());
-                WriteToAll(busbarElement.Element, BusbarParameter.Position, busbarElement.RefereneceNumber.ToString());
+                busbarElement.Element.Write(BusbarParameter.ReferenceNumber, busbarElement.ReferenceNumber.ToString());
+                WriteToAll(busbarElement.Element, BusbarParameter.Position, busbarElement.ReferenceNumber.ToString());
 
                 // Line identifier for electrical and neutral direction runs only.
                 if (isCurrentDirectionMode)

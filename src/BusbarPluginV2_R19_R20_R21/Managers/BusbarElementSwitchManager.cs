@@ -218,7 +218,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 info.Special_Edition_C = el.Read<int>(BusbarParameter.SpecialEditionC);
                 info.Special_Edition_AO = el.Read<int>(BusbarParameter.SpecialEditionAO);
                 info.Special_Edition_AC = el.Read<int>(BusbarParameter.SpecialEditionAC);
-                info.NoutralValue = el.Read<int>(BusbarParameter.NeutralInside);
+                info.NeutralValue = el.Read<int>(BusbarParameter.NeutralInside);
                 info.FirstElectricalValue = el.Read<int>(BusbarParameter.ElectricCurrentDirection);
                 info.ElectricalVal = info.FirstElectricalValue;
                 info.Elbow_ElectricalVal = el.Read<int>(BusbarParameter.ElbowCurrentDirection);

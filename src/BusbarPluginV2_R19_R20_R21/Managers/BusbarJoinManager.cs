@@ -164,7 +164,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         FamilySymbolName = (element as FamilyInstance).Symbol.FamilyName,
                         Product_Group = ReadElementProductGroup(element),
                         Ref = element.Read<string>(BusbarParameter.Ref),
-                        NoutralDirection = RevitHelper.GetNeutralDirection(element),
+                        NeutralDirection = RevitHelper.GetNeutralDirection(element),
                         G_Mark = element.Read<string>(BusbarParameter.GMark),
                         ConnectorCount = RevitHelper.GetConnectors(element).Count(),
                         EmptyConnectorCount = RevitHelper.GetOpenConnectors(element).Count()
@@ -1146,7 +1146,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                                 // default-size duct would be measured.
                                 doc.Regenerate(); // Update newDuct geometry
                                 
-                                XYZ initialNormal = joinInformationBag.FirstElement.NoutralDirection;
+                                XYZ initialNormal = joinInformationBag.FirstElement.NeutralDirection;
                                 XYZ currentNormal = GetLargestFaceDirection(newDuct, initialNormal);
 
                                 if (initialNormal != null && currentNormal != null)

@@ -184,7 +184,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                         FamilySymbolName = (element as FamilyInstance).Symbol.FamilyName,
                         Product_Group = element.Read<string>(BusbarParameter.GProductGroup),
                         Ref = element.Read<string>(BusbarParameter.Ref),
-                        NoutralDirection = element.GetNeutralDirection(),
+                        NeutralDirection = element.GetNeutralDirection(),
                         G_Mark = element.Read<string>(BusbarParameter.GMark),
                         ConnectorCount = element.GetConnectors().Count(),
                         EmptyConnectorCount = element.GetOpenConnectors().Count()

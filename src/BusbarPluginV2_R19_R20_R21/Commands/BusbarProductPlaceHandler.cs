@@ -1542,20 +1542,20 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
             // Use target/entry parameters so we measure the connector that is actually
             // connected to target (not merely the closest one — they can differ after rotations)
             XYZ parentWingDir = RevitHelper.GetFaceDirectionByArea(LastPlacedElement, CurrentFaceArea, null, target);
-            XYZ neworkWingDir     = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
+            XYZ newWingDir     = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
 
-            if (parentWingDir == XYZ.Zero || neworkWingDir == XYZ.Zero) return;
+            if (parentWingDir == XYZ.Zero || newWingDir == XYZ.Zero) return;
             // Rounding to 4 decimals treats directions that differ only by rotation noise as
             // equal, so no ECD flip is made for them.
-            if (RoundXYZ(parentWingDir).IsAlmostEqualTo(RoundXYZ(neworkWingDir))) return;
+            if (RoundXYZ(parentWingDir).IsAlmostEqualTo(RoundXYZ(newWingDir))) return;
 
             // Mismatch → flip ECD
             ecdParam.Set(ecdParam.AsInteger() == 0 ? 1 : 0);
             doc.Regenerate();
 
             // Re-measure: if mismatch persists flip ECD back
-            neworkWingDir = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
-            if (!RoundXYZ(parentWingDir).IsAlmostEqualTo(RoundXYZ(neworkWingDir)))
+            newWingDir = RevitHelper.GetFaceDirectionByArea(instance, CurrentFaceArea, null, entry);
+            if (!RoundXYZ(parentWingDir).IsAlmostEqualTo(RoundXYZ(newWingDir)))
             {
                 // The second flip restores the original ECD value, so a flip that did not help
                 // leaves nothing behind.

@@ -48,9 +48,9 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
         private List<FamilyInstance> allProducts = new List<FamilyInstance>();
         private ProjectJsonData projectJsonData;
         private Transform transform;
-        private Transform refTransfrom;
+        private Transform refTransform;
         private double? rotationAxe;
-        private bool dryOrCanibetControl;
+        private bool dryOrCabinetControl;
         private string lineId;
         private ElementJsonDatas rootElementData;
         private Dictionary<string, object> rootElementValues = new Dictionary<string, object>();
@@ -123,7 +123,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                                                          "matched to a Revit family. Check the server, then restart Revit.");
 
                 transform = Transform.Identity;
-                refTransfrom = Transform.Identity;
+                refTransform = Transform.Identity;
                 familyLoader = new FamilyLoader(doc);
 
                 var connectorManager = new Entegrations.EasyBusbarEntegration.Services.ConnectorManager(doc, usedConnectors);
@@ -479,7 +479,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                     case "Line":
                         // Reset per line so the Dry/Cabinet reference rotation set while placing
                         // one line is not applied to the next.
-                        dryOrCanibetControl = false;
+                        dryOrCabinetControl = false;
                         rootElementData = token.ToObject<ElementJsonDatas>(serializer);
 
                         // A fresh id per line, written into the LineId parameter of that line's
@@ -564,12 +564,12 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                         // is placed, as a new root, and any other children are ignored.
                         if (elementData.children.Count() > 0)
                         {
-                            dryOrCanibetControl = true;
+                            dryOrCabinetControl = true;
                             List<double> matrixWorld = elementData.matrixWorld;
                             if (matrixWorld == null || matrixWorld.Count != 16)
                                 throw new ArgumentException("Matrix must have 16 elements.");
 
-                            refTransfrom = transformHelper.MatrixToTransform(matrixWorld, elementData);
+                            refTransform = transformHelper.MatrixToTransform(matrixWorld, elementData);
 
                             ProcessElement(elementData.children[0], null, null, true, null);
                         }
@@ -709,7 +709,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                             neutralInside.Set(newValue);
                         }
                         doc.Regenerate();
-                        transformHelper.FirstProductRotation(instance, transform, refTransfrom, otherConnector, elementData, rotationAxe, dryOrCanibetControl);
+                        transformHelper.FirstProductRotation(instance, transform, refTransform, otherConnector, elementData, rotationAxe, dryOrCabinetControl);
                         doc.Regenerate();
                     }
 

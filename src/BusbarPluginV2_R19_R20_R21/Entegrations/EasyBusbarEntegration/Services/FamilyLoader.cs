@@ -32,7 +32,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
             FamilySymbol symbol = BusbarPluginV2_R19_R20_R21.Entegrations.Commands.Helper.GetSymbol(doc, familyName, symbolName);
 
             // Her durumda download işlemini başlat (güncelleme kontrolü için)
-            try { DownladFile(familyName, productGroupName); } catch { }
+            try { DownloadFile(familyName, productGroupName); } catch { }
 
             // The download above runs even when the symbol exists, so a newer server copy can
             // replace the local files. The symbol returned here is still the one already in the
@@ -46,7 +46,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
             try
             {
                 // Download yap
-                bool downloadResult = DownladFile(familyName, productGroupName);
+                bool downloadResult = DownloadFile(familyName, productGroupName);
                 if (!downloadResult)
                 {
                     ErrorLogger.LogElementError(
@@ -146,7 +146,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         /// Also returns true when nothing had to be downloaded, because a local zip or .rfa exists
         /// or the document already has the family. Returns false only after logging.
         /// </summary>
-        public bool DownladFile(string filename, string productGroupName)
+        public bool DownloadFile(string filename, string productGroupName)
         {
             string url = BusbarPluginV2_R19_R20_R21.Services.ServiceUrls.Get("FAMILY_ZIP_URL", "https://families.example/busbar/structures/families/all_families/") + filename + ".zip";
             // The path ends with a separator because file names are appended to it by string

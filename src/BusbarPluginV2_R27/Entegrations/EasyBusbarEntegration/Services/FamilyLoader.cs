@@ -55,7 +55,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Services
             // Try download first, but don't fail if it doesn't work
             try
             {
-                DownladFile(familyName, productGroupName);
+                DownloadFile(familyName, productGroupName);
             }
             catch
             {
@@ -72,7 +72,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Services
             try
             {
                 // If no symbol found, try downloading
-                if (!DownladFile(familyName, productGroupName))
+                if (!DownloadFile(familyName, productGroupName))
                 {
                     ErrorLogger.LogElementError(ErrorCode.FamilyLoadFailed, 
                         "Could not download family file", 
@@ -152,7 +152,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Services
         /// <param name="filename">The name of the family file to download</param>
         /// <param name="productGroupName">The product group name for folder organization</param>
         /// <returns>True if download and extraction were successful, false otherwise</returns>
-        public bool DownladFile(string filename, string productGroupName)
+        public bool DownloadFile(string filename, string productGroupName)
         {
             string url = "https://families.example/busbar/structures/families/all_families/" + filename + ".zip";
             

@@ -21,7 +21,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         private Document document;
         private UIDocument uidoc;
         bool canProcessContinue = false;
-        private Element chosedElement;
+        private Element chosenElement;
         private string productGroupName;
         private List<string> elementStraightParameters = new List<string>();
         private List<ParameterStructure> controlledParameters;
@@ -47,7 +47,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         bool lineHasDuct = false;
         bool isVirginDuct = false;
         #endregion
-        #region Consturctor
+        #region Constructor
         public BusbarSplitManager(Document document, UIDocument uIDocument)
         {
             this.document = document;
@@ -110,7 +110,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             try
             {
                 InitializeProcess();
-                ElementControlProceses();
+                ElementControlProcesses();
                 MainProductGroupControl();
                 ActiveGroupMatchControl();
                 // Custom split gate — must run before GenerateControlParameters because it sets
@@ -125,7 +125,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 // Must follow GenerateControlParameters. lineHasDuct is only set as a side effect
                 // of ElementIsRectangularDuct during that collection.
                 DoesLineHasNotSplittedProduct();
-                LineParameterValuesContol();
+                LineParameterValuesControl();
                 DetectPaintedRoute();
 
                 if (canProcessContinue) BusbarPluginV2_R19_R20_R21.Core.CursorBadge.Report(6);
@@ -190,20 +190,20 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             // exit path.
             DuctUpdater.Unregister();
             InstanceUpdater.Unregister();
-            // PickObject throws when the pick is cancelled; chosedElement then stays null and
-            // ElementControlProceses stops the run.
-            try { chosedElement = document.GetElement(this.uidoc.Selection.PickObject(ObjectType.Element)); }
+            // PickObject throws when the pick is cancelled; chosenElement then stays null and
+            // ElementControlProcesses stops the run.
+            try { chosenElement = document.GetElement(this.uidoc.Selection.PickObject(ObjectType.Element)); }
             catch { }
-            if (chosedElement != null)
+            if (chosenElement != null)
             {
                 // Resolution order: the element's own G_Product_Group, a directly connected
                 // fitting (ducts only), the virgin-duct rules, then any connected element, the
                 // element name, and the remembered combination. Each later source is used only
                 // while the name is still empty.
-                productGroupName = chosedElement.Get(BusbarParameter.GProductGroup)?.AsString();
-                if (string.IsNullOrEmpty(productGroupName) && chosedElement is Duct)
+                productGroupName = chosenElement.Get(BusbarParameter.GProductGroup)?.AsString();
+                if (string.IsNullOrEmpty(productGroupName) && chosenElement is Duct)
                 {
-                    Element connectedFitting = RevitHelper.GetDirectlyConnectedElements(chosedElement, true)
+                    Element connectedFitting = RevitHelper.GetDirectlyConnectedElements(chosenElement, true)
                         .FirstOrDefault(e => e is FamilyInstance);
                     if (connectedFitting != null)
                         productGroupName = connectedFitting.Get(BusbarParameter.GProductGroup)?.AsString();
@@ -211,16 +211,16 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                 // A virgin (unsplit) duct with no fittings on its line: take the group from the
                 // duct's own name first, otherwise from the remembered combination.
-                if (string.IsNullOrEmpty(productGroupName) && chosedElement is Duct)
+                if (string.IsNullOrEmpty(productGroupName) && chosenElement is Duct)
                 {
-                    bool hasInstalled = RevitHelper.GetAllConnectedElements(chosedElement, true)
+                    bool hasInstalled = RevitHelper.GetAllConnectedElements(chosenElement, true)
                         .Any(e => e is FamilyInstance);
 
                     // isVirginDuct is set only when nothing on the whole connected line is a
                     // family instance.
                     if (!hasInstalled)
                     {
-                        string ductName = (chosedElement as Autodesk.Revit.DB.Mechanical.Duct).Name;
+                        string ductName = (chosenElement as Autodesk.Revit.DB.Mechanical.Duct).Name;
                         if (RevitHelper.IsProductGroupOurs(ductName))
                         {
                             productGroupName = ductName;
@@ -239,14 +239,14 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 // then the chosen element's name, then the remembered combination.
                 if (string.IsNullOrEmpty(productGroupName))
                 {
-                    string foundGroup = RevitHelper.GetAllConnectedElements(chosedElement, true)
+                    string foundGroup = RevitHelper.GetAllConnectedElements(chosenElement, true)
                         .Select(e => e.Get(BusbarParameter.GProductGroup)?.AsString())
                         .FirstOrDefault(s => RevitHelper.IsProductGroupOurs(s));
                     if (!string.IsNullOrEmpty(foundGroup))
                         productGroupName = foundGroup;
                     if (string.IsNullOrEmpty(productGroupName) &&
-                        RevitHelper.IsProductGroupOurs(chosedElement.Name))
-                        productGroupName = chosedElement.Name;
+                        RevitHelper.IsProductGroupOurs(chosenElement.Name))
+                        productGroupName = chosenElement.Name;
                     if (string.IsNullOrEmpty(productGroupName) &&
                         Data.CombinationSession.LastSelected != null &&
                         RevitHelper.IsProductGroupOurs(Data.CombinationSession.LastSelected.ProductGroupName))
@@ -255,9 +255,9 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             }
         }
 
-        private void ElementControlProceses()
+        private void ElementControlProcesses()
         {
-            if (chosedElement != null) canProcessContinue = true;
+            if (chosenElement != null) canProcessContinue = true;
             else
             {
                 canProcessContinue = false;
@@ -265,7 +265,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             }
             if (canProcessContinue)
             {
-                if (RevitHelper.IsValidElement(chosedElement))
+                if (RevitHelper.IsValidElement(chosenElement))
                 {
                     canProcessContinue = true;
                 }
@@ -300,12 +300,12 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     return;
                 }
 
-                Element element = chosedElement;
+                Element element = chosenElement;
                 // A duct is judged by its first directly connected fitting. With no fitting, the
                 // duct itself is checked.
-                if (chosedElement is Autodesk.Revit.DB.Mechanical.Duct)
+                if (chosenElement is Autodesk.Revit.DB.Mechanical.Duct)
                 {
-                    Element connectedFitting = RevitHelper.GetDirectlyConnectedElements(chosedElement, true)
+                    Element connectedFitting = RevitHelper.GetDirectlyConnectedElements(chosenElement, true)
                         .FirstOrDefault(e => e is FamilyInstance);
                     if (connectedFitting != null) element = connectedFitting;
                 }
@@ -549,7 +549,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 document.Regenerate();
                 bool transitionFound = false;
                 string computedParams = "";
-                var connectedAll = RevitHelper.GetAllConnectedElements(chosedElement, true);
+                var connectedAll = RevitHelper.GetAllConnectedElements(chosenElement, true);
                 var fittingsSource = connectedAll.Where(e => e is FamilyInstance && !ElementIsRectangularDuct(e)).ToList();
                 var ductsSource = connectedAll.Where(e => !(e is FamilyInstance) || ElementIsRectangularDuct(e)).ToList();
 
@@ -615,8 +615,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                     if (collectedParams.GetParameters(BusbarParameter.Straight.ApiName()).Any(param => !string.IsNullOrEmpty(param.AsValueString())))
                     {
-                        string straightParametrValue = collectedParams.Get(BusbarParameter.Straight).AsInteger().ToString();
-                        elementStraightParameters.Add(straightParametrValue);
+                        string straightParameterValue = collectedParams.Get(BusbarParameter.Straight).AsInteger().ToString();
+                        elementStraightParameters.Add(straightParameterValue);
                     }
                 }
 
@@ -685,7 +685,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 }
             }
         }
-        private void LineParameterValuesContol()
+        private void LineParameterValuesControl()
         {
             if (canProcessContinue)
             {

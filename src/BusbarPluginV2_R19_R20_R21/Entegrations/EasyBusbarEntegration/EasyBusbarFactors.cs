@@ -13,7 +13,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
         /// <summary>
         /// Divides by the factor, so (30.48, 0, 0) becomes (1, 0, 0).
         /// </summary>
-        public static XYZ ConvertToCentimeters(XYZ input)
+        public static XYZ ConvertCentimetersToFeet(XYZ input)
         {
             return input.Divide(CoordinateFactor);
         }
@@ -21,7 +21,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration
         /// <summary>
         /// Multiplies, so (1, 0, 0) becomes (30.48, 0, 0).
         /// </summary>
-        public static XYZ ConvertToMillimeters(XYZ input)
+        public static XYZ ConvertFeetToCentimeters(XYZ input)
         {
             return input.Multiply(CoordinateFactor);
         }

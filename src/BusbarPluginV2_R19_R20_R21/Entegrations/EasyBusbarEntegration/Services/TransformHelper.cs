@@ -54,7 +54,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
                 // The two negations cancel: BasisZ is the source's first axis unchanged. For
                 // example, (1, 0, 0) gives BasisZ (1, 0, 0).
                 transform.BasisZ = new XYZ(-matrixWorld[0], -matrixWorld[1], -matrixWorld[2]) * -1;
-                transform.Origin = EasyBusbarFactors.ConvertToCentimeters(new XYZ(matrixWorld[12], matrixWorld[13], matrixWorld[14]));
+                transform.Origin = EasyBusbarFactors.ConvertCentimetersToFeet(new XYZ(matrixWorld[12], matrixWorld[13], matrixWorld[14]));
 
                 return transform;
             }

@@ -15,7 +15,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Services
         /// <summary>
         /// Divides a XYZ point by <see cref="CoordinateFactor"/> (centimeters to Revit internal feet)
         /// </summary>
-        public static XYZ ConvertToCentimeters(XYZ input)
+        public static XYZ ConvertCentimetersToFeet(XYZ input)
         {
             return input.Divide(CoordinateFactor);
         }
@@ -23,7 +23,7 @@ namespace BusbarPluginV2_R27.Entegrations.EasyBusbarEntegration.Services
         /// <summary>
         /// Multiplies a XYZ point by <see cref="CoordinateFactor"/> (Revit internal feet to centimeters)
         /// </summary>
-        public static XYZ ConvertToMillimeters(XYZ input)
+        public static XYZ ConvertFeetToCentimeters(XYZ input)
         {
             return input.Multiply(CoordinateFactor);
         }

@@ -294,7 +294,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     // current origin.
                     MoveToPoint(instance, placement);
                     if (!isVertical)
-                        SnapToHostUnderside(instance, host, liftOffsetFt);
+                        SnapToHostTop(instance, host, liftOffsetFt);
                 }
                 catch (Exception)
                 {
@@ -354,15 +354,15 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             ElementTransformUtils.MoveElement(_doc, instance.Id, delta);
         }
 
-        private void SnapToHostUnderside(FamilyInstance instance, Element host, double liftOffsetFt)
+        private void SnapToHostTop(FamilyInstance instance, Element host, double liftOffsetFt)
         {
             var bb = host.get_BoundingBox(null);
             if (bb == null) return;
 
-            double hostBottom = bb.Max.Z;
+            double hostTop = bb.Max.Z;
             double instanceOriginZ = instance.GetTransform().Origin.Z;
             // Puts the instance origin at the host bounding box's Max.Z, plus the lift.
-            double deltaZ = hostBottom - instanceOriginZ + liftOffsetFt;
+            double deltaZ = hostTop - instanceOriginZ + liftOffsetFt;
             if (Math.Abs(deltaZ) < 1e-9) return;
 
             ElementTransformUtils.MoveElement(

@@ -454,9 +454,6 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.EasyBusbarEntegration.Services
         {
             try
             {
-                var matrix = instance.GetTransform();
-                var axeAngle = Quaternion.FromRotationMatrix(matrix.BasisX, matrix.BasisY, matrix.BasisZ);
-                axeAngle = new Quaternion(0, 0, 1, 0) * axeAngle;
                 Quaternion.QuaternionToAxisAngle(new Quaternion(0, 0, 1, 0), out XYZ rotationAxis, out double rotationAngleValue);
                 if (!rotationAxis.IsZeroLength() && Math.Abs(rotationAngleValue) > 0.001)
                 {

@@ -1332,7 +1332,7 @@ namespace BusbarPluginV2_R19_R20_R21.Commands
                     // 1200 mm is about 3.94 ft of guide line per connector.
                     double lineLen = UnitUtils.ConvertToInternalUnits(1200, DisplayUnitType.DUT_MILLIMETERS);
 
-                    View view = uidoc.ActiveGraphicalView ?? (View)uidoc.ActiveView;
+                    View view = uidoc.ActiveGraphicalView ?? uidoc.ActiveView;
                     foreach (Connector conn in openConnectors)
                     {
                         XYZ origin  = conn.Origin;

@@ -366,7 +366,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 {
                     Element = element,
                     ElementId = element.Id,
-                    FamilySymbolName = (((FamilyInstance)element).Symbol as ElementType).FamilyName,
+                    FamilySymbolName = ((FamilyInstance)element).Symbol.FamilyName,
 
                     DirectionWasCorrected = false,
                     Ref = element.Read<string>(BusbarParameter.Ref),
@@ -666,7 +666,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             {
                 if (element is FamilyInstance inst)
                 {
-                    string fn = (inst.Symbol as ElementType).FamilyName;
+                    string fn = inst.Symbol.FamilyName;
                     if (fn.Contains("Transformer"))
                     {
                         transformerElement = element;
@@ -740,7 +740,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
             }
 
             bool lineHasTransformer = LineElements.Any(e =>
-                e is FamilyInstance fi && (fi.Symbol as ElementType).FamilyName.Contains("Transformer"));
+                e is FamilyInstance fi && fi.Symbol.FamilyName.Contains("Transformer"));
 
             bool isTransformer = (userSelectedElement as FamilyInstance)?
                 .Symbol as ElementType is ElementType selType && selType.FamilyName.Contains("Transformer");

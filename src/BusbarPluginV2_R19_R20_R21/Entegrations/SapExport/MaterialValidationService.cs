@@ -193,7 +193,7 @@ namespace BusbarPluginV2_R19_R20_R21.Entegrations.SapExport
                 material.Umrez.HasValue && material.Umrez.Value != 0)
             {
                 // Converts by Katsy over Umrez, e.g. 10 with Katsy 3 and Umrez 2 gives 15.
-                decimal step1 = (originalQuantity * (decimal)material.Katsy.Value) / material.Umrez.Value;
+                decimal step1 = (originalQuantity * material.Katsy.Value) / material.Umrez.Value;
 
                 string result = step1.ToString();
                 if (result.EndsWith(",0"))

@@ -2,6 +2,7 @@ using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using BusbarPluginV2_R19_R20_R21.Commands;
 using BusbarPluginV2_R19_R20_R21.Core;
 using BusbarPluginV2_R19_R20_R21.Helpers;
 using BusbarPluginV2_R19_R20_R21.UI;
@@ -248,23 +249,21 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 foreach (var connector in busbarConnectors)
                 {
                     // The electrical face is found by one area and the neutral face by a pair of
-                    // areas. The final flag selects the point variant over the direction. The
-                    // electrical area literal must stay equal to the one in
-                    // GetElectricalDirection.
+                    // areas. The final flag selects the point variant over the direction.
                     info.BusbarConnectorInfos.Add(new BusbarConnectorInfo
                     {
                         Id = connector.Id,
                         Connector = connector,
                         ClosestElectricalDirection = RevitHelper.GetFaceDirectionByArea(
-                            el, 0.001217206821997, null, connector, false),
+                            el, BusbarDirectionAreas.Electrical, null, connector, false),
                         ClosestElectricalDirectionPoint = RevitHelper.GetFaceDirectionByArea(
-                            el, 0.001217206821997, null, connector, true),
+                            el, BusbarDirectionAreas.Electrical, null, connector, true),
                         ClosestNeutralDirection = RevitHelper.GetFaceDirectionByArea(
-                            el, 0.000845282515275903,
-                            0.000717594027780672, connector, false),
+                            el, BusbarDirectionAreas.NeutralMain,
+                            BusbarDirectionAreas.NeutralBlend, connector, false),
                         ClosestNeutralDirectionPoint = RevitHelper.GetFaceDirectionByArea(
-                            el, 0.000845282515275903,
-                            0.000717594027780672, connector, true)
+                            el, BusbarDirectionAreas.NeutralMain,
+                            BusbarDirectionAreas.NeutralBlend, connector, true)
                     });
                 }
             }
@@ -696,7 +695,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                     {
                         // Both areas are rounded to 12 decimals so that tiny floating-point
                         // differences still count as a match.
-                        if (Math.Round(face.Area, 12) != Math.Round(0.001217206821997, 12))
+                        if (Math.Round(face.Area, 12) != Math.Round(BusbarDirectionAreas.Electrical, 12))
                         {
                             continue;
                         }

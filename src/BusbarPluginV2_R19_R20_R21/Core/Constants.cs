@@ -90,7 +90,7 @@ namespace BusbarPluginV2_R19_R20_R21.Core
         GProductName,
 
         /// <summary> Ürün Tipi Kodu </summary>
-        [ApiName("G-ProductTypeId")]
+        [ApiName("G_ProductTypeId")]
         GProductTypeId,
 
         /// <summary> Spart/Besteilnumber </summary>

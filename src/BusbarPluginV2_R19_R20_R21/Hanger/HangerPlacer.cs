@@ -210,7 +210,7 @@ namespace BusbarPluginV2_R19_R20_R21.Hanger
 
                 var familyName = FamilyOf(c);
                 var inst = PlaceFamily(familyName,
-                    new XYZ(isLeft ? origin.X + halfWidthFt : origin.X - halfWidthFt, // right next to the rail edge
+                    new XYZ(isLeft ? origin.X - halfWidthFt : origin.X + halfWidthFt, // right next to the rail edge
                             origin.Y,
                             origin.Z + zOffsetFt),
                     lengthFt: AdjustedWidthFt(c, true),

@@ -79,6 +79,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 // Two-segment edit: one combination per segment.
                 var firstSegmentValues = ReadCurrentValuesFromSegment(segments[0]);
                 var secondSegmentValues = ReadCurrentValuesFromSegment(segments[1]);
+                // The form's first side is the Reduction's input, the higher-rated side, which
+                // need not be the side of the picked element.
+                if (ParseDouble(secondSegmentValues.Amper) > ParseDouble(firstSegmentValues.Amper))
+                {
+                    segments.Reverse();
+                    (firstSegmentValues, secondSegmentValues) = (secondSegmentValues, firstSegmentValues);
+                }
 
                 var form = new BusbarCombinationForm(firstSegmentValues, secondSegmentValues)
                 {

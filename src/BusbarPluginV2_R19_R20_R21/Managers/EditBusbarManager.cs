@@ -24,6 +24,8 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         private RevitUnitType unitType;
         private string Line_Id = string.Empty;
         private CombinationEntry _combo;
+        // The conductor code an element has before the edit, read by CheckValues.
+        private int _previousConductorCode;
 
         public EditBusbarManager(Document _doc, UIDocument _uidoc)
         {
@@ -447,6 +449,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
         private void ApplyComboToElement(Element element)
         {
             SetCurrent(element, "EL_NominalCurrent", GetAmperValue());
+            _previousConductorCode = element.LookupParameter("EL_BarCount")?.AsInteger() ?? 0;
             SetParams(element, GetConductorCode(), "EL_BarCount");
 
             var mat = PluginDataStore.ProductMaterialTypes
@@ -503,15 +506,16 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 bool hParsed = double.TryParse((_combo.Height ?? string.Empty).Split('-')[0].Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double height) && height > 0;
                 if (!wParsed || !hParsed) return;
 
-                string cond = GetConductorCode().ToString();
+                string cond = (_previousConductorCode > 0 ? _previousConductorCode : GetConductorCode()).ToString();
                 string profHeightFromExcel = FindHeightByConductor(_combo.ProductGroupName, cond);
                 if (!string.IsNullOrEmpty(profHeightFromExcel))
                 {
                     // Both current dimensions are converted with UnitFactor and rounded to one
-                    // decimal. Whichever parameter is closer to the table height receives the
-                    // combination's Height, which keeps the element's orientation. For example, w
-                    // at 110, h at 250 and a profile height of 110 put the Height on w. A tie goes
-                    // to w because IndexOf returns the first minimum.
+                    // decimal. Whichever parameter is closer to the table height of the element's
+                    // conductor before the edit receives the combination's Height, which keeps the
+                    // element's orientation. For example, w at 110, h at 250 and a profile height
+                    // of 110 put the Height on w. A tie goes to w because IndexOf returns the first
+                    // minimum.
                     double elemHeight = Math.Round(element.LookupParameter(w).AsDouble() * unitType.UnitFactor, 1, MidpointRounding.AwayFromZero);
                     double elemWidth = Math.Round(element.LookupParameter(h).AsDouble() * unitType.UnitFactor, 1, MidpointRounding.AwayFromZero);
                     double profHeight = Convert.ToDouble(profHeightFromExcel.Split('-')[0]);

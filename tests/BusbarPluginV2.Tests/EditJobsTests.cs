@@ -54,6 +54,18 @@ namespace BusbarPluginV2.Tests
                 var sizes = new[] { "D_Width", "D_Height" }.Select(n => Math.Round(fi.LookupParameter(n).AsDouble() * 304.8, 3)).OrderBy(v => v);
                 Assert.Equal(new[] { double.Parse(edited.Width), double.Parse(edited.Height) }.OrderBy(v => v), sizes);
             }
+
+            // Back to the first conductor: its height goes on the parameter that holds the height now.
+            string heightParameter = Math.Abs(line[0].LookupParameter("D_Width").AsDouble() * 304.8 - double.Parse(edited.Height)) < 1e-6 ? "D_Width" : "D_Height";
+            edited = RoutingJobsTests.Combination(group, "Feeder B", spec: 1, conductor: 0);
+            typeof(EditBusbarManager).GetField("_combo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, edited);
+            StandInDocuments.InTransaction(doc, () =>
+            {
+                foreach (Element e in line)
+                    typeof(EditBusbarManager).GetMethod("ApplyComboToElement", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(manager, new object[] { e });
+                return 0;
+            });
+            Assert.All(line, fi => Assert.Equal(double.Parse(edited.Height), fi.LookupParameter(heightParameter).AsDouble() * 304.8, 6));
         }
 
         [Fact]

@@ -368,7 +368,7 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
         // Writes the per-role current pair onto a Reduction element: the input
         // values come from the first combination, the output values from the
-        // second one when present.
+        // second one when present. Conductor, material and IP come from the first.
         private void ApplyReductionParameters(Element reductionElement, List<CombinationEntry> combos)
         {
             if (combos == null || combos.Count == 0) return;
@@ -395,6 +395,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
                 TrySetInt(reductionElement, "NominalCurrentCode_Output",
                             int.TryParse(output.BusbarCode, out var reductionOutputCode) ? reductionOutputCode : 0);
             }
+
+            // Conductor, material and IP rating are the same on both sides, so the Reduction takes
+            // the edited ones as the busbars beside it do.
+            _combo = input;
+            SetParams(reductionElement, GetConductorCode(), "EL_BarCount");
+            SetParams(reductionElement, PluginDataStore.ProductMaterialTypes.FirstOrDefault(m => m.Name == (input.Material ?? string.Empty))?.Id ?? 0, "EL_BusbarMaterial");
+            SetParams(reductionElement, int.TryParse(new string(GetIpRate().Where(char.IsDigit).ToArray()), out int ip) ? ip : 0, "EL_IPRate");
         }
 
         private static double ParseDouble(string s)

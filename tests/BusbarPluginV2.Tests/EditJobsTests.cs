@@ -69,6 +69,20 @@ namespace BusbarPluginV2.Tests
         }
 
         [Fact]
+        public void two_segment_edit_gives_the_reduction_the_lines_new_conductor_and_material()   // the per-element step for a Reduction
+        {
+            BusbarMainProductGroup group = RoutingJobsTests.Shipped();
+            var (doc, _) = LineJobsTests.Line(1);
+            FamilyInstance reduction = DataJobsTests.PlaceShipped(doc, "KXII_Reduction", 10 * XYZ.BasisX);
+            var combos = new List<CombinationEntry> { RoutingJobsTests.Combination(group, "Feeder B", spec: 1, conductor: 1), RoutingJobsTests.Combination(group, "Feeder B", spec: 1, conductor: 1) };
+            StandInDocuments.InTransaction(doc, () => typeof(EditBusbarManager).GetMethod("ApplyReductionParameters", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new EditBusbarManager(doc, null), new object[] { reduction, combos }));
+
+            CombinationEntry read = new EditBusbarManager(doc, null).ReadCurrentValues(reduction);
+            Assert.Equal(("Copper", "6"), (read.Material, read.Conductor));
+        }
+
+        [Fact]
         public void bulk_edit_writes_the_value_to_every_element_of_the_row()
         {
             RoutingJobsTests.Shipped();

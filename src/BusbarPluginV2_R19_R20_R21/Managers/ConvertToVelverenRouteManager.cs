@@ -682,8 +682,13 @@ namespace BusbarPluginV2_R19_R20_R21.Managers
 
                 var instance = doc.Create.NewFamilyInstance(
                     port.Origin, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
-                BusbarProductPlaceHandler.ApplyComboParams(instance, doc, combo, false, true);
-                BusbarProductPlaceHandler.ApplyElectricalOnlyParams(instance, doc, combo, lineId, lineName);
+                // The module takes the combination of the section whose end it closes; at a
+                // reducer's own port, that of the reducer's side.
+                var endCombo = result.ReductionPlan != null && result.ReductionPlan.Reductions.TryGetValue(request.Slot, out var endReduction)
+                    ? (request.PortId == endReduction.OutputPort ? endReduction.Output : endReduction.Input).Combination
+                    : result.ReductionPlan?.CombinationFor(request.Slot, combo) ?? combo;
+                BusbarProductPlaceHandler.ApplyComboParams(instance, doc, endCombo, false, true);
+                BusbarProductPlaceHandler.ApplyElectricalOnlyParams(instance, doc, endCombo, lineId, lineName);
                 doc.Regenerate();
 
                 int modulePort = ConvertedRouteOrientation.AlignEndModule(
